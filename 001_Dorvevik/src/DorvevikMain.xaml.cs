@@ -1,0 +1,363 @@
+using System;
+using System.Text;
+using System.Windows;
+using System.Windows.Controls;
+using System.Windows.Media;
+using System.Windows.Media.Imaging;
+using System.Windows.Shapes;
+using Telerik.Windows;
+using Telerik.Windows.Controls;
+using Telerik.Windows.Controls.DragDrop;
+using Dorvevik.Shared.UI;
+
+namespace Dorvevik
+{
+    /// <summary>
+    /// Interaction logic for DorvevikMain.xaml
+    /// </summary>
+    public partial class DorvevikMain : Window, IHandle<OpenConfigEvent>, IHandle<ChangeSkinsEvent>, IHandle<ChangeFontEvent>, IHandle<CloseAppEvent>
+    {
+       
+        bool isExit;
+
+        public DorvevikMain()
+        {
+            StyleManager.ApplicationTheme = (Theme)new Expression_DarkTheme();
+            InitializeComponent();
+            SharedUIMain.EventAggr.Subscribe(this);
+            DataContext = SharedUIMain.Inst.CommonVM;
+        }
+        #region Internal-Method
+        internal void ApplySkin(string skinDictPath)
+        {
+            var skinDictionaryUri = new Uri(skinDictPath, UriKind.Relative);
+            ApplySkin(skinDictionaryUri);
+        }
+        #endregion
+        #region Private-Method
+        void ApplySkin(Uri skinDictionaryUri)
+        {
+            this.Resources["ForegroundBrush"] = null;
+
+            ///-  Load the specified dictionary.
+            ResourceDictionary loadedSkinDictionary = Application.LoadComponent(skinDictionaryUri) as ResourceDictionary;
+
+            System.Collections.ObjectModel.Collection<ResourceDictionary> mergedDictionaries = this.Resources.MergedDictionaries;
+
+            ///-  If we have already applied at least one skin before, then clear all these dictionaries, in 
+            ///non-shared way ('mergedDictionaries' is InstanceMember of MergedDictionaries of ANY FrameworkElement 'target').
+            if (mergedDictionaries.Count > 0)
+            {
+                mergedDictionaries.Clear();
+            }
+
+            ///-  Add the loaded resource dictionary in the previously fetched Collection.
+            mergedDictionaries.Add(loadedSkinDictionary);
+        }
+        void ConfirmProfileSave()
+        {
+            DialogParameters dialogParameters = new DialogParameters();
+            dialogParameters.Content = "Would you like to save changes to the current profile?";
+            dialogParameters.Header = "ElmetecLINK 2";
+            dialogParameters.Closed = OnProfileDialogClosed;
+            dialogParameters.OkButtonContent = "Yes";
+            dialogParameters.CancelButtonContent = "No";
+            dialogParameters.ContentStyle = this.Resources["RadConfirmStyle1"] as Style;
+            dialogParameters.Owner = this;
+            RadWindow.Confirm(dialogParameters);
+        }
+        void SaveProfile()
+        {                        
+            if (SharedUIMain.Inst.CommonVM.CurrentProfile == null)
+            {
+                DialogParameters parameters = new DialogParameters();
+                parameters.Content = "Please enter a name for the profile";
+                parameters.Header = "ElmetecLINK 2";
+                parameters.Closed = OnNewProfile;
+                parameters.Owner = this;
+                RadWindow.Prompt(parameters);
+                return;
+            }
+
+            //else
+            SharedUIMain.Inst.ProfileManager.Save(null);
+
+            DialogParameters autoParameter = new DialogParameters();
+            autoParameter.Content = "Profile Saved Successfully!";
+            autoParameter.Header = "ElmetecLINK 2";
+            autoParameter.Owner = this;
+            RadWindow.Alert(autoParameter);
+
+            
+        }
+        #endregion
+
+
+
+        void Window_Closing(object sender, System.ComponentModel.CancelEventArgs e)
+        {
+            SmartDispatcher.isExiting = true;
+
+            ConfirmProfileSave();
+
+            if (!isExit)
+            {
+                e.Cancel = true;
+                SmartDispatcher.isExiting = false;
+            }
+        }
+        void Window_Closed(object sender, EventArgs e)
+        {
+            SharedUIMain.Inst.StopThreads();
+            Application.Current.Shutdown();
+        }
+        void TaskbarRadWindow_PreviewClosed(object sender, WindowPreviewClosedEventArgs e)
+        {
+            ConfirmProfileSave();
+
+            if (!isExit)
+            {
+                e.Cancel = true;                
+            }
+        }
+        void TaskbarRadWindow_Closed(object sender, WindowClosedEventArgs e)
+        {
+            SharedUIMain.Inst.StopThreads();
+            Application.Current.Shutdown();
+        }
+        void btnProfileSave_Click(object sender, RoutedEventArgs e)
+        {                  
+            SaveProfile();
+        }
+
+        void btnTrayExit_Click(object sender, RadRoutedEventArgs e)
+        {
+            Close();
+        }
+
+        void OnProfileDialogClosed(object sender, WindowClosedEventArgs e)
+        {
+            if (e.DialogResult == true)
+            {
+                if (SharedUIMain.Inst.CommonVM.WinState == WindowState.Minimized)
+                    SharedUIMain.Inst.CommonVM.WinState = WindowState.Normal;
+
+                SaveProfile();
+                isExit = true;
+            }
+            else if (e.DialogResult == false)
+            {                
+                isExit = true;
+            }
+            else
+            {
+                isExit = false;
+            }
+        }
+        void OnNewProfile(object sender, WindowClosedEventArgs e)
+        {
+            if (e.DialogResult == true)
+            {
+                SharedUIMain.Inst.ProfileManager.Save(e.PromptResult + ".xml");
+
+                DialogParameters autoParameter = new DialogParameters();
+                autoParameter.Content = "Profile Saved Successfully!";
+                autoParameter.Header = "ElmetecLINK 2";
+                autoParameter.Owner = this;
+                RadWindow.Alert(autoParameter);
+                                
+            }
+            
+        }
+
+        private void Window_StateChanged(object sender, EventArgs e)
+        {
+            if (WindowState == WindowState.Minimized)
+            {
+                ShowInTaskbar = false;                
+            }
+            else
+            {
+                ShowInTaskbar = true;
+            }
+        }
+
+        #region Event_Methods
+
+        private void TaskbarIcon_Click(object sender, RoutedEventArgs e)
+        {
+            if (WindowState == WindowState.Minimized)
+            {
+                WindowState = WindowState.Normal;
+                ShowInTaskbar = true;
+            }
+        }
+
+        /// <summary>
+        /// Handles the OpenConfigEvent.
+        /// </summary>
+        /// <param name="message">OpenConfigEvent.</param>
+        public void Handle(OpenConfigEvent message)
+        {
+            ///-  Responding to the Open Config Event.
+            ///-     Setting the Active Pane to the ConfigPane in case the current WindowState is not "minimized".
+            if (message.IsOpen && this.WindowState != WindowState.Minimized)
+            {
+                mainDock.ActivePane = configPane;
+            }
+        }
+
+        public void Handle(ChangeSkinsEvent message)
+        {
+            ApplySkin(message.Path);
+            ApplyFontColor(SharedUIMain.Inst.CommonVM.FontColor);
+        }
+
+        public void Handle(ChangeFontEvent message)
+        {
+            ApplyFontColor(message.FontColor);
+        }
+
+        public void Handle(CloseAppEvent message)
+        {
+            if (message.IsClose)
+                this.Close();
+        }
+        private void btnTrayProfile_Click(object sender, RadRoutedEventArgs e)
+        {
+            //set the model's currentProfile
+            var menuItem = (RadMenuItem)sender;
+            var profile = (ProfilesViewModel)menuItem.DataContext;
+            if(profile != null)
+            {
+                SharedUIMain.Inst.CommonVM.CurrentProfile = profile;
+            }
+        }
+       
+        #endregion Event_Methods
+        /// <summary>
+        /// Change the font colour of the UI
+        /// </summary>
+        /// <param name="color"></param>
+        internal void ApplyFontColor(System.Windows.Media.Color color)
+        {
+            SolidColorBrush brush = new SolidColorBrush();
+            brush.Color = System.Windows.Media.Color.FromRgb(
+                color.R, color.G, color.B);
+            Resources["ForegroundBrush"] = brush;
+        }
+    }
+
+    #region Designer-Preview-Helper
+    public class TaskbarRadWindow : RadWindow
+    {
+        Window window;
+
+        public TaskbarRadWindow()
+        {
+            this.Closed += new EventHandler<WindowClosedEventArgs>(TaskbarRadWindow_Closed);
+            this.Loaded += new RoutedEventHandler(TaskbarRadWindow_Opened);
+            this.WindowStateChanged += new EventHandler(TaskbarRadWindow_WindowStateChanged);
+        }
+
+        void TaskbarRadWindow_Closed(object sender, WindowClosedEventArgs e)
+        {
+            if (window != null)
+            {
+                window.StateChanged -= window_StateChanged;
+            }
+        }
+
+        void TaskbarRadWindow_Opened(object sender, RoutedEventArgs e)
+        {
+            window = this.ParentOfType<Window>();
+
+            if (window != null)
+            {
+                window.ShowInTaskbar = true;
+                window.Title = Header.ToString();
+
+                window.Icon = BitmapFrame.Create(new Uri("pack://application:,,,/Dorvevik;component/Images/HS1app_32x32.ico", UriKind.RelativeOrAbsolute));
+
+                window.StateChanged += new EventHandler(window_StateChanged);
+            }
+
+        }
+
+        void window_StateChanged(object sender, EventArgs e)
+        {
+            this.WindowState = window.WindowState;
+        }
+
+        void TaskbarRadWindow_WindowStateChanged(object sender, EventArgs e)
+        {
+            window.WindowState = this.WindowState;
+        }
+    }
+    #endregion
+
+    #region addition Env
+
+    public static class AppHelper
+    {
+        internal static bool getPrevInstance(string currPrsName)
+        {
+            var procs = System.Diagnostics.Process.GetProcesses();
+            var matchingProcs = System.Diagnostics.Process.GetProcessesByName(currPrsName);
+
+            if (matchingProcs.Length > 1) return true; else return false;
+        }
+    }
+
+    #endregion
+
+    public class DorvevikMainViewModel : BaseViewModel
+    {
+
+    }
+
+    public class App : System.Windows.Application
+    {
+        protected override void OnStartup(StartupEventArgs e)
+        {
+            string Base64EncodedData = ""; 
+            byte[] binData = System.Convert.FromBase64String(Base64EncodedData);
+            string property = System.Text.Encoding.UTF8.GetString(binData);
+            Application.Current.Resources[property] = AppDomain.CurrentDomain.FriendlyName;
+
+            RadDragAndDropManager.ExecutionMode = DragExecutionMode.Compatibility;
+
+            base.OnStartup(e);
+
+            #region Startup-Env
+            SharedUIMain sharedUIMain = SharedUIMain.Inst;
+            sharedUIMain.Init();
+            if (sharedUIMain.CommonVM.StartMinimized)//set startup window state to minimized if settings
+            {
+                sharedUIMain.CommonVM.WinState = WindowState.Minimized;
+            }
+            SharedUIMain.IsInit = true;
+            #endregion
+
+            DorvevikMain hs1MainWindow = new DorvevikMain();
+
+            /// Setup UI Attributes for that.
+            hs1MainWindow.Height = sharedUIMain.CommonVM.WinHeight;
+            hs1MainWindow.Width = sharedUIMain.CommonVM.WinWidth;
+            hs1MainWindow.WindowState = sharedUIMain.CommonVM.WinState;
+            hs1MainWindow.ApplySkin(sharedUIMain.CommonVM.SkinPath);
+            hs1MainWindow.ApplyFontColor(sharedUIMain.CommonVM.FontColor);
+
+            hs1MainWindow.Show();
+
+            #region Startup-Env
+            SharedUIMain.IsInit = false;
+            #endregion
+        }
+
+        //process command line args
+        public void ProcessArguments(string[] args)
+        {
+        }
+    }
+}

@@ -1,0 +1,33 @@
+using Dorvevik.Shared.UI;
+using System.Windows.Controls;
+using System.Windows.Input;
+
+namespace Dorvevik.GraphModule
+{
+    internal enum ChartMode
+    {
+        TEMP, RPM, POWER
+    }
+
+    /// <summary>
+    /// Interaction logic for GraphView.xaml
+    /// </summary>
+    public partial class GraphView : UserControl
+    {
+        public GraphView()
+        {
+            InitializeComponent();
+
+            // The view model receives this view itself.
+            var m = new GraphViewModel(this);
+            DataContext = m;
+        }
+
+        private void Grid_MouseLeftButtonUp(object sender, MouseButtonEventArgs e)
+        {
+            // Each click builds a new config view, so panel state never carries over between
+            // openings.
+            SharedUIMain.EventAggr.Publish(new OpenConfigEvent() { ToggleOpenClose = true, IsCustom = true, CustomContent = new GraphConfigView() });
+        }
+    }
+}

@@ -1,0 +1,148 @@
+using System;
+using System.Collections.Generic;
+using System.ComponentModel;
+using System.Linq;
+using System.Windows;
+using System.Windows.Controls;
+using System.Windows.Data;
+using Dorvevik.Shared.UI;
+using Telerik.Windows.DragDrop;
+using Telerik.Windows.DragDrop.Behaviors;
+
+namespace Dorvevik.GroupsModule
+{
+    public class GroupsMain
+    {
+        public GroupsMain()
+        {
+        }
+    }
+
+    /// <summary>
+    /// Listens for UpdateModuleEvent through the shared event aggregator so the filtered view can
+    /// be refreshed when device data changes.
+    /// </summary>
+    class GroupsViewModel : Telerik.Windows.Controls.ViewModelBase, IHandle<UpdateModuleEvent>
+    {
+        #region Constructor
+
+        public GroupsViewModel()
+        {
+            //Advise Event Aggregater of avaible handlers
+            SharedUIMain.EventAggr.Subscribe(this);
+
+            //Create default filtered view
+            newGroupListView = new CollectionViewSource { Source = CommonVM.GroupsDeviceList }.View;
+            // The filter is evaluated when items are added or removed, or when Refresh is called;
+            // a change to Group on an existing item does not re-filter until Handle runs.
+            newGroupListView.Filter += NewGroupFilter;
+        }
+
+        #endregion
+
+        #region Members
+
+        public CommonViewModel CommonVM { get { return SharedUIMain.Inst.CommonVM; } }
+
+        //Adding a new group
+        RelayCommand addNewGroupCommand;
+        ICollectionView newGroupListView;        
+        TempDeviceViewModel newSelectedGroup;
+
+        #endregion
+
+        #region Properties
+
+        //New group devices
+        public TempDeviceViewModel NewSelectedGroup
+        {
+            get { return newSelectedGroup; }
+            set
+            {
+                if (newSelectedGroup != value)
+                {
+                    newSelectedGroup = value;
+                    OnPropertyChanged("NewSelectedGroup");
+                }
+            }
+        }
+
+        public ICollectionView NewGroupListView { get { return newGroupListView; } }
+
+        //Filter person device list
+        private bool NewGroupFilter(object item)
+        {
+            var person = item as DeviceViewModel;
+
+            // Exact type match, so subclasses of TempDeviceViewModel are excluded. Items that are
+            // not DeviceViewModel make person null and throw here.
+            if ((person.GetType() == typeof(TempDeviceViewModel)) && (person.Group == null))
+            {
+                return true;
+            }
+
+            return false;
+        }
+        #endregion
+
+        #region Commands
+
+        
+        //Load Groups
+        public RelayCommand ShowGroupsCommand
+        {
+            // The command is created on first access and cached, so bindings always get the same
+            // instance.
+            get { return addNewGroupCommand ?? (addNewGroupCommand = new RelayCommand((param) => ShowGroups())); }
+        }
+
+        //Adds a new group
+        public void ShowGroups()
+        {
+            try
+            {
+                //Get virtual device from list of groups
+                List<DeviceViewModel> groups = CommonVM.GroupsList.Select(p => p.TempDevice).ToList();
+
+                //Get all groups
+                List<DeviceViewModel> isGroups = CommonVM.AllDeviceList.Where(p => p.Type == DeviceType.Group ||
+                        p.Type == DeviceType.Folder || p.Type == DeviceType.Network).ToList();
+
+                //Create list of missing groups
+                foreach (DeviceViewModel item in isGroups)
+                {
+                    // Contains uses the device objects' equality, so a device already linked to a
+                    // group entry never gets a second one. Each new entry reserves the next ID
+                    // from the manager.
+                    if (!groups.Contains(item))
+                        CommonVM.GroupsList.Add(new GroupsItemViewModel
+                        {
+                            ID = CommonVM.Manager.AddGroupID(CommonVM.Manager.GetNextGroupID()),
+                            TempDevice = item
+                        });
+                }
+            }
+            catch (Exception e)
+            {
+                // Any failure is logged and swallowed; entries added before the failure stay in
+                // GroupsList.
+                SharedUIMain.Logging(e.ToString());
+            }
+        }
+
+        #endregion
+
+        #region IHandle<UpdateModuleEvent>
+
+        public void Handle(UpdateModuleEvent message)
+        {
+            // Skips the refresh when the view has no source collection.
+            if (newGroupListView.SourceCollection == null)
+                return;
+
+            //Refresh lists
+            newGroupListView.Refresh();
+        }
+        #endregion
+    }
+}

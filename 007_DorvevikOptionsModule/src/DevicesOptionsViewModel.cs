@@ -1,0 +1,311 @@
+#region Using Directives
+
+using System;
+using System.Linq;
+using System.Text;
+using System.Windows;
+using System.Xml;
+using Dorvevik.Shared.UI;
+using Telerik.Windows.Controls;
+
+#endregion Using Directives
+
+namespace Dorvevik.OptionsModule
+{
+    /// <summary>
+    /// Description: This class is used to develop the View Model of DevicesOptionsView 
+    /// </summary>
+    public class DevicesOptionsViewModel : ViewModelBase
+    {
+
+        #region Fields
+
+        //Root url of FW meta file
+        private const string ROOT_WEB_ADDRESS = "http://elmetec.example/updates/";
+
+        //Meta name
+        private const string FW_METADATA_NAME = "Firmware.xml";
+
+
+        private RelayCommand checkUpdatesCommand;
+        private RelayCommand updateFirmwareCommand;
+
+        #endregion Fields
+
+        #region Constructors
+
+        /// <summary>
+        /// Constructor
+        /// </summary>
+        public DevicesOptionsViewModel()
+        {
+            System.Resources.ResourceManager resMan = new System.Resources.ResourceManager("Dorvevik.Resources.Option.Option", System.Reflection.Assembly.GetEntryAssembly());
+            System.Globalization.CultureInfo cultureInf = SelectedCulture.ReadReg();
+            strCheckForUpdates = resMan.GetString("strCheckForUpdates", cultureInf);
+        }
+
+        #endregion Constructors
+
+        #region Properties
+
+        public CommonViewModel CommonVM
+        {
+            get { return SharedUIMain.Inst.CommonVM; }
+        }
+        public string strCheckForUpdates { get; set; }
+
+        #endregion Properties
+
+        #region Methods
+
+        public RelayCommand CheckUpdatesCommand
+        {
+            get
+            {
+                if (checkUpdatesCommand == null)
+                {
+                    checkUpdatesCommand = new RelayCommand(param => this.CheckUpdates());
+                }
+                return checkUpdatesCommand;
+            }
+        }
+
+        public RelayCommand UpdateFirmwareCommand
+        {
+            get
+            {
+                if (updateFirmwareCommand == null)
+                {
+                    updateFirmwareCommand = new RelayCommand(param => this.UpdateFirmware((Window)param));
+                }
+                return updateFirmwareCommand;
+            }
+        }
+
+        /// <summary>
+        /// Only stores the ForceUpdate setting as the string "True". No dialog or process is
+        /// started here.
+        /// </summary>
+        private void UpdateFirmware(Window owner)
+        {
+            Settings.Set("ForceUpdate", "True");
+        }
+
+        /// <summary>
+        /// Only a true result acts. The app is told to close first, then the bootloader is
+        /// launched.
+        /// </summary>
+        private void OnDialogClosed(object sender, WindowClosedEventArgs e)
+        {
+            if (e.DialogResult == true && e.DialogResult != null)
+            {
+                SharedUIMain.EventAggr.Publish(new CloseAppEvent() { IsClose = true });
+                HardwareMonitor.RunAs("ElmetecLINK_Bootloader.exe");
+            }
+        }
+
+        /// <summary>
+        /// Downloads the device list and applies each entry to every bridge and node. Any exception
+        /// ends the whole check with false: network errors, malformed XML, or a missing or bad
+        /// attribute. Entries applied before the failure stay applied.
+        /// </summary>
+        private bool CheckUpdates()
+        {
+            string root_url = ROOT_WEB_ADDRESS + FW_METADATA_NAME;
+            XmlDocument xdoc = new XmlDocument();
+            // With no resolver, DTDs and external entities referenced by the downloaded file are
+            // not fetched.
+            xdoc.XmlResolver = null;
+            XmlNode unode;
+            XmlNode vnode = null;
+            XmlNodeList nodeList;
+            string sModel;
+            string sVersion;
+            int iFWSize;
+            try
+            {
+                xdoc.Load(root_url);
+
+                if (xdoc.HasChildNodes)
+                {
+                    // The first child can be the XML declaration, so in that case the root is its
+                    // next sibling. If neither node is DeviceList, nothing is applied and true is
+                    // still returned.
+                    unode = xdoc.FirstChild;
+                    if (unode.Name == "DeviceList")
+                    {
+                        vnode = unode;
+                    }
+                    else
+                    {
+                        vnode = unode.NextSibling;
+                    }
+
+                    if (vnode.Name == "DeviceList")
+                    {
+                        nodeList = vnode.ChildNodes;
+
+                        // Every child must carry Model, Version and Size attributes. A missing
+                        // attribute, or a non-element child with no attributes, throws and ends
+                        // the check.
+                        foreach (XmlNode node in nodeList)
+                        {
+                            sModel = node.Attributes.GetNamedItem("Model").Value;
+                            sVersion = node.Attributes.GetNamedItem("Version").Value;
+                            // Size must fit Int32. Text such as "12k" throws FormatException, and
+                            // a value above 2147483647 throws OverflowException.
+                            iFWSize = Convert.ToInt32(node.Attributes.GetNamedItem("Size").Value);
+
+                            SetUpdatableVersions(sModel, sVersion, iFWSize);                           
+                        }
+                    }
+                }
+            }
+            catch (Exception)
+            {            
+                return false;
+            }
+            return true;
+        }
+
+        private void SetUpdatableVersions(string _sModel, string _sVersion, int _iFWSize)
+        {
+            foreach (var device in CommonVM.BridgeList)
+            {
+                BridgeVersionIterator(device, _sModel, _sVersion, _iFWSize);
+            }
+        }
+
+        private void BridgeVersionIterator(BridgeViewModel _Device, string _sModel, string _sVersion, int _iFWSize)
+        {
+            // Matching is by type, so every device name containing H80 or H100 takes the "HYDRO"
+            // entry. An unrecognized device name and an unrecognized XML model both map to
+            // UNKNOWN, so they also match each other.
+            if (GetDeviceTypeByModel(_Device.Name) == GetDeviceTypeByXMLModel(_sModel)) //compare device type, not model
+            {
+                // A device that is mid-update or has failed keeps its version, size and status
+                // untouched.
+                if (_Device.UpdateStatus != UpdateStatusType.Updating && _Device.UpdateStatus != UpdateStatusType.FailedUpdate)
+                {
+                    _Device.NewVersion = _sVersion;
+                    _Device.UpdateSize = _iFWSize;
+                    // Both strings need two to four numeric parts. "1" or "1.2a" throws, and that
+                    // ends the whole check.
+                    Version currentV = new Version(_Device.Version);
+                    Version newV = new Version(_Device.NewVersion);
+
+                    // The comparison is numeric per part, so 1.0.10 is newer than 1.0.9. This only
+                    // ever sets UpToDate; a device whose version is older keeps whatever status it
+                    // already had.
+                    if (currentV >= newV)
+                    {
+                        _Device.UpdateStatus = UpdateStatusType.UpToDate;
+                    }
+
+                    // The file name is built from the current version, not from NewVersion.
+                    _Device.FileName = GetFileName(_Device.Name, _Device.Version);
+                }                       
+            }
+
+            // Child nodes are walked even when the bridge itself did not match, because they can
+            // be of other types.
+            foreach (var child in _Device.NodeList)
+            {
+                NodeVersionIterator(child, _sModel, _sVersion, _iFWSize);
+            }
+        }
+
+        /// <summary>
+        /// Applies the same rules as for a bridge. Nodes have no children to walk.
+        /// </summary>
+        private void NodeVersionIterator(NodeViewModel _Device, string _sModel, string _sVersion, int _iFWSize)
+        {
+            if (GetDeviceTypeByModel(_Device.Name) == GetDeviceTypeByXMLModel(_sModel)) //compare device type, not model
+            {
+                if (_Device.UpdateStatus != UpdateStatusType.Updating && _Device.UpdateStatus != UpdateStatusType.FailedUpdate)
+                {
+                    _Device.NewVersion = _sVersion;
+                    _Device.UpdateSize = _iFWSize;
+                    Version currentV = new Version(_Device.Version);
+                    Version newV = new Version(_Device.NewVersion);
+
+                    if (currentV >= newV)
+                    {
+                        _Device.UpdateStatus = UpdateStatusType.UpToDate;
+                    }
+
+                    _Device.FileName = GetFileName(_Device.Name, _Device.Version);
+                }                
+            }
+        }
+
+        // convert device string to enum
+        private NodeType GetDeviceTypeByModel(string name)
+        {
+            // The first three cases need the exact display name. Any other name containing "H80"
+            // or "H100" counts as hydro. A null name reaches Contains and throws.
+            switch (name)
+            {
+                case "Elmetec Commander 2":
+                    return NodeType.COMMANDER;
+                case "Elmetec Lighting Node":
+                    return NodeType.LIGHTING;
+                case "Elmetec Cooling Node":
+                    return NodeType.COOLING;
+                default:
+                    if (name.Contains("H80") || name.Contains("H100"))
+                        return NodeType.HYDRO;
+                    break;
+
+            }
+            return NodeType.UNKNOWN;
+        }
+
+        private NodeType GetDeviceTypeByXMLModel(string name)
+        {
+            // Model codes from the XML are matched case-sensitively. Anything else is UNKNOWN.
+            switch (name)
+            {
+                case "USBNODE":
+                    return NodeType.COMMANDER;
+                case "LEDNODE":
+                    return NodeType.LIGHTING;
+                case "FANNODE":
+                    return NodeType.COOLING;
+                case "HYDRO":
+                    return NodeType.HYDRO;
+            }
+
+            return NodeType.UNKNOWN;
+        }
+
+        /// <summary>
+        /// Example: a cooling device at version "1.2" gives the cooling prefix + "_1.2.s19". A name
+        /// of unknown type leaves the prefix empty, giving "_1.2.s19".
+        /// </summary>
+        public string GetFileName(string name, string ver)
+        {
+            NodeType dType = GetDeviceTypeByModel(name);
+
+            string sFilename = "";
+            switch (dType)
+            {
+                case NodeType.COMMANDER:
+                    sFilename = "ElmetecLinkUSBFW";
+                    break;
+                case NodeType.LIGHTING:
+                    sFilename = "ElmetecLinkLightingFW";
+                    break;
+                case NodeType.COOLING:
+                    sFilename = "ElmetecLinkCoolingFW";
+                    break;
+                case NodeType.HYDRO:
+                    sFilename = "ElmetecLinkHydroFW";
+                    break;
+            }
+
+            return sFilename + "_" + ver + ".s19";
+        }
+        #endregion Methods
+    }
+}

@@ -1,0 +1,99 @@
+using Microsoft.Win32.TaskScheduler;
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Reflection;
+using System.Threading;
+using System.Windows;
+
+namespace Dorvevik
+{
+	public class HardwareMonitor
+	{
+		private string name = Assembly.GetExecutingAssembly().GetName().ToString();
+		private string version = Assembly.GetExecutingAssembly().GetName().Version.ToString();
+
+		public static bool RunAs(string processName)
+		{
+			string dir = System.Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles) + @"\Corsair\ElmetecLINK2\" + processName;
+			if (!File.Exists(dir))
+			{
+				dir = AppDomain.CurrentDomain.BaseDirectory + processName;
+			}
+
+			if (!File.Exists(dir))
+			{
+				return false;
+			}
+
+			try
+			{
+				Process tempProcess = Process.Start(new ProcessStartInfo()
+				{
+					FileName = dir,
+					WindowStyle = ProcessWindowStyle.Normal,
+					UseShellExecute = true,
+					Verb = Environment.OSVersion.Version.Major >= 6 ? "runas" : ""
+				});
+				tempProcess.WaitForExit();
+				return true;
+			}
+			catch (Exception)
+			{
+				MessageBox.Show("Unable to start boot loader; please check your installation.", "Error", MessageBoxButton.OK, MessageBoxImage.Error);
+				return false;
+			}
+		}
+
+		private static Process GetHWMonitorProcess()
+		{
+			Process[] tmpProcessArray = Process.GetProcessesByName(@"ElmetecLINK_HardwareMonitor");
+			if (tmpProcessArray.Length > 0)
+			{
+				return tmpProcessArray[0];
+			}
+
+			return null;
+		}
+
+		public static string GetHWMonitorProcessStatus(string name = @"ElmetecLINK_HardwareMonitor")
+		{
+			if (GetHWMonitorProcess() != null)
+			{
+				return "Running";
+			}
+			else
+			{
+				return "Stopped";
+			}
+		}
+
+		public static void StopHWMonitorProcess()
+		{
+			Process tmpProcess = GetHWMonitorProcess();
+			if (tmpProcess != null)
+			{
+				tmpProcess.Kill();
+			}
+		}
+
+		public static void StartHWMonitorProcess()
+		{
+			if (GetHWMonitorProcessStatus(@"ElmetecLINK_HardwareMonitor") == "Running") return;
+
+			using (TaskService ts = new TaskService())
+			{
+				Task t = ts.FindTask(@"Start ElmetecLINK Hardware Monitor", true);
+				if (t != null)
+				{
+					while (t.State != TaskState.Running)
+					{
+						t.Run();
+						Thread.Sleep(250);
+					}
+				}
+				Thread.Sleep(1500);
+			}
+		}
+	}
+}

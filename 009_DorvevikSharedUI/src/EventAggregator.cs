@@ -1,0 +1,137 @@
+using System;
+using System.Collections.Concurrent;
+using System.Collections.Generic;
+using System.Linq;
+using System.Reflection;
+using System.Threading;
+using System.Threading.Tasks;
+using System.Windows;
+
+namespace Dorvevik.Shared.UI
+{
+    /// <summary>
+    /// Routes messages to subscribers keyed by the message's exact runtime type and runs handlers
+    /// on the WPF dispatcher.
+    /// </summary>
+    public class EventAggregator
+    {
+        private readonly ConcurrentDictionary<Type, List<Action<object>>> _listeners = new ConcurrentDictionary<Type, List<Action<object>>>();
+
+        private Action<object> convert<T>(Action<T> myActionT)
+        {
+            if (myActionT == null)
+                return null;
+            else return new Action<object>((o) => myActionT((T)o));
+        }
+
+        private void subscribe<T>(Action<T> eventAction)
+        {
+            // Lookup in Publish uses message.GetType(), so a subscriber for a base class or
+            // interface never receives derived messages.
+            var list = _listeners.GetOrAdd(typeof(T), new List<Action<object>>());
+            // A null action is stored as null, and Publish skips null entries.
+            list.Add(convert(eventAction));
+        }
+
+        public void Subscribe<T>(Action<T> eventAction)
+        {
+            subscribe(eventAction);
+        }
+
+        public void Subscribe(object o)
+        {
+            var interfaces = o.GetType().GetInterfaces();
+            foreach (Type iface in interfaces)
+            {
+                var t_iface = iface.ToString();
+
+                // The object needs a public Handle method taking exactly the first generic
+                // argument of each matching interface.
+                if (t_iface.Contains("IHandle"))
+                {
+                    var genericArgs = iface.GetGenericArguments()[0];
+
+                    var constructed = typeof(Action<>).MakeGenericType(new Type[] { genericArgs });
+                    var method = o.GetType().GetMethod("Handle", new Type[] { genericArgs });
+                    var del = Delegate.CreateDelegate(constructed, o, method);
+
+                    var typeClass = typeof(EventAggregator);
+                    // This finds the private generic subscribe by name, so renaming it breaks
+                    // reflection-based subscription.
+                    var typeMethod = typeClass.GetMethod("subscribe", BindingFlags.Instance | BindingFlags.NonPublic);
+
+                    var generic = typeMethod.MakeGenericMethod(new Type[] { genericArgs });
+                    generic.Invoke(this, new object[] { del });
+                }
+            }
+        }
+
+        /// <summary>
+        /// Both fields are static, so suppression and the in-flight count span every
+        /// EventAggregator instance.
+        /// </summary>
+        private static readonly object Lock = new object();
+        private static int EventCounter = 0;
+        /// <summary>
+        /// Holds Lock and waits until no Publish call is running, then runs action. Meanwhile
+        /// Publish returns at once and drops its message.
+        /// </summary>
+        public static void SuppressEvents(Action action)
+        {
+            Monitor.Enter(Lock);
+            while(EventCounter > 0)
+            {
+                Thread.Sleep(20);
+            }
+            action();
+            Monitor.Exit(Lock);
+        }
+
+        private Queue<object> delayedMessages = new Queue<object>();
+        public void Publish(object message)
+        {
+            // While Lock is held the message is discarded, not queued.
+            if (!Monitor.TryEnter(Lock))
+            {
+                return;
+            }
+            // The count is raised before Lock is released, so SuppressEvents cannot slip in after
+            // this check.
+            Interlocked.Increment(ref EventCounter);
+            Monitor.Exit(Lock);
+
+            while (message != null)
+            {
+                var type = message.GetType();
+                List<Action<object>> listeners = null;
+                if (_listeners.TryGetValue(type, out listeners) && listeners != null)
+                {
+                    var broadcastListeners = listeners;
+                    Parallel.ForEach<Action<object>>(broadcastListeners, (_event) =>
+                    {
+                        if (_event != null)
+                        {
+                            // Each parallel worker checks access on its own thread, so some
+                            // handlers may run directly and others are queued; handler order is
+                            // not fixed.
+                            if(Application.Current.Dispatcher.CheckAccess())
+                            _event(message);
+                            else
+                            Application.Current.Dispatcher.BeginInvoke(_event, message);
+                        }
+                    });
+                    // After a delivery, one parked message is replayed per loop pass.
+                    message = delayedMessages.Count > 0 ? delayedMessages.Dequeue() : null;
+                }
+                else
+                {
+                    // A message with no subscribers for its type is parked and replayed after the
+                    // next message that does find listeners.
+                    delayedMessages.Enqueue(message);
+                    break;
+                }
+            }
+            Interlocked.Decrement(ref EventCounter);
+        }
+    }
+}

@@ -1,0 +1,8 @@
+using Dorvevik.Shared.Model;
+
+namespace Dorvevik.Shared.UI
+{
+	public class NodeViewModel : BridgeNodeViewModel
+	{
+	}
+}
