@@ -81,6 +81,8 @@ namespace Dorvevik.Shared
                 var array = value as Array;
                 if (array == null)
                     return new[] { ToString() };
+                if (array is string[])
+                    return (string[])array;
                 return array.Cast<object>().Select(o => o is double ? ((double)o).ToString("R", CultureInfo.InvariantCulture)
                     : Convert.ToString(o, CultureInfo.InvariantCulture)).ToArray();
             }
