@@ -132,6 +132,20 @@ namespace Dorvevik
                 values[key] = value;
         }
 
+        /// <summary>Live objects (the known fans hold their controls) stay out of the file.</summary>
+        static bool Serializable(object value)
+        {
+            try
+            {
+                new BinaryFormatter().Serialize(Stream.Null, value);
+                return value != null;
+            }
+            catch (Exception)
+            {
+                return false;
+            }
+        }
+
         public static void Save()
         {
             if (path == null)
@@ -139,7 +153,7 @@ namespace Dorvevik
             var saved = new Dictionary<string, object>();
             lock (values)
                 foreach (var pair in values)
-                    if (pair.Value != null && pair.Value.GetType().IsSerializable)
+                    if (Serializable(pair.Value))
                         saved[pair.Key] = pair.Value;
             try
             {
