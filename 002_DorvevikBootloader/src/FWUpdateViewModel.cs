@@ -484,11 +484,11 @@ namespace Dorvevik.Bootloader
     {
       EnableButtonsAndTimer(false);
 
-      RefreshBridge = new RefreshBootloader(refreshUSB);
+      RefreshBridge = new RefreshBootloader(usb);
       RefreshBridge.OnStatusAlertEvent += StatusEventHandler;
 
-      if (refreshUSB.IsConnected == true)
-        RefreshBridge.UpdateBridge(FilePath);
+      if (usb.IsConnected == true)
+        RefreshBridge.UpdateBridge(fileName);
       else
         UpdateStatus("H80i/H100i not connected!");
     }
@@ -529,13 +529,13 @@ namespace Dorvevik.Bootloader
                 break;
 
               case Utils.NodeType.ElmetecManta:
-              case Utils.NodeType.CoolITManta:
+              case Utils.NodeType.IxriTixManta:
                 obj.Children[j].Name = channel + " : Elmetec Cooling Node";
                 obj.Children[j].Type = Utils.DeviceType.Manta;
                 break;
 
               case Utils.NodeType.ElmetecConga:
-              case Utils.NodeType.CoolITConga:
+              case Utils.NodeType.IxriTixConga:
                 obj.Children[j].Name = channel + " : Elmetec Lighting Node";
                 obj.Children[j].Type = Utils.DeviceType.Conga;
                 break;

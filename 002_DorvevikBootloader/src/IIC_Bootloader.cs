@@ -36,7 +36,7 @@ namespace Dorvevik.Bootloader
         /// Used to initialize access to a node in preparation for a write
         /// </summary>
         /// <returns></returns>
-        private bool ResetNode()
+        private bool ResetNode(bool saveSpeed = true)
         {
             DateTime start = DateTime.Now;
             bool isTimedOut = false;
@@ -93,8 +93,9 @@ namespace Dorvevik.Bootloader
 
             // enter bootloader mode
             byte[] TmpOldSpeed = USB.Send(new byte[] { 0x0F });
-            // Byte 2 of this reply is saved so that ResetNode_Exiting can send it back with 0x0E.
-            OldSpeed = TmpOldSpeed[2];
+            // Byte 2 of this reply is saved so that ResetNode_Exiting can send it back with 0x0E; the
+            // second call of a round reads back the 0x0C set below, so it keeps the saved value.
+            if (saveSpeed) OldSpeed = TmpOldSpeed[2];
 
             // Replaces the saved value with 0x0C for the update; ResetNode_Exiting restores it.
             USB.Send(new byte[] { 0x0E, 0x0C });
@@ -177,7 +178,7 @@ namespace Dorvevik.Bootloader
 
                 Thread.Sleep(3000);
 
-                if (!ResetNode())
+                if (!ResetNode(false))
                 {
                     return;
                 }

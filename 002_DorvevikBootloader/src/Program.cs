@@ -117,6 +117,7 @@ namespace Dorvevik.Bootloader
 
 
             App app = new App();
+            app.InitializeComponent();
             app.Run();
         }
     }

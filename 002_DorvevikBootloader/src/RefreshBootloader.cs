@@ -80,7 +80,7 @@ namespace Dorvevik.Bootloader
       HidDeviceData data;
       byte[] com_packet;
 
-      var is_load = s.Contains("load");
+      var is_load = s.StartsWith("load");
       // -------------- Send command -------------------
       com_packet = do_cmd_packet(s);
       if (com_packet != null)

@@ -100,10 +100,9 @@ namespace Dorvevik.Bootloader
                     if (reply == null)
                     {
                         isWritten = false;
-                        break;
                     }
 
-                    for (int i = 0; i < 8; i++)
+                    for (int i = 0; reply != null && i < 8; i++)
                     {
                         isWritten &= (Bin[addr + 512 - 8 + i] == reply[lenOffset + i]);
                     }

@@ -29,7 +29,7 @@ namespace Dorvevik.Bootloader
         public const int SIZE_ROM = 0x10000;
 
         /// <summary>
-        /// Start above end marks an empty range. ReadS19File only widens these and never resets
+        /// Start above end marks an empty range. ReadS19File resets them for each file, then widens
         /// them, and the bootloaders clamp EndAddress after reading.
         /// </summary>
         public static volatile int StartAddress = 0xFFFF;
@@ -53,6 +53,8 @@ namespace Dorvevik.Bootloader
             }
 
             byte[] tmpBin = new byte[SIZE_ROM];
+            StartAddress = 0xFFFF;
+            EndAddress = 0x0000;
 
             int i;
 
@@ -175,7 +177,7 @@ namespace Dorvevik.Bootloader
             // must match the strict CLink naming pattern below.
             string[] fNameSplit = fName.Split('_', '.');
 
-            if (fExt == ".s19")
+            if (fExt.ToLowerInvariant() == ".s19")
             {
                 switch (node)
                 {
@@ -224,7 +226,7 @@ namespace Dorvevik.Bootloader
 
             if (!fNameContains)
             {
-                if (fExt != ".s19")
+                if (fExt.ToLowerInvariant() != ".s19")
                     return false;
 
                 var splits = new List<string>(fName.Split('_', '.'));
@@ -236,7 +238,7 @@ namespace Dorvevik.Bootloader
                     // Brand_Type[_Size]_vVersion_Build_PartId.s19
 
                     // First, kill ".s19", if it exists
-                    if (splits[splits.Count - 1] == "s19")
+                    if (splits[splits.Count - 1].ToLowerInvariant() == "s19")
                         splits.RemoveAt(splits.Count - 1);
 
                     // kill the virtual size in the middle
