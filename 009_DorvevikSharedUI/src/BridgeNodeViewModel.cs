@@ -8,7 +8,6 @@ using System.ComponentModel;
 using Microsoft.Win32;
 using Telerik.Windows.Controls;
 
-using Dorvevik.Shared.Model;
 using System.Globalization;
 
 namespace Dorvevik.Shared.UI

@@ -4,7 +4,6 @@ using System.Windows;
 
 using Telerik.Windows.Controls;
 
-using Dorvevik.Shared.Model;
 
 namespace Dorvevik.Shared.UI
 {

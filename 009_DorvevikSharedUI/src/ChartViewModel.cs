@@ -244,7 +244,7 @@ namespace Dorvevik.Shared.UI
         {
           info.OriginalValue = ((MainPowerViewModel)Power).Efficiency;
         }
-        else if (Type == PowerChartType.PowerIn)
+        else if (Type == PowerChartType.Power)
         {
           info.OriginalValue = ((MainPowerViewModel)Power).Power;
         }

@@ -1,7 +1,6 @@
 namespace Dorvevik.Shared.UI
 {
     using Microsoft.Win32;
-    using Dorvevik.Shared.Model;
     using Dorvevik.SharedBackend;
     using System;
     using System.Collections.Generic;
@@ -263,9 +262,9 @@ namespace Dorvevik.Shared.UI
                     {
                         rpmVM.Mode = (FanModeType)((int)dev.Parameter["Mode"]);
                     }
-                    if (dev.Parameter.ContainsKey("TargetRPM") == true)
+                    if (dev.Parameter.ContainsKey("TargetRpm") == true)
                     {
-                        rpmVM.TargetRpm = (double)dev.Parameter["TargetRPM"];
+                        rpmVM.TargetRpm = (double)dev.Parameter["TargetRpm"];
                     }
                     if (dev.Parameter.ContainsKey("TargetPwm") == true)
                     {
@@ -311,20 +310,20 @@ namespace Dorvevik.Shared.UI
                         dev.Parameter.ContainsKey("TempSP4") == true ||
                         dev.Parameter.ContainsKey("TempSP5") == true)
                     {
-                        rpmVM.CustomTemp1 = (double)dev.Parameter["TempSP1"];
-                        rpmVM.CustomTemp2 = (double)dev.Parameter["TempSP2"];
-                        rpmVM.CustomTemp3 = (double)dev.Parameter["TempSP3"];
-                        rpmVM.CustomTemp4 = (double)dev.Parameter["TempSP4"];
-                        rpmVM.CustomTemp5 = (double)dev.Parameter["TempSP5"];
+                        rpmVM.CustomTemp1 = DisplayTemp((double)dev.Parameter["TempSP1"]);
+                        rpmVM.CustomTemp2 = DisplayTemp((double)dev.Parameter["TempSP2"]);
+                        rpmVM.CustomTemp3 = DisplayTemp((double)dev.Parameter["TempSP3"]);
+                        rpmVM.CustomTemp4 = DisplayTemp((double)dev.Parameter["TempSP4"]);
+                        rpmVM.CustomTemp5 = DisplayTemp((double)dev.Parameter["TempSP5"]);
                     }
                     else if (dev.Parameter.ContainsKey("CurveTemp"))
                     {
                         double[] curveValueArr = (double[])dev.Parameter["CurveTemp"];
-                        rpmVM.CustomTemp1 = curveValueArr[0];
-                        rpmVM.CustomTemp2 = curveValueArr[1];
-                        rpmVM.CustomTemp3 = curveValueArr[2];
-                        rpmVM.CustomTemp4 = curveValueArr[3];
-                        rpmVM.CustomTemp5 = curveValueArr[4];
+                        rpmVM.CustomTemp1 = DisplayTemp(curveValueArr[0]);
+                        rpmVM.CustomTemp2 = DisplayTemp(curveValueArr[1]);
+                        rpmVM.CustomTemp3 = DisplayTemp(curveValueArr[2]);
+                        rpmVM.CustomTemp4 = DisplayTemp(curveValueArr[3]);
+                        rpmVM.CustomTemp5 = DisplayTemp(curveValueArr[4]);
                     }
 
                     SharedUIMain.EventAggr.Subscribe(rpmVM);
@@ -389,9 +388,9 @@ namespace Dorvevik.Shared.UI
                             rpmVM.ModePump = (PumpModeType)((int)dev.Parameter["ModePump"]);
                         }
                     }
-                    if (dev.Parameter.ContainsKey("TargetRPM") == true)
+                    if (dev.Parameter.ContainsKey("TargetRpm") == true)
                     {
-                        rpmVM.TargetRpm = (double)dev.Parameter["TargetRPM"];
+                        rpmVM.TargetRpm = (double)dev.Parameter["TargetRpm"];
                     }
                     if (dev.Parameter.ContainsKey("TargetPwm") == true)
                     {
@@ -445,22 +444,22 @@ namespace Dorvevik.Shared.UI
                         dev.Parameter.ContainsKey("TempSP5") == true ||
                         dev.Parameter.ContainsKey("TempSP6") == true)
                     {
-                        rpmVM.CustomTemp1 = (double)dev.Parameter["TempSP1"];
-                        rpmVM.CustomTemp2 = (double)dev.Parameter["TempSP2"];
-                        rpmVM.CustomTemp3 = (double)dev.Parameter["TempSP3"];
-                        rpmVM.CustomTemp4 = (double)dev.Parameter["TempSP4"];
-                        rpmVM.CustomTemp5 = (double)dev.Parameter["TempSP5"];
-                        rpmVM.CustomTemp6 = (double)dev.Parameter["TempSP6"];
+                        rpmVM.CustomTemp1 = DisplayTemp((double)dev.Parameter["TempSP1"]);
+                        rpmVM.CustomTemp2 = DisplayTemp((double)dev.Parameter["TempSP2"]);
+                        rpmVM.CustomTemp3 = DisplayTemp((double)dev.Parameter["TempSP3"]);
+                        rpmVM.CustomTemp4 = DisplayTemp((double)dev.Parameter["TempSP4"]);
+                        rpmVM.CustomTemp5 = DisplayTemp((double)dev.Parameter["TempSP5"]);
+                        rpmVM.CustomTemp6 = DisplayTemp((double)dev.Parameter["TempSP6"]);
                     }
                     else if (dev.Parameter.ContainsKey("CurveTemp"))
                     {
                         double[] curveValueArr = (double[])dev.Parameter["CurveTemp"];
-                        rpmVM.CustomTemp1 = curveValueArr[0];
-                        rpmVM.CustomTemp2 = curveValueArr[1];
-                        rpmVM.CustomTemp3 = curveValueArr[2];
-                        rpmVM.CustomTemp4 = curveValueArr[3];
-                        rpmVM.CustomTemp5 = curveValueArr[4];
-                        rpmVM.CustomTemp6 = curveValueArr[5];
+                        rpmVM.CustomTemp1 = DisplayTemp(curveValueArr[0]);
+                        rpmVM.CustomTemp2 = DisplayTemp(curveValueArr[1]);
+                        rpmVM.CustomTemp3 = DisplayTemp(curveValueArr[2]);
+                        rpmVM.CustomTemp4 = DisplayTemp(curveValueArr[3]);
+                        rpmVM.CustomTemp5 = DisplayTemp(curveValueArr[4]);
+                        rpmVM.CustomTemp6 = DisplayTemp(curveValueArr[5]);
                     }
 
                     SharedUIMain.EventAggr.Subscribe(rpmVM);
@@ -546,7 +545,7 @@ namespace Dorvevik.Shared.UI
             tempVM.Init = false;
             // Value is set after Init is cleared, unlike the other creators, which set it in the
             // initializer.
-            tempVM.Value = (double)dev.Value;
+            tempVM.Value = (tempVM.Units == "°F") ? SharedUIMain.TempCtoF((double)dev.Value) : (double)dev.Value;
             AddToDeviceLists(tempVM, isInit);
 
             if (tempVM.SubType == SubDeviceType.PSU)
@@ -610,9 +609,9 @@ namespace Dorvevik.Shared.UI
 
                         if (valueArr != null && valueArr.Length == 3)
                         {
-                            ledVM.ColdTemp = valueArr[0];
-                            ledVM.WarmTemp = valueArr[1];
-                            ledVM.HotTemp = valueArr[2];
+                            ledVM.ColdTemp = DisplayTemp(valueArr[0]);
+                            ledVM.WarmTemp = DisplayTemp(valueArr[1]);
+                            ledVM.HotTemp = DisplayTemp(valueArr[2]);
                         }
                     }
                     if (dev.Parameter.ContainsKey("Mode") == true)
@@ -686,9 +685,9 @@ namespace Dorvevik.Shared.UI
 
                         if (valueArr != null && valueArr.Length == 3)
                         {
-                            ledVMCalvelin.ColdTemp = valueArr[0];
-                            ledVMCalvelin.WarmTemp = valueArr[1];
-                            ledVMCalvelin.HotTemp = valueArr[2];
+                            ledVMCalvelin.ColdTemp = DisplayTemp(valueArr[0]);
+                            ledVMCalvelin.WarmTemp = DisplayTemp(valueArr[1]);
+                            ledVMCalvelin.HotTemp = DisplayTemp(valueArr[2]);
                         }
                     }
                     if (dev.Parameter.ContainsKey("highTemp") == true)
@@ -1474,6 +1473,7 @@ namespace Dorvevik.Shared.UI
                                 {
                                     UpdatePowerItems(dev, powerVM, isNew);
                                 }
+                                CheckNotify(powerVM);
                             }
                             else
                             {
@@ -1485,6 +1485,7 @@ namespace Dorvevik.Shared.UI
                                     }
 
                                     UpdateDeviceVM(dev, devVM);
+                                    CheckNotify(devVM);
                                 }
                             }
                         }
@@ -1573,7 +1574,7 @@ namespace Dorvevik.Shared.UI
             {
                 double v = (double)dev.Value;
                 // Incoming temperatures are in °C and are converted only for display in °F.
-                if (CommonVM.ShowTempFahrenheit == true)
+                if (CommonVM.ShowTempFahrenheit == true && ((TempDeviceViewModel)devVM).Units == "°F")
                 {
                     v = SharedUIMain.TempCtoF(v);
                 }
@@ -1596,6 +1597,57 @@ namespace Dorvevik.Shared.UI
                 ((LoadDeviceViewModel)devVM).Values = (double[])dev.Parameter["Loads"];
             }
         }
+
+        /// <summary>
+        /// Device temperatures arrive in °C; view-model temperature setters take the shown unit.
+        /// </summary>
+        private double DisplayTemp(double celsius)
+        {
+            return CommonVM.ShowTempFahrenheit ? SharedUIMain.TempCtoF(celsius) : celsius;
+        }
+
+        /// <summary>
+        /// Compares a device's reading (in the shown unit) with its alarm limits: crossing a checked
+        /// limit fires the device's alarm, coming back inside clears it. LEDs have no reading.
+        /// </summary>
+        internal void CheckNotify(DeviceViewModel devVM)
+        {
+            double? value = null;
+            if (devVM is RPMDeviceViewModel) value = ((RPMDeviceViewModel)devVM).Value;
+            else if (devVM is RPMDeviceViewModelCalvelin) value = ((RPMDeviceViewModelCalvelin)devVM).Value;
+            else if (devVM is TempDeviceViewModel) value = ((TempDeviceViewModel)devVM).Value;
+            else if (devVM is LoadDeviceViewModel) value = ((LoadDeviceViewModel)devVM).Value;
+            else if (devVM is AuxPowerViewModel) value = ((AuxPowerViewModel)devVM).Voltage;
+            if (value == null || CommonVM.NotifyManager == null)
+            {
+                return;
+            }
+
+            // The shutdown dialog pumps messages while it is open, so later readings must not fire
+            // the alarm again before the first firing has been recorded.
+            if (isCheckingNotify)
+            {
+                return;
+            }
+            isCheckingNotify = true;
+            try
+            {
+            NotifyViewModel notify = devVM.Notify;
+            if (notify.IsOutOfRange(value.Value))
+            {
+                CommonVM.NotifyManager.FireEvent(notify, devVM.Name + ": reading " + value.Value.ToString("F1") + " is outside the set limits");
+            }
+            else if (notify.FailedState)
+            {
+                CommonVM.NotifyManager.ClearEvent(notify);
+            }
+            }
+            finally
+            {
+                isCheckingNotify = false;
+            }
+        }
+        private bool isCheckingNotify = false;
 
         /// <summary>
         /// Returns false only for a null powerVM. PowerType decides the cast, so the entry must be

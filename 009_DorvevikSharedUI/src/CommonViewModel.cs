@@ -434,7 +434,7 @@ namespace Dorvevik.Shared.UI
             }
         }
         
-        string skinPath;
+        string skinPath = @"..\Skins\ElmetecLight.xaml";
         [DataMember]
         public string SkinPath {
             get {
@@ -553,6 +553,7 @@ namespace Dorvevik.Shared.UI
                 return profileList;
             }
             set {
+                profileList = value;
                 OnPropertyChanged("ProfileList");
             }
         }
@@ -968,7 +969,7 @@ namespace Dorvevik.Shared.UI
 			strChangeOrUplodSystemImage = LocRes2.GetString("strChangeOrUplodSystemImage", sCulture);
 			strOpenConfigurationPanel = LocRes2.GetString("strOpenConfigurationPanel", sCulture);
 			strDeviceModify = LocRes2.GetString("strDeviceModify", sCulture);
-			strSave = LocRes3.GetString("strSave ", sCulture);
+			strSave = LocRes3.GetString("strSave", sCulture);
 			strCalEfficiency = LocRes2.GetString("strCalEfficiency", sCulture);
 			strEfficiency = LocRes2.GetString("strEfficiency", sCulture);
 			// strPowerP reads the "strPower" key from the System resources. strPower above reads
@@ -1012,7 +1013,7 @@ namespace Dorvevik.Shared.UI
             strChangeOrUplodSystemImage = LocRes2.GetString("strChangeOrUplodSystemImage", sCulture);
             strOpenConfigurationPanel = LocRes2.GetString("strOpenConfigurationPanel", sCulture);
             strDeviceModify = LocRes2.GetString("strDeviceModify", sCulture);
-            strSave = LocRes3.GetString("strSave ", sCulture);
+            strSave = LocRes3.GetString("strSave", sCulture);
             strCalEfficiency = LocRes2.GetString("strCalEfficiency", sCulture);
             strEfficiency = LocRes2.GetString("strEfficiency", sCulture);
             strPowerP = LocRes2.GetString("strPower", sCulture);

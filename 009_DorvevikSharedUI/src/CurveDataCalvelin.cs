@@ -1,5 +1,4 @@
 using System.Runtime.Serialization;
-using Dorvevik.Shared.Model;
 
 namespace Dorvevik.Shared.UI
 {

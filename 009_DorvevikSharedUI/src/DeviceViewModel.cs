@@ -43,7 +43,7 @@ namespace Dorvevik.Shared.UI
         public DeviceViewModel()
         {
             ResourceManager rm = new ResourceManager("Dorvevik.Resources.System.System", System.Reflection.Assembly.GetEntryAssembly());
-            ResourceManager rmMisc = new ResourceManager("Dorvevik.Resources.misc.misc", System.Reflection.Assembly.GetEntryAssembly());
+            ResourceManager rmMisc = new ResourceManager("Dorvevik.Resources.Misc.Misc", System.Reflection.Assembly.GetEntryAssembly());
             
             System.Globalization.CultureInfo culture = SelectedCulture.ReadReg();
             
@@ -59,7 +59,7 @@ namespace Dorvevik.Shared.UI
             strRPM = rm.GetString("strRPM", culture);
             strPWM = rm.GetString("strPWM", culture);
             strRPMDivider = rm.GetString("strRPMDivider", culture);
-            strCorsairPumpSpec = rm.GetString("strCorsairPumpSpec", culture);
+            strElmetecPumpSpec = rm.GetString("strElmetecPumpSpec", culture);
             strNotification = rm.GetString("strNotification", culture);
             strInformation = rm.GetString("strInformation", culture);
             strTemperatureSensorSetup = rm.GetString("strTemperatureSensorSetup", culture);
@@ -114,8 +114,8 @@ namespace Dorvevik.Shared.UI
         /// </summary>
         protected static Random rnd = new Random();
         /// <summary>
-        /// Shared by all instances: the Device setter takes it without waiting and never releases
-        /// it in the shown code, so only the first instance to get it can assign a device.
+        /// Shared by all instances: the Device setter takes it without waiting and releases it when
+        /// done, so an assignment made while another thread holds it is dropped.
         /// </summary>
         protected static readonly object devLock = new object();
         #endregion Fields
@@ -148,7 +148,7 @@ namespace Dorvevik.Shared.UI
         public String strRPM { get; set; }
         public String strPWM { get; set; }
         public String strRPMDivider { get; set; }
-        public String strCorsairPumpSpec { get; set; }
+        public String strElmetecPumpSpec { get; set; }
         public String strNotification { get; set; }
         public String strInformation { get; set; }
         public String strManualSpeed { get; set; }
@@ -281,6 +281,8 @@ namespace Dorvevik.Shared.UI
                 if (!Monitor.TryEnter(devLock, 0))
                     return;
 
+                try
+                {
                 device = value as Model;
                 // Parent is copied straight into the field, raising no change notification for
                 // Parent; a null value throws here.
@@ -290,6 +292,11 @@ namespace Dorvevik.Shared.UI
                 UpdateValues();
 
                 OnPropertyChanged("Device");
+                }
+                finally
+                {
+                    Monitor.Exit(devLock);
+                }
             }
         }
 
@@ -864,7 +871,7 @@ namespace Dorvevik.Shared.UI
             if (GetType() != typeof(RPMDeviceViewModel) && GetType() != typeof(RPMDeviceViewModelCalvelin) &&
                 GetType() != typeof(LEDDeviceViewModel) && GetType() != typeof(LEDDeviceViewModelCalvelin))
                 return true;
-            if (SubType == SubDeviceType.Unknown || SubType == SubDeviceType.Old || SubType == SubDeviceType.NewCooling)
+            if (SubType == SubDeviceType.Default || SubType == SubDeviceType.Old || SubType == SubDeviceType.NewCooling)
                 return true;
             Guid fanParent = Device.Parent;
             Guid groupParent = group.TempDevice.Device.Parent;

@@ -79,12 +79,18 @@ namespace Dorvevik.Shared.UI
         public static void SuppressEvents(Action action)
         {
             Monitor.Enter(Lock);
+            try
+            {
             while(EventCounter > 0)
             {
                 Thread.Sleep(20);
             }
             action();
-            Monitor.Exit(Lock);
+            }
+            finally
+            {
+                Monitor.Exit(Lock);
+            }
         }
 
         private Queue<object> delayedMessages = new Queue<object>();

@@ -490,7 +490,7 @@ namespace Dorvevik.Shared.UI
 
                 // Waits up to 500 ms for the device lock; the write goes ahead even if the lock
                 // was not taken.
-                System.Threading.Monitor.TryEnter(devLock, 500);
+                bool lockTaken = System.Threading.Monitor.TryEnter(devLock, 500);
 
                 // In Cycling mode the device mode number is taken from the cycling type, not from
                 // the mode.
@@ -521,7 +521,7 @@ namespace Dorvevik.Shared.UI
 
                 Init = false;
 
-                System.Threading.Monitor.Exit(devLock);
+                if (lockTaken) System.Threading.Monitor.Exit(devLock);
             }
         }
 

@@ -658,7 +658,7 @@ namespace Dorvevik.Shared.UI
                 Model d = new Model(Device);
                 // Waits up to 500 ms for the device lock and carries on even if the lock was not
                 // taken.
-                System.Threading.Monitor.TryEnter(devLock, 500);
+                bool lockTaken = System.Threading.Monitor.TryEnter(devLock, 500);
                 Device.Parameter["Mode"] = (int)Mode;
                 Device.Parameter["CycleStep"] = new string[] { Color0.ToString(), Color1.ToString(), Color2.ToString(), Color3.ToString() };
                 Device.Parameter["PulseEnable"] = PulseOn;
@@ -667,6 +667,8 @@ namespace Dorvevik.Shared.UI
                 // The thresholds are written in the shown unit, with no Celsius conversion as is
                 // done for highTemp.
                 Device.Parameter["TempColor_Temp"] = new double[] { ColdTemp, WarmTemp, HotTemp };
+                if (CommonVM != null && !CommonVM.ShowTempCelsius)
+                    Device.Parameter["TempColor_Temp"] = new double[] { SharedUIMain.TempFtoC(ColdTemp), SharedUIMain.TempFtoC(WarmTemp), SharedUIMain.TempFtoC(HotTemp) };
                 // Color0 is sent as the main LED channel intensities, 0..255 each.
                 Device.Parameter["redledintensity"] = (int)Color0.R;
                 Device.Parameter["greenledintensity"] = (int)Color0.G;
@@ -701,7 +703,7 @@ namespace Dorvevik.Shared.UI
                     SharedUIMain.EventAggr.Publish(new UpdateDataBEEvent { Data = Device });
                 }
                 Init = false;
-                System.Threading.Monitor.Exit(devLock);
+                if (lockTaken) System.Threading.Monitor.Exit(devLock);
             }
         }
 

@@ -1,5 +1,4 @@
 using System.Text;
-using Dorvevik.Shared.Model;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Threading;
@@ -36,7 +35,7 @@ namespace Dorvevik.Shared.UI {
 			DeviceVM.strRPM = rm.GetString("strRPM", culture);
 			DeviceVM.strPWM = rm.GetString("strPWM", culture);
 			DeviceVM.strRPMDivider = rm.GetString("strRPMDivider", culture);
-			DeviceVM.strCorsairPumpSpec = rm.GetString("strCorsairPumpSpec", culture);
+			DeviceVM.strElmetecPumpSpec = rm.GetString("strElmetecPumpSpec", culture);
 			DeviceVM.strNotification = rm.GetString("strNotification", culture);
 			DeviceVM.strInformation = rm.GetString("strInformation", culture);
 			DeviceVM.strTemperatureSensorSetup = rm.GetString("strTemperatureSensorSetup", culture);

@@ -1,5 +1,4 @@
 using System.Text;
-using Dorvevik.Shared.Model;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Threading;

@@ -1,4 +1,3 @@
-using Dorvevik.Shared.Model;
 
 namespace Dorvevik.Shared.UI
 {

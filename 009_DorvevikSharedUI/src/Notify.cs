@@ -183,6 +183,7 @@ namespace Dorvevik.Shared.UI
                 shutdownVM = new ShutdownViewModel();
                 shutdownVM.Name = sName;
                 shutdownVM.DelayTime = (int)currentEvent.ShutdownDelay;
+                shutdownVM.Start();
 
                 ShutdownView shutdownDlg = new ShutdownView();
                 shutdownDlg.DataContext = shutdownVM;

@@ -161,7 +161,7 @@ namespace Dorvevik.Shared.UI
             }
 
             //Add to list of existing directories
-            if (!profileFileList.Contains(newProfile))
+            if (newProfile != "" && !profileFileList.Contains(newProfile))
             {
                 profileFileList.Add(newProfile);
                 bResult = true;
@@ -349,8 +349,18 @@ namespace Dorvevik.Shared.UI
                 // half-built state.
                 EventAggregator.SuppressEvents(() =>
                 {
+                    // An unreadable profile starts the program with defaults instead of failing
+                    // every start; the next save overwrites it.
+                    try
+                    {
                     common = DeserializeProfile();
                     Register(common);
+                    }
+                    catch (Exception e)
+                    {
+                        SharedUIMain.Logging(e.ToString());
+                        common = null;
+                    }
                 });
             }
             return common;
@@ -543,9 +553,10 @@ namespace Dorvevik.Shared.UI
                     // no instance with the deserialized one; a null there throws and is caught
                     // below.
                     SharedUIMain.Inst.CommonVM.MailSettings = (newCommon.MailSettings.Clone()) as MailSetup;
-                    SharedUIMain.Inst.CommonVM.SystemImage = String.Copy(newCommon.SystemImage);
+                    SharedUIMain.Inst.CommonVM.SystemImage = (newCommon.SystemImage == null) ? null : String.Copy(newCommon.SystemImage);
                     SharedUIMain.Inst.CommonVM.LogInterval = newCommon.LogInterval;
-                    SharedUIMain.Inst.CommonVM.FileName = String.Copy(newCommon.FileName);
+                    SharedUIMain.Inst.CommonVM.FileName = (newCommon.FileName == null) ? null : String.Copy(newCommon.FileName);
+                    SharedUIMain.Inst.CommonVM.groupIDList.AddRange(newCommon.groupIDList ?? new List<int>());
 
                     Register(SharedUIMain.Inst.CommonVM);
                     SharedUIMain.EventAggr.Publish(new UpdateModuleEvent() { IsReload = true });
@@ -599,9 +610,8 @@ namespace Dorvevik.Shared.UI
             // The file is deleted after the in-memory references are dropped; if deletion throws,
             // the list and registry have already lost the entry.
             File.Delete(Path.Combine(profilesFolder, path));
-            // With no argument the current name is kept, so the registry still points at the
-            // deleted profile until a reload below or a later save.
-            UpdateProfiles();
+            // Deleting the current profile leaves no profile current until the reload below.
+            UpdateProfiles((path == profileFilename) ? "" : null);
 
             //Update CommonVM
             if ((CommonVM.CurrentProfile != null) && (CommonVM.CurrentProfile.ProfileName == name))
@@ -624,8 +634,11 @@ namespace Dorvevik.Shared.UI
 
             // File.Move throws if the target exists, leaving lists and registry untouched.
             File.Move(origPath, newPath);
+            // Only a rename of the current profile changes which file is current.
+            bool isCurrent = (profile.ProfilePath == profileFilename);
             profileFileList.Remove(profile.ProfilePath);
-            UpdateProfiles(profileName);
+            if (!isCurrent) profileFileList.Add(profileName);
+            UpdateProfiles(isCurrent ? profileName : null);
 
             profile.ProfileName = Path.GetFileNameWithoutExtension(profileName);
             profile.ProfilePath = profileName;

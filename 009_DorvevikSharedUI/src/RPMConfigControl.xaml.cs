@@ -37,7 +37,7 @@ namespace Dorvevik.Shared.UI
             DeviceVM.strRPM = rm.GetString("strRPM", ci);
             DeviceVM.strPWM = rm.GetString("strPWM", ci);
             DeviceVM.strRPMDivider = rm.GetString("strRPMDivider", ci);
-            DeviceVM.strCorsairPumpSpec = rm.GetString("strCorsairPumpSpec", ci);
+            DeviceVM.strElmetecPumpSpec = rm.GetString("strElmetecPumpSpec", ci);
             DeviceVM.strNotification = rm.GetString("strNotification", ci);
             DeviceVM.strInformation = rm.GetString("strInformation", ci);
             DeviceVM.strTemperatureSensorSetup = rm.GetString("strTemperatureSensorSetup", ci);

@@ -202,9 +202,7 @@ namespace Dorvevik.Shared.UI
       {
         if (controller != value)
         {
-          // An empty Guid is ignored, so once a controller is assigned it can never be cleared
-          // through this setter.
-          if (value != Guid.Empty)
+          // Guid.Empty clears the controller when the device leaves its group.
           {
             controller = value;
             OnPropertyChanged("Controller");

@@ -1,7 +1,6 @@
 using System;
 using System.Linq;
 using Telerik.Windows.Data;
-using Dorvevik.Shared.Model;
 using System.Runtime.Serialization;
 using System.Windows;
 
@@ -256,7 +255,7 @@ namespace Dorvevik.Shared.UI
             }
             set
             {
-                if ((controller != value) && value != Guid.Empty)
+                if (controller != value)
                 {
                     controller = value;
                     OnPropertyChanged("Controller");
@@ -1216,10 +1215,9 @@ namespace Dorvevik.Shared.UI
                 // end tells whether this call changed anything.
                 Model oldValue = new Model(Device);
 
-                // The TryEnter result is ignored, so after 500 ms the copy goes ahead without the
-                // lock. The Exit below then runs without ownership, and Monitor.Exit throws
-                // SynchronizationLockException in that case.
-                System.Threading.Monitor.TryEnter(devLock, 500);
+                // After 500 ms the copy goes ahead without the lock; Exit below runs only when the
+                // lock was taken.
+                bool lockTaken = System.Threading.Monitor.TryEnter(devLock, 500);
 
                 if (LongName == "ChillControl VI Fan" || LongName == "ChillControl VI Pump" ||
                     LongName == "Calvelin VI USB Device Fan T0_Fan" || LongName == "Calvelin VI USB Device Fan T0_Pump" || 
@@ -1247,13 +1245,13 @@ namespace Dorvevik.Shared.UI
                 if (Device.Parameter.ContainsKey("TargetPwm"))
                     Device.Parameter["TargetPwm"] = (double)TargetPwm;
 
-                if (Device.Parameter.ContainsKey("TargetRPM"))
-                    Device.Parameter["TargetRPM"] = (double)TargetRpm;
+                if (Device.Parameter.ContainsKey("TargetRpm"))
+                    Device.Parameter["TargetRpm"] = (double)TargetRpm;
 
                 if (Device.Parameter.ContainsKey("RPMType"))
                 {
                     if (RPMTypeCalvelin == RPMDeviceTypeCalvelin.Fan)
-                        Device.Parameter["RPMType"] = (int)DeviceType.CPUFan;
+                        Device.Parameter["RPMType"] = (int)DeviceType.Fan;
                     else if (RPMTypeCalvelin == RPMDeviceTypeCalvelin.Pump)
                         Device.Parameter["RPMType"] = (int)DeviceType.Pump;
                 }
@@ -1264,13 +1262,14 @@ namespace Dorvevik.Shared.UI
                 {
                     Device.Parameter["Controller"] = Controller;
 
-                    // The key is "TargetRpm" here and "TargetRPM" above, so both spellings can end
-                    // up in the dictionary.
+                    // "TargetRpm" is also added here when the device did not have it yet.
                     Device.Parameter["TargetRpm"] = (double)TargetRpm;
                     Device.Parameter["CurveRpm"] = new double[] { CustomRPM1, CustomRPM2, CustomRPM3, CustomRPM4, CustomRPM5 };
                     // These temperatures are read through the getters, so they are in the display
                     // unit, not converted back to Celsius as the TempSP values are.
                     Device.Parameter["CurveTemp"] = new double[] { CustomTemp1, CustomTemp2, CustomTemp3, CustomTemp4, CustomTemp5 };
+                    if (CommonVM != null && CommonVM.ShowTempFahrenheit)
+                        Device.Parameter["CurveTemp"] = new double[] { SharedUIMain.TempFtoC(CustomTemp1), SharedUIMain.TempFtoC(CustomTemp2), SharedUIMain.TempFtoC(CustomTemp3), SharedUIMain.TempFtoC(CustomTemp4), SharedUIMain.TempFtoC(CustomTemp5) };
                 }
 
                 // If any one TempSP key exists, all six are written, which adds the keys the
@@ -1319,7 +1318,7 @@ namespace Dorvevik.Shared.UI
 
                 // The control mode is always sent as Custom, whatever Mode holds.
                 if (Device.Parameter.ContainsKey("control_mode"))
-                    Device.Parameter["control_mode"] = ((int)ControlMode.Custom);
+                    Device.Parameter["control_mode"] = ((int)FanModeTypeCalvelin.Custom);
 
                 // The device is published only when the write changed it. Calls that change
                 // nothing raise no backend event.
@@ -1329,7 +1328,7 @@ namespace Dorvevik.Shared.UI
 
                 Init = false;
 
-                System.Threading.Monitor.Exit(devLock);
+                if (lockTaken) System.Threading.Monitor.Exit(devLock);
             }
             UpdateCurve();
         }

@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Threading;
-using Dorvevik.Shared.Model;
 using System.Windows;
 using System.Threading.Tasks;
 
@@ -174,18 +173,28 @@ namespace Dorvevik.Shared.UI
 
 		void client_UpdateEvent(Model new_data)
 		{
-			if (new_data.Type == DeviceType.Null) return;
+			if (new_data == null) return;
 
 			var device = FindModel(new_data.Udid);
 			if (device == null)
 			{
 				ModelList.Add(new_data);
+				device = new_data;
 			}
 			else
 			{
 				device.Copy(new_data);
 			}
 			EventAggr.Publish(new UpdateDataUIEvent() { Data = device });
+		}
+
+		/// <summary>
+		/// Called on exit: stops the connection to the hardware monitor that Init started.
+		/// </summary>
+		public void StopThreads()
+		{
+			if (msgClient != null) msgClient.Stop();
+			msgClient = null;
 		}
 
 		public void Handle(UpdateDataBEEvent message)

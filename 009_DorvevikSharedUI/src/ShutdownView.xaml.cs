@@ -1,7 +1,6 @@
 using System.Windows;
 using System.Windows.Controls;
 using Telerik.Windows.Controls;
-using Dorvevik.Shared.UI.Common;
 
 namespace Dorvevik.Shared.UI
 {

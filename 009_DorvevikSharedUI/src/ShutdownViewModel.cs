@@ -9,8 +9,7 @@ using Telerik.Windows.Controls;
 namespace Dorvevik.Shared.UI
 {
     /// <summary>
-    /// Counts down after it is constructed and then forces a power-off unless it is cancelled
-    /// first.
+    /// Counts down once started and then forces a power-off unless it is cancelled first.
     /// </summary>
     public class ShutdownViewModel : Telerik.Windows.Controls.ViewModelBase
     {
@@ -26,8 +25,13 @@ namespace Dorvevik.Shared.UI
             delayWorker.DoWork += new DoWorkEventHandler(DelayWorker_DoWork);
             delayWorker.RunWorkerCompleted += new RunWorkerCompletedEventHandler(DelayWorker_RunWorkerCompleted);
             delayWorker.ProgressChanged += new ProgressChangedEventHandler(DelayWorker_ProgressChanged);
-            // The countdown starts in the constructor, so creating this view model is enough to
-            // schedule the shutdown.
+        }
+
+        /// <summary>
+        /// Starts the countdown of DelayTime seconds, so it must be called after DelayTime is set.
+        /// </summary>
+        public void Start()
+        {
             delayWorker.RunWorkerAsync(delayTime);
         }
 

@@ -1,7 +1,6 @@
 using System;
 using System.Runtime.Serialization;
 using Telerik.Windows.Controls;
-using Dorvevik.Shared.Model;
 using System.Threading;
 
 namespace Dorvevik.Shared.UI
@@ -50,8 +49,8 @@ namespace Dorvevik.Shared.UI
         {
             set  
             { 
-                // Guid.Empty is ignored, so an assignment can never clear an existing controller.
-                if (controller != value && value!=Guid.Empty)
+                // Guid.Empty clears the controller when the device leaves its group.
+                if (controller != value)
                 { 
                     controller = value;
                     OnPropertyChanged("Controller");
@@ -383,9 +382,9 @@ namespace Dorvevik.Shared.UI
 
         public void Handle(TempConvertEvent message)
         {
-            // Only the label changes. Value is not converted here, and the notifications make
-            // bindings re-read the display text.
-            Units = (message.IsCelsius == true) ? "°C" : "°F";
+            // Only the label of a temperature changes (W, A and V keep theirs). Value is not
+            // converted here, and the notifications make bindings re-read the display text.
+            if (Units == "°C" || Units == "°F") Units = (message.IsCelsius == true) ? "°C" : "°F";
             OnPropertyChanged("Value");
             OnPropertyChanged("TextValue");
         }

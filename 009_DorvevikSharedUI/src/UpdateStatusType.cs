@@ -20,6 +20,8 @@ namespace Dorvevik.Shared.UI
 		Downloading,
 
 		[Description("Power Fan")]
-		Updating
+		Updating,
+		[Description("Update Failed")]
+		FailedUpdate
 	}
 }

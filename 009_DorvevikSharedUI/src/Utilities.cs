@@ -70,7 +70,7 @@ namespace Dorvevik.Shared.UI
             if (dt == SubDeviceType.PSU)
                 return new FanModeTypeCalvelin[] { FanModeTypeCalvelin.Default, FanModeTypeCalvelin.FixedPWM };
             else if (dt == SubDeviceType.NewCooling)
-                return new FanModeTypeCalvelin[] { default(FanModeTypeCalvelin), FanModeTypeCalvelin.Performance };
+                return new FanModeTypeCalvelin[] { FanModeTypeCalvelin.Default, FanModeTypeCalvelin.Performance };
             else if (dt == SubDeviceType.Old)
                 return fm.Where(val => val != FanModeTypeCalvelin.Default).ToArray();
 
