@@ -1,5 +1,4 @@
 using System.Text;
-using Dorvevik.Global;
 
 namespace Dorvevik.OptionsModule
 {

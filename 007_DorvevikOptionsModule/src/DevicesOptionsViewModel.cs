@@ -89,6 +89,13 @@ namespace Dorvevik.OptionsModule
         private void UpdateFirmware(Window owner)
         {
             Settings.Set("ForceUpdate", "True");
+            RadWindow.Confirm(new DialogParameters()
+            {
+                Content = "Elmetec LINK will close and start the boot loader. Continue?",
+                Header = "Elmetec LINK",
+                Closed = OnDialogClosed,
+                Owner = owner
+            });
         }
 
         /// <summary>
@@ -199,11 +206,11 @@ namespace Dorvevik.OptionsModule
                     // already had.
                     if (currentV >= newV)
                     {
-                        _Device.UpdateStatus = UpdateStatusType.UpToDate;
+                        _Device.UpdateStatus = UpdateStatusType.UptoDate;
                     }
 
-                    // The file name is built from the current version, not from NewVersion.
-                    _Device.FileName = GetFileName(_Device.Name, _Device.Version);
+                    // The file name is built from NewVersion, the firmware to download.
+                    _Device.FileName = GetFileName(_Device.Name, _Device.NewVersion);
                 }                       
             }
 
@@ -231,10 +238,10 @@ namespace Dorvevik.OptionsModule
 
                     if (currentV >= newV)
                     {
-                        _Device.UpdateStatus = UpdateStatusType.UpToDate;
+                        _Device.UpdateStatus = UpdateStatusType.UptoDate;
                     }
 
-                    _Device.FileName = GetFileName(_Device.Name, _Device.Version);
+                    _Device.FileName = GetFileName(_Device.Name, _Device.NewVersion);
                 }                
             }
         }
@@ -247,18 +254,18 @@ namespace Dorvevik.OptionsModule
             switch (name)
             {
                 case "Elmetec Commander 2":
-                    return NodeType.COMMANDER;
+                    return NodeType.StingRay;
                 case "Elmetec Lighting Node":
-                    return NodeType.LIGHTING;
+                    return NodeType.Manta;
                 case "Elmetec Cooling Node":
-                    return NodeType.COOLING;
+                    return NodeType.Conga;
                 default:
                     if (name.Contains("H80") || name.Contains("H100"))
-                        return NodeType.HYDRO;
+                        return NodeType.Hydro;
                     break;
 
             }
-            return NodeType.UNKNOWN;
+            return NodeType.Unknown;
         }
 
         private NodeType GetDeviceTypeByXMLModel(string name)
@@ -267,16 +274,16 @@ namespace Dorvevik.OptionsModule
             switch (name)
             {
                 case "USBNODE":
-                    return NodeType.COMMANDER;
+                    return NodeType.StingRay;
                 case "LEDNODE":
-                    return NodeType.LIGHTING;
+                    return NodeType.Manta;
                 case "FANNODE":
-                    return NodeType.COOLING;
+                    return NodeType.Conga;
                 case "HYDRO":
-                    return NodeType.HYDRO;
+                    return NodeType.Hydro;
             }
 
-            return NodeType.UNKNOWN;
+            return NodeType.Unknown;
         }
 
         /// <summary>
@@ -290,16 +297,16 @@ namespace Dorvevik.OptionsModule
             string sFilename = "";
             switch (dType)
             {
-                case NodeType.COMMANDER:
+                case NodeType.StingRay:
                     sFilename = "ElmetecLinkUSBFW";
                     break;
-                case NodeType.LIGHTING:
+                case NodeType.Manta:
                     sFilename = "ElmetecLinkLightingFW";
                     break;
-                case NodeType.COOLING:
+                case NodeType.Conga:
                     sFilename = "ElmetecLinkCoolingFW";
                     break;
-                case NodeType.HYDRO:
+                case NodeType.Hydro:
                     sFilename = "ElmetecLinkHydroFW";
                     break;
             }

@@ -23,5 +23,11 @@ namespace Dorvevik.OptionsModule
         {
             
         }
+
+        private void PasswordBox_PasswordChanged(object sender, RoutedEventArgs e)
+        {
+            // A PasswordBox cannot be bound, so the typed password is handed to the mail settings here.
+            ((GeneralOptionsViewModel)DataContext).CommonVM.MailSettings.PassWord = ((PasswordBox)sender).Password;
+        }
     }
 }

@@ -311,6 +311,7 @@ namespace Dorvevik.OptionsModule
 
         private void OnTestEmailClosed(object sender, WindowClosedEventArgs e)
         {
+            if (e.DialogResult != true) return;
             string input = e.PromptResult;
             try
             {

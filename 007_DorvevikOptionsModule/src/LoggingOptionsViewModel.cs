@@ -278,7 +278,7 @@ namespace Dorvevik.OptionsModule
                     }
                 }
 
-                // Each power item adds as many columns as LogCSV writes for it: Aux 2, Main 3, PSU
+                // Each power item adds as many columns as LogCSV writes for it: Aux 2, Power 3, Main
                 // 2 or 1, OCP 2. Entries that contain commas expand to several CSV columns.
                 foreach (PowerItemViewModel pdev in CommonVM.SelectedPowerDevices)
                 {
@@ -298,11 +298,11 @@ namespace Dorvevik.OptionsModule
                                 devList.Add(modelName + "," + modelName);
                             }
                             break;
-                        case PowerType.Main:
+                        case PowerType.Power:
                             modelDevList.Add("Efficiency (%),Power In (W),Power Out (W)");
                             devList.Add(modelName + "," + modelName + "," + modelName);
                             break;
-                        case PowerType.PSU:
+                        case PowerType.Main:
                             // This name test must match the one in LogCSV, or the headers and
                             // values would shift by a column.
                             if (!pdev.Name.Contains("PSU"))
@@ -324,7 +324,7 @@ namespace Dorvevik.OptionsModule
                     }
                 }
 
-                // A fan Fan1 of model M1 plus a Main item of model M2 give ",Fan1,Efficiency
+                // A fan Fan1 of model M1 plus a Power item of model M2 give ",Fan1,Efficiency
                 // (%),Power In (W),Power Out (W)" and "Date Time,M1,M2,M2,M2".
                 string line = string.Join(",", modelDevList);
                 string modelLine = string.Join(",", devList);
@@ -402,16 +402,15 @@ namespace Dorvevik.OptionsModule
                         // "F0" rounds to whole revolutions: 1234.6 becomes "1235 rpm".
                         value = ((RPMDeviceViewModel)dev).Value.ToString("F0") + " rpm";
                         break;
-                    case DeviceType.LED:
+                    case DeviceType.Led:
                         Color c = ((LEDDeviceViewModel)dev).Value;
                         // Alpha is dropped: R=255, G=128, B=0 gives "#FF8000".
                         value = string.Format("#{0:X2}{1:X2}{2:X2}", c.R, c.G, c.B);
                         break;
-                    case DeviceType.Load:
+                    case DeviceType.Percent:
                         value = ((LoadDeviceViewModel)dev).TextValue + "%";
                         break;
-                    case DeviceType.Sensor:
-                    case DeviceType.Flow:
+                    case DeviceType.Temp:
                         value = ((TempDeviceViewModel)dev).TextValue + ((TempDeviceViewModel)dev).Units;
                         break;
                 }
@@ -430,13 +429,13 @@ namespace Dorvevik.OptionsModule
                             value = aux.Voltage.ToString() + "V" + ", " + aux.Current.ToString() + "A";
                             break;
                         }
-                    case PowerType.Main:
+                    case PowerType.Power:
                         {
                             MainPowerViewModel mpvm = (MainPowerViewModel)pdev;
                             value = mpvm.Efficiency.ToString() + "%" + ", " + mpvm.Power.ToString() + "W" + ", " + mpvm.PowerOut.ToString() + "W";
                             break;
                         }
-                    case PowerType.PSU:
+                    case PowerType.Main:
                         {
                             AuxPowerViewModel psu = (AuxPowerViewModel)pdev;
                             if (!pdev.Name.Contains("PSU"))
@@ -495,13 +494,12 @@ namespace Dorvevik.OptionsModule
                         double val3 = ((RPMDeviceViewModel)dev).Value;
                         value = val3.ToString("F0");
                         break;
-                    case DeviceType.LED:
+                    case DeviceType.Led:
                         value = ((LEDDeviceViewModel)dev).Value.ToString();
                         break;
-                    case DeviceType.Load:
+                    case DeviceType.Percent:
                         break;
-                    case DeviceType.Sensor:
-                    case DeviceType.Flow:
+                    case DeviceType.Temp:
                         double val2 = ((TempDeviceViewModel)dev).Value;
                         value = val2.ToString("F1");
                         break;
@@ -520,13 +518,13 @@ namespace Dorvevik.OptionsModule
                             value = aux.Voltage.ToString() + "," + aux.Current.ToString();
                             break;
                         }
-                    case PowerType.Main:
+                    case PowerType.Power:
                         {
                             MainPowerViewModel mpvm = (MainPowerViewModel)pdev;
                             value = mpvm.Efficiency.ToString() + "," + mpvm.Power.ToString() + "," + mpvm.PowerOut.ToString();
                             break;
                         }
-                    case PowerType.PSU:
+                    case PowerType.Main:
                         {
                             AuxPowerViewModel psu = (AuxPowerViewModel)pdev;
                             if (!pdev.Name.Contains("PSU"))

@@ -1,5 +1,3 @@
-using Dorvevik.Resources.OptionsModule;
-using Dorvevik.Shared.Interface;
 using Dorvevik.Shared.UI;
 using System;
 using System.Globalization;
@@ -250,7 +248,7 @@ namespace Dorvevik.OptionsModule
                     CommonVM.ShowTempCelsius = true;
                     CommonVM.ShowTempFahrenheit = false;
                     CommonVM.SnapToGrid = false;
-                    CommonVM.SkinPath = "\\Skins\\ElmetecLight.xaml";
+                    CommonVM.SkinPath = "..\\Skins\\ElmetecLight.xaml";
                     CommonVM.WinHeight = 768;
                     CommonVM.WinWidth = 1024;
                     CommonVM.WinState = WindowState.Normal;
