@@ -8,7 +8,7 @@ using OpenHardwareMonitor.Hardware;
 namespace Dorvevik.Backend
 {
 	/// <summary>
-	/// Publishes a single root entry for the local computer and attaches one bridge entry per CPU,
+	/// Publishes a single root entry for the local computer and attaches one node entry per CPU,
 	/// GPU, disk or mainboard under it. All entries share the dictionaries returned to the host.
 	/// </summary>
 	public class OpenHardware : IPlugin
@@ -240,7 +240,7 @@ namespace Dorvevik.Backend
 							newTargetPwm = 30;
 						}
 						dev.Parameter["LastUpdate"] = (double)now;
-						dev.Parameter["TargetPwm"] =  (int)newTargetPwm;
+						dev.Parameter["TargetPwm"] =  (double)(int)newTargetPwm;
 					}
 
 					control.SetSoftware((int)dev.Parameter["TargetPwm"]);
@@ -330,24 +330,30 @@ namespace Dorvevik.Backend
 		private void updateCpuLoads(IHardware hw_device, Model device)
 		{
 			List<double> loads = new List<double>();
+			double? total = null;
 			foreach (ISensor sensor in hw_device.Sensors)
 			{
 				if (sensor.SensorType == SensorType.Load)
 				{
-					// The first load sensor is taken as the total and the rest as per-core loads,
-					// so at least one load sensor is required. Loads [40, 30, 50] give Value 40
-					// and Loads [30, 50].
+					// The load sensor with Index 0 ("CPU Total") is the total and the rest are
+					// per-core loads, in sensor order. Without a total (a single core) the first
+					// core stands in. Total 40 and cores [30, 50] give Value 40 and Loads [30, 50].
+					if (sensor.Index == 0 && total == null)
+					{
+						total = sensor.Value ?? 0;
+						continue;
+					}
 					loads.Add((float?)sensor.Value ?? 0);
 				}
 			}
 
-			double[] core_loads = new double[loads.Count - 1];
-			for (int i = 0; i < loads.Count - 1; i++)
+			double[] core_loads = new double[loads.Count];
+			for (int i = 0; i < loads.Count; i++)
 			{
-				core_loads[i] = loads[i + 1];
+				core_loads[i] = loads[i];
 			}
 
-			device.Value = (double)loads[0];
+			device.Value = total ?? (loads.Count > 0 ? loads[0] : 0);
 			device.Parameter["Loads"] = core_loads;
 		}
 
@@ -512,6 +518,7 @@ namespace Dorvevik.Backend
 		private void PopulateSensors(string parent_name, IHardware hw_device, Model node)
 		{
 			// Sub-hardware sensors are listed under the same node and prefix as their parent.
+			hw_device.Update();
 			foreach (IHardware subHardware in hw_device.SubHardware)
 			{
 				PopulateSensors(parent_name, subHardware, node);
@@ -589,9 +596,9 @@ namespace Dorvevik.Backend
 								}
 							}
 
-							// Non-GPU fans without a control are dropped. GPU fans are kept even
-							// then.
-							if (control == null && !(is_gpu))
+							// Fans without a control are dropped, GPU fans too (their setup below
+							// needs the control).
+							if (control == null)
 							{
 								//then it's a generic OHM empty sensor where SoftwareControl is not available yet or never will be
 								continue;
@@ -661,7 +668,7 @@ namespace Dorvevik.Backend
 
 					dev.Parameter["PinMode"] = "Unknown";
 					dev.Parameter["Controller"] = Guid.Empty;
-					dev.Parameter["MaxRpm"] = (double)child.Max.Value;
+					dev.Parameter["MaxRpm"] = child.Max == null ? (double)0 : (double)child.Max.Value;
 					dev.Parameter["Detected"] = dev.Value != 0d;
 
 					WriteBackAction = UpdateFanControl;
@@ -714,7 +721,7 @@ namespace Dorvevik.Backend
 				Name = name, 
 				Parent = bridge.Udid, 
 				Udid = udid, 
-				Type = ModelType.Bridge, 
+				Type = ModelType.Node, 
 				Value = -1,
 				Parameter = new ParameterList()
 				{
@@ -809,7 +816,7 @@ namespace Dorvevik.Backend
 			}
 
 			// Registered before the type switch, so types that return in default still appear as a
-			// bridge entry. They get no Prefix and no sensors.
+			// node entry. They get no Prefix and no sensors.
 			managed_devices[device.Udid] = null;
 			all_devices[device.Udid] = device;
 

@@ -50,7 +50,7 @@ namespace Dorvevik.Backend
             }
 
             // temperature and percentage devices are also registered in the temp map
-            if ((device.Type == ModelType.Device) && device.Parameter.ContainsKey("DeviceType") && (device.Parameter["DeviceType"] == (int)Usb.Node.DeviceType.Temp) || device.Parameter["DeviceType"] == (int)Usb.Node.DeviceType.Percent)
+            if ((device.Type == ModelType.Device) && device.Parameter.ContainsKey("DeviceType") && (device.Parameter["DeviceType"] == (int)Usb.Node.DeviceType.Temp || device.Parameter["DeviceType"] == (int)Usb.Node.DeviceType.Percent))
             {
                 TempMap.Add(device);
                 device.Error = ErrorCode.Success;
@@ -174,7 +174,7 @@ namespace Dorvevik.Backend
                 if (bridge.Name == "Corsair Commander 2")
                 {
                     ReverseEndianess(data, 28);
-                    double dialValue = (double)BitConverter.ToUInt16(data, 27);
+                    double dialValue = (double)BitConverter.ToUInt16(data, 28);
                     double dialReading = ((dialValue - DialLow) / (DialHigh - DialLow)) * 100.0f;
 
                     // Dial is only when physically connected
@@ -505,7 +505,7 @@ namespace Dorvevik.Backend
                 info += "Detected temp sensors: " + temp;
                 if (node.Parameter["NodeID"] == 0x38)
                     info += " of 4";
-                else if (node.Parameter["NodeID"] == 0x38)
+                else if (node.Parameter["NodeID"] == 0x3F)
                     info += " of 8";
                 info += "\r\n";
             }
@@ -732,7 +732,8 @@ namespace Dorvevik.Backend
             /* Device types and parameters use to decide updating method and dump information */
             public enum DeviceType
             {
-                Fan, Pump, Led, Power, Percent, Temp, PMBus
+                Fan, Pump, Led, Power, Percent, Temp, PMBus,
+                Temperature = Temp, FanTachometer = Fan, Load = Percent
             }
 
             /* Fetch device from UUID */
@@ -1559,7 +1560,6 @@ namespace Dorvevik.Backend
             {
                 if (0 == update_mains_counter)
                 {
-                    // subpage numbering skips a bit
                     int index = (int)device.Value;
                     double V, I, W, L;
                     bool O;
@@ -1567,7 +1567,7 @@ namespace Dorvevik.Backend
                     List<SimpleIO.Return> rt = null;
                     if (Monitor.TryEnter(io.Key))
                     {
-                        set_page(io, 0, index + 1);
+                        set_page(io, 0, index);
 
                         rt = io.Key.ReadWrite(new List<SimpleIO.Command> {
                             new SimpleIO.Command(io.Value, SimpleIO.CommandSize.SmbCmdWord, 0xE8),
@@ -2048,14 +2048,14 @@ namespace Dorvevik.Backend
                         gradient = 1;
                         gradDelta = (temperature - temps[1]) / (temps[2] - temps[1]);
                     }
-                    else if (temperature > temps[2])
+                    else
                     {
                         gradient = 2;
                         gradDelta = 0.0;
                     }
 
                     byte[] c1 = ToRgb(colors[gradient]);
-                    byte[] c2 = ToRgb(colors[gradient + 1]);
+                    byte[] c2 = ToRgb(colors[System.Math.Min(gradient + 1, 2)]);
                     byte[] temp2 = new byte[12];
                     temp2[0] = clip((double)c1[0] + (double)(c2[0] - c1[0]) * gradDelta);
                     temp2[1] = clip((double)c1[1] + (double)(c2[1] - c1[1]) * gradDelta);
@@ -2414,7 +2414,7 @@ namespace Dorvevik.Backend
                         { "DeviceType", (int)fan_type },
                         { "Controller", tempController },
                         { "TargetRpm", targetRpm },
-                        { "TargetPwm", (double)target },
+                        { "TargetPwm", target / 2.55 },
                         { "CurveRpm", curveRpm },
                         { "CurveTemp", curveTemp }
                     }

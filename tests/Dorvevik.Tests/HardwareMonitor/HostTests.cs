@@ -1,0 +1,44 @@
+using System;
+using Dorvevik.Shared;
+using Dorvevik.Tests.Usb;
+using Microsoft.Win32;
+using Xunit;
+
+namespace Dorvevik.Tests.HardwareMonitor
+{
+    /// <summary>The hardware monitor's host with the Usb plug-in and the device stand-in, reached by a UI client.</summary>
+    [Collection("Hardware monitor")]
+    public class HostTests
+    {
+        readonly UsbPluginFixture monitor;
+        public HostTests(UsbPluginFixture fixture) { monitor = fixture; }
+
+        [Fact]
+        public void FanModelSentByTheUiChangesTheDeviceReading()
+        {
+            Model fan = monitor.Device(0x3C, "Fan 1");
+            Assert.Equal(ModelType.Device, fan.Type);
+            Assert.Equal(ModelType.Node, monitor.Node(0x3C).Type);
+            foreach (double pwm in new[] { 60.0, 40.0 })
+            {
+                var copy = new Model(monitor.Latest(fan));
+                copy.Parameter["TargetPwm"] = pwm;
+                monitor.Client.Update(copy);
+                // The stand-in fan turns at 2000 rpm * pwm.
+                UsbPluginTests.WaitFor(() => Math.Abs((double)monitor.Latest(fan).Value - 20 * pwm) < 10);
+            }
+        }
+
+        [Fact]
+        public void ResetToDefaultsIsAnsweredForTheUi()
+        {
+            Func<RegistryKey> settings = () => Registry.CurrentUser.CreateSubKey("SOFTWARE\\Elmetec\\ElmetecLink");
+            settings().SetValue("ResetToDefaults", "NOW");
+            UsbPluginTests.WaitFor(() => (string)settings().GetValue("ResetToDefaults") != "NOW", 5000);
+            // The UI's next step throws unless the service made sure the key exists.
+            settings().DeleteSubKeyTree("Devices");
+            settings().SetValue("ResetToDefaults", "DONE");
+            UsbPluginTests.WaitFor(() => (string)settings().GetValue("ResetToDefaults") == "", 5000);
+        }
+    }
+}

@@ -1,0 +1,107 @@
+using System;
+using System.Collections.Concurrent;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using System.Threading;
+using Dorvevik.Backend;
+using Dorvevik.Shared;
+using OpenHardwareMonitor.Hardware;
+using Xunit;
+
+namespace Dorvevik.Tests.OpenHardwareBackend
+{
+	public class OpenHardwareTests
+	{
+		[Fact]
+		public void InitModulePublishesComputerCpuLoadAndTemperatureAsTheUiTree()
+		{
+			string thermal = Path.Combine(Path.GetTempPath(), "oh-thermal-" + Guid.NewGuid().ToString("N"));
+			Directory.CreateDirectory(Path.Combine(thermal, "thermal_zone0"));
+			File.WriteAllText(Path.Combine(thermal, "thermal_zone0", "temp"), "42500\n");
+			Environment.SetEnvironmentVariable("DORVEVIK_THERMAL_PATH", thermal);
+			if (Environment.GetEnvironmentVariable("USERNAME") == null)
+				Environment.SetEnvironmentVariable("USERNAME", "tester");
+
+			var listener = new TcpListener(IPAddress.Loopback, 0);
+			listener.Start();
+			int port = ((IPEndPoint)listener.LocalEndpoint).Port;
+			listener.Stop();
+
+			var received = new ConcurrentDictionary<Guid, Model>();
+			using (var handler = new MessageHandler(m => { }, port))
+			{
+				var client = new MessageClient(m => received[m.Udid] = m, port);
+				var plugin = new Dorvevik.Backend.OpenHardware();
+				plugin.SetMessageHandler(handler);
+				plugin.InitModule();
+
+				Func<string, Model> find = end => received.Values.FirstOrDefault(m => m.Name.EndsWith(end));
+				var clock = Stopwatch.StartNew();
+				while ((find("Activity") == null || find("Avg Temp") == null) && clock.Elapsed.TotalSeconds < 20)
+					Thread.Sleep(100);
+				client.Stop();
+
+				Model root = received.Values.Single(m => m.Parent == Guid.Empty);
+				Model cpu = received.Values.Single(m => m.Parent == root.Udid);
+				Model activity = find("Activity"), temp = find("Avg Temp");
+				Assert.Equal(ModelType.Bridge, root.Type);
+				Assert.Equal(ModelType.Node, cpu.Type);
+				Assert.Equal(new[] { ModelType.Device, ModelType.Device }, new[] { activity.Type, temp.Type });
+				Assert.Equal(new[] { cpu.Udid, cpu.Udid }, new[] { activity.Parent, temp.Parent });
+
+				double[] loads = (double[])activity.Parameter["Loads"];
+				Assert.Equal(Environment.ProcessorCount, loads.Length);
+				Assert.All(loads.Concat(new[] { (double)activity.Value }), l => Assert.InRange(l, 0, 100));
+				Assert.Equal(42.5, (double)temp.Value, 3);
+			}
+			Directory.Delete(thermal, true);
+		}
+
+		[Fact]
+		public void CurveClampsBelowFirstAndAboveLastPointAndInterpolatesBetween()
+		{
+			var curve = new Dorvevik.Backend.OpenHardware.Curve(new[] { 900d, 1000d, 1100d, 1200d, 1300d }, new[] { 25d, 28d, 34d, 37d, 40d });
+			Assert.Equal(900, curve.GetRpm(10));
+			Assert.Equal(1050, curve.GetRpm(31), 6);
+			Assert.Equal(1300, curve.GetRpm(55));
+		}
+
+		class FakeControl : IControl
+		{
+			public float Sent = -1;
+			public bool Defaulted;
+			public ControlMode ControlMode { get { return ControlMode.Undefined; } }
+			public float SoftwareValue { get { return 0; } }
+			public void SetDefault() { Defaulted = true; }
+			public void SetSoftware(float value) { Sent = value; }
+		}
+
+		[Fact]
+		public void RpmModeStepsPwmAtMostTwoOutsideTheDeadbandAndMaximumHandsBackToFirmware()
+		{
+			var visitor = new Dorvevik.Backend.OpenHardware.UpdateVisitor();
+			var control = new FakeControl();
+			var fan = new Model { Udid = Guid.NewGuid(), Value = 1000d, Parameter = new ParameterList() };
+			visitor.control_map[fan.Udid] = control;
+			fan.Parameter["Mode"] = (int)Dorvevik.Backend.OpenHardware.FanMode.Rpm;
+			fan.Parameter["TargetPwm"] = 50d;
+			fan.Parameter["LastUpdate"] = (double)(DateTime.Now.Ticks - 10 * TimeSpan.TicksPerSecond);
+
+			fan.Parameter["TargetRpm"] = 1050d;
+			visitor.UpdateFanControl(fan);
+			Assert.Equal(50, control.Sent);
+
+			fan.Parameter["TargetRpm"] = 2000d;
+			visitor.UpdateFanControl(fan);
+			Assert.Equal(52, control.Sent);
+			Assert.Equal(52d, (double)fan.Parameter["TargetPwm"]);
+
+			fan.Parameter["Mode"] = (int)Dorvevik.Backend.OpenHardware.FanMode.Maximum;
+			visitor.UpdateFanControl(fan);
+			Assert.True(control.Defaulted);
+		}
+	}
+}
