@@ -1,11 +1,12 @@
 // Plain stand-in for the Hardcodet tray-icon control for WPF (a third-party UI library that cannot
-// be had here). Only what the project sets exists: the element, TrayMouseDoubleClick and TrayPopup.
-// The icon itself is a Windows Forms NotifyIcon showing the default application icon.
+// be had here). Only what the project sets exists: the element, IconSource, TrayMouseDoubleClick and
+// TrayPopup. The icon itself is a Windows Forms NotifyIcon showing the IconSource's .ico resource.
 using System.Collections;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
 using System.Windows.Markup;
+using System.Windows.Media;
 
 [assembly: XmlnsDefinition("http://www.hardcodet.net/taskbar", "Hardcodet.Wpf.TaskbarNotification")]
 
@@ -21,6 +22,9 @@ namespace Hardcodet.Wpf.TaskbarNotification
 
         public static readonly DependencyProperty TrayPopupProperty = DependencyProperty.Register("TrayPopup",
             typeof(UIElement), typeof(TaskbarIcon), new PropertyMetadata(null, (d, e) => ((TaskbarIcon)d).popup.Child = (UIElement)e.NewValue));
+
+        public static readonly DependencyProperty IconSourceProperty = DependencyProperty.Register("IconSource",
+            typeof(ImageSource), typeof(TaskbarIcon));
 
         readonly Popup popup = new Popup { Placement = PlacementMode.MousePoint, StaysOpen = false };
         System.Windows.Forms.NotifyIcon icon;
@@ -39,6 +43,12 @@ namespace Hardcodet.Wpf.TaskbarNotification
             remove { RemoveHandler(TrayMouseDoubleClickEvent, value); }
         }
 
+        public ImageSource IconSource
+        {
+            get { return (ImageSource)GetValue(IconSourceProperty); }
+            set { SetValue(IconSourceProperty, value); }
+        }
+
         public UIElement TrayPopup
         {
             get { return (UIElement)GetValue(TrayPopupProperty); }
@@ -51,7 +61,8 @@ namespace Hardcodet.Wpf.TaskbarNotification
         {
             if (icon != null)
                 return;
-            icon = new System.Windows.Forms.NotifyIcon { Icon = System.Drawing.SystemIcons.Application, Visible = true };
+            icon = new System.Windows.Forms.NotifyIcon { Visible = true, Icon = IconSource == null ? System.Drawing.SystemIcons.Application
+                : new System.Drawing.Icon(Application.GetResourceStream(new System.Uri(IconSource.ToString())).Stream) };
             icon.MouseDoubleClick += (s, e) => RaiseEvent(new RoutedEventArgs(TrayMouseDoubleClickEvent, this));
             icon.MouseUp += (s, e) =>
             {
