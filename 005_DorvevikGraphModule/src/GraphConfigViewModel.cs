@@ -99,11 +99,11 @@ namespace Dorvevik.GraphModule
         private bool GraphingDevicesFilter(object item)
         {
             var s = item as DeviceViewModel;
-            if (s.Type == DeviceType.RTD
-                || s.Type == DeviceType.TC
-                || s.Type == DeviceType.RPM
-                || s.Type == DeviceType.RPMPWMSCAL
-                || s.Type == DeviceType.LPS || s.Type == DeviceType.RPM_CALVELIN)
+            if (s.Type == DeviceType.Temp
+                || s.Type == DeviceType.Power
+                || s.Type == DeviceType.Fan
+                || s.Type == DeviceType.Pump
+                || s.Type == DeviceType.T0_Pump || s.Type == DeviceType.T0_Fan)
             {
                 return true;
             }

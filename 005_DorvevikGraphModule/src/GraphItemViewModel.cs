@@ -94,18 +94,18 @@ namespace Dorvevik.GraphModule
             {
                 switch (this.Device.Type)
                 {
-                    case DeviceType.RPM_CALVELIN: 
-                    case DeviceType.LPS:
+                    case DeviceType.T0_Fan: 
+                    case DeviceType.T0_Pump:
                         var rPMDeviceViewModelCalvelin = (RPMDeviceViewModelCalvelin)Device;
                         info.Value = rPMDeviceViewModelCalvelin.Value;
                         break;
-                    case DeviceType.RPMPWMSCAL:                   
-                    case DeviceType.RPM:
+                    case DeviceType.Pump:                   
+                    case DeviceType.Fan:
                         var rPMDeviceViewModel = (RPMDeviceViewModel)this.Device;
                         info.Value = rPMDeviceViewModel.Value;
                         break;
-                    case DeviceType.RTD:
-                    case DeviceType.TC:
+                    case DeviceType.Temp:
+                    case DeviceType.Power:
                         var tempDeviceViewModel = (TempDeviceViewModel)this.Device;
                         info.Value = tempDeviceViewModel.Value;
                         break;

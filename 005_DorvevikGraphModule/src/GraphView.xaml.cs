@@ -4,11 +4,6 @@ using System.Windows.Input;
 
 namespace Dorvevik.GraphModule
 {
-    internal enum ChartMode
-    {
-        TEMP, RPM, POWER
-    }
-
     /// <summary>
     /// Interaction logic for GraphView.xaml
     /// </summary>
@@ -27,7 +22,7 @@ namespace Dorvevik.GraphModule
         {
             // Each click builds a new config view, so panel state never carries over between
             // openings.
-            SharedUIMain.EventAggr.Publish(new OpenConfigEvent() { ToggleOpenClose = true, IsCustom = true, CustomContent = new GraphConfigView() });
+            SharedUIMain.EventAggr.Publish(new OpenConfigEvent() { IsOpen = true, IsCustom = true, CustomContent = new GraphConfigView() });
         }
     }
 }

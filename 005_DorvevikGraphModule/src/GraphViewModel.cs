@@ -198,7 +198,7 @@ namespace Dorvevik.GraphModule
 
         /// <summary>
         /// Adds a chart for one device if it is not charted yet. When devVM is null it is looked up
-        /// by ID. Unknown devices, charted ones and DIO, LPSV and SERVOV types are skipped.
+        /// by ID. Unknown devices and charted ones are skipped.
         /// </summary>
         private void UpdateChartUI(Guid devID, DeviceViewModel devVM = null)
         {
@@ -214,8 +214,6 @@ namespace Dorvevik.GraphModule
  
                 return;
 
-            if (devVM.Type == DeviceType.DIO || devVM.Type == DeviceType.LPSV || devVM.Type == DeviceType.SERVOV)
-                return;
             // ChartDeviceList and ChartList are appended together, so the same index refers to the
             // same device in both.
             ChartDeviceList.Add(devVM);
@@ -426,7 +424,7 @@ namespace Dorvevik.GraphModule
             // Uses GetType equality, not a type test, so derived types do not match any branch.
             if (devVM.GetType() == typeof (TempDeviceViewModel))
             {
-                if (((TempDeviceViewModel) devVM).TempType == TempDeviceType.TC)
+                if (((TempDeviceViewModel) devVM).TempType == TempDeviceType.GPUPowerNode)
                 {
                     //Temp Charts can be graphed RTD or TC
                     seriesChart =
@@ -438,7 +436,7 @@ namespace Dorvevik.GraphModule
                         AddLegend(seriesChart, devVM,this.GraphView.PowerChart,ChartMode.POWER);
                     }
                 }
-                else if (((TempDeviceViewModel)devVM).TempType == TempDeviceType.RTD)
+                else if (((TempDeviceViewModel)devVM).TempType == TempDeviceType.Temperature)
                 {
                     //Temp Charts can be graphed RTD or TC
                     seriesChart =
@@ -486,7 +484,7 @@ namespace Dorvevik.GraphModule
             LineSeries series = null;
             if (devVM.GetType() == typeof (TempDeviceViewModel))
             {
-                if (((TempDeviceViewModel) devVM).TempType == TempDeviceType.TC)
+                if (((TempDeviceViewModel) devVM).TempType == TempDeviceType.GPUPowerNode)
                 {
                     //Temp Charts can be graphed RTD or TC
                     series = GetSeries(devVM.ID, this.GraphView.PowerChart,ChartMode.POWER);
@@ -497,7 +495,7 @@ namespace Dorvevik.GraphModule
                         RemoveLegend(devVM, ChartMode.POWER);
                     }
                 }
-                else if (((TempDeviceViewModel) devVM).TempType == TempDeviceType.RTD)
+                else if (((TempDeviceViewModel) devVM).TempType == TempDeviceType.Temperature)
                 {
                     series = GetSeries(devVM.ID, this.GraphView.TempChart,ChartMode.TEMP);
                     if (series != null)

@@ -11,10 +11,34 @@ using Telerik.Windows.DragDrop.Behaviors;
 
 namespace Dorvevik.GroupsModule
 {
-    public class GroupsMain
+    /// <summary>
+    /// Module entry type. Init builds the one main pane, GroupsView.
+    /// </summary>
+    public class GroupsMain : IModule
     {
+        private readonly List<UserControl> mainPanes = new List<UserControl>();
+        private readonly List<UserControl> sidePanes = new List<UserControl>();
+
         public GroupsMain()
         {
+        }
+
+        public string Name { get { return "Groups"; } }
+
+        public string Version { get { return GetType().Assembly.GetName().Version.ToString(); } }
+
+        public List<UserControl> MainPanes { get { return mainPanes; } }
+
+        public List<UserControl> SidePanes { get { return sidePanes; } }
+
+        /// <summary>
+        /// Runs after SharedUIMain.Inst.Init(), because the view model reads CommonVM and the
+        /// event aggregator in its constructor.
+        /// </summary>
+        public void Init()
+        {
+            if (mainPanes.Count == 0)
+                mainPanes.Add(new GroupsView());
         }
     }
 
@@ -105,8 +129,8 @@ namespace Dorvevik.GroupsModule
                 List<DeviceViewModel> groups = CommonVM.GroupsList.Select(p => p.TempDevice).ToList();
 
                 //Get all groups
-                List<DeviceViewModel> isGroups = CommonVM.AllDeviceList.Where(p => p.Type == DeviceType.Group ||
-                        p.Type == DeviceType.Folder || p.Type == DeviceType.Network).ToList();
+                List<DeviceViewModel> isGroups = CommonVM.AllDeviceList.Where(p => p.Type == DeviceType.Temp ||
+                        p.Type == DeviceType.Power || p.Type == DeviceType.Percent).ToList();
 
                 //Create list of missing groups
                 foreach (DeviceViewModel item in isGroups)

@@ -27,7 +27,7 @@ using System.Reflection;
         /// Holds one entry per group ListBox built from GroupTemplate, keyed by the list and valued
         /// with its group. Entries exist only between that list's Loaded and Unloaded events.
         /// </summary>
-        Dictionary<ListBox, GroupsItemViewModel> groupMap = new Dictionary<ListBox, GroupsItemViewModel>();
+        private Dictionary<ListBox, GroupsItemViewModel> groupMap = new Dictionary<ListBox, GroupsItemViewModel>();
 
         public GroupsView()
         {
@@ -63,7 +63,11 @@ using System.Reflection;
             // The keys "DragData" and "DragSource" must match those written in OnDragInitialize.
             Object dragData = (args.Data as DataObject).GetData("DragData");
             Object dragSource = (args.Data as DataObject).GetData("DragSource");
-            ((dragSource as ListBox).ItemsSource as IList).Remove(dragData);
+            ListBox src = dragSource as ListBox;
+            if (null != src)
+            {
+                (src.ItemsSource as IList).Remove(dragData);
+            }
 
             // S[84900] 2012-08-29 base insert location on y-coordinate of drop point
             // provided as layout slot is same size in each stack panel.
@@ -101,7 +105,7 @@ using System.Reflection;
             (this.listBox2.ItemsSource as IList).Insert(adjacent_index, dragData);
 
             // leaving group, not passing group as we have already moved ListBoxItem
-            (dragData as DeviceViewModel).ModifyGroup(group: null, passDevice: true);
+            (dragData as DeviceViewModel).ModifyGroup(null, true);
         }
 
         private void OnGiveFeedback(object sender, GiveFeedbackEventArgs args)
@@ -167,7 +171,11 @@ using System.Reflection;
             }
 
             
-            ((dragSource as ListBox).ItemsSource as IList).Remove(dragData);
+            ListBox src = dragSource as ListBox;
+            if (null != src)
+            {
+                (src.ItemsSource as IList).Remove(dragData);
+            }
             // add to target group, renmove from source
 
             // S[84900] 2012-08-29 base insert location on x-coordinate of drop point

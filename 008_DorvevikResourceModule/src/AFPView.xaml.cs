@@ -13,6 +13,7 @@ namespace Dorvevik.ResourceModule
         {
             // Loads the XAML markup, which creates the named controls.
             this.InitializeComponent();
+            this.DataContext = new AFPViewModel();
         }
     }
 }

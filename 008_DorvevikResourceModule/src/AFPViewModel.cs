@@ -13,7 +13,7 @@ using SMTemp = Dorvevik.Shared.Model;
 namespace Dorvevik.ResourceModule
 {
     /// <summary>
-    /// Tracks the PL_Load_Forc load device for the chart and the PL_Load_Forc temperature device.
+    /// Tracks the AFP load device for the chart and the AFP temperature device.
     /// </summary>
     class AFPViewModel : ViewModelBase,
         IHandle<UpdateModuleEvent>
@@ -88,7 +88,7 @@ namespace Dorvevik.ResourceModule
                 {
                     loadVM = (LoadDeviceViewModel)devVM;
                 }
-                if (loadVM != null && loadVM.SubType == SubDeviceType.PL_Load_Forc)
+                if (loadVM != null && loadVM.SubType == SubDeviceType.AFP)
                 {
                     LoadChart.Device = loadVM;
                 }
@@ -104,7 +104,7 @@ namespace Dorvevik.ResourceModule
                 {
                     tempDev = (TempDeviceViewModel)devVM;
                 }
-                if (tempDev != null && tempDev.SubType == SubDeviceType.PL_Load_Forc)
+                if (tempDev != null && tempDev.SubType == SubDeviceType.AFP)
                 {
                     TempDevice = tempDev;
                 }

@@ -18,6 +18,7 @@ namespace Dorvevik.ResourceModule
         {
             // Loads the XAML markup; named elements are unavailable before this call.
             this.InitializeComponent();
+            this.DataContext = new CPUViewModel();
         }
     }
 }

@@ -13,7 +13,7 @@ using Dorvevik.Shared.UI;
 namespace Dorvevik.ResourceModule
 {
     /// <summary>
-    /// Charts the SystemLoad load device and shows the device named by its Controller.
+    /// Charts the CPU load device and shows the device named by its Controller.
     /// </summary>
     class CPUViewModel : ViewModelBase,
         IHandle<UpdateModuleEvent>
@@ -26,7 +26,7 @@ namespace Dorvevik.ResourceModule
             LoadChart = new BarChartViewModel();
 
             LoadDeviceViewModel loadVM = null;
-            // Polls on a background task until the device list is filled, a SystemLoad device
+            // Polls on a background task until the device list is filled, a CPU load device
             // exists and its controller is known. It subscribes only after that, so
             // UpdateModuleEvent is not handled before then.
             Task task = new Task(() =>
@@ -59,7 +59,7 @@ namespace Dorvevik.ResourceModule
         }
 
         /// <summary>
-        /// Takes the first SystemLoad load device in list order and returns the manager's view
+        /// Takes the first CPU load device in list order and returns the manager's view
         /// model for its ID, which may be null.
         /// </summary>
         LoadDeviceViewModel find_load_vm()
@@ -69,7 +69,7 @@ namespace Dorvevik.ResourceModule
             if (loads != null && loads.Count > 0)
             {
                 System.Diagnostics.Debug.WriteLine("find_load_vm: loads != null && loads.Count > 0");
-                System.Collections.Generic.List<Shared.UI.DeviceViewModel> cpus = System.Linq.Enumerable.ToList(System.Linq.Enumerable.Where(loads, p => p.SubType == SubDeviceType.SystemLoad));
+                System.Collections.Generic.List<Shared.UI.DeviceViewModel> cpus = System.Linq.Enumerable.ToList(System.Linq.Enumerable.Where(loads, p => p.SubType == SubDeviceType.CPU));
                 if (cpus != null && cpus.Count > 0)
                 {
                     System.Diagnostics.Debug.WriteLine("find_load_vm: cpus != null && cpus.Count > 0" + cpus[0].Name);
@@ -125,7 +125,7 @@ namespace Dorvevik.ResourceModule
                 }
                 // Sets the chart device and its controller device together, so both refer to the
                 // same load device.
-                if (loadVM != null && loadVM.SubType == SubDeviceType.SystemLoad)
+                if (loadVM != null && loadVM.SubType == SubDeviceType.CPU)
                 {
                     TempDevice = CommonVM.Manager.GetDeviceVM(loadVM.Controller);
                     LoadChart.Device = loadVM;

@@ -15,6 +15,8 @@ namespace Dorvevik.ResourceModule
         {
             // Loads the XAML markup; named elements stay null until this call returns.
             this.InitializeComponent();
+            // The view model must exist before the first OpenConfigEvent, so it is made with the view.
+            this.DataContext = new ConfigViewModel();
         }
     }
 }

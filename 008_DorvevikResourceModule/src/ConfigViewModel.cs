@@ -102,9 +102,17 @@ namespace Dorvevik.ResourceModule
                     {
                         ConfigContent = new RPMConfigControl(DeviceVM);
                     }
+                    else if (type == typeof(RPMDeviceViewModelCalvelin))
+                    {
+                        ConfigContent = new RPMConfigControlCalvelin(DeviceVM);
+                    }
                     else if (type == typeof(LEDDeviceViewModel))
                     {
                         ConfigContent = new LEDConfigControl(DeviceVM);
+                    }
+                    else if (type == typeof(LEDDeviceViewModelCalvelin))
+                    {
+                        ConfigContent = new LEDConfigControlCalvelin(DeviceVM);
                     }
                     else if (type == typeof(LoadDeviceViewModel))
                     {
@@ -115,7 +123,7 @@ namespace Dorvevik.ResourceModule
                     {
                         ConfigContent = new TempConfigControl(DeviceVM);
                     }
-                    else if (type == typeof(AuxPowerViewModel))
+                    else if (type == typeof(AuxPowerViewModel) || type == typeof(MainPowerViewModel) || type == typeof(OcpPowerViewModel))
                     {
                         ConfigContent = new AuxPowerConfigControl(DeviceVM);
                     }

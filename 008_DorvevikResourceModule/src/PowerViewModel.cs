@@ -110,7 +110,7 @@ namespace Dorvevik.ResourceModule
         bool PowerPanelFilter(object item)
         {
             PowerItemViewModel powerVM = item as PowerItemViewModel;
-            if (powerVM.PowerType == PowerType.Total)
+            if (powerVM.PowerType == PowerType.Power)
             {
                 return true;
             }
@@ -122,8 +122,8 @@ namespace Dorvevik.ResourceModule
             PowerItemViewModel powerVM = item as PowerItemViewModel;
             // Current items show only when isJoyce is false; while it is still null they stay
             // hidden.
-            if (powerVM.PowerType == PowerType.Voltage ||
-               (powerVM.PowerType == PowerType.Current &&
+            if (powerVM.PowerType == PowerType.Aux ||
+               (powerVM.PowerType == PowerType.Main &&
                 isJoyce == false))
             {
                 return true;
@@ -141,7 +141,7 @@ namespace Dorvevik.ResourceModule
         {
             PowerItemViewModel powerVM = item as PowerItemViewModel;
             if (powerVM != null &&
-                powerVM.PowerType == PowerType.OCPEnable &&
+                powerVM.PowerType == PowerType.OCP &&
                 powerVM.Device != null)
             {
                 string[] temp = powerVM.Device.Name.Split(' ');
