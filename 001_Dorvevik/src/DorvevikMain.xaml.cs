@@ -9,6 +9,10 @@ using Telerik.Windows;
 using Telerik.Windows.Controls;
 using Telerik.Windows.Controls.DragDrop;
 using Dorvevik.Shared.UI;
+using Dorvevik.GraphModule;
+using Dorvevik.GroupsModule;
+using Dorvevik.OptionsModule;
+using Dorvevik.ResourceModule;
 
 namespace Dorvevik
 {
@@ -26,6 +30,7 @@ namespace Dorvevik
             InitializeComponent();
             SharedUIMain.EventAggr.Subscribe(this);
             DataContext = SharedUIMain.Inst.CommonVM;
+            LoadModules();
         }
         #region Internal-Method
         internal void ApplySkin(string skinDictPath)
@@ -35,6 +40,25 @@ namespace Dorvevik
         }
         #endregion
         #region Private-Method
+        /// <summary>
+        /// Creates each module and lets it build its views (after SharedUIMain.Init): the main panes
+        /// become tabs in mDockPane after the System pane, and the Resource module's side panes
+        /// (AFP, CPU, Config, in that order) fill afpPane, cpuPane and configPane.
+        /// </summary>
+        void LoadModules()
+        {
+            CommonViewModel commonVM = SharedUIMain.Inst.CommonVM;
+            IModule[] modules = { new GroupsMain(), new GraphMain(), new ResourceMain(), new OptionsMain() };
+            string[] headers = { commonVM.strGroups, commonVM.strGraph, commonVM.strPower, commonVM.strOptions };
+            for (int i = 0; i < modules.Length; i++)
+            {
+                modules[i].Init();
+                mDockPane.Items.Insert(i + 1, new RadPane { Header = headers[i], Content = modules[i].MainPanes[0] });
+            }
+            afpPane.Content = modules[2].SidePanes[0];
+            cpuPane.Content = modules[2].SidePanes[1];
+            configPane.Content = modules[2].SidePanes[2];
+        }
         void ApplySkin(Uri skinDictionaryUri)
         {
             this.Resources["ForegroundBrush"] = null;
@@ -345,7 +369,7 @@ namespace Dorvevik
             hs1MainWindow.Height = sharedUIMain.CommonVM.WinHeight;
             hs1MainWindow.Width = sharedUIMain.CommonVM.WinWidth;
             hs1MainWindow.WindowState = sharedUIMain.CommonVM.WinState;
-            hs1MainWindow.ApplySkin(sharedUIMain.CommonVM.SkinPath);
+            hs1MainWindow.ApplySkin(sharedUIMain.CommonVM.SkinPath ?? @"..\Skins\ElmetecLight.xaml");
             hs1MainWindow.ApplyFontColor(sharedUIMain.CommonVM.FontColor);
 
             hs1MainWindow.Show();
