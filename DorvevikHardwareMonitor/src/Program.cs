@@ -63,10 +63,15 @@ namespace Dorvevik.HardwareMonitor
         /// <summary>Devices appear later than InitModule: the plug-ins' maps are merged again on every tick.</summary>
         void Tick()
         {
-            foreach (IPlugin plugin in plugins)
-                Call(plugin, () => Merge(plugin.UpdateModule()));
+            MergeAll();
             Config.Save();
             Call(null, WatchReset);
+        }
+
+        void MergeAll()
+        {
+            foreach (IPlugin plugin in plugins)
+                Call(plugin, () => Merge(plugin.UpdateModule()));
         }
 
         void Merge(Dictionary<Guid, Action<Model>> map)
@@ -101,8 +106,7 @@ namespace Dorvevik.HardwareMonitor
                     actions.TryGetValue(model.Udid, out action);
                 if (action == null)
                 {
-                    foreach (IPlugin plugin in plugins)
-                        Call(plugin, () => Merge(plugin.UpdateModule()));
+                    MergeAll();
                     lock (actions)
                         actions.TryGetValue(model.Udid, out action);
                 }

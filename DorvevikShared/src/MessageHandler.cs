@@ -99,17 +99,26 @@ namespace Dorvevik.Shared
             }
         }
 
+        /// <summary>One frame: its length, then its bytes.</summary>
+        internal static void WriteFrame(Stream stream, byte[] frame)
+        {
+            var writer = new BinaryWriter(stream);
+            writer.Write(frame.Length);
+            writer.Write(frame);
+            writer.Flush();
+        }
+
+        internal static byte[] ReadFrame(BinaryReader reader)
+        {
+            return reader.ReadBytes(reader.ReadInt32());
+        }
+
         void Write(TcpClient client, BlockingCollection<byte[]> queue)
         {
             try
             {
-                var writer = new BinaryWriter(client.GetStream());
                 foreach (byte[] frame in queue.GetConsumingEnumerable())
-                {
-                    writer.Write(frame.Length);
-                    writer.Write(frame);
-                    writer.Flush();
-                }
+                    WriteFrame(client.GetStream(), frame);
             }
             catch (Exception)
             {
@@ -124,7 +133,7 @@ namespace Dorvevik.Shared
                 var reader = new BinaryReader(client.GetStream());
                 while (!disposed)
                 {
-                    byte[] frame = reader.ReadBytes(reader.ReadInt32());
+                    byte[] frame = ReadFrame(reader);
                     if (frame.Length > 0)
                         onModel(Serializer.Deserialize(frame));
                 }
@@ -196,7 +205,7 @@ namespace Dorvevik.Shared
                         var reader = new BinaryReader(client.GetStream());
                         while (!stopped)
                         {
-                            byte[] frame = reader.ReadBytes(reader.ReadInt32());
+                            byte[] frame = MessageHandler.ReadFrame(reader);
                             MessageHandler.LastUpdated = DateTime.Now;
                             if (frame.Length == 0)
                                 continue;
@@ -230,12 +239,7 @@ namespace Dorvevik.Shared
             {
                 byte[] frame = Serializer.Serialize(model);
                 lock (sendLock)
-                {
-                    var writer = new BinaryWriter(client.GetStream());
-                    writer.Write(frame.Length);
-                    writer.Write(frame);
-                    writer.Flush();
-                }
+                    MessageHandler.WriteFrame(client.GetStream(), frame);
             }
             catch (Exception e)
             {

@@ -32,15 +32,10 @@ namespace Dorvevik.Shared
         TextObject(SerializationInfo info, StreamingContext context)
         {
             int tag = info.GetInt32("t");
-            if (tag == 10 || tag == 11)
-            {
-                var items = new string[info.GetInt32("n")];
-                for (int i = 0; i < items.Length; i++)
-                    items[i] = info.GetString("v" + i);
-                value = tag == 10 ? (object)items.Select(s => double.Parse(s, CultureInfo.InvariantCulture)).ToArray() : items;
-            }
-            else
-                value = Parse(tag, info.GetString("v"));
+            var items = new string[tag == 10 || tag == 11 ? info.GetInt32("n") : 1];
+            for (int i = 0; i < items.Length; i++)
+                items[i] = info.GetString(tag == 10 || tag == 11 ? "v" + i : "v");
+            value = FromTag(tag, items).value;
         }
 
         public void GetObjectData(SerializationInfo info, StreamingContext context)
