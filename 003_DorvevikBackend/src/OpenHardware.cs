@@ -931,17 +931,8 @@ namespace Dorvevik.Backend
 
 		static bool FoundAsus()
 		{
-			bool kill_OHM = false;
-
-			System.Diagnostics.Process[] processes = System.Diagnostics.Process.GetProcesses();
-			foreach (System.Diagnostics.Process process in processes)
-			{
-                if (process.ProcessName == "atkexComSvc")
-				{
-					kill_OHM = true;
-					break;
-				}
-			}
+			// By name, so that a process ending meanwhile is passed over instead of throwing.
+			bool kill_OHM = System.Diagnostics.Process.GetProcessesByName("atkexComSvc").Length > 0;
 
 			if (kill_OHM)
 			{
