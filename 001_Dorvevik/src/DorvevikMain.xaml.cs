@@ -1,18 +1,23 @@
 using System;
+using System.Linq;
 using System.Text;
 using System.Windows;
 using System.Windows.Controls;
+using System.Windows.Input;
 using System.Windows.Media;
 using System.Windows.Media.Imaging;
 using System.Windows.Shapes;
 using Telerik.Windows;
 using Telerik.Windows.Controls;
 using Telerik.Windows.Controls.DragDrop;
+using Telerik.Windows.DragDrop;
 using Dorvevik.Shared.UI;
 using Dorvevik.GraphModule;
 using Dorvevik.GroupsModule;
 using Dorvevik.OptionsModule;
 using Dorvevik.ResourceModule;
+
+using DragEventArgs = Telerik.Windows.DragDrop.DragEventArgs;
 
 namespace Dorvevik
 {
@@ -24,6 +29,12 @@ namespace Dorvevik
        
         bool isExit;
 
+        /// <summary>
+        /// Side of a cell of the System pane's grid: a new tile takes a free cell, and a dropped
+        /// tile is rounded to the grid when SnapToGrid is on.
+        /// </summary>
+        const double TileStep = 100;
+
         public DorvevikMain()
         {
             StyleManager.ApplicationTheme = (Theme)new Expression_DarkTheme();
@@ -31,6 +42,10 @@ namespace Dorvevik
             SharedUIMain.EventAggr.Subscribe(this);
             DataContext = SharedUIMain.Inst.CommonVM;
             LoadModules();
+            DragDropManager.AddDragInitializeHandler(deviceTiles, OnTileDragInitialize);
+            DragDropManager.AddDropHandler(deviceTiles, OnTileDrop);
+            deviceTiles.Loaded += PlaceNewTiles;
+            SharedUIMain.Inst.CommonVM.CanvasDeviceList.CollectionChanged += PlaceNewTiles;
         }
         #region Internal-Method
         internal void ApplySkin(string skinDictPath)
@@ -58,6 +73,74 @@ namespace Dorvevik
             afpPane.Content = modules[2].SidePanes[0];
             cpuPane.Content = modules[2].SidePanes[1];
             configPane.Content = modules[2].SidePanes[2];
+        }
+        /// <summary>
+        /// The payload holds the tile's view model and the pointer's place on the pane when the
+        /// drag starts, which the drop measures the move against.
+        /// </summary>
+        void OnTileDragInitialize(object sender, DragInitializeEventArgs e)
+        {
+            var tile = (ContentPresenter)deviceTiles.ContainerFromElement((DependencyObject)e.OriginalSource);
+            var payload = DragDropPayloadManager.GeneratePayload(null);
+            payload.SetData("DragData", tile.Content);
+            payload.SetData("DragStart", Mouse.GetPosition(deviceTiles));
+            e.AllowedEffects = DragDropEffects.Move;
+            e.Data = payload;
+        }
+        /// <summary>
+        /// Moves the dropped tile as far as the pointer moved, rounded to the grid when SnapToGrid
+        /// is on; a drop that did not start on a tile is ignored.
+        /// </summary>
+        void OnTileDrop(object sender, DragEventArgs e)
+        {
+            var data = (DataObject)e.Data;
+            if (!(data.GetData("DragStart") is Point start))
+                return;
+            var device = (DeviceViewModel)data.GetData("DragData");
+            Vector moved = e.GetPosition(deviceTiles) - start;
+            double left = device.Left + moved.X, top = device.Top + moved.Y;
+            if (SharedUIMain.Inst.CommonVM.SnapToGrid)
+            {
+                left = Math.Round(left / TileStep) * TileStep;
+                top = Math.Round(top / TileStep) * TileStep;
+            }
+            MoveTile(device, left, top);
+        }
+        /// <summary>
+        /// Gives each tile that has no place yet (Left and Top 0) the first cell, row by row across
+        /// the pane, that no other tile covers; an unplaced tile later in the list does not count,
+        /// as it is placed after this one. Runs when the pane is loaded and when tiles are added
+        /// while it is, as the rows need the pane's width.
+        /// </summary>
+        void PlaceNewTiles(object sender, EventArgs e)
+        {
+            if (!deviceTiles.IsLoaded)
+                return;
+            var tiles = SharedUIMain.Inst.CommonVM.CanvasDeviceList;
+            int columns = Math.Max(1, (int)(deviceTiles.ActualWidth / TileStep));
+            foreach (DeviceViewModel tile in tiles.Where(t => t.Left == 0 && t.Top == 0).ToList())
+            {
+                for (int cell = 0; ; cell++)
+                {
+                    double left = cell % columns * TileStep, top = cell / columns * TileStep;
+                    if (!tiles.Any(t => t != tile && Math.Abs(t.Left - left) < TileStep && Math.Abs(t.Top - top) < TileStep
+                        && (t.Left != 0 || t.Top != 0 || tiles.IndexOf(t) < tiles.IndexOf(tile))))
+                    {
+                        MoveTile(tile, left, top);
+                        break;
+                    }
+                }
+            }
+        }
+        /// <summary>
+        /// The Left/Top setters announce the old value, or nothing during a drag, so the place is
+        /// announced again once written.
+        /// </summary>
+        static void MoveTile(DeviceViewModel tile, double left, double top)
+        {
+            tile.Left = left;
+            tile.Top = top;
+            tile.RefreshPosition();
         }
         void ApplySkin(Uri skinDictionaryUri)
         {
