@@ -644,12 +644,12 @@ namespace Dorvevik.Shared.UI
         }
 
         /// <summary>
-        /// Returns true when the stored parameter already equals the value and nothing was written.
-        /// A missing key throws from the indexer, and so does a missing device.
+        /// Returns true when the stored parameter already equals the value and nothing was written;
+        /// a key the model lacks is written. A missing device throws.
         /// </summary>
         public bool SetValue(String paramterName, TextObject y)
         {
-            bool y2 = Device.Parameter[paramterName].Equals(y);
+            bool y2 = object.Equals(Device.Parameter[paramterName], y);
             if (!y2)
                 Device.Parameter[paramterName] = y;
             return y2;
