@@ -26,7 +26,8 @@ namespace Dorvevik.Shared
 
         TextObject(object value)
         {
-            this.value = value;
+            // An array is copied, so that later edits of the caller's array are changes to publish.
+            this.value = value is Array ? ((Array)value).Clone() : value;
         }
 
         TextObject(SerializationInfo info, StreamingContext context)

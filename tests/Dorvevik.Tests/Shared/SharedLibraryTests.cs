@@ -83,6 +83,11 @@ namespace Dorvevik.Tests.Shared
             Assert.True(list["Curve"] == new[] { 1.0, 2.0 });
             Assert.True(list["Curve"] != new[] { 1.0, 3.0 });
             Assert.Equal("1|2", list["Curve"].ToString());
+            // A fan panel stores its own curve array and edits it in place later: that edit must stay a change.
+            double[] curve = { 1.0, 2.0 };
+            list["Curve"] = (TextObject)curve;
+            curve[1] = 3.0;
+            Assert.True(list["Curve"] != curve);
             Assert.Null(list["Missing"]);
             Assert.Null((double[])list["Missing"]);
         }
