@@ -43,7 +43,8 @@ namespace Dorvevik.ResourceModule
 
                     if (value != null && value.Values != null)
                     {
-                        // The point count is fixed when Device is assigned, so later changes to
+                        // The point count is fixed when Device is assigned (or, for a device that
+                        // has no values yet, at the first tick that has them), so later changes to
                         // the Values length don't change it. For example, 8 values give points 0
                         // to 7.
                         dataRange = (int) value.Values.Length;
@@ -97,6 +98,8 @@ namespace Dorvevik.ResourceModule
         private void OnTimer(object sender, EventArgs e)
         {
             this.lastDate = this.lastDate.AddMilliseconds(500);
+            if (dataRange == 0 && device != null && device.Values != null)
+                dataRange = device.Values.Length;
 
             // Batches the per-item changes so bound views update once per tick.
             this.Data.SuspendNotifications();
