@@ -1703,9 +1703,9 @@ namespace Dorvevik.Shared.UI
                             double c = (double)dev.Parameter["Current"];
                             p.Current = c;
                         }
-                        // The current limit and OCP state are taken only on the first update.
-                        // Later changes from the device do not overwrite user edits.
-                        if (p.IsNew == true)
+                        // The current limit and OCP state are taken only from the first update
+                        // that holds them. Later changes from the device do not overwrite user edits.
+                        if (p.IsNew == true && dev.Parameter.ContainsKey("CurrentLimit"))
                         {
                             p.IsNew = false;
                             if (dev.Parameter.ContainsKey("CurrentLimit"))
