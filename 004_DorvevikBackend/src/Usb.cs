@@ -1679,6 +1679,20 @@ namespace Dorvevik.Backend
 
                     WriteOCP(io, realDevice);
 
+                    // The power pane's Reset: every rail back to OCP off at 40 A, as a rail is met
+                    // first, and no stored OCP defaults (the config holds this dictionary).
+                    if (realDevice.Parameter["ResetToDefaults"] == 1234)
+                    {
+                        realDevice.Parameter.Remove("ResetToDefaults");
+                        foreach (Model rail in managedDeviceMap.Values.Where(m => m.Parent == realDevice.Parent && m.Parameter.ContainsKey("CurrentLimit")))
+                        {
+                            rail.Parameter["OCPEnabled"] = false;
+                            rail.Parameter["CurrentLimit"] = 40.0;
+                            WriteOCP(io, rail);
+                        }
+                        ocp_defaults.Clear();
+                    }
+
                     realDevice.UpToDate = true;
                 }
             }

@@ -65,8 +65,10 @@ namespace Dorvevik.ResourceModule
 
         private void Button_Click(object sender, RoutedEventArgs e)
         {
-            pvm.CommonVM.PowerDevice.Parameter["ResetToDefaults"] = 1234;
-            SharedUIMain.EventAggr.Publish(new UpdateDataBEEvent { Data = pvm.CommonVM.PowerDevice });
+            // Sent on a copy, so that the reset is not sent again with the device's later writes.
+            Model data = new Model(pvm.CommonVM.PowerDevice);
+            data.Parameter["ResetToDefaults"] = 1234;
+            SharedUIMain.EventAggr.Publish(new UpdateDataBEEvent { Data = data });
             // Reload is requested only after the reset value has been published.
             SharedUIMain.EventAggr.Publish(new UpdateModuleEvent { DeviceID = SharedUIMain.Inst.CommonVM.PowerDevice.Udid, IsReload = true });
         }

@@ -1,5 +1,9 @@
 using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Threading;
 using Dorvevik.Shared;
+using Dorvevik.SharedBackend;
 using Dorvevik.Tests.Usb;
 using Microsoft.Win32;
 using Xunit;
@@ -27,6 +31,35 @@ namespace Dorvevik.Tests.HardwareMonitor
                 // The stand-in fan turns at 2000 rpm * pwm.
                 UsbPluginTests.WaitFor(() => Math.Abs((double)monitor.Latest(fan).Value - 20 * pwm) < 10);
             }
+        }
+
+        [Fact]
+        public void PowerPaneResetPutsEveryRailBackToOcpOffAt40Amps()
+        {
+            Model rail = monitor.Device(0x01, "PCIe 3"), main = monitor.Device(0x01, "MAIN");
+            Action<Model, Action<Model>> send = (model, change) =>
+            {
+                var copy = new Model(monitor.Latest(model));
+                change(copy);
+                monitor.Client.Update(copy);
+                Thread.Sleep(200);
+            };
+            // A write gives up when the poll holds the bridge, so each is sent again until the device has it.
+            UsbPluginTests.WaitFor(() =>
+            {
+                send(rail, m => { m.Parameter["OCPEnabled"] = true; m.Parameter["CurrentLimit"] = 30.0; });
+                return Linear.ToFloat(monitor.RailRegister(rail, 0xEB), 0) == 30.0;
+            });
+            Assert.Equal(30.0, Config.Get<Dictionary<Guid, double>>("PMBus.OCPDefaults", null)[rail.Udid]);
+
+            UsbPluginTests.WaitFor(() =>
+            {
+                send(main, m => m.Parameter["ResetToDefaults"] = 1234);
+                return monitor.RailRegister(rail, 0xEB).SequenceEqual(new byte[] { 0xFF, 0xFF });
+            });
+            UsbPluginTests.WaitFor(() => monitor.Latest(rail).Parameter["OCPEnabled"] == false && monitor.Latest(rail).Parameter["CurrentLimit"] == 40.0
+                && !monitor.Latest(main).Parameter.ContainsKey("ResetToDefaults")
+                && Config.Get<Dictionary<Guid, double>>("PMBus.OCPDefaults", null).Count == 0);
         }
 
         [Fact]

@@ -62,6 +62,15 @@ namespace Dorvevik.Tests.Usb
 
         public Model Latest(Model model) { return Models[model.Udid]; }
 
+        /// <summary>A PSU rail's register word as the device holds it (EB: the OCP limit, FFFF with OCP off).</summary>
+        public byte[] RailRegister(Model rail, byte register)
+        {
+            var io = Dorvevik.Backend.Usb.Node.GetSimpleIO(rail);
+            lock (io.Key)
+                return io.Key.ReadWrite(new SimpleIO.Command(io.Value, 0, (byte)0), new SimpleIO.Command(io.Value, 0xE7, (byte)(int)rail.Value),
+                    new SimpleIO.Command(io.Value, SimpleIO.CommandSize.SmbCmdWord, register))[2].Data;
+        }
+
         /// <summary>Sends a changed copy to the write-back action, as the host does for a model the UI sent.</summary>
         public void Write(Model model, Action<Model> change)
         {
@@ -158,21 +167,11 @@ namespace Dorvevik.Tests.Usb
         public void OcpLimitBelowTwentyAmpsIsRaisedAndWrittenToTheRailShown()
         {
             Model rail = usb.Device(0x01, "PCIe 2");
-            var io = Dorvevik.Backend.Usb.Node.GetSimpleIO(rail);
-            Func<double> limitOnDevice = () =>
-            {
-                lock (io.Key)
-                {
-                    var rt = io.Key.ReadWrite(new SimpleIO.Command(io.Value, 0, (byte)0), new SimpleIO.Command(io.Value, 0xE7, (byte)1),
-                        new SimpleIO.Command(io.Value, SimpleIO.CommandSize.SmbCmdWord, 0xEB));
-                    return Dorvevik.SharedBackend.Linear.ToFloat(rt[2].Data, 0);
-                }
-            };
             // The write gives up when the poll holds the bridge, so it is sent again until it lands.
             WaitFor(() =>
             {
                 usb.Write(rail, m => { m.Parameter["OCPEnabled"] = true; m.Parameter["CurrentLimit"] = 12.0; });
-                return limitOnDevice() == 20.0;
+                return Dorvevik.SharedBackend.Linear.ToFloat(usb.RailRegister(rail, 0xEB), 0) == 20.0;
             });
             WaitFor(() => usb.Latest(rail).Parameter["CurrentLimit"] == 20.0 && usb.Latest(rail).Parameter["OCPEnabled"] == true);
         }
