@@ -73,6 +73,7 @@ namespace Dorvevik.OptionsModule
             strStratMinimized = resMan.GetString("strStratMinimized", cultureInf);
             strSkin = resMan.GetString("strSkin", cultureInf);
             strTextColor = resMan.GetString("strTextColor", cultureInf);
+            strLanguage = resMan.GetString("strLanguage", cultureInf);
             strValRegExEmailAddress = resMan.GetString("strValRegExEmailAddress", cultureInf);
             strCancel = resMan.GetString("strCancel", cultureInf);
             strIsPwmFanControl = resMan.GetString("strIsPwmFanControl", cultureInf);
@@ -150,6 +151,7 @@ namespace Dorvevik.OptionsModule
         public string strStratMinimized { get; set; }
         public string strSkin { get; set; }
         public string strTextColor { get; set; }
+        public string strLanguage { get; set; }
         public string strValRegExEmailAddress { get; set; }
         public string strIsPwmFanControl { get; set; } 
         public string strProfile { get; set; }
