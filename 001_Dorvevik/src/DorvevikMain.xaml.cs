@@ -433,6 +433,8 @@ namespace Dorvevik
             Application.Current.Resources[property] = AppDomain.CurrentDomain.FriendlyName;
 
             RadDragAndDropManager.ExecutionMode = DragExecutionMode.Compatibility;
+            // A handled ToolTipOpening keeps the tool-tip shut, so every tool-tip follows Options' "Show tool-tips".
+            EventManager.RegisterClassHandler(typeof(FrameworkElement), ToolTipService.ToolTipOpeningEvent, new ToolTipEventHandler((s, args) => args.Handled = !SharedUIMain.Inst.CommonVM.ShowToolTips));
 
             base.OnStartup(e);
 
