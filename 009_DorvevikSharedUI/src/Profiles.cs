@@ -602,6 +602,8 @@ namespace Dorvevik.Shared.UI
             //Get data
             string name = profile.ProfileName;
             string path = profile.ProfilePath;
+            // Decided before the removal, which makes the main window's profile combo clear CurrentProfile.
+            bool wasCurrent = (CommonVM.CurrentProfile != null) && (CommonVM.CurrentProfile.ProfileName == name);
 
             //Remove references
             CommonVM.ProfileList.Remove(profile);
@@ -614,7 +616,7 @@ namespace Dorvevik.Shared.UI
             UpdateProfiles((path == profileFilename) ? "" : null);
 
             //Update CommonVM
-            if ((CommonVM.CurrentProfile != null) && (CommonVM.CurrentProfile.ProfileName == name))
+            if (wasCurrent)
             {
                 CommonVM.CurrentProfile = null;
                 if (profileFileList.Count > 0)
