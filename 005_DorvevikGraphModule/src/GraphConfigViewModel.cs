@@ -56,7 +56,8 @@ namespace Dorvevik.GraphModule
         #region Static Variables
 
         /// <summary>
-        /// Static, so every instance shares one interval; it starts at 1 second.
+        /// Static, so every instance shares one interval; it starts at 1 second, then each
+        /// instance takes the profile's TimerReading when built and when a profile is reloaded.
         /// </summary>
         public static int intTimer = 1;
         public static double FinalTime;
@@ -72,6 +73,7 @@ namespace Dorvevik.GraphModule
             graphingDevicesView = new CollectionViewSource { Source = CommonVM.AllDeviceList }.View;
             graphingDevicesView.Filter = GraphingDevicesFilter;
             SharedUIMain.EventAggr.Subscribe(this);
+            TimerValue = (int)CommonVM.TimerReading;
             ResourceManager rm = new ResourceManager("Dorvevik.Resources.Graph.Graph", System.Reflection.Assembly.GetEntryAssembly());
             var culture = SelectedCulture.ReadReg();
             strGraphConfigHeader = rm.GetString("strGraphConfigHeader", culture);
@@ -116,6 +118,8 @@ namespace Dorvevik.GraphModule
 
         public void Handle(UpdateModuleEvent message)
         {
+            if (message.IsReload)
+                TimerValue = (int)CommonVM.TimerReading;
         }
 
         #endregion

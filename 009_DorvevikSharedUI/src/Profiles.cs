@@ -555,6 +555,7 @@ namespace Dorvevik.Shared.UI
                     SharedUIMain.Inst.CommonVM.MailSettings = (newCommon.MailSettings.Clone()) as MailSetup;
                     SharedUIMain.Inst.CommonVM.SystemImage = (newCommon.SystemImage == null) ? null : String.Copy(newCommon.SystemImage);
                     SharedUIMain.Inst.CommonVM.LogInterval = newCommon.LogInterval;
+                    SharedUIMain.Inst.CommonVM.TimerReading = newCommon.TimerReading;
                     SharedUIMain.Inst.CommonVM.FileName = (newCommon.FileName == null) ? null : String.Copy(newCommon.FileName);
                     SharedUIMain.Inst.CommonVM.groupIDList.AddRange(newCommon.groupIDList ?? new List<int>());
 
