@@ -83,8 +83,8 @@ namespace Dorvevik.OptionsModule
         }
 
         /// <summary>
-        /// Only stores the ForceUpdate setting as the string "True". No dialog or process is
-        /// started here.
+        /// Stores the ForceUpdate setting as the string "True" and asks to confirm; a Yes closes
+        /// the app and starts the boot loader (OnDialogClosed).
         /// </summary>
         private void UpdateFirmware(Window owner)
         {
@@ -249,15 +249,16 @@ namespace Dorvevik.OptionsModule
         // convert device string to enum
         private NodeType GetDeviceTypeByModel(string name)
         {
-            // The first three cases need the exact display name. Any other name containing "H80"
-            // or "H100" counts as hydro. A null name reaches Contains and throws.
-            switch (name)
+            // The first three cases compare the display name after its first word (the maker), so
+            // the back end's own maker word matches. Any other name containing "H80" or "H100"
+            // counts as hydro. A null name throws.
+            switch (name.Substring(name.IndexOf(' ') + 1))
             {
-                case "Elmetec Commander 2":
+                case "Commander 2":
                     return NodeType.StingRay;
-                case "Elmetec Lighting Node":
+                case "Lighting Node":
                     return NodeType.Manta;
-                case "Elmetec Cooling Node":
+                case "Cooling Node":
                     return NodeType.Conga;
                 default:
                     if (name.Contains("H80") || name.Contains("H100"))
