@@ -438,6 +438,7 @@ namespace Dorvevik.Bootloader
         usb.Open(3074);
         if (usb.IsConnected == true)
         {
+          isVersion1 = false;
           UpdateStatus("Bootloader upgrade complete.");
           break;
         }
@@ -445,6 +446,7 @@ namespace Dorvevik.Bootloader
         usb.Open(3072);
         if (usb.IsConnected == true)
         {
+          isVersion1 = true;
           for (int i = 0; i < BridgeList.Count; ++i)
           {
             if (BridgeList[i].Name == "Elmetec Commander") { BridgeList[i].Children = null; }

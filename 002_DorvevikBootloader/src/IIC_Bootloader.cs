@@ -153,7 +153,7 @@ namespace Dorvevik.Bootloader
             int lastAddres;
             bool isWritten = true;
 
-            byte[] Bin = Utils.ReadS19File(FileName);
+            byte[] Bin = Utils.ReadS19File(FileName, 0xFF);
 
             // Caps the image at 63488 (0xF800) for nodes.
             if (Utils.EndAddress > 63488) Utils.EndAddress = 63488;
@@ -196,8 +196,8 @@ namespace Dorvevik.Bootloader
                     USB.Write(Channel, 0x45, new byte[] { (byte)(addr >> 8), (byte)addr }, 2);
                     // skip blocks that hold no data
                     int noData = 0xFF;
-                    // Only pages that are entirely 0xFF are skipped. ReadS19File fills gaps with
-                    // 0x00 by default, so unfilled gaps are still written.
+                    // Only pages that are entirely 0xFF are skipped; the image is read with gaps
+                    // filled with 0xFF, so pages the file leaves out are not written.
                     for (int k = 0; k < 0x200; k++)
                     {
                         noData &= Bin[addr + k];
@@ -234,6 +234,7 @@ namespace Dorvevik.Bootloader
 
                         if (!isWritten)
                         {
+                            addr += 64; // so the message below names this block, as after a failed 0x52 check
                             break;
                         }
                         

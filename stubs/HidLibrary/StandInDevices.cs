@@ -56,8 +56,8 @@ namespace HidLibrary
                 }
                 return r;
             }
-            // Enter the boot loader: raw FE 75 (0x0C02) or the CRC frame 75 (0x0C00).
-            if ((p[1] == 0xFE && p[2] == 0x75) || p[1] == 0x75)
+            // Enter the boot loader on its own version's command only: raw FE 75 (0x0C02) or the CRC frame 75 (0x0C00).
+            if (ProductId == 0x0C00 ? p[1] == 0x75 : p[1] == 0xFE && p[2] == 0x75)
             {
                 ProductId = 0x0C01;
                 return r;

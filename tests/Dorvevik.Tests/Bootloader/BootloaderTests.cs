@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Threading;
 using Dorvevik.Bootloader;
 using HidLibrary;
 using Xunit;
@@ -44,7 +45,7 @@ namespace Dorvevik.Tests.Bootloader
         }
 
         [Fact]
-        public void BridgeFlash_StoresImage_RetryingAPageWhoseLastReplyIsLost()
+        public void BridgeFlash_StoresImage_RetryingAPageWhoseLastReplyIsLost_AndUpdatesAgainAfterAnUpgrade()
         {
             var bridge = new StandInBridge(0x0C01);
             int finalChunks = 0;
@@ -58,6 +59,23 @@ namespace Dorvevik.Tests.Bootloader
             Assert.Equal(Utils.ReadS19File(file).Skip(0x100).Take(0x400), bridge.Flash.Skip(0x100).Take(0x400));
             Assert.Contains("Error Writing 0x0100 to 0x02FF", status);
             Assert.Equal(0x0C02, bridge.ProductId);
+
+            // Through the view model: a version-1 unit is upgraded, then updated again with the version-2 command.
+            AppDomain.CurrentDomain.AssemblyResolve += (s, e) => e.Name.StartsWith("PresentationFramework,") ? typeof(BootloaderTests).Assembly : null;
+            HidDevices.Present = new List<StandInDevice> { (bridge = new StandInBridge(0x0C00)) };
+            var vm = new FWUpdateViewModel();
+            var done = new AutoResetEvent(false);
+            vm.PropertyChanged += (s, e) => { if (e.PropertyName == "IsEnabled" && vm.IsEnabled) done.Set(); };
+            vm.SelectedNode = vm.BridgeList[0];
+            vm.FilePath = Path.Combine(Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString())).FullName, "ElmetecLinkUSBFW_2.S19");
+            File.Copy(file, vm.FilePath);
+            for (int update = 0; update < 2; update++)
+            {
+                bridge.Flash[0x100] = 0xFF;
+                vm.StartCommand.Execute(null);
+                Assert.True(done.WaitOne(10000), "update " + update + " did not end");
+                Assert.Equal(new object[] { 0x0C02, (byte)1 }, new object[] { bridge.ProductId, bridge.Flash[0x100] });
+            }
         }
 
         [Fact]
@@ -108,5 +126,16 @@ namespace Dorvevik.Tests.Bootloader
         {
             Assert.Equal(fits, Utils.CheckFileName(type, name, Path.GetExtension(name)));
         }
+    }
+}
+
+namespace System.Windows
+{
+    /// <summary>WPF does not run here: PresentationFramework resolves to this assembly, whose Application only lends
+    /// the view model the dispatcher of the thread that first asks for it.</summary>
+    public class Application : Threading.DispatcherObject
+    {
+        public static Application Current { get; } = new Application();
+        Application() { _ = Threading.Dispatcher.CurrentDispatcher; }
     }
 }
