@@ -140,7 +140,6 @@ namespace Dorvevik.Backend
         /// ends parsing.
         /// </summary>
         private Int32 index = 0x14;
-        object idxLocker = new object();
         /* For each error type, errorCount stores the number of errors since the last rate update.
          */
         private readonly UInt64[] errorCount = new UInt64[6];
@@ -188,40 +187,6 @@ namespace Dorvevik.Backend
             if (cmd.Size == CommandSize.SmbCmdWord) return 3 + (offset & (2 + read_extra));
             if (cmd.Size == CommandSize.SmbCmdBlock) return 3 + (offset & (1 + block_length + read_extra));
             if (cmd.Size == CommandSize.SmbCmdProto) return 5 + read_extra;
-            return 0;
-        }
-
-        /// <summary>
-        /// "&amp;" binds looser than "+", so every branch adds the payload length for writes and
-        /// nothing for reads; for example, a block write of 5 bytes gives 4 + 5 = 9.
-        /// </summary>
-        private int GetWriteLength(Command cmd)
-        {
-            int MostBitsAreWrite = (cmd.Type == CommandType.SmbWrite) ? 1 : 0;
-            int Zero = 0;
-            int dataLength = cmd.Length;
-
-            switch (cmd.Size)
-            {
-                case CommandSize.SmbQuick:
-                    return 2;
-
-                case CommandSize.SmbByte:
-                    return 2 + (MostBitsAreWrite & 1 + Zero);
-
-                case CommandSize.SmbCmdByte:
-                    return 3 + (MostBitsAreWrite & 1 + Zero);
-
-                case CommandSize.SmbCmdWord:
-                    return 3 + (MostBitsAreWrite & 2 + Zero);
-
-                case CommandSize.SmbCmdBlock:
-                    return 4 + (MostBitsAreWrite & dataLength + Zero);
-
-                case CommandSize.SmbCmdProto:
-                    return 4 + Zero;
-            }
-
             return 0;
         }
 

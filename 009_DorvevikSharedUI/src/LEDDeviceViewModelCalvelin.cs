@@ -664,11 +664,9 @@ namespace Dorvevik.Shared.UI
                 Device.Parameter["PulseEnable"] = PulseOn;
                 Device.Parameter["Controller"] = Controller;
                 Device.Parameter["TempColor_Rgb"] = new string[] { ColdColor.ToString(), WarmColor.ToString(), HotColor.ToString() };
-                // The thresholds are written in the shown unit, with no Celsius conversion as is
-                // done for highTemp.
-                Device.Parameter["TempColor_Temp"] = new double[] { ColdTemp, WarmTemp, HotTemp };
-                if (CommonVM != null && !CommonVM.ShowTempCelsius)
-                    Device.Parameter["TempColor_Temp"] = new double[] { SharedUIMain.TempFtoC(ColdTemp), SharedUIMain.TempFtoC(WarmTemp), SharedUIMain.TempFtoC(HotTemp) };
+                // The thresholds are read in the shown unit, so they are converted back to Celsius,
+                // as highTemp is.
+                Device.Parameter["TempColor_Temp"] = CommonVM != null && !CommonVM.ShowTempCelsius ? new double[] { SharedUIMain.TempFtoC(ColdTemp), SharedUIMain.TempFtoC(WarmTemp), SharedUIMain.TempFtoC(HotTemp) } : new double[] { ColdTemp, WarmTemp, HotTemp };
                 // Color0 is sent as the main LED channel intensities, 0..255 each.
                 Device.Parameter["redledintensity"] = (int)Color0.R;
                 Device.Parameter["greenledintensity"] = (int)Color0.G;

@@ -1265,11 +1265,9 @@ namespace Dorvevik.Shared.UI
                     // "TargetRpm" is also added here when the device did not have it yet.
                     Device.Parameter["TargetRpm"] = (double)TargetRpm;
                     Device.Parameter["CurveRpm"] = new double[] { CustomRPM1, CustomRPM2, CustomRPM3, CustomRPM4, CustomRPM5 };
-                    // These temperatures are read through the getters, so they are in the display
-                    // unit, not converted back to Celsius as the TempSP values are.
-                    Device.Parameter["CurveTemp"] = new double[] { CustomTemp1, CustomTemp2, CustomTemp3, CustomTemp4, CustomTemp5 };
-                    if (CommonVM != null && CommonVM.ShowTempFahrenheit)
-                        Device.Parameter["CurveTemp"] = new double[] { SharedUIMain.TempFtoC(CustomTemp1), SharedUIMain.TempFtoC(CustomTemp2), SharedUIMain.TempFtoC(CustomTemp3), SharedUIMain.TempFtoC(CustomTemp4), SharedUIMain.TempFtoC(CustomTemp5) };
+                    // These temperatures are read through the getters, in the display unit, so they
+                    // are converted back to Celsius as the TempSP values are.
+                    Device.Parameter["CurveTemp"] = new double[] { CustomTemp1, CustomTemp2, CustomTemp3, CustomTemp4, CustomTemp5 }.Select(t => CommonVM != null && CommonVM.ShowTempFahrenheit ? SharedUIMain.TempFtoC(t) : t).ToArray();
                 }
 
                 // If any one TempSP key exists, all six are written, which adds the keys the

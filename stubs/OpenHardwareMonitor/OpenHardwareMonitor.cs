@@ -181,7 +181,8 @@ namespace OpenHardwareMonitor.Hardware
 				Hardware = this, SensorType = SensorType.Temperature, Index = 0,
 				Name = "CPU Package", Identifier = new Identifier(kind, "0", "temperature", "0")
 			};
-			Sensors = loads.Concat(new ISensor[] { temperature }).ToArray();
+			// The library activates the per-core loads before "CPU Total", and lists sensors in that order.
+			Sensors = loads.Skip(1).Concat(new ISensor[] { loads[0], temperature }).ToArray();
 			lastBusy = new long[cores + 1];
 			lastTotal = new long[cores + 1];
 		}

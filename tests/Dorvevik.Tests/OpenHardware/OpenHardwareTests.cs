@@ -42,7 +42,6 @@ namespace Dorvevik.Tests.OpenHardwareBackend
 				var clock = Stopwatch.StartNew();
 				while ((find("Activity") == null || find("Avg Temp") == null) && clock.Elapsed.TotalSeconds < 20)
 					Thread.Sleep(100);
-				client.Stop();
 
 				Model root = received.Values.Single(m => m.Parent == Guid.Empty);
 				Model cpu = received.Values.Single(m => m.Parent == root.Udid);
@@ -56,6 +55,18 @@ namespace Dorvevik.Tests.OpenHardwareBackend
 				Assert.Equal(Environment.ProcessorCount, loads.Length);
 				Assert.All(loads.Concat(new[] { (double)activity.Value }), l => Assert.InRange(l, 0, 100));
 				Assert.Equal(42.5, (double)temp.Value, 3);
+
+				// Fixed loads tell the total from the cores: each load sensor reads 10 + its Index ("CPU Total" is 0).
+				var update = plugin.updateVisitor.updateCpu;
+				plugin.updateVisitor.updateCpu = (hw, node) =>
+				{
+					foreach (ISensor s in hw.Sensors.Where(s => s.SensorType == SensorType.Load))
+						s.GetType().GetProperty("Value").SetValue(s, (float?)(10 + s.Index));
+					update(hw, node);
+				};
+				Dorvevik.Tests.Usb.UsbPluginTests.WaitFor(() => (double)find("Activity").Value == 10);
+				Assert.Equal(loads.Select((l, i) => 11.0 + i), (double[])find("Activity").Parameter["Loads"]);
+				client.Stop();
 			}
 			Directory.Delete(thermal, true);
 		}

@@ -20,6 +20,8 @@ namespace Dorvevik.Tests.Usb
     public sealed class UsbPluginFixture : IDisposable
     {
         public readonly ConcurrentDictionary<Guid, Model> Models = new ConcurrentDictionary<Guid, Model>();
+        /// <summary>Each model as first published, from the stand-in's registers, whatever tests ran before.</summary>
+        public readonly ConcurrentDictionary<Guid, Model> First = new ConcurrentDictionary<Guid, Model>();
         public readonly Dorvevik.Backend.Usb Plugin = new Dorvevik.Backend.Usb();
         public readonly Host Host;
         public readonly MessageClient Client;
@@ -32,7 +34,7 @@ namespace Dorvevik.Tests.Usb
             int port = ((IPEndPoint)probe.LocalEndpoint).Port;
             probe.Stop();
             Host = new Host(System.IO.Path.Combine(System.IO.Path.GetTempPath(), "dorvevik-" + Guid.NewGuid().ToString("N")), port, Plugin);
-            Client = new MessageClient(m => Models[m.Udid] = m, port);
+            Client = new MessageClient(m => { First.TryAdd(m.Udid, m); Models[m.Udid] = m; }, port);
             UsbPluginTests.WaitFor(() => MessageHandler.IsConnected);
         }
 
@@ -111,7 +113,7 @@ namespace Dorvevik.Tests.Usb
                 Assert.Equal(bridge.Udid, usb.Node(id).Parent);
 
             // HydroNode: fan 1 in PWM mode at register 13 = 102 (40 %), rpm = max 2000 * 102 / 255; the pump reads doubled.
-            Model fan = usb.Device(0x3C, "Fan 1");
+            Model fan = usb.First[usb.Device(0x3C, "Fan 1").Udid];
             Assert.Equal(40.0, (double)fan.Parameter["TargetPwm"], 3);
             Assert.Equal((int)Dorvevik.Backend.Usb.HydroNode.FanMode.Pwm, (int)fan.Parameter["Mode"]);
             Assert.Equal(800.0, (double)fan.Value);
