@@ -37,6 +37,8 @@ namespace Dorvevik.Tests.HardwareMonitor
         public void PowerPaneResetPutsEveryRailBackToOcpOffAt40Amps()
         {
             Model rail = monitor.Device(0x01, "PCIe 3"), main = monitor.Device(0x01, "MAIN");
+            // Until the rail is first read, the back end fills its values with zeros.
+            UsbPluginTests.WaitFor(() => (double?)monitor.Latest(rail).Parameter["Voltage"] > 0);
             Action<Model, Action<Model>> send = (model, change) =>
             {
                 var copy = new Model(monitor.Latest(model));
