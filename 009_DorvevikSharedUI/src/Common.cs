@@ -1708,10 +1708,7 @@ namespace Dorvevik.Shared.UI
                         if (p.IsNew == true && dev.Parameter.ContainsKey("CurrentLimit"))
                         {
                             p.IsNew = false;
-                            if (dev.Parameter.ContainsKey("CurrentLimit"))
-                            {
-                                p.CurrentLimit = (double)dev.Parameter["CurrentLimit"];
-                            }
+                            p.CurrentLimit = (double)dev.Parameter["CurrentLimit"];
                             if (dev.Parameter.ContainsKey("OCPEnabled"))
                             {
                                 p.IsOCP = (bool)dev.Parameter["OCPEnabled"];
