@@ -205,7 +205,8 @@ namespace Dorvevik
         {
             SmartDispatcher.isExiting = true;
 
-            ConfirmProfileSave();
+            if (!isExit)
+                ConfirmProfileSave();
 
             if (!isExit)
             {
@@ -260,6 +261,9 @@ namespace Dorvevik
             {
                 isExit = false;
             }
+            // The answer may come after Window_Closing has cancelled the close: close again.
+            if (isExit && !SmartDispatcher.isExiting)
+                Close();
         }
         void OnNewProfile(object sender, WindowClosedEventArgs e)
         {
@@ -398,7 +402,8 @@ namespace Dorvevik
 
         void TaskbarRadWindow_WindowStateChanged(object sender, EventArgs e)
         {
-            window.WindowState = this.WindowState;
+            if (window != null)
+                window.WindowState = this.WindowState;
         }
     }
     #endregion
