@@ -139,7 +139,7 @@ namespace Dorvevik.GraphModule
             {
                 for (int i=0;i<= Data.Count - MAXRANGE;i++)
                 {
-                    Data.RemoveAt(i);
+                    Data.RemoveAt(0);
                 }
             }
             this.Data.Add(this.CreateBusinessObject());

@@ -251,7 +251,8 @@ namespace Dorvevik.GraphModule
                 var graphingDevices = CommonVM.GraphingDevices.ToList<DeviceViewModel>();
                 for (var i = 0; i < graphingDevices.Count; i++)
                 {
-                    SmartDispatcher.BeginInvoke(() => UpdateChartUI(graphingDevices[i].ID, graphingDevices[i]));
+                    var device = graphingDevices[i];
+                    SmartDispatcher.BeginInvoke(() => UpdateChartUI(device.ID, device));
                 }
             }
         }
@@ -291,6 +292,8 @@ namespace Dorvevik.GraphModule
                 {
                     RemoveChart(ChartDeviceList[i]);
                     ChartDeviceList.RemoveAt(i);
+                    ChartList[i].Data.Clear();
+                    ChartList.RemoveAt(i);
                 }
             }
         }
