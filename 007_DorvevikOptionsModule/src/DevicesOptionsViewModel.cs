@@ -21,7 +21,7 @@ namespace Dorvevik.OptionsModule
         #region Fields
 
         //Root url of FW meta file
-        private const string ROOT_WEB_ADDRESS = "http://elmetec.example/updates/";
+        private const string ROOT_WEB_ADDRESS = "https://elmetec.example/updates/";
 
         //Meta name
         private const string FW_METADATA_NAME = "Firmware.xml";

@@ -319,7 +319,7 @@ namespace Dorvevik.OptionsModule
             {
                 // MailAddress is used only to validate the input, and the raw input string is what
                 // gets passed on. An empty prompt result makes MailAddress throw
-                // ArgumentException, not FormatException, so the bare catch rethrows it.
+                // ArgumentException, not FormatException; both show the alert below.
                 MailAddress address = new MailAddress(input);
 
                 string body = "If you are seeing this message, your settings appear to be correct.";
@@ -328,7 +328,7 @@ namespace Dorvevik.OptionsModule
                 // Any failure in sending propagates out of this Closed callback.
                 CommonVM.Manager.SendEmail(ms, input, subject, body);
             }
-            catch (FormatException)
+            catch (Exception ex) when (ex is FormatException || ex is ArgumentException)
             {
                 RadWindow.Alert(new DialogParameters()
                 {

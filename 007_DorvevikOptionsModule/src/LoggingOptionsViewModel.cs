@@ -359,6 +359,7 @@ namespace Dorvevik.OptionsModule
             {
                 SharedUIMain.Logging(e2.ToString());
                 SelectionEnabled = true;
+                return;
             }
 
             // The first row of readings is written one interval after start, not immediately.
@@ -375,8 +376,11 @@ namespace Dorvevik.OptionsModule
         {
             try
             {
-                loggingTimer.Stop();
-                SelectionEnabled = true;
+                lock (loggingTimer)
+                {
+                    loggingTimer.Stop();
+                    SelectionEnabled = true;
+                }
             }
             catch (Exception ex)
             {
@@ -597,8 +601,8 @@ namespace Dorvevik.OptionsModule
         #region Timer event fronm interval timer
 
         /// <summary>
-        /// The timer is stopped while a row is written and restarted afterwards, so ticks never
-        /// overlap. The gap between rows is the interval plus the write time.
+        /// The timer is stopped while a row is written and restarted afterwards unless logging was
+        /// stopped meanwhile, so ticks never overlap. The gap between rows is the interval plus the write time.
         /// </summary>
         private void LoggingTimer_Elapsed(object sender, System.Timers.ElapsedEventArgs e)
         {
@@ -613,7 +617,12 @@ namespace Dorvevik.OptionsModule
                 LogHTML();
             }
 
-            loggingTimer.Start();
+            // Restarted only while logging runs: a Stop pressed during this tick stays stopped.
+            lock (loggingTimer)
+            {
+                if (!SelectionEnabled)
+                    loggingTimer.Start();
+            }
         }
 
         #endregion Timer event fronm interval timer
