@@ -123,12 +123,15 @@ namespace Dorvevik.ResourceModule
                 {
                     loadVM = (LoadDeviceViewModel)devVM;
                 }
-                // Sets the chart device and its controller device together, so both refer to the
-                // same load device.
+                // Sets the chart device and its controller device together, under one lock as a
+                // reload runs this in parallel, so both refer to the same load device.
                 if (loadVM != null && loadVM.SubType == SubDeviceType.CPU)
                 {
-                    TempDevice = CommonVM.Manager.GetDeviceVM(loadVM.Controller);
-                    LoadChart.Device = loadVM;
+                    lock (this)
+                    {
+                        TempDevice = CommonVM.Manager.GetDeviceVM(loadVM.Controller);
+                        LoadChart.Device = loadVM;
+                    }
                 }
             }
         }
