@@ -156,8 +156,8 @@ namespace Dorvevik.Backend
         }
 
         /// <summary>
-        /// Same precedence rule: reads add the payload they expect back. A block read of 10
-        /// reserves 3 + 1 + 10 = 14, the extra byte being the length prefix.
+        /// Index and status, then the payload a read expects back. A block read of 10 reserves
+        /// 2 + 1 + 10 = 13, the extra byte being the length prefix.
         /// </summary>
         private int GetReadLength(Command cmd)
         {
@@ -172,13 +172,13 @@ namespace Dorvevik.Backend
 
                 case CommandSize.SmbByte:
                 case CommandSize.SmbCmdByte:
-                    return 3 + (MostBitsAreRead & 1 + Zero);
+                    return 2 + MostBitsAreRead * (1 + Zero);
 
                 case CommandSize.SmbCmdWord:
-                    return 3 + (MostBitsAreRead & 2 + Zero);
+                    return 2 + MostBitsAreRead * (2 + Zero);
 
                 case CommandSize.SmbCmdBlock:
-                    return 3 + (MostBitsAreRead & 1 + dataLength + Zero);
+                    return 2 + MostBitsAreRead * (1 + dataLength + Zero);
 
                 case CommandSize.SmbCmdProto:
                     return 5 + Zero;

@@ -179,13 +179,14 @@ namespace Dorvevik.Backend
             int read_extra = 0;
             int block_length = cmd.Length;
 
-            // Every write counts 3 response bytes, since offset is 0. Protocol commands count 5,
-            // and an unknown size counts 0.
+            // Index and status, then a read's data (a block's with its length byte): every byte,
+            // word or block write counts 2, since offset is 0. Protocol commands count 5, and an
+            // unknown size counts 0.
             if (cmd.Size == CommandSize.SmbQuick) return 3;
-            if (cmd.Size == CommandSize.SmbByte) return 3 + (offset & (1 + read_extra));
-            if (cmd.Size == CommandSize.SmbCmdByte) return 3 + (offset & (1 + read_extra));
-            if (cmd.Size == CommandSize.SmbCmdWord) return 3 + (offset & (2 + read_extra));
-            if (cmd.Size == CommandSize.SmbCmdBlock) return 3 + (offset & (1 + block_length + read_extra));
+            if (cmd.Size == CommandSize.SmbByte) return 2 + offset * (1 + read_extra);
+            if (cmd.Size == CommandSize.SmbCmdByte) return 2 + offset * (1 + read_extra);
+            if (cmd.Size == CommandSize.SmbCmdWord) return 2 + offset * (2 + read_extra);
+            if (cmd.Size == CommandSize.SmbCmdBlock) return 2 + offset * (1 + block_length + read_extra);
             if (cmd.Size == CommandSize.SmbCmdProto) return 5 + read_extra;
             return 0;
         }

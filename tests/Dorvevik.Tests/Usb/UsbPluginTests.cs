@@ -187,5 +187,15 @@ namespace Dorvevik.Tests.Usb
             Assert.Null(io.ReadWrite(new SimpleIO.Command(5, SimpleIO.CommandSize.SmbCmdByte, 0)));
             Assert.Equal(0x3C, io.ReadWrite(new SimpleIO.Command(0, SimpleIO.CommandSize.SmbCmdByte, 0))[0].Data[0]);
         }
+
+        [Fact]
+        public void CommandsWhoseReplyOverrunsOneReportAreRefusedBeforeSending()
+        {
+            usb.Node(0x3C);
+            var io = new SimpleIO(Hid.First);
+            // 17 word reads answer with 17 * 4 = 68 bytes, 5 block reads of 11 with 5 * 14 = 70: more than the 64 of a report.
+            Assert.Throws<Exception>(() => io.ReadWrite(Enumerable.Repeat(new SimpleIO.Command(0, SimpleIO.CommandSize.SmbCmdWord, 0x0E), 17).ToArray()));
+            Assert.Throws<Exception>(() => io.ReadWrite(Enumerable.Repeat(new SimpleIO.Command(0, SimpleIO.CommandSize.SmbCmdBlock, 0x0B, 11), 5).ToArray()));
+        }
     }
 }
