@@ -330,7 +330,7 @@ namespace Dorvevik.Backend
                 }
                 else
                 {
-                    if (commands[cmdIdx].Type != CommandType.SmbWrite) return LogError(ErrorType.ReadWriteMismatch);
+                    if (commands[cmdIdx].Type == CommandType.SmbRead) return LogError(ErrorType.ReadWriteMismatch);
                     // Writes return no data; this fixed pair only fills Data so that it is never
                     // null.
                     ret1.Data = new byte[2] { 0xac, 0xe1 };

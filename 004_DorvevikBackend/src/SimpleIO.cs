@@ -312,7 +312,7 @@ namespace Dorvevik.Backend
                 // Write commands return a fixed acknowledge pattern
                 else
                 {
-                    if (commands[c].Type != CommandType.SmbWrite)  return LogError(ErrorType.ReadWriteMismatch);
+                    if (commands[c].Type == CommandType.SmbRead)  return LogError(ErrorType.ReadWriteMismatch);
                     // A write consumes no response bytes. These two bytes are filled in here
                     // rather than read.
                     parsedReturn.Data = new byte[2];
