@@ -207,7 +207,7 @@ namespace Dorvevik.Backend
 
         ulong[] errorCount = new ulong[(int)ErrorType.ErrorTypeCount];
         double averageErrorRate = -1;
-        double[] errorRate = new double[(int)ErrorType.ErrorTypeCount];
+        double[] errorRate = { -1, -1, -1, -1, -1, -1 };
 
         /// <summary>
         /// Returns null so that failure paths can count the error and leave in one statement.
@@ -233,8 +233,7 @@ namespace Dorvevik.Backend
             packetCount++;
 
             // Every 100 packets, each per-type rate is averaged with the latest window's count, so
-            // older windows fade by half each time. Zero, or -1 for the total, means no history
-            // yet.
+            // older windows fade by half each time. -1 means no history yet.
             if (packetCount > 100)
             {
                 ulong totalErrors = 0;
@@ -243,7 +242,7 @@ namespace Dorvevik.Backend
                 {
                     totalErrors += errorCount[i];
 
-                    if (errorRate[i] == 0)
+                    if (errorRate[i] == -1)
                         errorRate[i] = errorCount[i];
                     else
                     {
@@ -313,13 +312,12 @@ namespace Dorvevik.Backend
                             break;
 
                         case CommandSize.SmbCmdBlock:
-                            // Block lengths above 32 end parsing early with the results collected
-                            // so far, and no error is counted.
+                            // Block lengths above 32 fail the whole packet.
                             byte length = returnData[cmd++];
 
                             // sanity check
                             if (length > 32)
-                                return ret;
+                                return LogError(ErrorType.DataSizeMismatch);
 
                             ret1.Data = new byte[length];
                             Buffer.BlockCopy(returnData, cmd, ret1.Data, 0, length);

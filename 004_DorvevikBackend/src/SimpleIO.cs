@@ -147,7 +147,7 @@ namespace Dorvevik.Backend
          */
         private double averageErrorRate = -1;
         // Running average of the error count per error type
-        private readonly double[] errorRate = new double[6];
+        private readonly double[] errorRate = { -1, -1, -1, -1, -1, -1 };
 
         /* Constructor for SimpleIO: requires an opened Hid device.
          * Also reads how many bytes the device sends in a single packet.
@@ -224,9 +224,9 @@ namespace Dorvevik.Backend
                 {
                     totalErrors += errorCount[error];
 
-                    // Zero doubles as "unset" here. A rate of 4 followed by windows of 0 and 6
-                    // gives 2 and then 4, but a rate of 0 followed by 6 jumps straight to 6.
-                    if (errorRate[error] == 0)
+                    // As for the total below, -1 marks "unset": a rate of 4 followed by windows of
+                    // 0 and 6 gives 2 and then 4.
+                    if (errorRate[error] == -1)
                     {
                         errorRate[error] = errorCount[error];
                     }
@@ -299,9 +299,8 @@ namespace Dorvevik.Backend
                             break;
                         case (CommandSize.SmbCmdBlock):
                             byte length = returnData[i++];
-                            // A length over 32 stops parsing and returns the results so far,
-                            // without logging or counting an error.
-                            if (length > 0x20) return result;
+                            // A length over 32 fails the whole packet.
+                            if (length > 0x20) return LogError(ErrorType.DataSizeMismatch);
                             parsedReturn.Data = new byte[length];
                             Buffer.BlockCopy(returnData, i, parsedReturn.Data, 0, length);
                             i += length;
