@@ -74,9 +74,13 @@ namespace Dorvevik.Backend {
 						case FanMode.Rpm:
 						case FanMode.Pwm:
 							break;
+						case FanMode.Maximum:
+							// Maximum drives the fan at full duty.
+							control.SetSoftware(100);
+							return;
 						default:
-							// Maximum, Default and any unknown mode hand the fan back to its
-							// default control and skip the software duty.
+							// Default and any unknown mode hand the fan back to its default
+							// control and skip the software duty.
 							control.SetDefault();
 							return;
 					}
@@ -145,10 +149,9 @@ namespace Dorvevik.Backend {
 							}
 							
 							dev.Parameter["LastUpdate"] = (double)now;
-							// The duty is truncated to a whole number before storing, because it
-							// is sent to the control as an int below. A fractional step below 1 is
-							// therefore lost unless pwm already had a fraction.
-							dev.Parameter["TargetPwm"] = (double)(int)newPwm;
+							// The duty is stored with its fraction, so steps below 1 add up; it is
+							// sent to the control as an int below.
+							dev.Parameter["TargetPwm"] = (double)newPwm;
 						}
 					}
 
@@ -195,9 +198,12 @@ namespace Dorvevik.Backend {
 								device.Value = ((((double)device.Value) + sensor_value) / 2.0);
 							}
 							
-							// A temperature that stays 0 is flagged OutOfRange.
+							// A temperature that stays 0 is flagged OutOfRange, and the flag clears
+							// once it reads again.
 							if ((double)device.Value == 0) {
 								device.Error = ErrorCode.OutOfRange;
+							} else {
+								device.Error = ErrorCode.None;
 							}
 
 							if (update_required) {
@@ -271,8 +277,8 @@ namespace Dorvevik.Backend {
 				}
 			}
 			// The last Data value is not stored, so the array has Count-1 slots. With no Data
-			// sensors, Count-1 is -1 and the array constructor throws.
-			var pretty = new double[newval.Count - 1];
+			// sensors the array is empty.
+			var pretty = new double[Math.Max(newval.Count - 1, 0)];
 			for (var i = 0; i < newval.Count - 1; i++) {
 				pretty[i] = newval[i];
 			}
@@ -420,7 +426,7 @@ namespace Dorvevik.Backend {
 						}
 
 						if(fan_device != null) {
-							managed_devices[fan_device.Udid] = OnDeviceUpdated;
+							managed_devices[fan_device.Udid] = UpdateFanControl;
 							all_devices[fan_device.Udid] = fan_device;
 
 							updateVisitor.sensor_map[sensor] = fan_device;
@@ -441,7 +447,7 @@ namespace Dorvevik.Backend {
 						}
 
 						// A fan with no matching control is skipped, except on GPUs, where it is
-						// kept even without one.
+						// kept even without one, with no control to drive.
 						if(control == null && !is_gpu) {
 							continue;
 						}
@@ -492,13 +498,15 @@ namespace Dorvevik.Backend {
 						cpu_device_parameters["Controller"] = device.Udid;
 					}
 				} else if (device_type == DeviceType.FanControl) {
-					device.Parameter["TargetPwm"] = (double)control.SoftwareValue;
-					updateVisitor.control_map[device.Udid] = control;
+					device.Parameter["TargetPwm"] = control == null ? 0.0 : (double)control.SoftwareValue;
+					if(control != null) {
+						updateVisitor.control_map[device.Udid] = control;
+					}
 					
-					// An undefined control mode starts the fan in Default, leaving it under
-					// hardware control. Any other mode starts in Pwm with the duty read from the
-					// control.
-					if(control.ControlMode == ControlMode.Undefined) {
+					// No control or an undefined control mode starts the fan in Default, leaving
+					// it under hardware control. Any other mode starts in Pwm with the duty read
+					// from the control.
+					if(control == null || control.ControlMode == ControlMode.Undefined) {
 						device.Parameter["Mode"] = (int)FanMode.Default;
 					} else {
 						device.Parameter["Mode"] = (int)FanMode.Pwm;

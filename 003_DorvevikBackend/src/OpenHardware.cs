@@ -160,8 +160,9 @@ namespace Dorvevik.Backend
 							control.SetSoftware((int)dev.Parameter["TargetPwm"]);
 							return;
 
-						// Maximum, Default and any unknown mode hand the fan back through
-						// SetDefault.
+						// Maximum drives the fan at full duty.
+						case FanMode.Maximum: control.SetSoftware(100); return;
+						// Default and any unknown mode hand the fan back through SetDefault.
 						default: control.SetDefault(); return;
 					}
 
@@ -240,7 +241,7 @@ namespace Dorvevik.Backend
 							newTargetPwm = 30;
 						}
 						dev.Parameter["LastUpdate"] = (double)now;
-						dev.Parameter["TargetPwm"] =  (double)(int)newTargetPwm;
+						dev.Parameter["TargetPwm"] =  (double)newTargetPwm;
 					}
 
 					control.SetSoftware((int)dev.Parameter["TargetPwm"]);
@@ -570,7 +571,7 @@ namespace Dorvevik.Backend
 							// setup.
 							if (device_fan != null)
 							{
-								managed_devices[device_fan.Udid] = WriteBackAction;
+								managed_devices[device_fan.Udid] = UpdateFanControl;
 								all_devices[device_fan.Udid] = device_fan;
 
 								updateVisitor.sensor_map[child] = device_fan;
@@ -596,9 +597,9 @@ namespace Dorvevik.Backend
 								}
 							}
 
-							// Fans without a control are dropped, GPU fans too (their setup below
-							// needs the control).
-							if (control == null)
+							// Non-GPU fans without a control are dropped. GPU fans are kept even
+							// then, with no control to drive.
+							if (control == null && !(is_gpu))
 							{
 								//then it's a generic OHM empty sensor where SoftwareControl is not available yet or never will be
 								continue;
@@ -649,11 +650,14 @@ namespace Dorvevik.Backend
 				}
 				else if (device_type == Usb.Node.DeviceType.FanTachometer)
 				{
-					dev.Parameter["TargetPwm"] = (double)control.SoftwareValue;
-					updateVisitor.control_map[dev.Udid] = control;
-					if (control.ControlMode == ControlMode.Undefined)
+					dev.Parameter["TargetPwm"] = control == null ? 0d : (double)control.SoftwareValue;
+					if (control != null)
 					{
-						// An undefined control mode means the fan is left to firmware.
+						updateVisitor.control_map[dev.Udid] = control;
+					}
+					if (control == null || control.ControlMode == ControlMode.Undefined)
+					{
+						// No control, or an undefined control mode, leaves the fan to firmware.
 						dev.Parameter["Mode"] = (int)FanMode.Default;// is BIOS control
 					}
 					else

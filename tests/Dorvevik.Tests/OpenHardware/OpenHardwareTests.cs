@@ -1,10 +1,12 @@
 using System;
 using System.Collections.Concurrent;
+using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
+using System.Reflection;
 using System.Threading;
 using Dorvevik.Backend;
 using Dorvevik.Shared;
@@ -91,7 +93,7 @@ namespace Dorvevik.Tests.OpenHardwareBackend
 		}
 
 		[Fact]
-		public void RpmModeStepsPwmAtMostTwoOutsideTheDeadbandAndMaximumHandsBackToFirmware()
+		public void RpmModeStepsPwmAtMostTwoOutsideTheDeadbandKeepsStepsUnderOneAndMaximumRunsFullDuty()
 		{
 			var visitor = new Dorvevik.Backend.OpenHardware.UpdateVisitor();
 			var control = new FakeControl();
@@ -110,9 +112,79 @@ namespace Dorvevik.Tests.OpenHardwareBackend
 			Assert.Equal(52, control.Sent);
 			Assert.Equal(52d, (double)fan.Parameter["TargetPwm"]);
 
+			// 200 rpm short after 1 s is 2/3 of a point per step: two steps add up to more than one.
+			fan.Parameter["TargetRpm"] = 1200d;
+			for (int i = 0; i < 2; i++)
+			{
+				fan.Parameter["LastUpdate"] = (double)(DateTime.Now.Ticks - TimeSpan.TicksPerSecond);
+				visitor.UpdateFanControl(fan);
+			}
+			Assert.Equal(53, control.Sent);
+
 			fan.Parameter["Mode"] = (int)Dorvevik.Backend.OpenHardware.FanMode.Maximum;
 			visitor.UpdateFanControl(fan);
-			Assert.True(control.Defaulted);
+			Assert.Equal(100, control.Sent);
+			Assert.False(control.Defaulted);
+		}
+
+		class FakeSensor : ISensor
+		{
+			public IHardware Hardware { get; set; }
+			public SensorType SensorType { get; set; }
+			public Identifier Identifier { get; set; }
+			public string Name { get; set; }
+			public int Index { get; set; }
+			public float? Value { get; set; }
+			public float? Max { get; set; }
+			public IControl Control { get; set; }
+			public void Accept(IVisitor visitor) { visitor.VisitSensor(this); }
+			public void Traverse(IVisitor visitor) { }
+		}
+
+		class FakeGpu : IHardware
+		{
+			public string Name { get { return "NVIDIA GeForce GTX 970"; } }
+			public Identifier Identifier { get { return new Identifier("nvidiagpu", "0"); } }
+			public HardwareType HardwareType { get { return HardwareType.GpuNvidia; } }
+			public IHardware[] SubHardware { get { return new IHardware[0]; } }
+			public ISensor[] Sensors { get; set; }
+			public string GetReport() { return null; }
+			public void Update() { }
+			public void Accept(IVisitor visitor) { visitor.VisitHardware(this); }
+			public void Traverse(IVisitor visitor) { }
+		}
+
+		[Fact]
+		public void GpuFanWithoutControlIsShownAndAKnownFanTakesTheHostsChanges()
+		{
+			var plugin = new Dorvevik.Backend.OpenHardware { bridge = new Model { Udid = Guid.NewGuid() } };
+			var knownFans = typeof(Dorvevik.Backend.OpenHardware).GetField("known_fans", BindingFlags.NonPublic | BindingFlags.Instance);
+			var hardwareAdded = typeof(Dorvevik.Backend.OpenHardware).GetMethod("HardwareAdded", BindingFlags.NonPublic | BindingFlags.Instance);
+			knownFans.SetValue(plugin, new Dictionary<Model, IControl>());
+			var gpu = new FakeGpu();
+			var control = new FakeControl();
+			var bare = new FakeSensor { Hardware = gpu, SensorType = SensorType.Fan, Identifier = new Identifier("nvidiagpu", "0", "fan", "0"), Index = 0, Value = 1200 };
+			var driven = new FakeSensor { Hardware = gpu, SensorType = SensorType.Fan, Identifier = new Identifier("nvidiagpu", "0", "fan", "1"), Index = 1, Value = 900 };
+			var duty = new FakeSensor { Hardware = gpu, SensorType = SensorType.Load, Identifier = new Identifier("nvidiagpu", "0", "control", "1"), Index = 1, Control = control };
+			gpu.Sensors = new ISensor[] { bare, driven, duty };
+			hardwareAdded.Invoke(plugin, new object[] { gpu });
+
+			// The fan without a control shows its rpm, left to firmware.
+			Model fan = plugin.updateVisitor.sensor_map[bare];
+			Assert.Equal(1200d, (double)fan.Value);
+			Assert.Equal((int)Dorvevik.Backend.OpenHardware.FanMode.Default, (int)fan.Parameter["Mode"]);
+			bare.Value = 1300;
+			plugin.updateVisitor.VisitSensor(bare);
+			Assert.Equal(1300d, (double)fan.Value);
+
+			// Added again with the driven fan known from the stored config: the host's mode change reaches its control.
+			Model known = plugin.updateVisitor.sensor_map[driven];
+			knownFans.SetValue(plugin, new Dictionary<Model, IControl> { { known, control } });
+			hardwareAdded.Invoke(plugin, new object[] { gpu });
+			var update = new Model { Udid = known.Udid, Name = known.Name, Parent = known.Parent, Type = known.Type, Value = known.Value,
+				Parameter = new ParameterList { { "Mode", (int)Dorvevik.Backend.OpenHardware.FanMode.Pwm }, { "TargetPwm", 70d } } };
+			plugin.UpdateModule()[known.Udid](update);
+			Assert.Equal(70, control.Sent);
 		}
 	}
 }
