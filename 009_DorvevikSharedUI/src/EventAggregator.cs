@@ -29,8 +29,10 @@ namespace Dorvevik.Shared.UI
             // Lookup in Publish uses message.GetType(), so a subscriber for a base class or
             // interface never receives derived messages.
             var list = _listeners.GetOrAdd(typeof(T), new List<Action<object>>());
-            // A null action is stored as null, and Publish skips null entries.
-            list.Add(convert(eventAction));
+            // A null action is stored as null, and Publish skips null entries. The list is locked,
+            // since Publish may be copying it on another thread.
+            lock (list)
+                list.Add(convert(eventAction));
         }
 
         public void Subscribe<T>(Action<T> eventAction)
@@ -67,18 +69,20 @@ namespace Dorvevik.Shared.UI
         }
 
         /// <summary>
-        /// Both fields are static, so suppression and the in-flight count span every
-        /// EventAggregator instance.
+        /// These fields are static, so suppression and the in-flight count span every
+        /// EventAggregator instance. Suppressing counts the SuppressEvents calls under way.
         /// </summary>
         private static readonly object Lock = new object();
         private static int EventCounter = 0;
+        private static volatile int Suppressing = 0;
         /// <summary>
         /// Holds Lock and waits until no Publish call is running, then runs action. Meanwhile
-        /// Publish returns at once and drops its message.
+        /// Publish on other threads returns at once and drops its message.
         /// </summary>
         public static void SuppressEvents(Action action)
         {
             Monitor.Enter(Lock);
+            Suppressing++;
             try
             {
             while(EventCounter > 0)
@@ -89,30 +93,39 @@ namespace Dorvevik.Shared.UI
             }
             finally
             {
+                Suppressing--;
                 Monitor.Exit(Lock);
             }
         }
 
-        private Queue<object> delayedMessages = new Queue<object>();
+        private ConcurrentQueue<object> delayedMessages = new ConcurrentQueue<object>();
         public void Publish(object message)
         {
-            // While Lock is held the message is discarded, not queued.
-            if (!Monitor.TryEnter(Lock))
+            // Another Publish holds Lock only for a moment, so it is waited for; while
+            // SuppressEvents holds it, the message is discarded, not queued.
+            while (!Monitor.TryEnter(Lock, 1))
             {
-                return;
+                if (Suppressing > 0)
+                    return;
             }
             // The count is raised before Lock is released, so SuppressEvents cannot slip in after
             // this check.
             Interlocked.Increment(ref EventCounter);
             Monitor.Exit(Lock);
 
+            try
+            {
             while (message != null)
             {
                 var type = message.GetType();
                 List<Action<object>> listeners = null;
                 if (_listeners.TryGetValue(type, out listeners) && listeners != null)
                 {
-                    var broadcastListeners = listeners;
+                    // A copy is delivered, so a Subscribe on another thread cannot change the list
+                    // while it is walked.
+                    Action<object>[] broadcastListeners;
+                    lock (listeners)
+                        broadcastListeners = listeners.ToArray();
                     Parallel.ForEach<Action<object>>(broadcastListeners, (_event) =>
                     {
                         if (_event != null)
@@ -127,7 +140,7 @@ namespace Dorvevik.Shared.UI
                         }
                     });
                     // After a delivery, one parked message is replayed per loop pass.
-                    message = delayedMessages.Count > 0 ? delayedMessages.Dequeue() : null;
+                    message = delayedMessages.TryDequeue(out object parked) ? parked : null;
                 }
                 else
                 {
@@ -137,7 +150,13 @@ namespace Dorvevik.Shared.UI
                     break;
                 }
             }
-            Interlocked.Decrement(ref EventCounter);
+            }
+            finally
+            {
+                // Also when a handler run on this thread throws, so SuppressEvents does not wait
+                // for this call forever.
+                Interlocked.Decrement(ref EventCounter);
+            }
         }
     }
 }
