@@ -390,12 +390,12 @@ namespace Dorvevik.Shared.UI
                 }
 
                 // Notifications are suppressed while a drag is running so the dragged control is
-                // not repositioned by its own binding. The notice is raised before the field is
-                // written, so listeners read the old value.
-                if (left != value && !DragDropManager.IsDragInProgress)
-                    OnPropertyChanged("Left");
-
+                // not repositioned by its own binding. The field is written before the notice, so
+                // listeners read the new value.
+                bool changed = left != value;
                 left = value;
+                if (changed && !DragDropManager.IsDragInProgress)
+                    OnPropertyChanged("Left");
             }
         }
 
@@ -409,10 +409,10 @@ namespace Dorvevik.Shared.UI
             set
             {
                 // Unlike Left, Top accepts NaN and infinity.
-                if (top != value && !DragDropManager.IsDragInProgress)
-                    OnPropertyChanged("Top");
-
+                bool changed = top != value;
                 top = value;
+                if (changed && !DragDropManager.IsDragInProgress)
+                    OnPropertyChanged("Top");
             }
         }
 
