@@ -197,7 +197,7 @@ namespace Dorvevik.Shared.UI
                         normalColor = color0;
                     }
                     mode = value;
-                    // While a mode override is active, only the mode changes; the saved colours
+                    // While a mode override is active, the mode is written but the saved colours
                     // are not put back into Color0.
                     if (!overrideMode)
                     {
@@ -219,6 +219,8 @@ namespace Dorvevik.Shared.UI
                                 break;
                         }
                     }
+                    else
+                        UpdateValues();
                     OnPropertyChanged("Mode");
                 }
             }
@@ -488,9 +490,8 @@ namespace Dorvevik.Shared.UI
 
                 Init = true;
 
-                // Waits up to 500 ms for the device lock; the write goes ahead even if the lock
-                // was not taken.
-                bool lockTaken = System.Threading.Monitor.TryEnter(devLock, 500);
+                // Waits for the device lock, so the writes run under it.
+                System.Threading.Monitor.Enter(devLock);
 
                 // In Cycling mode the device mode number is taken from the cycling type, not from
                 // the mode.
@@ -510,9 +511,9 @@ namespace Dorvevik.Shared.UI
                 status &= SetValue("TempColor_Temp", new double[] { ColdTemp, WarmTemp, HotTemp });
 
 
-                // When Fahrenheit is shown, the thresholds are written again in Celsius, replacing
-                // the values above.
-                if (CommonVM != null && !CommonVM.ShowTempCelsius)
+                // When Fahrenheit is shown, or CommonVM is null and the getters read as Fahrenheit,
+                // the thresholds are written again in Celsius, replacing the values above.
+                if (CommonVM == null || !CommonVM.ShowTempCelsius)
                     status &= SetValue("TempColor_Temp", new double[] { SharedUIMain.TempFtoC(ColdTemp), SharedUIMain.TempFtoC(WarmTemp), SharedUIMain.TempFtoC(HotTemp) });
 
                 // The update event is published only when at least one SetValue reported false.
@@ -521,7 +522,7 @@ namespace Dorvevik.Shared.UI
 
                 Init = false;
 
-                if (lockTaken) System.Threading.Monitor.Exit(devLock);
+                System.Threading.Monitor.Exit(devLock);
             }
         }
 
