@@ -654,11 +654,10 @@ namespace Dorvevik.Shared.UI
             if (!Init && Device != null)
             {
                 Init = true;
+                // Waits for the device lock, so the snapshot and the writes run under it.
+                System.Threading.Monitor.Enter(devLock);
                 // Snapshot of the device taken before the writes, used for the comparison below.
                 Model d = new Model(Device);
-                // Waits up to 500 ms for the device lock and carries on even if the lock was not
-                // taken.
-                bool lockTaken = System.Threading.Monitor.TryEnter(devLock, 500);
                 Device.Parameter["Mode"] = (int)Mode;
                 Device.Parameter["CycleStep"] = new string[] { Color0.ToString(), Color1.ToString(), Color2.ToString(), Color3.ToString() };
                 Device.Parameter["PulseEnable"] = PulseOn;
@@ -695,13 +694,13 @@ namespace Dorvevik.Shared.UI
 
                 Device.Parameter["isHighTempEnable"] = (bool)HighTempEnable;
 
-                // Compares the two value collections by reference, not by their contents.
-                if (d.Parameter.Values != Device.Parameter.Values)
+                // Compares the two models by their values, so only a real change is published.
+                if (d != Device)
                 {
                     SharedUIMain.EventAggr.Publish(new UpdateDataBEEvent { Data = Device });
                 }
                 Init = false;
-                if (lockTaken) System.Threading.Monitor.Exit(devLock);
+                System.Threading.Monitor.Exit(devLock);
             }
         }
 
