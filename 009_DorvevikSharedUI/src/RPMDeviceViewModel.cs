@@ -726,9 +726,8 @@ namespace Dorvevik.Shared.UI
       {
         bool updateModel = true;
         Init = true;
-        // If the lock is not obtained within 500 ms, the writes still go ahead unlocked. Exit is
-        // called only when the lock was actually taken.
-        bool lockTaken = System.Threading.Monitor.TryEnter(devLock, 500);
+        // Waits for the device lock, so the writes do not race with its holder.
+        System.Threading.Monitor.Enter(devLock);
 
         updateModel &= SetValue("Mode", (int)Mode);
         updateModel &= SetValue("Controller", controller);
@@ -743,8 +742,7 @@ namespace Dorvevik.Shared.UI
           SharedUIMain.EventAggr.Publish(new UpdateDataBEEvent { Data = device });
 
         Init = false;
-        if (lockTaken)
-          System.Threading.Monitor.Exit(devLock);
+        System.Threading.Monitor.Exit(devLock);
       }
       UpdateCurve();
     }
@@ -761,11 +759,9 @@ namespace Dorvevik.Shared.UI
       if (overrideMode == false)
       {
         backupMode = Mode;
-        // Only the target matching the override mode is backed up and later restored.
-        if (mode == FanModeType.FixedPWM)
-          backupTargetPwm = TargetPwm;
-        else if (mode == FanModeType.FixedRPM)
-          backupTargetRpm = TargetRpm;
+        // Both targets are backed up, since a later override before RestoreMode may set the other.
+        backupTargetPwm = TargetPwm;
+        backupTargetRpm = TargetRpm;
         overrideMode = true;
       }
 
@@ -784,12 +780,10 @@ namespace Dorvevik.Shared.UI
       if (overrideMode)
       {
         overrideMode = false;
-        // The current mode here is the override mode, so the restored target matches the one that
-        // was backed up. Mode is switched back afterwards.
-        if(mode == FanModeType.FixedPWM)
-          TargetPwm = backupTargetPwm;
-        else if (mode == FanModeType.FixedRPM)
-          TargetRpm = backupTargetRpm;
+        // Both targets are put back, whichever of them the overrides changed. Mode is switched
+        // back afterwards.
+        TargetPwm = backupTargetPwm;
+        TargetRpm = backupTargetRpm;
         Mode = backupMode;
       }
     }
