@@ -405,9 +405,8 @@ namespace Dorvevik.Shared.UI
             }
         }
         /// <summary>
-        /// For most devices the value is stored in Celsius and shown in the current unit. The two
-        /// ChillControl VI names instead read a separate field, _customTemp1. Its setter, however,
-        /// always writes customTemp1, so for those names the value set is not the value read back.
+        /// The value is stored in Celsius and shown in the current unit. The two ChillControl VI
+        /// names keep it in a separate field, _customTemp1.
         /// </summary>
         [DataMember]
         public double CustomTemp1
@@ -417,7 +416,7 @@ namespace Dorvevik.Shared.UI
 
                 if ((LongName == "ChillControl VI Fan") || (LongName == "ChillControl VI Pump"))
                 {
-                    return _customTemp1;
+                    return CommonVM != null && !CommonVM.ShowTempCelsius ? SharedUIMain.TempCtoF(_customTemp1) : _customTemp1;
                 }
                 else
                 {
@@ -439,10 +438,17 @@ namespace Dorvevik.Shared.UI
                 if (value < 0)
                     return;
 
-                if (CommonVM != null && CommonVM.ShowTempCelsius)
-                    customTemp1 = value;
+                if ((LongName == "ChillControl VI Fan") || (LongName == "ChillControl VI Pump"))
+                {
+                    _customTemp1 = CommonVM != null && !CommonVM.ShowTempCelsius ? SharedUIMain.TempFtoC(value) : value;
+                }
                 else
-                    customTemp1 = SharedUIMain.TempFtoC(value);
+                {
+                    if (CommonVM != null && CommonVM.ShowTempCelsius)
+                        customTemp1 = value;
+                    else
+                        customTemp1 = SharedUIMain.TempFtoC(value);
+                }
 
                 OnPropertyChanged("CustomTemp1");
 
@@ -462,7 +468,7 @@ namespace Dorvevik.Shared.UI
             {
                 if ((LongName == "ChillControl VI Fan") || (LongName == "ChillControl VI Pump"))
                 {
-                    return _customTemp2;
+                    return CommonVM != null && !CommonVM.ShowTempCelsius ? SharedUIMain.TempCtoF(_customTemp2) : _customTemp2;
                 }
                 else
                 {
@@ -487,7 +493,7 @@ namespace Dorvevik.Shared.UI
 
                 if ((LongName == "ChillControl VI Fan") || (LongName == "ChillControl VI Pump"))
                 {
-                    _customTemp2 = value;
+                    _customTemp2 = CommonVM != null && !CommonVM.ShowTempCelsius ? SharedUIMain.TempFtoC(value) : value;
                 }
                 else
                 {
@@ -514,7 +520,7 @@ namespace Dorvevik.Shared.UI
             {
                 if ((LongName == "ChillControl VI Fan") || (LongName == "ChillControl VI Pump"))
                 {
-                    return _customTemp3;
+                    return CommonVM != null && !CommonVM.ShowTempCelsius ? SharedUIMain.TempCtoF(_customTemp3) : _customTemp3;
                 }
                 else
                 {
@@ -536,7 +542,7 @@ namespace Dorvevik.Shared.UI
 
                 if ((LongName == "ChillControl VI Fan") || (LongName == "ChillControl VI Pump"))
                 {
-                    _customTemp3 = value;
+                    _customTemp3 = CommonVM != null && !CommonVM.ShowTempCelsius ? SharedUIMain.TempFtoC(value) : value;
                 }
                 else
                 {
@@ -563,7 +569,7 @@ namespace Dorvevik.Shared.UI
             {
                 if ((LongName == "ChillControl VI Fan") || (LongName == "ChillControl VI Pump"))
                 {
-                    return _customTemp4;
+                    return CommonVM != null && !CommonVM.ShowTempCelsius ? SharedUIMain.TempCtoF(_customTemp4) : _customTemp4;
                 }
                 else
                 {
@@ -585,7 +591,7 @@ namespace Dorvevik.Shared.UI
 
                 if ((LongName == "ChillControl VI Fan") || (LongName == "ChillControl VI Pump"))
                 {
-                    _customTemp4 = value;
+                    _customTemp4 = CommonVM != null && !CommonVM.ShowTempCelsius ? SharedUIMain.TempFtoC(value) : value;
                 }
                 else
                 {
@@ -613,7 +619,7 @@ namespace Dorvevik.Shared.UI
             {
                 if ((LongName == "ChillControl VI Fan") || (LongName == "ChillControl VI Pump"))
                 {
-                    return _customTemp5;
+                    return CommonVM != null && !CommonVM.ShowTempCelsius ? SharedUIMain.TempCtoF(_customTemp5) : _customTemp5;
                 }
                 else
                 {
@@ -635,7 +641,7 @@ namespace Dorvevik.Shared.UI
 
                 if ((LongName == "ChillControl VI Fan") || (LongName == "ChillControl VI Pump"))
                 {
-                    _customTemp5 = value;
+                    _customTemp5 = CommonVM != null && !CommonVM.ShowTempCelsius ? SharedUIMain.TempFtoC(value) : value;
                 }
                 else
                 {
@@ -665,7 +671,7 @@ namespace Dorvevik.Shared.UI
             {
                 if ((LongName == "ChillControl VI Fan") || (LongName == "ChillControl VI Pump"))
                 {
-                    return _customTemp6;
+                    return CommonVM != null && !CommonVM.ShowTempCelsius ? SharedUIMain.TempCtoF(_customTemp6) : _customTemp6;
                 }
                 else
                 {
@@ -687,7 +693,7 @@ namespace Dorvevik.Shared.UI
 
                 if ((LongName == "ChillControl VI Fan") || (LongName == "ChillControl VI Pump"))
                 {
-                    _customTemp6 = value;
+                    _customTemp6 = CommonVM != null && !CommonVM.ShowTempCelsius ? SharedUIMain.TempFtoC(value) : value;
                 }
                 else
                 {
@@ -843,9 +849,8 @@ namespace Dorvevik.Shared.UI
             }
         }
         /// <summary>
-        /// The getter and setter test different name lists: the getter checks "Calvelin VI USB Device
-        /// Fan" and the setter checks "... T0_Fan". For those devices a value can be written to one
-        /// field and read from the other.
+        /// The getter and setter test the same name list, as CustomRPM6 does, so a value is read
+        /// back from the field it was written to.
         /// </summary>
         [DataMember]
         public double CustomRPM5
@@ -868,7 +873,7 @@ namespace Dorvevik.Shared.UI
                 if (value < 0)
                     return;
                 if ((LongName == "ChillControl VI Fan") || (LongName == "ChillControl VI Pump") ||
-                    (LongName == "Calvelin VI USB Device Fan T0_Fan") || (LongName == "Calvelin VI USB Device Pump T0_Pump")
+                    (LongName == "Calvelin VI USB Device Fan") || (LongName == "Calvelin VI USB Device Pump")
                     || (LongName == "H80iGT Cooler Pump"))
                 {
                     _customRPM5 = value;
@@ -1166,11 +1171,18 @@ namespace Dorvevik.Shared.UI
         double customTemp5 = 33;
         [DataMember]
         double customTemp6 = 35;
+        // Kept in Celsius too, and saved like customTemp1..6, since the properties save the shown unit.
+        [DataMember]
         double _customTemp1 = 25;
+        [DataMember]
         double _customTemp2 = 27;
+        [DataMember]
         double _customTemp3 = 29;
+        [DataMember]
         double _customTemp4 = 31;
+        [DataMember]
         double _customTemp5 = 33;
+        [DataMember]
         double _customTemp6 = 35;
 
         [DataMember]
@@ -1211,13 +1223,12 @@ namespace Dorvevik.Shared.UI
             {
                 Init = true;
 
+                // The device lock is waited for, so the snapshot and the copy below run under it.
+                System.Threading.Monitor.Enter(devLock);
+
                 // The snapshot is taken before any parameter is written, so the comparison at the
                 // end tells whether this call changed anything.
                 Model oldValue = new Model(Device);
-
-                // After 500 ms the copy goes ahead without the lock; Exit below runs only when the
-                // lock was taken.
-                bool lockTaken = System.Threading.Monitor.TryEnter(devLock, 500);
 
                 if (LongName == "ChillControl VI Fan" || LongName == "ChillControl VI Pump" ||
                     LongName == "Calvelin VI USB Device Fan T0_Fan" || LongName == "Calvelin VI USB Device Fan T0_Pump" || 
@@ -1326,7 +1337,7 @@ namespace Dorvevik.Shared.UI
 
                 Init = false;
 
-                if (lockTaken) System.Threading.Monitor.Exit(devLock);
+                System.Threading.Monitor.Exit(devLock);
             }
             UpdateCurve();
         }
