@@ -99,8 +99,8 @@ namespace Dorvevik.Shared.UI
                         if (channel >= 4)
                         {
                             channel -= 4;
-                            if (SeenAnyTempsOnAnyHub.ContainsKey(dev.Udid) &&
-                                ((SeenAnyTempsOnAnyHub[dev.Udid]) & (1 << channel)) > 0)
+                            if (SeenAnyTempsOnAnyHub.ContainsKey(dev.Parent) &&
+                                ((SeenAnyTempsOnAnyHub[dev.Parent]) & (1 << channel)) > 0)
                             {
                                 CreateVoltageDeviceVM(dev, rpmType, isInit);
                             }
@@ -109,20 +109,20 @@ namespace Dorvevik.Shared.UI
                         {
                             // The first temperature seen on a hub starts its mask at 0, so later
                             // voltage lookups find the key.
-                            if (!SeenAnyTempsOnAnyHub.ContainsKey(dev.Udid))
+                            if (!SeenAnyTempsOnAnyHub.ContainsKey(dev.Parent))
                             {
-                                SeenAnyTempsOnAnyHub.Add(dev.Udid, 0);
+                                SeenAnyTempsOnAnyHub.Add(dev.Parent, 0);
                             }
                             if (((double)dev.Value) > 0.01) // With lots of rounding and processing, this may not be exactly zero.
                             {
-                                SeenAnyTempsOnAnyHub[dev.Udid] |= (1 << channel);
+                                SeenAnyTempsOnAnyHub[dev.Parent] |= (1 << channel);
                             }
                             else
                             {
                                 // A temperature that drops back to about zero clears its bit.
                                 // Voltage channels created after that are no longer shown, but an
                                 // existing voltage entry is not removed here.
-                                SeenAnyTempsOnAnyHub[dev.Udid] &= ~(1 << channel);
+                                SeenAnyTempsOnAnyHub[dev.Parent] &= ~(1 << channel);
                             }
                             CreateTempDeviceVM(dev, rpmType, isInit, TempDeviceType.Temperature);
                         }
@@ -1577,6 +1577,11 @@ namespace Dorvevik.Shared.UI
                 if (CommonVM.ShowTempFahrenheit == true && ((TempDeviceViewModel)devVM).Units == "°F")
                 {
                     v = SharedUIMain.TempCtoF(v);
+                }
+                // Hub voltage channels are scaled by 100, as CreateVoltageDeviceVM does.
+                else if (GetSubType(dev) == SubDeviceType.Hub && (int)dev.Parameter["Channel"] >= 4)
+                {
+                    v = 100 * v;
                 }
                 ((TempDeviceViewModel)devVM).Value = v;
                 return;
