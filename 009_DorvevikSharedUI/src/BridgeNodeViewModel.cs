@@ -173,7 +173,7 @@ namespace Dorvevik.Shared.UI
 				string file = FileName;
 				WebRequest webRequest = WebRequest.Create(ROOT_WEB_ADDRESS + file);
 				webRequest.Timeout = 3000;
-				webRequest.GetResponse();
+				webRequest.GetResponse().Close();
 
 				SaveFileDialog sfd = new SaveFileDialog();
 				sfd.FileName = file;

@@ -196,7 +196,7 @@ namespace Dorvevik.Shared.UI
         double steps = DataStepValue;
         // currMax is rounded up to a multiple of the step, then capped at absoluteMax. Step 100,
         // max 234.5 gives 300.
-        int absmax = Math.Min(absoluteMax, DataStepValue * (int)((currMax + steps - 1) / steps));
+        int absmax = Math.Min(absoluteMax, DataStepValue * (int)Math.Ceiling(currMax / steps));
         if (absmax > running_max)
           running_max = absmax; //Chart Max will never reduce once set
         DataMaxValue = running_max; // Chart's Y-Axis Max value gets updated only if Y-Axis Step is greater than 0

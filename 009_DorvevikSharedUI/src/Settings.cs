@@ -54,9 +54,11 @@ namespace Dorvevik.Shared.UI
 		{
 			string value = Get(name, def.ToString());
 			double result = def;
-			// An unparsable value yields 0, not def, because TryParse overwrites result on
-			// failure.
-			double.TryParse(value, out result);
+			// An unparsable value yields def; TryParse sets result to 0 on failure.
+			if (!double.TryParse(value, out result))
+			{
+				result = def;
+			}
 			return result;
 		}
 
@@ -76,7 +78,7 @@ namespace Dorvevik.Shared.UI
             }
 
             //Clear 1.X values
-            Key.DeleteSubKeyTree("Devices");
+            Key.DeleteSubKeyTree("Devices", false);
 
             //Message to service that things are done
             Set("ResetToDefaults", "DONE");

@@ -86,7 +86,9 @@ namespace Dorvevik
 				Task t = ts.FindTask(@"Start ElmetecLINK Hardware Monitor", true);
 				if (t != null)
 				{
-					while (t.State != TaskState.Running)
+					// Gives up after 20 tries (5 s): the task may fail to start, or end before its state is read.
+					int tries = 0;
+					while (t.State != TaskState.Running && tries++ < 20)
 					{
 						t.Run();
 						Thread.Sleep(250);
