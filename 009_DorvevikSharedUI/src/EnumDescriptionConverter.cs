@@ -19,8 +19,10 @@ namespace Dorvevik.Shared.UI
             if (enumObj == null)
                 return "";
             // Only defined, single enum values have a field named by ToString. Other values yield
-            // no field.
+            // no field and show their ToString text.
             FieldInfo fieldInfo = enumObj.GetType().GetField(enumObj.ToString());
+            if (fieldInfo == null)
+                return enumObj.ToString();
 
             object[] attribArray = fieldInfo.GetCustomAttributes(false);
 

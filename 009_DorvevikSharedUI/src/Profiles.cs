@@ -406,12 +406,14 @@ namespace Dorvevik.Shared.UI
             // Registry and current name are updated before the file is read; if the read throws,
             // they already point to the new profile.
             UpdateProfiles(fileName);
-            CommonViewModel newCommon = DeserializeProfile();
+            CommonViewModel newCommon = null;
 
             EventAggregator.SuppressEvents(() =>
             {
                 try
                 {
+                    // A missing or unreadable file is logged below, and the shown profile stays.
+                    newCommon = DeserializeProfile();
                     // The shared CommonViewModel is cleared and refilled in place, so bindings to
                     // its collections stay attached.
                     Clear(SharedUIMain.Inst.CommonVM);

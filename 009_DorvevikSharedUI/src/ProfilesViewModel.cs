@@ -72,9 +72,9 @@ namespace Dorvevik.Shared.UI
                 {
                     this.CommonVM.CurrentProfile = prof;
                 }
-                else
+                else if (this.CommonVM.CurrentProfile == prof)
                 {
-                    // Unticking clears the current profile whichever profile was current.
+                    // Unticking clears the current profile only when it is the one unticked.
                     this.CommonVM.CurrentProfile = null;
                 }
             }

@@ -95,13 +95,17 @@ namespace Dorvevik.Shared.UI
         {
             try
             {
+                // A running countdown requests the close once it has stopped (RunWorkerCompleted).
                 if (delayWorker.IsBusy)
                 {
                     delayWorker.CancelAsync();
                 }
-                // Throws if no handler is attached to RequestClose; the exception is logged and
-                // not passed on.
-                this.RequestClose(this, new EventArgs());
+                else
+                {
+                    // Throws if no handler is attached to RequestClose; the exception is logged and
+                    // not passed on.
+                    this.RequestClose(this, new EventArgs());
+                }
             }
             catch (Exception ex)
             {
@@ -140,7 +144,7 @@ namespace Dorvevik.Shared.UI
                 Process.Start("shutdown", "/p /f");
             }
             else
-                this.RequestClose(this, new EventArgs());
+                this.RequestClose?.Invoke(this, new EventArgs());
         }
 
         private void DelayWorker_ProgressChanged(object sender, ProgressChangedEventArgs e)
