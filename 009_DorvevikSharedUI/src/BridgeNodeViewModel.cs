@@ -43,7 +43,7 @@ namespace Dorvevik.Shared.UI
 		private int updateSize;
 		private UpdateStatusType updateStatus;
 		private bool isEnabled;
-		private const string ROOT_WEB_ADDRESS = @"http://firmware.example/updates/";
+		private const string ROOT_WEB_ADDRESS = @"https://firmware.example/updates/";
 		public string strDeviceInformation { get; set; }
 
 		public BridgeNodeViewModel()
