@@ -70,7 +70,7 @@ namespace Dorvevik.Tests.HardwareMonitor
             Func<RegistryKey> settings = () => Registry.CurrentUser.CreateSubKey("SOFTWARE\\Elmetec\\ElmetecLink");
             settings().SetValue("ResetToDefaults", "NOW");
             UsbPluginTests.WaitFor(() => (string)settings().GetValue("ResetToDefaults") != "NOW", 5000);
-            // The UI's next step throws unless the service made sure the key exists.
+            // The service made sure the key exists, or this throws (the UI itself no longer needs it).
             settings().DeleteSubKeyTree("Devices");
             settings().SetValue("ResetToDefaults", "DONE");
             UsbPluginTests.WaitFor(() => (string)settings().GetValue("ResetToDefaults") == "", 5000);
