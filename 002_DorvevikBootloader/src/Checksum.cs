@@ -106,10 +106,10 @@ namespace Dorvevik.Bootloader
 				byte[] newBytes = System.BitConverter.GetBytes(sum);
 				
 
-				// Not equal? no need to go further
-				if (bytes[bytes.Length - 2] != newBytes[0])
+				// Not equal? no need to go further (high byte first, as AddChecksum stores it)
+				if (bytes[bytes.Length - 2] != newBytes[1])
 					return false;
-				if (bytes[bytes.Length - 1] != newBytes[1])
+				if (bytes[bytes.Length - 1] != newBytes[0])
 					return false;
 
 				return true;

@@ -23,6 +23,9 @@ namespace Dorvevik.Bootloader
     private System.Timers.Timer mUpdateTimer = null;
 
     private bool isVersion1;
+    // Whether polling is wanted: a tick still running or queued when an update starts or the window
+    // closes neither polls nor restarts the timer. Changed and read under lock (mUpdateTimer).
+    private bool isPolling;
 
     private SimpleIO stingrayUSB = null;
     private SimpleIO refreshUSB = null;
@@ -225,7 +228,7 @@ namespace Dorvevik.Bootloader
       {
         // Only a device opened as 3074 gets the eight channel nodes. Their channel numbers 0 to 7
         // match the slots UpdateDeviceList fills from ReadNodes.
-        mUpdateTimer.Enabled = true;
+        mUpdateTimer.Enabled = isPolling = true;
         BridgeList.Add(new DeviceInfo("Elmetec Commander", 255, Utils.DeviceType.StingRay));
 
         BridgeList[0].Children = new ObservableCollection<DeviceInfo>();
@@ -247,7 +250,7 @@ namespace Dorvevik.Bootloader
         // fills it.
         if (stingrayUSB.IsConnected == true)
         {
-          mUpdateTimer.Enabled = true;
+          mUpdateTimer.Enabled = isPolling = true;
           // Set up for Version1 Stingray.
           isVersion1 = true;
           stingrayUSB.SendWithCRC(new byte[] { 4 });
@@ -382,8 +385,9 @@ namespace Dorvevik.Bootloader
 
       if (usb.IsConnected == true)
       {
-        // Repeats the reset command until the update interface opens as 3073. Version 1 units get
-        // the single byte through SendWithCRC; others get 254 first.
+        // Repeats the reset command every 250 ms until the update interface opens as 3073, for at
+        // most 30 s. Version 1 units get the single byte through SendWithCRC; others get 254 first.
+        DateTime start = DateTime.Now;
         do
         {
           // Set the Stingray into bootloader.
@@ -392,8 +396,9 @@ namespace Dorvevik.Bootloader
           // Open the update port.
           updateMode.Open(3073);
           // Check if the port opened.
+          if (updateMode.IsConnected == false) { Thread.Sleep(250); }
         }
-        while ((updateMode.IsConnected == false));
+        while ((updateMode.IsConnected == false) && (DateTime.Now - start).TotalSeconds < 30);
       }
       else
       {
@@ -430,9 +435,10 @@ namespace Dorvevik.Bootloader
         throw new System.Exception("Elmetec Commander failed to reset.");
       }
 
-      // Waits in 250 ms steps for the Commander to come back. Reappearing as 3074 is reported as
-      // an upgrade, and as 3072 as a downgrade. The 3072 kind has no channel list, so its children
-      // are dropped and polling leaves it alone.
+      // Waits in 250 ms steps, for at most 30 s, for the Commander to come back. Reappearing as
+      // 3074 is reported as an upgrade, and as 3072 as a downgrade. The 3072 kind has no channel
+      // list, so its children are dropped and polling leaves it alone.
+      DateTime backStart = DateTime.Now;
       while (true)
       {
         usb.Open(3074);
@@ -454,6 +460,7 @@ namespace Dorvevik.Bootloader
           UpdateStatus("Bootloader downgrade complete.");
           break;
         }
+        if ((DateTime.Now - backStart).TotalSeconds > 30) { throw new System.Exception("Elmetec Commander did not come back after the update."); }
         Thread.Sleep(250);
       }
     }
@@ -476,6 +483,7 @@ namespace Dorvevik.Bootloader
           parameters.Header = "ElmetecLINK 2";
           RadWindow.Alert(parameters);
           SelectionEnabled = true;
+          return;
         }
       }
 
@@ -605,8 +613,8 @@ namespace Dorvevik.Bootloader
       IsEnabled = isEnable;
       SelectionEnabled = isEnable;
       // The timer follows the buttons: it is off for the whole update and comes back on in
-      // UpdaterThread's finally.
-      mUpdateTimer.Enabled = isEnable;
+      // UpdaterThread's finally. The lock waits for a poll that is running to end.
+      lock (mUpdateTimer) { mUpdateTimer.Enabled = isPolling = isEnable; }
     }
     /// <summary>
     /// Called when the app is exiting to stop the update timer immediated and not wait for the thread to acknowledge it.
@@ -614,7 +622,7 @@ namespace Dorvevik.Bootloader
     private void NotifyOnExit()
     {
       //Halt the timer
-      mUpdateTimer.Enabled = false;
+      lock (mUpdateTimer) { mUpdateTimer.Enabled = isPolling = false; }
     }
 
     #endregion
@@ -640,9 +648,12 @@ namespace Dorvevik.Bootloader
         //Process the update
         if (Application.Current.Dispatcher.CheckAccess() == true)
         {
-          if (stingrayUSB != null)
+          lock (mUpdateTimer)
           {
-            UpdateDeviceList(stingrayUSB);
+            if (isPolling && stingrayUSB != null)
+            {
+              UpdateDeviceList(stingrayUSB);
+            }
           }
         }
         else
@@ -651,9 +662,12 @@ namespace Dorvevik.Bootloader
           DispatcherPriority.Normal,
           new Action(() =>
           {
-            if (stingrayUSB != null)
+            lock (mUpdateTimer)
             {
-              UpdateDeviceList(stingrayUSB);
+              if (isPolling && stingrayUSB != null)
+              {
+                UpdateDeviceList(stingrayUSB);
+              }
             }
           })
           );
@@ -667,8 +681,8 @@ namespace Dorvevik.Bootloader
         RadWindow.Alert(parameters);
       }
 
-      //Start the timer again.
-      mUpdateTimer.Start();
+      //Start the timer again, unless an update or the close turned polling off meanwhile.
+      lock (mUpdateTimer) { if (isPolling) mUpdateTimer.Start(); }
     }
 
     #endregion

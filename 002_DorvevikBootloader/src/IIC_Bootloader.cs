@@ -82,9 +82,9 @@ namespace Dorvevik.Bootloader
 
             // get device name
             string tmpName = "";
-            // The name is a zero-terminated string from offset 0x10 of the identity block; the
-            // loop stops only at a zero byte.
-            for (int i = 0x10; Identity[i] != 0x00; i++)
+            // The name is a string from offset 0x10 of the identity block, ended by a zero byte or
+            // by the end of the block.
+            for (int i = 0x10; i < Identity.Length && Identity[i] != 0x00; i++)
             {
                 tmpName += char.ConvertFromUtf32(Identity[i]);
             }

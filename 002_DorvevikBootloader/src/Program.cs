@@ -52,13 +52,14 @@ namespace Dorvevik.Bootloader
                 using (GZipStream stream2 = new GZipStream(compressedStream, CompressionMode.Decompress, true))
                 {
                     // First pass only counts the decompressed length, because GZipStream cannot
-                    // report it; the loop stops at the first read shorter than 4 bytes.
+                    // report it; a read may return fewer than 4 bytes before the end, so the loop
+                    // stops only at a read that returns none.
                     do
                     {
                         num2 = stream2.Read(buffer, 0, 4);
                         size += num2;
                     }
-                    while (num2 == 4);
+                    while (num2 > 0);
                 }
                 // Rewinding requires a seekable stream; the first GZipStream left it open for this
                 // second pass.
@@ -66,8 +67,12 @@ namespace Dorvevik.Bootloader
                 dst = new byte[size];
                 using (GZipStream stream3 = new GZipStream(compressedStream, CompressionMode.Decompress))
                 {
-                    // A single Read call may return fewer than size bytes.
-                    stream3.Read(dst, 0, size);
+                    // A single Read call may return fewer than size bytes, so it reads until dst is full.
+                    int read = 0;
+                    while (read < size && (num2 = stream3.Read(dst, read, size - read)) > 0)
+                    {
+                        read += num2;
+                    }
                 }
                 name = name.Replace(".gz.dll", ".dll");
             }

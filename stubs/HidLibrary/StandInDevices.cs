@@ -132,7 +132,7 @@ namespace HidLibrary
                     if (InBoot)
                     {
                         new byte[] { 0x82, 0x01, 0x27, 0x00 }.CopyTo(data, 0);
-                        Encoding.ASCII.GetBytes(Name.Substring(0, Math.Min(Name.Length, 7))).CopyTo(data, 0x10);
+                        Encoding.ASCII.GetBytes(Name.Substring(0, Math.Min(Name.Length, 8))).CopyTo(data, 0x10);
                     }
                     else data[0] = Id;
                     break;

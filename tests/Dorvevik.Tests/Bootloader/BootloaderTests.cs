@@ -17,6 +17,12 @@ namespace Dorvevik.Tests.Bootloader
     {
         readonly List<string> status = new List<string>();
 
+        static BootloaderTests()
+        {
+            // WPF does not run here: PresentationFramework resolves to this assembly (see Application below).
+            AppDomain.CurrentDomain.AssemblyResolve += (s, e) => e.Name.StartsWith("PresentationFramework,") ? typeof(BootloaderTests).Assembly : null;
+        }
+
         static string WriteFile(params string[] lines)
         {
             var path = Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".S19");
@@ -35,6 +41,23 @@ namespace Dorvevik.Tests.Bootloader
         }
 
         static byte[] Bytes(int n, int seed) => Enumerable.Range(seed, n).Select(i => (byte)i).ToArray();
+
+        /// <summary>A fresh folder's file of that name, as the firmware file to flash.</summary>
+        static string FirmwareFile(string name, string file)
+        {
+            var path = Path.Combine(Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString())).FullName, name);
+            File.Copy(file, path);
+            return path;
+        }
+
+        /// <summary>The view model on this device; done is set each time an update ends and the buttons come back.</summary>
+        static FWUpdateViewModel ViewModel(StandInDevice device, AutoResetEvent done)
+        {
+            HidDevices.Present = new List<StandInDevice> { device };
+            var vm = new FWUpdateViewModel();
+            vm.PropertyChanged += (s, e) => { if (e.PropertyName == "IsEnabled" && vm.IsEnabled) done.Set(); };
+            return vm;
+        }
 
         SimpleIO Open(StandInDevice device)
         {
@@ -61,14 +84,10 @@ namespace Dorvevik.Tests.Bootloader
             Assert.Equal(0x0C02, bridge.ProductId);
 
             // Through the view model: a version-1 unit is upgraded, then updated again with the version-2 command.
-            AppDomain.CurrentDomain.AssemblyResolve += (s, e) => e.Name.StartsWith("PresentationFramework,") ? typeof(BootloaderTests).Assembly : null;
-            HidDevices.Present = new List<StandInDevice> { (bridge = new StandInBridge(0x0C00)) };
-            var vm = new FWUpdateViewModel();
             var done = new AutoResetEvent(false);
-            vm.PropertyChanged += (s, e) => { if (e.PropertyName == "IsEnabled" && vm.IsEnabled) done.Set(); };
+            var vm = ViewModel(bridge = new StandInBridge(0x0C00), done);
             vm.SelectedNode = vm.BridgeList[0];
-            vm.FilePath = Path.Combine(Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString())).FullName, "ElmetecLinkUSBFW_2.S19");
-            File.Copy(file, vm.FilePath);
+            vm.FilePath = FirmwareFile("ElmetecLinkUSBFW_2.S19", file);
             for (int update = 0; update < 2; update++)
             {
                 bridge.Flash[0x100] = 0xFF;
@@ -76,6 +95,87 @@ namespace Dorvevik.Tests.Bootloader
                 Assert.True(done.WaitOne(10000), "update " + update + " did not end");
                 Assert.Equal(new object[] { 0x0C02, (byte)1 }, new object[] { bridge.ProductId, bridge.Flash[0x100] });
             }
+            vm.ClosedCommand.Execute(null);
+        }
+
+        [Fact]
+        public void BridgeUpdate_EndsWhenTheBridgeIgnoresTheResetIntoItsBootLoader()
+        {
+            var bridge = new StandInBridge { Lost = p => p[1] == 0xFE };
+            var done = new AutoResetEvent(false);
+            var vm = ViewModel(bridge, done);
+            vm.SelectedNode = vm.BridgeList[0];
+            vm.FilePath = FirmwareFile("ElmetecLinkUSBFW_2.S19", WriteFile(Record("S1", 2, 0x0100, Bytes(16, 1))));
+
+            vm.StartCommand.Execute(null);
+
+            Assert.True(done.WaitOne(40000), "the update did not end");
+            vm.ClosedCommand.Execute(null);
+            Assert.Equal(0x0C02, bridge.ProductId);
+        }
+
+        [Fact]
+        public void NodeFlash_StoresImage_WhenTheNodeNameFillsAllEightBytes()
+        {
+            var bridge = new StandInBridge();
+            bridge.Nodes[0].Name = "CoolNode";
+            var file = WriteFile(Record("S1", 2, 0x0200, Bytes(16, 3)));
+            var loader = new IIC_Bootloader(Open(bridge), 0);
+            loader.OnStatusAlertEvent += (s, e) => status.Add(e.status);
+
+            loader.UpdateNode(file, Utils.DeviceType.Manta, false);
+
+            Assert.Contains("CoolNode Node is in bootloader mode", status);
+            Assert.Equal("Bootloader done.", status.Last());
+            Assert.Equal(Bytes(16, 3), bridge.Nodes[0].Flash.Skip(0x200).Take(16));
+        }
+
+        [Fact]
+        public void Polling_APollQueuedBeforeANodeUpdateOrTheClose_SendsNothingAfterIt()
+        {
+            var bridge = new StandInBridge();
+            var done = new AutoResetEvent(false);
+            var vm = ViewModel(bridge, done);
+            vm.SelectedNode = vm.BridgeList[0].Children[0];
+            vm.FilePath = FirmwareFile("CLink_Cooling_v2_15_1234.S19", WriteFile(Record("S1", 2, 0x0200, Bytes(16, 3))));
+            int scans = 0;
+            var release = new ManualResetEvent(false);
+            // A channel scan is a poll; the update's first identity read lets the window's thread go on.
+            bridge.Lost = p =>
+            {
+                if (p[1] == 0x0B && p[2] == 0x49) release.Set();
+                if (p[1] == 0x0F && p[2] == 2) Interlocked.Increment(ref scans);
+                return false;
+            };
+            // The window's thread is kept busy while a tick queues a poll behind it.
+            Action busy = () =>
+            {
+                release.Reset();
+                System.Windows.Application.Current.Dispatcher.BeginInvoke(System.Windows.Threading.DispatcherPriority.Normal, new Action(() => release.WaitOne()));
+                Thread.Sleep(2000);
+                scans = 0;
+            };
+
+            busy();
+            vm.StartCommand.Execute(null);
+            Assert.True(done.WaitOne(20000), "the update did not end");
+            Assert.Equal(0, scans);
+            Assert.Equal(Bytes(16, 3), bridge.Nodes[0].Flash.Skip(0x200).Take(16));
+
+            busy();
+            vm.ClosedCommand.Execute(null);
+            release.Set();
+            Thread.Sleep(1500);
+            Assert.Equal(0, scans);
+        }
+
+        [Fact]
+        public void CheckChecksum_AcceptsThePacketAddChecksumWrote()
+        {
+            var packet = new byte[] { 0x01, 0x49, 0x00, 0x00 };
+            Checksum.AddChecksum(ref packet);
+
+            Assert.True(Checksum.CheckChecksum(packet));
         }
 
         [Fact]
@@ -132,10 +232,42 @@ namespace Dorvevik.Tests.Bootloader
 namespace System.Windows
 {
     /// <summary>WPF does not run here: PresentationFramework resolves to this assembly, whose Application only lends
-    /// the view model the dispatcher of the thread that first asks for it.</summary>
+    /// the view model the dispatcher of a thread of its own, which runs what is queued to it, as a window's thread would.</summary>
     public class Application : Threading.DispatcherObject
     {
-        public static Application Current { get; } = new Application();
+        static Application current;
+
         Application() { _ = Threading.Dispatcher.CurrentDispatcher; }
+
+        public static Application Current
+        {
+            get
+            {
+                lock (typeof(Application))
+                {
+                    if (current == null)
+                    {
+                        var ready = new System.Threading.ManualResetEvent(false);
+                        new System.Threading.Thread(() => { current = new Application(); ready.Set(); Threading.Dispatcher.Run(); }) { IsBackground = true }.Start();
+                        ready.WaitOne();
+                    }
+                    return current;
+                }
+            }
+        }
+    }
+
+    /// <summary>Only for the Telerik stand-in's DialogParameters to load, as the view model's error alerts name it.</summary>
+    public class Style { }
+    public class Window { }
+
+    public enum MessageBoxButton { OK }
+    public enum MessageBoxImage { None }
+    public enum MessageBoxResult { None, OK }
+
+    /// <summary>The node flash's message boxes: none is shown here.</summary>
+    public static class MessageBox
+    {
+        public static MessageBoxResult Show(string text, string caption, MessageBoxButton button, MessageBoxImage icon) { return MessageBoxResult.OK; }
     }
 }
