@@ -133,8 +133,8 @@ namespace Dorvevik
             }
         }
         /// <summary>
-        /// The Left/Top setters announce the old value, or nothing during a drag, so the place is
-        /// announced again once written.
+        /// The Left/Top setters announce nothing during a drag, so the place is announced again
+        /// once written.
         /// </summary>
         static void MoveTile(DeviceViewModel tile, double left, double top)
         {
