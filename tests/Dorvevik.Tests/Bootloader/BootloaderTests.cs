@@ -20,7 +20,7 @@ namespace Dorvevik.Tests.Bootloader
         static BootloaderTests()
         {
             // WPF does not run here: PresentationFramework resolves to this assembly (see Application below).
-            AppDomain.CurrentDomain.AssemblyResolve += (s, e) => e.Name.StartsWith("PresentationFramework,") ? typeof(BootloaderTests).Assembly : null;
+            WpfStandIns.Use();
         }
 
         static string WriteFile(params string[] lines)

@@ -21,7 +21,7 @@ namespace Dorvevik.Tests.SharedUI
     {
         static SharedUICoreTests()
         {
-            AppDomain.CurrentDomain.AssemblyResolve += (s, e) => e.Name.StartsWith("PresentationFramework,") || e.Name.StartsWith("PresentationCore,") ? typeof(SharedUICoreTests).Assembly : null;
+            WpfStandIns.Use();
         }
 
         public SharedUICoreTests()

@@ -21,7 +21,7 @@ namespace Dorvevik.Tests.SharedUI
     {
         static SharedUIDataTests()
         {
-            AppDomain.CurrentDomain.AssemblyResolve += (s, e) => e.Name.StartsWith("PresentationFramework,") || e.Name.StartsWith("PresentationCore,") ? typeof(SharedUIDataTests).Assembly : null;
+            WpfStandIns.Use();
         }
 
         static T Make<T>() => (T)FormatterServices.GetUninitializedObject(typeof(T));
