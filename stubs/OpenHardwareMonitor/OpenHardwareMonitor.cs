@@ -1,5 +1,5 @@
 // Stand-in for the OpenHardwareMonitor sensor library (namespace OpenHardwareMonitor.Hardware), which cannot be had.
-// Written from its callers in 003_DorvevikBackend/src/OpenHardware.cs only, with just the members called there.
+// Written from its callers in DorvevikBackendOpenHardware/src/OpenHardware.cs only, with just the members called there.
 // It offers one CPU: a total load sensor (Index 0) and one load sensor per core, read from /proc/stat, and one
 // temperature sensor (Index 0) read from the thermal-zone folders (thermal_zoneN/temp, millidegrees; thermal_zoneN/type)
 // under the folder named by the environment variable DORVEVIK_THERMAL_PATH (default /sys/class/thermal). It has no
