@@ -1,6 +1,6 @@
 /*
  * UsbClink.c: a plain stand-in for the native USB bridge library UsbClink.dll and the devices behind it,
- * written from its callers only (004_DorvevikBackend/src/HidPinvoke.cs, Hid.cs, SimpleIO.cs, Usb.cs).
+ * written from its callers only (DorvevikBackend/src/HidPinvoke.cs, Hid.cs, SimpleIO.cs, Usb.cs).
  * Built into libUsbClink.so, which Mono loads for [DllImport("UsbClink.dll")].
  *
  * It answers as one bridge, vid 0x1B1C, pid 0x0C02, 8 channels:
