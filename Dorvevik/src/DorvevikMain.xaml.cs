@@ -37,7 +37,7 @@ namespace Dorvevik
 
         public DorvevikMain()
         {
-            StyleManager.ApplicationTheme = (Theme)new Expression_DarkTheme();
+            StyleManager.ApplicationTheme = new Expression_DarkTheme();
             InitializeComponent();
             SharedUIMain.EventAggr.Subscribe(this);
             DataContext = SharedUIMain.Inst.CommonVM;
@@ -50,8 +50,7 @@ namespace Dorvevik
         #region Internal-Method
         internal void ApplySkin(string skinDictPath)
         {
-            var skinDictionaryUri = new Uri(skinDictPath, UriKind.Relative);
-            ApplySkin(skinDictionaryUri);
+            ApplySkin(new Uri(skinDictPath, UriKind.Relative));
         }
         #endregion
         #region Private-Method
@@ -412,10 +411,9 @@ namespace Dorvevik
 
     public static class AppHelper
     {
-        internal static bool getPrevInstance(string currPrsName)
+        internal static bool HasPreviousInstance(string processName)
         {
-            var procs = System.Diagnostics.Process.GetProcesses();
-            var matchingProcs = System.Diagnostics.Process.GetProcessesByName(currPrsName);
+            var matchingProcs = System.Diagnostics.Process.GetProcessesByName(processName);
 
             if (matchingProcs.Length > 1) return true; else return false;
         }
@@ -453,16 +451,16 @@ namespace Dorvevik
             SharedUIMain.IsInit = true;
             #endregion
 
-            DorvevikMain hs1MainWindow = new DorvevikMain();
+            DorvevikMain mainWindow = new DorvevikMain();
 
             /// Setup UI Attributes for that.
-            hs1MainWindow.Height = sharedUIMain.CommonVM.WinHeight;
-            hs1MainWindow.Width = sharedUIMain.CommonVM.WinWidth;
-            hs1MainWindow.WindowState = sharedUIMain.CommonVM.WinState;
-            hs1MainWindow.ApplySkin(sharedUIMain.CommonVM.SkinPath ?? @"..\Skins\ElmetecLight.xaml");
-            hs1MainWindow.ApplyFontColor(sharedUIMain.CommonVM.FontColor);
+            mainWindow.Height = sharedUIMain.CommonVM.WinHeight;
+            mainWindow.Width = sharedUIMain.CommonVM.WinWidth;
+            mainWindow.WindowState = sharedUIMain.CommonVM.WinState;
+            mainWindow.ApplySkin(sharedUIMain.CommonVM.SkinPath ?? @"..\Skins\ElmetecLight.xaml");
+            mainWindow.ApplyFontColor(sharedUIMain.CommonVM.FontColor);
 
-            hs1MainWindow.Show();
+            mainWindow.Show();
 
             #region Startup-Env
             SharedUIMain.IsInit = false;
