@@ -25,7 +25,7 @@ namespace Dorvevik.Bootloader
             byte[] buffer = new byte[4];
             Stream compressedStream = null;
             int size = 0;
-            int num2 = 0;
+            int count = 0;
             if (name.StartsWith("Dorvevik.Bootloader."))
             {
                 compressedStream = executingAssembly.GetManifestResourceStream(name);
@@ -49,29 +49,29 @@ namespace Dorvevik.Bootloader
             }
             if (name.EndsWith(".gz.dll"))
             {
-                using (GZipStream stream2 = new GZipStream(compressedStream, CompressionMode.Decompress, true))
+                using (GZipStream sizingStream = new GZipStream(compressedStream, CompressionMode.Decompress, true))
                 {
                     // First pass only counts the decompressed length, because GZipStream cannot
                     // report it; a read may return fewer than 4 bytes before the end, so the loop
                     // stops only at a read that returns none.
                     do
                     {
-                        num2 = stream2.Read(buffer, 0, 4);
-                        size += num2;
+                        count = sizingStream.Read(buffer, 0, 4);
+                        size += count;
                     }
-                    while (num2 > 0);
+                    while (count > 0);
                 }
                 // Rewinding requires a seekable stream; the first GZipStream left it open for this
                 // second pass.
                 compressedStream.Position = 0L;
                 dst = new byte[size];
-                using (GZipStream stream3 = new GZipStream(compressedStream, CompressionMode.Decompress))
+                using (GZipStream gzipStream = new GZipStream(compressedStream, CompressionMode.Decompress))
                 {
                     // A single Read call may return fewer than size bytes, so it reads until dst is full.
                     int read = 0;
-                    while (read < size && (num2 = stream3.Read(dst, read, size - read)) > 0)
+                    while (read < size && (count = gzipStream.Read(dst, read, size - read)) > 0)
                     {
-                        read += num2;
+                        read += count;
                     }
                 }
                 name = name.Replace(".gz.dll", ".dll");
@@ -87,10 +87,10 @@ namespace Dorvevik.Bootloader
 
         private static void GetAssemblies()
         {
-            List<string> dlls = Enumerable.ToList(Enumerable.Where(executingAssembly.GetManifestResourceNames(), (n) =>
+            List<string> dlls = executingAssembly.GetManifestResourceNames().Where((n) =>
             {
                 return n.EndsWith(".dll");
-            }));
+            }).ToList();
 
             // Only compressed Telerik libraries are taken from the folder; plain ones there are
             // left to normal probing.
