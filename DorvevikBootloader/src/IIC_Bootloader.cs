@@ -17,10 +17,10 @@ namespace Dorvevik.Bootloader
         private byte[] Identity = new byte[0x18];
         private byte OldSpeed;
 
-        public IIC_Bootloader(SimpleIO USB, int p)
+        public IIC_Bootloader(SimpleIO USB, int channel)
         {
             this.USB = USB;
-            Channel = p;
+            Channel = channel;
         }
 
         public event Utils.StatusAlertEvent OnStatusAlertEvent;
@@ -39,7 +39,7 @@ namespace Dorvevik.Bootloader
         private bool ResetNode(bool saveSpeed = true)
         {
             DateTime start = DateTime.Now;
-            bool isTimedOut = false;
+            bool isWaitReported = false;
 
             while (true)
             {
@@ -59,11 +59,11 @@ namespace Dorvevik.Bootloader
                 if (Identity != null && Identity[0] == 0x82 && Identity[1] == 0x01 && Identity[2] == 0x27 && Identity[3] == 0x00)
                     break;
 
-                if (!isTimedOut)
+                if (!isWaitReported)
                 {
                     // Reported only once per call, not on every retry.
                     UpdateStatus("Waiting for node to be connected...");
-                    isTimedOut = true;
+                    isWaitReported = true;
                 }
                 
 
@@ -92,10 +92,10 @@ namespace Dorvevik.Bootloader
             UpdateStatus(tmpName + " Node is in bootloader mode");
 
             // enter bootloader mode
-            byte[] TmpOldSpeed = USB.Send(new byte[] { 0x0F });
+            byte[] speedReply = USB.Send(new byte[] { 0x0F });
             // Byte 2 of this reply is saved so that ResetNode_Exiting can send it back with 0x0E; the
             // second call of a round reads back the 0x0C set below, so it keeps the saved value.
-            if (saveSpeed) OldSpeed = TmpOldSpeed[2];
+            if (saveSpeed) OldSpeed = speedReply[2];
 
             // Replaces the saved value with 0x0C for the update; ResetNode_Exiting restores it.
             USB.Send(new byte[] { 0x0E, 0x0C });
@@ -145,12 +145,12 @@ namespace Dorvevik.Bootloader
         /// one limit of 20, and failing to leave bootloader mode restarts the whole pass, up to 20
         /// times.
         /// </summary>
-        internal void UpdateNode(string FileName, Utils.DeviceType srNode, bool isOldVersion)
+        internal void UpdateNode(string FileName, Utils.DeviceType deviceType, bool isOldVersion)
         {
-            int Retries = 0;
-            int Retries2 = 0;
+            int passRetries = 0;
+            int writeRetries = 0;
 
-            int lastAddres;
+            int pageStart;
             bool isWritten = true;
 
             byte[] Bin = Utils.ReadS19File(FileName, 0xFF);
@@ -160,7 +160,7 @@ namespace Dorvevik.Bootloader
 
             do
             {
-                if (++Retries > 20)
+                if (++passRetries > 20)
                 {
                     MessageBox.Show("Unable to update node, too many retries.", "Error", MessageBoxButton.OK, MessageBoxImage.Error);
                     return;
@@ -190,7 +190,7 @@ namespace Dorvevik.Bootloader
                 {
                     // Example: start 0x1000, end 0x2001, addr 0x1800 gives 100·0x800/0x1000 = 50%.
                     UpdateStatus("Bootloader " + Math.Ceiling((100.0 * (addr - Utils.StartAddress) / (Utils.EndAddress - Utils.StartAddress - 1))) + "% done");
-                    lastAddres = addr;
+                    pageStart = addr;
                     isWritten = true;
 
                     USB.Write(Channel, 0x45, new byte[] { (byte)(addr >> 8), (byte)addr }, 2);
@@ -245,21 +245,21 @@ namespace Dorvevik.Bootloader
                             // Register 0x52 returns the node's next address (big-endian) and a
                             // status byte. addr is advanced first, so it must equal that address,
                             // with status 0.
-                            byte[] data2 = USB.Read(Channel, 0x52, 3);
+                            byte[] nodeReply = USB.Read(Channel, 0x52, 3);
 
                             addr += 64;
 
-                            if (data2 == null)
+                            if (nodeReply == null)
                             {
                                 isWritten = false;
                                 break;
                             }
 
                             // Check if the result was valid
-                            int tmpAddr = (data2[0] << 8) | data2[1];
-                            byte status = data2[2];
+                            int nextAddr = (nodeReply[0] << 8) | nodeReply[1];
+                            byte status = nodeReply[2];
                             
-                            if (tmpAddr != addr || status != 0)
+                            if (nextAddr != addr || status != 0)
                             {
                                 isWritten = false;
                                 break;
@@ -271,13 +271,13 @@ namespace Dorvevik.Bootloader
                     {
                         UpdateStatus("Error Writing 0x" + (addr - 64).ToString("X4") + " to 0x" + (addr - 1).ToString("X4"));
                         System.Threading.Thread.Sleep(250);
-                        if (++Retries2 > 20)
+                        if (++writeRetries > 20)
                         {
                             MessageBox.Show("Unable to update node, too many retries.", "Error", MessageBoxButton.OK, MessageBoxImage.Error);
                             return;
                         }
                         // Rewinds to the page start so the whole page is rewritten.
-                        addr = lastAddres;
+                        addr = pageStart;
                     }
                 }
 
