@@ -160,7 +160,7 @@ namespace Dorvevik.Bootloader
 
             do
             {
-                if (++passRetries > 20)
+                if (++passRetries > Utils.ERR_THRESHOLD)
                 {
                     MessageBox.Show("Unable to update node, too many retries.", "Error", MessageBoxButton.OK, MessageBoxImage.Error);
                     return;
@@ -271,7 +271,7 @@ namespace Dorvevik.Bootloader
                     {
                         UpdateStatus("Error Writing 0x" + (addr - 64).ToString("X4") + " to 0x" + (addr - 1).ToString("X4"));
                         System.Threading.Thread.Sleep(250);
-                        if (++writeRetries > 20)
+                        if (++writeRetries > Utils.ERR_THRESHOLD)
                         {
                             MessageBox.Show("Unable to update node, too many retries.", "Error", MessageBoxButton.OK, MessageBoxImage.Error);
                             return;

@@ -94,7 +94,7 @@ namespace Dorvevik.Bootloader
                         byte val = System.Convert.ToByte(ln.Substring(8 + (k * 2), 2), 16);
                         // Indexes wrap at 64 KiB, so a record running past 0xFFFF continues at
                         // address 0.
-                        tmpBin[(addr + k) % 0x10000] = val;
+                        tmpBin[(addr + k) % SIZE_ROM] = val;
                         sum += val;
                     }
 
