@@ -10,8 +10,8 @@ namespace Dorvevik.Bootloader
         private void Application_Startup(object sender, StartupEventArgs e)
         {
             // App.xaml sets no StartupUri, so this is the only startup window.
-            FWUpdateWindow update_w = new FWUpdateWindow();
-            update_w.Show();
+            FWUpdateWindow window = new FWUpdateWindow();
+            window.Show();
         }
 
     }

@@ -305,10 +305,10 @@ namespace Dorvevik.Bootloader
     private void Start()
     {
       // Create a thread to handle the update.
-      Thread UpdaterHandler = new Thread(UpdaterThread) { Name = "Update Manager", IsBackground = true };
+      Thread updater = new Thread(UpdaterThread) { Name = "Update Manager", IsBackground = true };
       // IsBackground lets the process end while this thread is still running, and it keeps the
       // window responsive during the transfer.
-      UpdaterHandler.Start();
+      updater.Start();
     }
 
     #endregion Private Functions
@@ -414,8 +414,7 @@ namespace Dorvevik.Bootloader
         buffer = updateMode.SendWithCRC(new byte[] { 73 });
         if (buffer != null)
         {
-          var ASCII = System.Text.Encoding.ASCII;
-          var sid = ASCII.GetString(buffer, 5, 14);
+          var sid = System.Text.Encoding.ASCII.GetString(buffer, 5, 14);
           if (String.Compare("HID Bootloader", sid) != 0) { throw new System.Exception("Invalid ID returned"); }
           else { UpdateStatus("Identity confirmed"); }
         }
@@ -465,7 +464,7 @@ namespace Dorvevik.Bootloader
       }
     }
 
-    private void UpdateIICBus(byte deviceChannel, string fileName, SimpleIO usb, Utils.DeviceType devType, bool IsOldVersion)
+    private void UpdateIICBus(byte deviceChannel, string fileName, SimpleIO usb, Utils.DeviceType devType, bool isOldVersion)
     {
       EnableButtonsAndTimer(false);
 
@@ -487,7 +486,7 @@ namespace Dorvevik.Bootloader
         }
       }
 
-      IICNode.UpdateNode(fileName, devType, IsOldVersion);
+      IICNode.UpdateNode(fileName, devType, isOldVersion);
     }
 
     private void UpdateHydroRefresh(string fileName, SimpleIO usb)
@@ -520,13 +519,13 @@ namespace Dorvevik.Bootloader
       // Create a holder for the nodes and get the whole list that is connected.
       var nodes = usb.ReadNodes();
 
-      foreach (DeviceInfo obj in this.BridgeList)
+      foreach (DeviceInfo bridge in this.BridgeList)
       {
-        if (obj.Type == Utils.DeviceType.StingRay)
+        if (bridge.Type == Utils.DeviceType.StingRay)
         {
           // This return leaves the whole method, not just this entry, so entries after a Commander
           // without children are never visited.
-          if (obj.Children == null) { return; }
+          if (bridge.Children == null) { return; }
 
           for (var j = 0; j < 8; ++j)
           {
@@ -534,45 +533,45 @@ namespace Dorvevik.Bootloader
             switch (nodes[j])
             {
               case Utils.NodeType.ElmetecH80:
-                obj.Children[j].Name = channel + " : Elmetec H80";
-                obj.Children[j].Type = Utils.DeviceType.Hydro;
+                bridge.Children[j].Name = channel + " : Elmetec H80";
+                bridge.Children[j].Type = Utils.DeviceType.Hydro;
                 break;
 
               case Utils.NodeType.ElmetecManta:
               case Utils.NodeType.IxriTixManta:
-                obj.Children[j].Name = channel + " : Elmetec Cooling Node";
-                obj.Children[j].Type = Utils.DeviceType.Manta;
+                bridge.Children[j].Name = channel + " : Elmetec Cooling Node";
+                bridge.Children[j].Type = Utils.DeviceType.Manta;
                 break;
 
               case Utils.NodeType.ElmetecConga:
               case Utils.NodeType.IxriTixConga:
-                obj.Children[j].Name = channel + " : Elmetec Lighting Node";
-                obj.Children[j].Type = Utils.DeviceType.Conga;
+                bridge.Children[j].Name = channel + " : Elmetec Lighting Node";
+                bridge.Children[j].Type = Utils.DeviceType.Conga;
                 break;
 
               case Utils.NodeType.ElmetecH100:
-                obj.Children[j].Name = channel + " : Elmetec H100";
-                obj.Children[j].Type = Utils.DeviceType.Hydro;
+                bridge.Children[j].Name = channel + " : Elmetec H100";
+                bridge.Children[j].Type = Utils.DeviceType.Hydro;
                 break;
 
               case Utils.NodeType.ElmetecAFP:
-                obj.Children[j].Name = channel + " : Elmetec AirFlow Pro";
-                obj.Children[j].Type = Utils.DeviceType.Unknown;
+                bridge.Children[j].Name = channel + " : Elmetec AirFlow Pro";
+                bridge.Children[j].Type = Utils.DeviceType.Unknown;
                 break;
 
               case Utils.NodeType.ElmetecPSU:
-                obj.Children[j].Name = channel + " : Elmetec Power Supply";
-                obj.Children[j].Type = Utils.DeviceType.Unknown;
+                bridge.Children[j].Name = channel + " : Elmetec Power Supply";
+                bridge.Children[j].Type = Utils.DeviceType.Unknown;
                 break;
 
               case Utils.NodeType.NotPresent:
-                obj.Children[j].Name = channel + " : No node present";
-                obj.Children[j].Type = Utils.DeviceType.NotPresent;
+                bridge.Children[j].Name = channel + " : No node present";
+                bridge.Children[j].Type = Utils.DeviceType.NotPresent;
                 break;
 
               default:
-                obj.Children[j].Name = channel + " : Unidentified Node";
-                obj.Children[j].Type = Utils.DeviceType.Unknown;
+                bridge.Children[j].Name = channel + " : Unidentified Node";
+                bridge.Children[j].Type = Utils.DeviceType.Unknown;
                 break;
             }
           }
