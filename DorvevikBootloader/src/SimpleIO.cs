@@ -53,9 +53,9 @@ namespace Dorvevik.Bootloader
             // the data starts at byte 3. Returns null otherwise.
             if (ReportIn.Exists && (ReportIn.Data[1] >> 4) == 0x0)
             {
-                int length1 = ReportIn.Data[2];
-                byte[] buff = new byte[length1];
-                Buffer.BlockCopy(ReportIn.Data, 3, buff, 0, length1);
+                int dataLength = ReportIn.Data[2];
+                byte[] buff = new byte[dataLength];
+                Buffer.BlockCopy(ReportIn.Data, 3, buff, 0, dataLength);
                 return buff;
 
             }
@@ -122,7 +122,7 @@ namespace Dorvevik.Bootloader
             bridge.WriteReport(ReportOut, TIMEOUT);
             HidReport ReportIn = bridge.ReadReport(TIMEOUT);
 
-            return (ReportIn.Exists && (ReportIn.Data[1] >> 4) == 0x0) ? true : false;
+            return ReportIn.Exists && (ReportIn.Data[1] >> 4) == 0x0;
         }
 
 
