@@ -26,7 +26,7 @@ namespace Dorvevik.Bootloader
         /// </summary>
 		static unsafe UInt16 CalcChecksum(Byte* bytes, int length)
 		{
-			UInt16 val = initialValue;
+			UInt16 crc = initialValue;
 
 			// Build lookup table from start
 			if (!table_built)
@@ -35,25 +35,25 @@ namespace Dorvevik.Bootloader
 				table = new UInt16[256];
 				for (int i = 0; i < table.Length; i++)
 				{
-					UInt16 val2 = 0;
-					UInt16 val3 = (UInt16)(i << 8);
+					UInt16 entry = 0;
+					UInt16 data = (UInt16)(i << 8);
 
 					for (int j = 0; j < 8; j++)
 					{
 						// Each entry is the CRC of byte i shifted into the high half, eight
 						// bit-steps at a time.
-						if (((val2 ^ val3) & 0x8000) != 0)
+						if (((entry ^ data) & 0x8000) != 0)
 						{
-							val2 = (UInt16)((val2 << 1) ^ poly);
+							entry = (UInt16)((entry << 1) ^ poly);
 						}
 						else
 						{
-							val2 = (UInt16)(val2 << 1);
+							entry = (UInt16)(entry << 1);
 						}
-						val3 = (UInt16)(val3 << 1);
+						data = (UInt16)(data << 1);
 					}
 
-					table[i] = val2;
+					table[i] = entry;
 				}
 
 				table_built = true;
@@ -65,10 +65,10 @@ namespace Dorvevik.Bootloader
 			for (int i = 0; i < length; i++)
 			{
 				// One lookup table step per byte
-				val = (UInt16)((val << 8) ^ table[((val >> 8) ^ (0xFF & *(bytes++)))]);
+				crc = (UInt16)((crc << 8) ^ table[((crc >> 8) ^ (0xFF & *(bytes++)))]);
 			}
 
-			return val;
+			return crc;
 		}
 
 
@@ -84,11 +84,11 @@ namespace Dorvevik.Bootloader
 			{
 				// the sum
 				UInt16 sum = CalcChecksum(ptr, length);
-				byte[] newBytes = System.BitConverter.GetBytes(sum);
+				byte[] sumBytes = System.BitConverter.GetBytes(sum);
 
 				// set the sum
-				bytes[bytes.Length - 2] = newBytes[1];
-				bytes[bytes.Length - 1] = newBytes[0];
+				bytes[bytes.Length - 2] = sumBytes[1];
+				bytes[bytes.Length - 1] = sumBytes[0];
 			}
 		}
 
@@ -103,13 +103,13 @@ namespace Dorvevik.Bootloader
 			{
 				// Calculate, then split into bytes
 				UInt16 sum = CalcChecksum(ptr, length);
-				byte[] newBytes = System.BitConverter.GetBytes(sum);
+				byte[] sumBytes = System.BitConverter.GetBytes(sum);
 				
 
 				// Not equal? no need to go further (high byte first, as AddChecksum stores it)
-				if (bytes[bytes.Length - 2] != newBytes[1])
+				if (bytes[bytes.Length - 2] != sumBytes[1])
 					return false;
-				if (bytes[bytes.Length - 1] != newBytes[0])
+				if (bytes[bytes.Length - 1] != sumBytes[0])
 					return false;
 
 				return true;
