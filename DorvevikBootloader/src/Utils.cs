@@ -340,8 +340,7 @@ namespace Dorvevik.Bootloader
             bool retVal = false;
             // FindResource throws if no APP_NAME resource exists.
             string curAppName = System.Windows.Application.Current.FindResource("APP_NAME").ToString();
-            string maestroString= "Maestro";
-            if (curAppName == maestroString)
+            if (curAppName == "Maestro")
             {
                 retVal = true;
             }
