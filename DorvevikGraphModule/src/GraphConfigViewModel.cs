@@ -41,7 +41,7 @@ namespace Dorvevik.GraphModule
             set
             {
                 intTimer = value;
-                CommonVM.TimerReading = (double) intTimer;
+                CommonVM.TimerReading = intTimer;
                 FinalTime = intTimer;
                 OnPropertyChanged("TimerValue");
             }

@@ -96,18 +96,15 @@ namespace Dorvevik.GraphModule
                 {
                     case DeviceType.T0_Fan: 
                     case DeviceType.T0_Pump:
-                        var rPMDeviceViewModelCalvelin = (RPMDeviceViewModelCalvelin)Device;
-                        info.Value = rPMDeviceViewModelCalvelin.Value;
+                        info.Value = ((RPMDeviceViewModelCalvelin)Device).Value;
                         break;
                     case DeviceType.Pump:                   
                     case DeviceType.Fan:
-                        var rPMDeviceViewModel = (RPMDeviceViewModel)this.Device;
-                        info.Value = rPMDeviceViewModel.Value;
+                        info.Value = ((RPMDeviceViewModel)this.Device).Value;
                         break;
                     case DeviceType.Temp:
                     case DeviceType.Power:
-                        var tempDeviceViewModel = (TempDeviceViewModel)this.Device;
-                        info.Value = tempDeviceViewModel.Value;
+                        info.Value = ((TempDeviceViewModel)this.Device).Value;
                         break;
                 }
             }

@@ -14,8 +14,7 @@ namespace Dorvevik.GraphModule
             InitializeComponent();
 
             // The view model receives this view itself.
-            var m = new GraphViewModel(this);
-            DataContext = m;
+            DataContext = new GraphViewModel(this);
         }
 
         private void Grid_MouseLeftButtonUp(object sender, MouseButtonEventArgs e)

@@ -317,7 +317,6 @@ namespace Dorvevik.GraphModule
                     if (graphingDevices[i] != null)
                         UpdateChartUI(graphingDevices[i].ID, graphingDevices[i]); 
 
-                    var timerValue = GCfgVM.TimerValue;
                     // Seconds to milliseconds: a TimerValue of 3 gives 3000 ms. This runs inside
                     // the loop, so with no graphing devices the interval is left as it was.
                     timer.Interval = TimeSpan.FromMilliseconds(GCfgVM.TimerValue * 1000);
