@@ -100,12 +100,12 @@ namespace Dorvevik.GraphModule
         /// </summary>
         private bool GraphingDevicesFilter(object item)
         {
-            var s = item as DeviceViewModel;
-            if (s.Type == DeviceType.Temp
-                || s.Type == DeviceType.Power
-                || s.Type == DeviceType.Fan
-                || s.Type == DeviceType.Pump
-                || s.Type == DeviceType.T0_Pump || s.Type == DeviceType.T0_Fan)
+            var device = item as DeviceViewModel;
+            if (device.Type == DeviceType.Temp
+                || device.Type == DeviceType.Power
+                || device.Type == DeviceType.Fan
+                || device.Type == DeviceType.Pump
+                || device.Type == DeviceType.T0_Pump || device.Type == DeviceType.T0_Fan)
             {
                 return true;
             }

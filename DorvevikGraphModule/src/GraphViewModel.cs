@@ -383,11 +383,11 @@ namespace Dorvevik.GraphModule
         /// Finds a series by its Tag, which holds the device ID as a string. Returns null when none
         /// matches.
         /// </summary>
-        private LineSeries GetSeries(Guid Id, RadCartesianChart chart, ChartMode mode)
+        private LineSeries GetSeries(Guid id, RadCartesianChart chart, ChartMode mode)
         {
             foreach (LineSeries series in chart.Series)
             {
-                if ((string)series.Tag == Id.ToString())
+                if ((string)series.Tag == id.ToString())
                     return series;
             }
 
