@@ -69,7 +69,7 @@ namespace Dorvevik.GroupsModule
         public CommonViewModel CommonVM { get { return SharedUIMain.Inst.CommonVM; } }
 
         //Adding a new group
-        RelayCommand addNewGroupCommand;
+        RelayCommand showGroupsCommand;
         ICollectionView newGroupListView;        
         TempDeviceViewModel newSelectedGroup;
 
@@ -93,14 +93,14 @@ namespace Dorvevik.GroupsModule
 
         public ICollectionView NewGroupListView { get { return newGroupListView; } }
 
-        //Filter person device list
+        //Filter device list
         private bool NewGroupFilter(object item)
         {
-            var person = item as DeviceViewModel;
+            var device = item as DeviceViewModel;
 
             // Exact type match, so subclasses of TempDeviceViewModel are excluded. Items that are
-            // not DeviceViewModel make person null and throw here.
-            if ((person.GetType() == typeof(TempDeviceViewModel)) && (person.Group == null))
+            // not DeviceViewModel make device null and throw here.
+            if ((device.GetType() == typeof(TempDeviceViewModel)) && (device.Group == null))
             {
                 return true;
             }
@@ -117,7 +117,7 @@ namespace Dorvevik.GroupsModule
         {
             // The command is created on first access and cached, so bindings always get the same
             // instance.
-            get { return addNewGroupCommand ?? (addNewGroupCommand = new RelayCommand((param) => ShowGroups())); }
+            get { return showGroupsCommand ?? (showGroupsCommand = new RelayCommand((param) => ShowGroups())); }
         }
 
         //Adds a new group
@@ -129,11 +129,11 @@ namespace Dorvevik.GroupsModule
                 List<DeviceViewModel> groups = CommonVM.GroupsList.Select(p => p.TempDevice).ToList();
 
                 //Get all groups
-                List<DeviceViewModel> isGroups = CommonVM.AllDeviceList.Where(p => p.Type == DeviceType.Temp ||
+                List<DeviceViewModel> groupableDevices = CommonVM.AllDeviceList.Where(p => p.Type == DeviceType.Temp ||
                         p.Type == DeviceType.Power || p.Type == DeviceType.Percent).ToList();
 
                 //Create list of missing groups
-                foreach (DeviceViewModel item in isGroups)
+                foreach (DeviceViewModel item in groupableDevices)
                 {
                     // Contains uses the device objects' equality, so a device already linked to a
                     // group entry never gets a second one. Each new entry reserves the next ID
