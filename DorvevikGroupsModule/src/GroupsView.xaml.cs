@@ -121,8 +121,8 @@ using System.Reflection;
             var mimePayload = DragDropPayloadManager.GeneratePayload(null);
 
             // The DataContext under the pointer is the device view model that becomes the payload.
-            var listBoxItem = (args.OriginalSource as FrameworkElement).DataContext;
-            mimePayload.SetData("DragData", listBoxItem);
+            var dragData = (args.OriginalSource as FrameworkElement).DataContext;
+            mimePayload.SetData("DragData", dragData);
             // The drop handlers remove the device from this list's ItemsSource.
             mimePayload.SetData("DragSource", sender);
 
@@ -131,7 +131,7 @@ using System.Reflection;
             // visual feedback element displayed while dragging
             args.DragVisual = new ContentControl()
             {
-                Content = listBoxItem,
+                Content = dragData,
                 ContentTemplate = (this.Resources["ItemTemplate"] as DataTemplate)
             };
         }
