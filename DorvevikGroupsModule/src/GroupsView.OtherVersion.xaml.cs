@@ -38,14 +38,14 @@ namespace Dorvevik.GroupsModule
         private void OnDeviceListDrop(object sender, DragEventArgs args)
         {
             // get the dragged item from the generic argument's data
-            IDataObject source = args.Data as DataObject;
-            object item = source.GetData("DragData");
+            IDataObject dataObject = args.Data as DataObject;
+            object item = dataObject.GetData("DragData");
 
             // find the source element as a way of determining, which listbox is the owner of the item being dragged
-            object source1 = source.GetData("DragSource");
+            object dragSource = dataObject.GetData("DragSource");
 
             // get the actual listBox and remove the item from it's ItemsSource
-            ListBox src = source1 as ListBox;
+            ListBox src = dragSource as ListBox;
             if (null != src)
             {
                 IList itemSource = src.ItemsSource as IList;
@@ -142,11 +142,11 @@ namespace Dorvevik.GroupsModule
             Point dropPoint = args.GetPosition(((FrameworkElement)sender).FindItemsControlParent());
 
             // find the source element as a way of determining, which listbox is the owner of the item being dragged
-            DataObject source=args.Data as DataObject;
-            object source1 = source.GetData("DragSource");
+            DataObject dataObject=args.Data as DataObject;
+            object dragSource = dataObject.GetData("DragSource");
             
             // get the actual listBox and remove the item from it's ItemsSource
-            ListBox src = source1 as ListBox;
+            ListBox src = dragSource as ListBox;
             if (null != src)
             {
                 IList itemSource = src.ItemsSource as IList;
