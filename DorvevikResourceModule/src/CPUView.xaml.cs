@@ -2,8 +2,6 @@ using System.Windows;
 using System.Windows.Controls;
 using Dorvevik.Shared.UI;
 
-using SMTemp = Dorvevik.Shared.Model;
-
 using Telerik.Windows.Data;
 using Telerik.Windows.Controls;
 

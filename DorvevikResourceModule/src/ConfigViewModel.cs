@@ -9,8 +9,6 @@ using Telerik.Windows.Data;
 
 using Dorvevik.Shared.UI;
 
-using SMTemp = Dorvevik.Shared.Model;
-
 namespace Dorvevik.ResourceModule
 {
     /// <summary>

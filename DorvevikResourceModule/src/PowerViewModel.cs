@@ -9,7 +9,7 @@ using Telerik.Windows.Data;
 
 using Dorvevik.Shared.UI;
 
-using SMTemp = Dorvevik.Shared.Model;
+using Dorvevik.Shared;
 
 namespace Dorvevik.ResourceModule
 {
@@ -182,7 +182,7 @@ namespace Dorvevik.ResourceModule
 
             Dorvevik.Shared.UI.SmartDispatcher.BeginInvoke(() =>
             {
-                SMTemp data = message.Data;
+                Model data = message.Data;
                 if (data != null &&
                     data.Parameter.ContainsKey("DisableOCP") &&
                     CommonVM.PowerDevice == null)
