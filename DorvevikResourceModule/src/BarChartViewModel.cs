@@ -47,7 +47,7 @@ namespace Dorvevik.ResourceModule
                         // has no values yet, at the first tick that has them), so later changes to
                         // the Values length don't change it. For example, 8 values give points 0
                         // to 7.
-                        dataRange = (int) value.Values.Length;
+                        dataRange = value.Values.Length;
                     }
 
                     OnPropertyChanged("Device");
