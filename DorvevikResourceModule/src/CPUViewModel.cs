@@ -65,11 +65,11 @@ namespace Dorvevik.ResourceModule
         LoadDeviceViewModel find_load_vm()
         {
             System.Diagnostics.Debug.WriteLine("find_load_vm: Enter");
-            System.Collections.Generic.List<Shared.UI.DeviceViewModel> loads = System.Linq.Enumerable.ToList(System.Linq.Enumerable.Where(CommonVM.AllDeviceList, p => p.GetType() == typeof(LoadDeviceViewModel)));
+            List<DeviceViewModel> loads = CommonVM.AllDeviceList.Where(p => p.GetType() == typeof(LoadDeviceViewModel)).ToList();
             if (loads != null && loads.Count > 0)
             {
                 System.Diagnostics.Debug.WriteLine("find_load_vm: loads != null && loads.Count > 0");
-                System.Collections.Generic.List<Shared.UI.DeviceViewModel> cpus = System.Linq.Enumerable.ToList(System.Linq.Enumerable.Where(loads, p => p.SubType == SubDeviceType.CPU));
+                List<DeviceViewModel> cpus = loads.Where(p => p.SubType == SubDeviceType.CPU).ToList();
                 if (cpus != null && cpus.Count > 0)
                 {
                     System.Diagnostics.Debug.WriteLine("find_load_vm: cpus != null && cpus.Count > 0" + cpus[0].Name);
