@@ -144,8 +144,8 @@ namespace Dorvevik.ResourceModule
                 powerVM.PowerType == PowerType.OCP &&
                 powerVM.Device != null)
             {
-                string[] temp = powerVM.Device.Name.Split(' ');
-                string strPanel = temp[temp.Length - 1];
+                string[] nameWords = powerVM.Device.Name.Split(' ');
+                string strPanel = nameWords[nameWords.Length - 1];
                 int iPanel = 0;
                 if (int.TryParse(strPanel, out iPanel))
                 {
