@@ -188,7 +188,7 @@ namespace Dorvevik.ResourceModule
                     CommonVM.PowerDevice == null)
                 {
                     CommonVM.PowerDevice = data;
-                    powerView.OcpMode_Set(data.Parameter["DisableOCP"] == 2);
+                    powerView.OcpMode_Set(data.Parameter["DisableOCP"] == (Dorvevik.Shared.TextObject)2);
                 }
             });
         }
@@ -212,18 +212,18 @@ namespace Dorvevik.ResourceModule
                     else
                     {
                         isJoyce = true;
-                        powerView.OcpMode_Set(CommonVM.PowerDevice.Parameter["DisableOCP"] == 2);
+                        powerView.OcpMode_Set(CommonVM.PowerDevice.Parameter["DisableOCP"] == (Dorvevik.Shared.TextObject)2);
                         CommonVM.ShowOCP = Visibility.Hidden;
                         CommonVM.ShowMultirail = Visibility.Visible;
                     }
                 }
                 else if (CommonVM.PowerDevice.Parameter.ContainsKey("ResetToDefaults") &&
-                         CommonVM.PowerDevice.Parameter["ResetToDefaults"] == 1234 &&
+                         CommonVM.PowerDevice.Parameter["ResetToDefaults"] == (Dorvevik.Shared.TextObject)1234 &&
                          isJoyce != null)
                 {
                     if (isJoyce == true)
                     {
-                        powerView.OcpMode_Set(CommonVM.PowerDevice.Parameter["DisableOCP"] == 2);
+                        powerView.OcpMode_Set(CommonVM.PowerDevice.Parameter["DisableOCP"] == (Dorvevik.Shared.TextObject)2);
                         CommonVM.ShowOCP = Visibility.Hidden;
                         CommonVM.ShowMultirail = Visibility.Visible;
                     }
