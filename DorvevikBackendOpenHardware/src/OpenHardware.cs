@@ -138,7 +138,6 @@ namespace Dorvevik.Backend
 					}
 
 					Curve curve = null;
-					double controlRpm = 0;
 
 					switch (mode)
 					{
@@ -194,8 +193,7 @@ namespace Dorvevik.Backend
 							}	
 						}
 
-						controlRpm = curve.GetRpm(device_temp_reading);
-						dev.Parameter["TargetRpm"] = (double)controlRpm;
+						dev.Parameter["TargetRpm"] = curve.GetRpm(device_temp_reading);
 					}
 
 					double rpmTargetTemp = (double)dev.Parameter["TargetRpm"];
@@ -240,8 +238,8 @@ namespace Dorvevik.Backend
 						{
 							newTargetPwm = 30;
 						}
-						dev.Parameter["LastUpdate"] = (double)now;
-						dev.Parameter["TargetPwm"] =  (double)newTargetPwm;
+						dev.Parameter["LastUpdate"] = now;
+						dev.Parameter["TargetPwm"] = newTargetPwm;
 					}
 
 					control.SetSoftware((int)dev.Parameter["TargetPwm"]);
@@ -344,7 +342,7 @@ namespace Dorvevik.Backend
 						total = sensor.Value ?? 0;
 						continue;
 					}
-					loads.Add((float?)sensor.Value ?? 0);
+					loads.Add(sensor.Value ?? 0);
 				}
 			}
 
@@ -672,7 +670,7 @@ namespace Dorvevik.Backend
 
 					dev.Parameter["PinMode"] = "Unknown";
 					dev.Parameter["Controller"] = Guid.Empty;
-					dev.Parameter["MaxRpm"] = child.Max == null ? (double)0 : (double)child.Max.Value;
+					dev.Parameter["MaxRpm"] = child.Max == null ? 0d : (double)child.Max.Value;
 					dev.Parameter["Detected"] = dev.Value != 0d;
 
 					WriteBackAction = UpdateFanControl;
@@ -1053,7 +1051,7 @@ namespace Dorvevik.Backend
 
 			string udid = device.Udid.ToString();
 			// The last five characters of the GUID string serve as a short id.
-			string name = "{ID-" + udid.Substring(udid.Length - 5) + "} " + device.Name.ToString() + ", ";
+			string name = "{ID-" + udid.Substring(udid.Length - 5) + "} " + device.Name + ", ";
 
 			if (device.Type == ModelType.Attached)
 			{ 
