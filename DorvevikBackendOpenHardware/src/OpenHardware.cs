@@ -196,10 +196,10 @@ namespace Dorvevik.Backend
 						dev.Parameter["TargetRpm"] = curve.GetRpm(device_temp_reading);
 					}
 
-					double rpmTargetTemp = (double)dev.Parameter["TargetRpm"];
+					double targetRpm = (double)dev.Parameter["TargetRpm"];
 					double rpmCurrent = (double)dev.Value;
 
-					double realErrorRpm = rpmTargetTemp - rpmCurrent;
+					double realErrorRpm = targetRpm - rpmCurrent;
 
 					// Errors of 100 rpm or less are a deadband. PWM is held and LastUpdate is not
 					// advanced, so the next correction measures time from the last actual change.
@@ -220,16 +220,16 @@ namespace Dorvevik.Backend
 						// Ticks are 100 ns, so dividing by 10000 gives milliseconds. Example: a
 						// 600 rpm error over 750 ms gives 600 / 300000 * 750 = 1.5 points of PWM,
 						// and any step is limited to ±2.
-						double out_val = realErrorRpm / (300000) * (now - timestamp) / 10000;
-						if(out_val > 2)
+						double pwmStep = realErrorRpm / (300000) * (now - timestamp) / 10000;
+						if(pwmStep > 2)
 						{
-							out_val = 2;
+							pwmStep = 2;
 						}
-						else if(out_val < -2)
+						else if(pwmStep < -2)
 						{
-							out_val = -2;
+							pwmStep = -2;
 						}
-						double newTargetPwm = targetPwm + out_val;
+						double newTargetPwm = targetPwm + pwmStep;
 						if(newTargetPwm > 100)
 						{
 							newTargetPwm = 100;
@@ -446,13 +446,13 @@ namespace Dorvevik.Backend
 			string prefix = (string)node.Parameter["Prefix"];
 			// The ids come from the node id and the name, so each pass finds the entries created
 			// on the first pass instead of adding new ones.
-			Guid cpu_load = RandomGuid.NewGuid(node.Udid, prefix + " Load");
-			Guid cpu_temp = RandomGuid.NewGuid(node.Udid, prefix + " Avg Temp");
+			Guid cpu_load_udid = RandomGuid.NewGuid(node.Udid, prefix + " Load");
+			Guid cpu_temp_udid = RandomGuid.NewGuid(node.Udid, prefix + " Avg Temp");
 
 			Model device;
-			if(all_devices.ContainsKey(cpu_temp))
+			if(all_devices.ContainsKey(cpu_temp_udid))
 			{
-				device = all_devices[cpu_temp];
+				device = all_devices[cpu_temp_udid];
 				updateCpuTemps(hw_device, device);
 				TempMap.Update(device, (double)device.Value);
 			}
@@ -463,7 +463,7 @@ namespace Dorvevik.Backend
 					Name = prefix + " Avg Temp", 
 					Parent = node.Udid,
 					Type = ModelType.Attached,
-					Udid = cpu_temp,
+					Udid = cpu_temp_udid,
 					Parameter = new ParameterList()
 					{
 						{ "DeviceType", (int)(Usb.Node.DeviceType.Temperature) },
@@ -481,34 +481,34 @@ namespace Dorvevik.Backend
 			}
 
 
-			Model loads;
-			if(all_devices.ContainsKey(cpu_load))
+			Model activity;
+			if(all_devices.ContainsKey(cpu_load_udid))
 			{
-				loads = all_devices[cpu_load];
-				updateCpuLoads(hw_device, loads);
-				TempMap.Update(loads, (double)loads.Value);
+				activity = all_devices[cpu_load_udid];
+				updateCpuLoads(hw_device, activity);
+				TempMap.Update(activity, (double)activity.Value);
 			}
 			else
 			{
 				// Controller links the load entry to the CPU temperature entry.
-				loads = new Model() 
+				activity = new Model() 
 				{ 
 					Name = prefix + " Activity", 
 					Parent = node.Udid,
-					Udid = cpu_load,
+					Udid = cpu_load_udid,
 					Type = ModelType.Attached,
 					Parameter = new ParameterList()
 					{
 						{ "DeviceType", (int)Usb.Node.DeviceType.Load },
 						{ "Group", "CPU" },
-						{ "Controller", cpu_temp }
+						{ "Controller", cpu_temp_udid }
 					} 
 				};
 
-				updateCpuLoads(hw_device, loads);
-				managed_devices[loads.Udid] = null;
-				all_devices[loads.Udid] = loads;
-				TempMap.Add(loads);
+				updateCpuLoads(hw_device, activity);
+				managed_devices[activity.Udid] = null;
+				all_devices[activity.Udid] = activity;
+				TempMap.Add(activity);
 			}
 		}
 
@@ -553,14 +553,14 @@ namespace Dorvevik.Backend
 					case SensorType.Fan:
 						{
 							Model device_fan = null;
-							IControl icont = null;
+							IControl known_control = null;
 
 							foreach (KeyValuePair<Model, IControl> pair in known_fans)
 							{
 								if (pair.Key.Udid == udid)
 								{
 									device_fan = pair.Key;
-									icont = pair.Value;
+									known_control = pair.Value;
 									break;
 								}
 							}
@@ -574,10 +574,10 @@ namespace Dorvevik.Backend
 
 								updateVisitor.sensor_map[child] = device_fan;
 
-								if (icont != null)
+								if (known_control != null)
 								{
 									//then this already has a value - it is virtual/external
-									updateVisitor.control_map[device_fan.Udid] = icont;
+									updateVisitor.control_map[device_fan.Udid] = known_control;
 								}
 
 								continue;
@@ -934,15 +934,15 @@ namespace Dorvevik.Backend
 		static bool FoundAsus()
 		{
 			// By name, so that a process ending meanwhile is passed over instead of throwing.
-			bool kill_OHM = System.Diagnostics.Process.GetProcessesByName("atkexComSvc").Length > 0;
+			bool asus_service_running = System.Diagnostics.Process.GetProcessesByName("atkexComSvc").Length > 0;
 
-			if (kill_OHM)
+			if (asus_service_running)
 			{
 				// Sleeping here makes both wait loops poll every 3.5 s instead of spinning while
 				// that process runs.
 				Thread.Sleep(3500);
 			}
-			return kill_OHM;
+			return asus_service_running;
         }
 
 		public Dictionary<Guid, Action<Model>> InitModule()
