@@ -109,7 +109,7 @@ namespace Dorvevik.Backend {
 							}
 						}
 
-						dev.Parameter["TargetRpm"] = (double)curve.GetRpm(currentTemp);
+						dev.Parameter["TargetRpm"] = curve.GetRpm(currentTemp);
 					}
 
 					// Attempt to hit the RPM
@@ -148,10 +148,10 @@ namespace Dorvevik.Backend {
 								newPwm = 30.0;
 							}
 							
-							dev.Parameter["LastUpdate"] = (double)now;
+							dev.Parameter["LastUpdate"] = now;
 							// The duty is stored with its fraction, so steps below 1 add up; it is
 							// sent to the control as an int below.
-							dev.Parameter["TargetPwm"] = (double)newPwm;
+							dev.Parameter["TargetPwm"] = newPwm;
 						}
 					}
 
@@ -301,7 +301,7 @@ namespace Dorvevik.Backend {
 			bool is_hdd = false;
 
 			var parsed_name = "";
-			var hw_ident = ((object)hw_device.Identifier).ToString();
+			var hw_ident = hw_device.Identifier.ToString();
 			var nameParts = hw_ident.Split('/');
 			// The identifier is assumed to look like "/kind/...". Element [1] is the hardware
 			// kind, so an identifier without a '/' throws here.
@@ -377,7 +377,7 @@ namespace Dorvevik.Backend {
 			foreach (var sensor in hw_device.Sensors) {
 				Action<Shared.Model> OnDeviceUpdated = null;
 				IControl control = null;
-				var udid = RandomGuid.NewGuid(node.Udid, ((object)sensor.Identifier).ToString());
+				var udid = RandomGuid.NewGuid(node.Udid, sensor.Identifier.ToString());
 
 				var name = "";
 				var device_type = DeviceType.Unknown;
@@ -512,13 +512,13 @@ namespace Dorvevik.Backend {
 						device.Parameter["Mode"] = (int)FanMode.Pwm;
 					}
 
-					device.Parameter["TargetRpm"] = (double)0.0;
-					device.Parameter["CurveRpm"] = (double[])updateVisitor._defaultBalancedCurve.rpms;
-					device.Parameter["CurveTemp"] = (double[])updateVisitor._defaultBalancedCurve.temp;
+					device.Parameter["TargetRpm"] = 0.0;
+					device.Parameter["CurveRpm"] = updateVisitor._defaultBalancedCurve.rpms;
+					device.Parameter["CurveTemp"] = updateVisitor._defaultBalancedCurve.temp;
 
-					device.Parameter["PinMode"] = (string)"Unknown";
+					device.Parameter["PinMode"] = "Unknown";
 					device.Parameter["Controller"] = Guid.Empty;
-					device.Parameter["MaxRpm"] = sensor.Max == null ? (double)0 : (float)sensor.Max;
+					device.Parameter["MaxRpm"] = sensor.Max == null ? 0.0 : (float)sensor.Max;
 					device.Parameter["Detected"] = device.Value != 0;
 
 					// Only fan devices get an update callback. The host's changes to them reach
@@ -577,8 +577,7 @@ namespace Dorvevik.Backend {
 				}
 			};
 
-			var report_data = "";
-			report_data = hardware.GetReport();
+			var report_data = hardware.GetReport();
 			// An empty mainboard report falls back to the SuperIO chip's report.
 			if (report_data == null || report_data.Length == 0) {
 				if (hardware.HardwareType == HardwareType.Mainboard) {
@@ -643,7 +642,7 @@ namespace Dorvevik.Backend {
 					report_data = report_data.Replace("  ", " ");
 				}
 
-				device.Parameter["Info"] = (string)Compression.Compress(report_data);
+				device.Parameter["Info"] = Compression.Compress(report_data);
 			}
 
 			managed_devices[device.Udid] = null;
