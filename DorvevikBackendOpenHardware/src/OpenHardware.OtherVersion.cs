@@ -168,8 +168,8 @@ namespace Dorvevik.Backend {
 			public void VisitHardware(IHardware hardware) {
 				hardware.Update();
 
-				foreach (IHardware sh in hardware.SubHardware) {
-					sh.Accept(this);
+				foreach (IHardware subHardware in hardware.SubHardware) {
+					subHardware.Accept(this);
 				}
 
 				foreach (ISensor sensor in hardware.Sensors) {
@@ -264,11 +264,11 @@ namespace Dorvevik.Backend {
 				Parameter = cpu_device_parameters
 			};
 
-			var newval = new List<double>();
+			var load_values = new List<double>();
 			foreach (var sensor in hw_device.Sensors) {
 				switch (sensor.SensorType) {
 					case SensorType.Data: {
-							newval.Add((double)(sensor.Value == null ? 0 : sensor.Value));
+							load_values.Add((double)(sensor.Value == null ? 0 : sensor.Value));
 							// Every Data sensor of this hardware maps to the same load model,
 							// distinguished only by its Index.
 							updateVisitor.sensor_map[sensor] = load;
@@ -278,12 +278,12 @@ namespace Dorvevik.Backend {
 			}
 			// The last Data value is not stored, so the array has Count-1 slots. With no Data
 			// sensors the array is empty.
-			var pretty = new double[Math.Max(newval.Count - 1, 0)];
-			for (var i = 0; i < newval.Count - 1; i++) {
-				pretty[i] = newval[i];
+			var loads = new double[Math.Max(load_values.Count - 1, 0)];
+			for (var i = 0; i < load_values.Count - 1; i++) {
+				loads[i] = load_values[i];
 			}
 
-			load.Value = pretty;
+			load.Value = loads;
 			managed_devices[load.Udid] = null;
 			all_devices[load.Udid] = load;
 		}
@@ -413,14 +413,14 @@ namespace Dorvevik.Backend {
 					}
 					case SensorType.Fan: {
 						Shared.Model fan_device = null;
-						IControl ctrl = null;
+						IControl known_control = null;
 
 						// Fans already stored in the known-fans config reuse their saved model and
 						// control instead of being rebuilt.
 						foreach (var known_fan in known_fans) {
 							if (known_fan.Key.Udid == udid) {
 								fan_device = known_fan.Key;
-								ctrl = known_fan.Value;
+								known_control = known_fan.Value;
 								break;
 							}
 						}
@@ -431,8 +431,8 @@ namespace Dorvevik.Backend {
 
 							updateVisitor.sensor_map[sensor] = fan_device;
 
-							if(ctrl != null) {
-								updateVisitor.control_map[fan_device.Udid] = ctrl;
+							if(known_control != null) {
+								updateVisitor.control_map[fan_device.Udid] = known_control;
 							}
 							continue;
 						}
@@ -687,7 +687,7 @@ namespace Dorvevik.Backend {
 
 			updateVisitor.bridge = bridge;
 
-			Thread main_thread = new Thread(new ThreadStart(() => {
+			Thread update_thread = new Thread(new ThreadStart(() => {
 				computer = new Computer();
 				computer.MainboardEnabled = true;
 				computer.CPUEnabled = true;
@@ -725,9 +725,9 @@ namespace Dorvevik.Backend {
 				}
 			}));
 
-			main_thread.Name = "Host Management Thread";
-			main_thread.IsBackground = true;
-			main_thread.Start();
+			update_thread.Name = "Host Management Thread";
+			update_thread.IsBackground = true;
+			update_thread.Start();
 
 			return managed_devices;
 		}
