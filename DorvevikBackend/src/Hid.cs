@@ -121,9 +121,9 @@ namespace Dorvevik.Backend
 
         /* Wraps the device handle and reads the packet size from the HID library.
          */
-        private Hid(IntPtr x) 
+        private Hid(IntPtr handle) 
         {
-            hid = x;
+            hid = handle;
             // Every instance, including those from Next, re-reads the library-wide size.
             packet_size = HidPinvoke.hid_size();
         }
