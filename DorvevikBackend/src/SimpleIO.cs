@@ -35,7 +35,7 @@ namespace Dorvevik.Backend
 
             /* Protocol command of the given type, without channel, register or data
              */
-            public Command(CommandType addLength)
+            public Command(CommandType type)
             {
                 // Only the low four bits of 0xff reach the header, giving an upper nibble of 0xF.
                 // The register byte 0xff is still sent, because SmbCmdProto is at least
@@ -43,7 +43,7 @@ namespace Dorvevik.Backend
                 Channel = 0xff;
                 Register = 0xff;
                 Size = CommandSize.SmbCmdProto;
-                Type = addLength;
+                Type = type;
                 Data = null;
                 Length = 0;
             }
@@ -142,7 +142,7 @@ namespace Dorvevik.Backend
         private Int32 index = 0x14;
         /* For each error type, errorCount stores the number of errors since the last rate update.
          */
-        private readonly UInt64[] errorCount = new UInt64[6];
+        private readonly UInt64[] errorCount = new UInt64[(int)ErrorType.ErrorTypeCount];
         /* Running average of the total error count per 100 packets.
          */
         private double averageErrorRate = -1;
