@@ -739,11 +739,11 @@ namespace Dorvevik.Backend
             /* Fetch device from UUID */
             public static KeyValuePair<SimpleIO, int> GetSimpleIO(Model model)
             {
+                Model bridge = null;
                 Model node = null;
-                Model temp = null;
                 Model device = null;
                 SimpleIO simpleIO = null;
-                int param = -1;
+                int channel = -1;
 
                 if (null == model)
                 {
@@ -754,22 +754,22 @@ namespace Dorvevik.Backend
                     switch (model.Type)
                     {
                         case ModelType.Bridge:
-                            node = model;
+                            bridge = model;
                             break;
                         case ModelType.Node:
-                            temp = model;
-                            if (System.Guid.Empty == temp.Parent)
+                            node = model;
+                            if (System.Guid.Empty == node.Parent)
                             {
-                                string uuid = temp.Udid.ToString();
+                                string uuid = node.Udid.ToString();
                                 ConsoleTrace.TraceWarning("Node {ID-" + uuid.Substring(uuid.Length - 5) + "} parent UDID is empty");
                             }
-                            else if (managedDeviceMap.ContainsKey(temp.Parent))
+                            else if (managedDeviceMap.ContainsKey(node.Parent))
                             {
-                                node = managedDeviceMap[temp.Parent];
+                                bridge = managedDeviceMap[node.Parent];
                             }
                             else
                             {
-                                string uuid = temp.Parent.ToString();
+                                string uuid = node.Parent.ToString();
                                 ConsoleTrace.TraceWarning("Node parent UDID not found: {ID-" + uuid.Substring(uuid.Length - 5) + "} ");
                             }
                             break;
@@ -782,19 +782,19 @@ namespace Dorvevik.Backend
                             }
                             else if (managedDeviceMap.ContainsKey(device.Parent))
                             {
-                                temp = managedDeviceMap[device.Parent];
-                                if (System.Guid.Empty == temp.Parent)
+                                node = managedDeviceMap[device.Parent];
+                                if (System.Guid.Empty == node.Parent)
                                 {
-                                    string uuid = temp.Udid.ToString();
+                                    string uuid = node.Udid.ToString();
                                     ConsoleTrace.TraceWarning("Node {ID-" + uuid.Substring(uuid.Length - 5) + "} parent UDID is empty");
                                 }
-                                else if (managedDeviceMap.ContainsKey(temp.Parent))
+                                else if (managedDeviceMap.ContainsKey(node.Parent))
                                 {
-                                    node = managedDeviceMap[temp.Parent];
+                                    bridge = managedDeviceMap[node.Parent];
                                 }
                                 else
                                 {
-                                    string uuid = temp.Parent.ToString();
+                                    string uuid = node.Parent.ToString();
                                     ConsoleTrace.TraceWarning("Node parent UDID not found: {ID-" + uuid.Substring(uuid.Length - 5) + "} ");
                                 }
                             }
@@ -810,12 +810,12 @@ namespace Dorvevik.Backend
                     }
                 }
 
-                if (temp != null)
-                    param = (int)temp.Value;
-                if (node != null && bridgeSimpleIOMap.ContainsKey(node.Udid))
-                    simpleIO = bridgeSimpleIOMap[node.Udid];
+                if (node != null)
+                    channel = (int)node.Value;
+                if (bridge != null && bridgeSimpleIOMap.ContainsKey(bridge.Udid))
+                    simpleIO = bridgeSimpleIOMap[bridge.Udid];
 
-                return new KeyValuePair<SimpleIO, int>(simpleIO, param);
+                return new KeyValuePair<SimpleIO, int>(simpleIO, channel);
             }
         }
 
