@@ -400,30 +400,30 @@ namespace Dorvevik.Backend
 
                 foreach (Model dev in models)
                 {
-                    string tr = "";
+                    string trace = "";
                     if ((index & 3) == 0)
                     {
                         if (dev.Type == ModelType.Node)
                             UpdateNodeInfo(dev, models);
 
-                        tr = CheckUpdate(dev, true);
+                        trace = CheckUpdate(dev, true);
                     }
                     else if ((index & 3) == 2)
                     {
                         if (dev.Type == ModelType.Bridge)
                             continue;
-                        tr = CheckUpdate(dev, false);
+                        trace = CheckUpdate(dev, false);
                     }
                     else
                     {
                         if (dev.Type == ModelType.Device)
-                            tr = CheckUpdate(dev, false);
+                            trace = CheckUpdate(dev, false);
                         else
                             Thread.Sleep(1);
                     }
 
-                    if (tr != "")
-                        ConsoleTrace.TraceInformation(tr);
+                    if (trace != "")
+                        ConsoleTrace.TraceInformation(trace);
                 }
                 RandomSleep.About(250);
                 index++;
@@ -432,7 +432,7 @@ namespace Dorvevik.Backend
 
         private string CheckUpdate(Model dev, bool force)
         {
-            string st = "";
+            string trace = "";
             try
             {
                 if (managedDevices.ContainsKey(dev.Udid) && managedDevices[dev.Udid] != null)
@@ -441,7 +441,7 @@ namespace Dorvevik.Backend
                 if (force || !dev.UpToDate)
                 {
                     Update(dev);
-                    st = DumpUpdate(dev);
+                    trace = DumpUpdate(dev);
                     dev.UpToDate = true;
                 }
             }
@@ -449,9 +449,9 @@ namespace Dorvevik.Backend
             catch (ThreadInterruptedException) { }
             catch (Exception e)
             {
-                st = "Update device failed for " + dev.Name + "\r\n" + e.ToString();
+                trace = "Update device failed for " + dev.Name + "\r\n" + e.ToString();
             }
-            return st;
+            return trace;
         }
 
         private void UpdateNodeInfo(Model node, List<Model> devices)
@@ -1341,28 +1341,28 @@ namespace Dorvevik.Backend
 
                     if (realDevice.Parameter.ContainsKey("Mode") && realDevice.Parameter.ContainsKey("TargetPwm"))
                     {
-                        byte B0;
-                        byte B1;
+                        byte fanMode;
+                        byte duty;
                         if (5 == (int)realDevice.Parameter["Mode"])
                         {
                             // on
-                            B0 = 0x01;
-                            B1 = (byte)(double)(double)realDevice.Parameter["TargetPwm"];
-                            if (B1 > 100)
-                                B1 = 100;
+                            fanMode = 0x01;
+                            duty = (byte)(double)(double)realDevice.Parameter["TargetPwm"];
+                            if (duty > 100)
+                                duty = 100;
                         }
                         else
                         {
                             // off
-                            B0 = 0x00;
-                            B1 = 0;
+                            fanMode = 0x00;
+                            duty = 0;
                         }
 
                         io.Key.ReadWrite(new List<SimpleIO.Command> {
-                            new SimpleIO.Command(io.Value, 0xF0, B0),  // Fan mode
-                            new SimpleIO.Command(io.Value, 0xF0, B0),  // Fan mode again
-                            new SimpleIO.Command(io.Value, 0x3B, B1),  // Duty
-                            new SimpleIO.Command(io.Value, 0x3B, B1)   // Duty again
+                            new SimpleIO.Command(io.Value, 0xF0, fanMode),  // Fan mode
+                            new SimpleIO.Command(io.Value, 0xF0, fanMode),  // Fan mode again
+                            new SimpleIO.Command(io.Value, 0x3B, duty),  // Duty
+                            new SimpleIO.Command(io.Value, 0x3B, duty)   // Duty again
                         });
                     }
 
@@ -1468,37 +1468,37 @@ namespace Dorvevik.Backend
                     iin = newIin;
                     pin = newPin;
 
-                    double etn = 0.0;
-                    double enth144 = 100.0 * pin / 1200.0;
-                    if (enth144 < 0.0) enth144 = 0.0;
-                    else if (enth144 > 100.0) enth144 = 100.0;
+                    double efficiency = 0.0;
+                    double loadPercent = 100.0 * pin / 1200.0;
+                    if (loadPercent < 0.0) loadPercent = 0.0;
+                    else if (loadPercent > 100.0) loadPercent = 100.0;
 
                     if (vin < (172.5))
                     {
                         // 100V Curve
-                        if (enth144 < 10.0) { etn = (enth144 * 9.2); }
-                        else if (enth144 < 20) { etn = ((90.2) + (enth144 - 10.0) * .110); }
-                        else if (enth144 < 50) { etn = ((91.3) + (enth144 - 20.0) * .040); }
-                        else if (enth144 < 100) { etn = ((92.1) - (enth144 - 50.0) * .050); }
-                        else { etn = (89.6); }
+                        if (loadPercent < 10.0) { efficiency = (loadPercent * 9.2); }
+                        else if (loadPercent < 20) { efficiency = ((90.2) + (loadPercent - 10.0) * .110); }
+                        else if (loadPercent < 50) { efficiency = ((91.3) + (loadPercent - 20.0) * .040); }
+                        else if (loadPercent < 100) { efficiency = ((92.1) - (loadPercent - 50.0) * .050); }
+                        else { efficiency = (89.6); }
                     }
                     else
                     {
                         // 200V Curve
-                        if (enth144 < 10.0) { etn = (enth144 * 8.75); }
-                        else if (enth144 < 20) { etn = ((87.5) + (enth144 - 10.0) * .05); }
-                        else if (enth144 < 50) { etn = ((92.5) + (enth144 - 20.0) * .03333); }
-                        else if (enth144 < 100) { etn = ((93.5) - ((enth144 - 50.0) * .060)); }
-                        else { etn = (90.5); }
+                        if (loadPercent < 10.0) { efficiency = (loadPercent * 8.75); }
+                        else if (loadPercent < 20) { efficiency = ((87.5) + (loadPercent - 10.0) * .05); }
+                        else if (loadPercent < 50) { efficiency = ((92.5) + (loadPercent - 20.0) * .03333); }
+                        else if (loadPercent < 100) { efficiency = ((93.5) - ((loadPercent - 50.0) * .060)); }
+                        else { efficiency = (90.5); }
                     }
 
-                    etn *= (.90 + (.20 * Rnd.NextDouble()));
+                    efficiency *= (.90 + (.20 * Rnd.NextDouble()));
 
                     if (pout > pin)
                         pout = pin;
 
                     //Adjust Again.
-                    double average = (((100.0 * pout / pin) + etn * 3) / 4);
+                    double average = (((100.0 * pout / pin) + efficiency * 3) / 4);
 
                     pout = (pin * (average / 100.0));
 
@@ -1978,30 +1978,30 @@ namespace Dorvevik.Backend
                 }
 
                 int readMode = rt[rt.Count - 1].Data[0];
-                double todayTarget = BitConverter.ToInt16(rt[1].Data, 0);
+                double rpm = BitConverter.ToInt16(rt[1].Data, 0);
                 double max = BitConverter.ToInt16(rt[2].Data, 0);
 
                 // pumps report half their speed
                 if (dev.Parameter["DeviceType"] == (int)Node.DeviceType.Pump)
                 {
-                    todayTarget *= 2;
+                    rpm *= 2;
                     max *= 2;
                 }
 
-                if (dev.Value != todayTarget)
+                if (dev.Value != rpm)
                 {
                     dev.UpToDate = false;
-                    dev.Value = todayTarget;
+                    dev.Value = rpm;
                     dev.Parameter["MaxRpm"] = max;
                 }
 
                 if ((readMode & 0x80) == 0x80)   // 0x80 = connection status: connected (0x80) or disconnected (0x0)
                 {
-                    string which_dial = "3-Pin";
+                    string pinMode = "3-Pin";
 
                     // Chassis controllers drive DC fans.
                     if (managedDeviceMap.ContainsKey(dev.Parent) && managedDeviceMap[dev.Parent].Name.EndsWith("Chassis Control"))
-                        which_dial = "DC";
+                        pinMode = "DC";
 
                     if ((readMode & 0x1) == 0x1)  // 0x1 = Force 4-pin operation ( even for 3-pin fans)
                     {
@@ -2009,7 +2009,7 @@ namespace Dorvevik.Backend
                     }
                     else
                     {
-                        dev.Parameter["PinMode"] = which_dial;
+                        dev.Parameter["PinMode"] = pinMode;
                     }
                     dev.Parameter["Detected"] = ((double)dev.Value > 300);
                 }
@@ -2070,11 +2070,11 @@ namespace Dorvevik.Backend
 
                     byte[] c1 = ToRgb(colors[gradient]);
                     byte[] c2 = ToRgb(colors[System.Math.Min(gradient + 1, 2)]);
-                    byte[] temp2 = new byte[12];
-                    temp2[0] = clip((double)c1[0] + (double)(c2[0] - c1[0]) * gradDelta);
-                    temp2[1] = clip((double)c1[1] + (double)(c2[1] - c1[1]) * gradDelta);
-                    temp2[2] = clip((double)c1[2] + (double)(c2[2] - c1[2]) * gradDelta);
-                    cmds.Add(new SimpleIO.Command(addr, 0x0b, temp2));
+                    byte[] blendedColor = new byte[12];
+                    blendedColor[0] = clip((double)c1[0] + (double)(c2[0] - c1[0]) * gradDelta);
+                    blendedColor[1] = clip((double)c1[1] + (double)(c2[1] - c1[1]) * gradDelta);
+                    blendedColor[2] = clip((double)c1[2] + (double)(c2[2] - c1[2]) * gradDelta);
+                    cmds.Add(new SimpleIO.Command(addr, 0x0b, blendedColor));
                 }
 
                 if (update)
@@ -2133,11 +2133,11 @@ namespace Dorvevik.Backend
                     return;
                 }
 
-                string todayColor = FromRgb(rt[1].Data, 0);
-                if (dev.Value != todayColor)
+                string color = FromRgb(rt[1].Data, 0);
+                if (dev.Value != color)
                 {
                     dev.UpToDate = false;
-                    dev.Value = todayColor;
+                    dev.Value = color;
                 }
             }
 
@@ -2570,14 +2570,14 @@ namespace Dorvevik.Backend
 
                 AddDevice(ledDev, UpdateHydroDevice);
 
-                Thread congaManage = new Thread(() => { cycling(ledDev); })
+                Thread ledManager = new Thread(() => { cycling(ledDev); })
                 {
                     // background thread ends with the app
                     Name = name + " Manager",
                     IsBackground = true
                 };
 
-                congaManage.Start();
+                ledManager.Start();
 
                 return ledDev;
             }
@@ -3217,10 +3217,10 @@ namespace Dorvevik.Backend
 
                 Thread.MemoryBarrier();
 
-                var tr = io.Key.ReadWrite(new List<SimpleIO.Command> {
+                var after = io.Key.ReadWrite(new List<SimpleIO.Command> {
                         new SimpleIO.Command(io.Value, SimpleIO.CommandSize.SmbCmdBlock, 0x07, 2*4)
                     });
-                if (tr == null || tr.Count != 1 || tr[0].Data.Length != 2 * 4)
+                if (after == null || after.Count != 1 || after[0].Data.Length != 2 * 4)
                 {
                     return;
                 }
@@ -3229,7 +3229,7 @@ namespace Dorvevik.Backend
                 {
                     double t1, t2;
                     t1 = BitConverter.ToInt16(before[0].Data, i * 2) / 256.0;
-                    t2 = BitConverter.ToInt16(tr[0].Data, i * 2) / 256.0;
+                    t2 = BitConverter.ToInt16(after[0].Data, i * 2) / 256.0;
 
                     // use lowest (most conservative) value between nodes or devices -- if a pump dies we want to make sure the cpu still cools.
                     double temp = System.Math.Min(t1, t2);
@@ -3255,10 +3255,10 @@ namespace Dorvevik.Backend
                         double max = (double)BitConverter.ToUInt16(raw[5].Data, channel * 2);
                         Model rpmDev = Usb.managedDeviceMap[dev.rpmDevices[channel]];
 
-                        double todayTarget = BitConverter.ToUInt16(raw[6].Data, channel * 2);
-                        if (rpmDev.Value != todayTarget)
+                        double rpm = BitConverter.ToUInt16(raw[6].Data, channel * 2);
+                        if (rpmDev.Value != rpm)
                         {
-                            rpmDev.Value = todayTarget;
+                            rpmDev.Value = rpm;
                             rpmDev.UpToDate = false;
                             rpmDev.Parameter["MaxRpm"] = max;
                         }
@@ -3268,10 +3268,10 @@ namespace Dorvevik.Backend
                 {
                     //pump max rpm
                     Model pumpDevice = Usb.managedDeviceMap[dev.rpmDevices[4]];
-                    double todayTargetPump = BitConverter.ToUInt16(raw[6].Data, 8);
-                    if (pumpDevice.Value != todayTargetPump)
+                    double pumpRpm = BitConverter.ToUInt16(raw[6].Data, 8);
+                    if (pumpDevice.Value != pumpRpm)
                     {
-                        pumpDevice.Value = todayTargetPump;
+                        pumpDevice.Value = pumpRpm;
                         pumpDevice.UpToDate = false;
                         pumpDevice.Parameter["MaxRpm"] = (uint)BitConverter.ToUInt16(raw[5].Data, 8);
                     }
