@@ -217,7 +217,7 @@ namespace Dorvevik.Backend
                 {
                     if (bridgeChannelMap[bridgeUid].DeviceMap[channel] == null && 0xFF != bridgeChannelMap[bridgeUid].ChannelBitmask[channel])
                     {
-                        byte x = 0; string name = ""; ParameterList parameter = new ParameterList();
+                        byte nodeId = 0; string name = ""; ParameterList parameter = new ParameterList();
                         if (0x05 == bridgeChannelMap[bridgeUid].ChannelBitmask[channel])
                         {
                             List<SimpleIO.Return> rt = device.ReadWrite(new List<SimpleIO.Command>
@@ -228,10 +228,10 @@ namespace Dorvevik.Backend
                             });
                             if (null == rt || 3 != rt.Count || rt[0].Data[0] != rt[2].Data[0])
                                 continue;
-                            x = rt[0].Data[0];
-                            if (!Node.Types.ContainsKey(x))
+                            nodeId = rt[0].Data[0];
+                            if (!Node.Types.ContainsKey(nodeId))
                                 continue;
-                            name = Node.Types[x].Name;
+                            name = Node.Types[nodeId].Name;
                             int majorV = rt[1].Data[1] >> 4;
                             int minorV = rt[1].Data[1] & 0xF;
                             int revisionV = rt[1].Data[0];
@@ -239,7 +239,7 @@ namespace Dorvevik.Backend
                         }
                         else if (0x01 == bridgeChannelMap[bridgeUid].ChannelBitmask[channel])
                         {
-                            x = bridgeChannelMap[bridgeUid].ChannelBitmask[channel];
+                            nodeId = bridgeChannelMap[bridgeUid].ChannelBitmask[channel];
                             List<SimpleIO.Return> rt = device.ReadWrite(new List<SimpleIO.Command> { new SimpleIO.Command(channel, SimpleIO.CommandSize.SmbCmdBlock, 0x9a, 7) });
 
                             if (rt == null || rt.Count != 1)
@@ -260,30 +260,30 @@ namespace Dorvevik.Backend
                             if (rt == null || 0 == rt.Count || 16 != rt[0].Data.Length)
                                 continue;
 
-                            x = bridgeChannelMap[bridgeUid].ChannelBitmask[channel];
+                            nodeId = bridgeChannelMap[bridgeUid].ChannelBitmask[channel];
                             name = "Airflow Pro";
                             parameter.Add("Version", "1.0");
                         }
 
                         Model node = null;
-                        if (Node.Types.ContainsKey(x))
+                        if (Node.Types.ContainsKey(nodeId))
                         {
 
                             Guid nodeGuid;
                             // PMBus nodes get a GUID independent of the bridge and channel
-                            if (x == 0x01) {
+                            if (nodeId == 0x01) {
                                 nodeGuid = RandomGuid.NewGuid(System.Guid.Empty, name);
 
                             }
                             else {
                                 nodeGuid = RandomGuid.NewGuid(bridge.Udid, name);
-                                nodeGuid = RandomGuid.NewGuid(nodeGuid, new byte[] { (byte)channel, x });
+                                nodeGuid = RandomGuid.NewGuid(nodeGuid, new byte[] { (byte)channel, nodeId });
 
 
                             }
                              
 
-                            parameter.Add("NodeID", x);
+                            parameter.Add("NodeID", nodeId);
                             parameter.Add("New", "");
 
                             if (!managedDeviceMap.ContainsKey(nodeGuid))
@@ -297,7 +297,7 @@ namespace Dorvevik.Backend
                                     Value = channel,
                                     Parameter = parameter
                                 };
-                                AddDevice(node, Node.Types[x].Func);
+                                AddDevice(node, Node.Types[nodeId].Func);
                             }
                             else
                             {
