@@ -174,7 +174,7 @@ namespace Dorvevik.Backend
                 if (bridge.Name == "Corsair Commander 2")
                 {
                     ReverseEndianess(data, 28);
-                    double dialValue = (double)BitConverter.ToUInt16(data, 28);
+                    double dialValue = BitConverter.ToUInt16(data, 28);
                     double dialReading = ((dialValue - DialLow) / (DialHigh - DialLow)) * 100.0f;
 
                     // Dial is only when physically connected
@@ -915,7 +915,7 @@ namespace Dorvevik.Backend
                     if (!MessageHandler.IsConnected && !io.Key.IsConnected)
                     {
                         // Wait for a while and postpone the HID access when the client is not connected yet.
-                        RandomSleep.About(0x3B6);
+                        RandomSleep.About(950);
 
                         continue;
                     }
@@ -1347,7 +1347,7 @@ namespace Dorvevik.Backend
                         {
                             // on
                             fanMode = 0x01;
-                            duty = (byte)(double)(double)realDevice.Parameter["TargetPwm"];
+                            duty = (byte)(double)realDevice.Parameter["TargetPwm"];
                             if (duty > 100)
                                 duty = 100;
                         }
@@ -1859,7 +1859,7 @@ namespace Dorvevik.Backend
                         {
                             if (dev.Parent == other.Parent)
                             {
-                                temp = (short)(0);
+                                temp = 0;
                                 return (int)other.Parameter["Channel"];
                             }
                             else
@@ -1871,7 +1871,7 @@ namespace Dorvevik.Backend
                     }
                 }
 
-                temp = (short)(0);
+                temp = 0;
                 return 0;
             }
 
@@ -2071,9 +2071,9 @@ namespace Dorvevik.Backend
                     byte[] c1 = ToRgb(colors[gradient]);
                     byte[] c2 = ToRgb(colors[System.Math.Min(gradient + 1, 2)]);
                     byte[] blendedColor = new byte[12];
-                    blendedColor[0] = clip((double)c1[0] + (double)(c2[0] - c1[0]) * gradDelta);
-                    blendedColor[1] = clip((double)c1[1] + (double)(c2[1] - c1[1]) * gradDelta);
-                    blendedColor[2] = clip((double)c1[2] + (double)(c2[2] - c1[2]) * gradDelta);
+                    blendedColor[0] = clip(c1[0] + (c2[0] - c1[0]) * gradDelta);
+                    blendedColor[1] = clip(c1[1] + (c2[1] - c1[1]) * gradDelta);
+                    blendedColor[2] = clip(c1[2] + (c2[2] - c1[2]) * gradDelta);
                     cmds.Add(new SimpleIO.Command(addr, 0x0b, blendedColor));
                 }
 
@@ -2502,12 +2502,12 @@ namespace Dorvevik.Backend
                     return null;
                 }
 
-                int mode = (int)((byte)(raw[1].Data[0]) >> 6);
+                int mode = raw[1].Data[0] >> 6;
 
                 tempGuid = TempMap.GetDevice(deviceGuid);
                 if (mode == 3)
                 {
-                    int id = (int)raw[1].Data[0] & 0x7;
+                    int id = raw[1].Data[0] & 0x7;
                     if (temps.Count > 0 && tempGuid == System.Guid.Empty)
                     {
                         if (id < 7)
@@ -2589,7 +2589,7 @@ namespace Dorvevik.Backend
                     if (MessageHandler.IsConnected == false || (((bool)device.Parameter["PulseEnable"] == false) && device.Parameter["Mode"] == 0))
                     {
                         // Wait for a while and postpone the HID access when the client is not connected yet.
-                        RandomSleep.About(0x3B6);
+                        RandomSleep.About(950);
                         continue;
                     }
                     else
@@ -2769,7 +2769,7 @@ namespace Dorvevik.Backend
                                 tempAvg += temp;
                             }
 
-                            double mLoad = System.Math.Max(1.0, (double)BitConverter.ToInt16(data[step], 6));
+                            double mLoad = System.Math.Max(1.0, BitConverter.ToInt16(data[step], 6));
 
                             master[count] = (0x00 != data[step][1]);
                             load[count] = 100 * BitConverter.ToInt16(data[step], 4) / mLoad;
@@ -2780,7 +2780,7 @@ namespace Dorvevik.Backend
 
                             if (master[count])
                             {
-                                double aLoad = System.Math.Max(1.0, (double)BitConverter.ToInt16(data[step], 12));
+                                double aLoad = System.Math.Max(1.0, BitConverter.ToInt16(data[step], 12));
                                 activity[count] = 100 * BitConverter.ToInt16(data[step], 10) / aLoad;
                                 if (activity[count] > 100.0)
                                     activity[count] = 100.0;
@@ -2879,7 +2879,7 @@ namespace Dorvevik.Backend
                         Udid = RandomGuid.NewGuid(afp.Udid, name_temp),
                         Parent = afp.Udid,
                         Type = ModelType.Device,
-                        Value = (double)0,
+                        Value = 0.0,
                         Parameter = new ParameterList
                         {
                             { "DeviceType", (int)Node.DeviceType.Temp },
@@ -2897,7 +2897,7 @@ namespace Dorvevik.Backend
                         Udid = RandomGuid.NewGuid(afp.Udid, name_activity),
                         Parent = afp.Udid,
                         Type = ModelType.Device,
-                        Value = (double)0,
+                        Value = 0.0,
                         Parameter = new ParameterList
                         {
                             { "DeviceType", (int)Node.DeviceType.Percent },
@@ -2986,7 +2986,7 @@ namespace Dorvevik.Backend
 
                 new Thread(() =>
                 {
-                    RandomSleep.About(0x3E8);
+                    RandomSleep.About(1000);
 
                     deviceTreeUpdate.WaitOne();
                     using (var stream = mmf.CreateViewStream())
@@ -3059,7 +3059,7 @@ namespace Dorvevik.Backend
 
                 double value = (double)realDevice.Parameter["TargetPwm"] * 2.55;
 
-                if (value < 0x19)
+                if (value < 25)
                     value = 25;
                 else if (value > 0xff)
                 {
@@ -3244,7 +3244,7 @@ namespace Dorvevik.Backend
 
                 for (int channel = 0; channel < maxChan; channel++)
                 {
-                    int mode = (int)raw[channel].Data[0];
+                    int mode = raw[channel].Data[0];
 
                     if ((mode & 0x80) == 0x80 && dev.rpmDevices[channel] == System.Guid.Empty)
                     {
@@ -3252,7 +3252,7 @@ namespace Dorvevik.Backend
                     }
                     if (dev.rpmDevices[channel] != System.Guid.Empty)
                     {
-                        double max = (double)BitConverter.ToUInt16(raw[5].Data, channel * 2);
+                        double max = BitConverter.ToUInt16(raw[5].Data, channel * 2);
                         Model rpmDev = Usb.managedDeviceMap[dev.rpmDevices[channel]];
 
                         double rpm = BitConverter.ToUInt16(raw[6].Data, channel * 2);
@@ -3387,7 +3387,7 @@ namespace Dorvevik.Backend
                         rpmDevice.Name = prefix + "Fan " + (i + 1);
 
                         rpmDevice.Parameter["DeviceType"] = (int)Node.DeviceType.Fan;
-                        rpmDevice.Parameter["TargetPwm"] = (double)(target / 2.55);
+                        rpmDevice.Parameter["TargetPwm"] = target / 2.55;
 
                     }
 
