@@ -390,8 +390,7 @@ namespace Dorvevik.Backend
                     RandomSleep.About(900);
                     continue;
                 }
-                var nodes = managedDeviceMap.Values;
-                List<Model> models = nodes.Where(p =>
+                List<Model> models = managedDeviceMap.Values.Where(p =>
                     (p.Type == ModelType.Bridge && p.Udid == udid) ||
                     (p.Type == ModelType.Node && p.Parent == udid) ||
                     (p.Type == ModelType.Device && managedDeviceMap[p.Parent].Parent == udid)).ToList();
@@ -549,8 +548,7 @@ namespace Dorvevik.Backend
                     if (device.Value.ToString().Contains('|'))
                     {
                         double[] loads = (double[])device.Parameter["Loads"];
-                        string data = stringified + "[ " + string.Join(", ", loads) + " ]";
-                        return data;
+                        return stringified + "[ " + string.Join(", ", loads) + " ]";
                     }
                     else
                     {
@@ -1321,8 +1319,7 @@ namespace Dorvevik.Backend
 
             public static void UpdateFan(Model data)
             {
-                Guid guid = data.Udid;
-                Model realDevice = managedDeviceMap[guid];
+                Model realDevice = managedDeviceMap[data.Udid];
 
                 var io = GetSimpleIO(realDevice);
                 if (io.Key == null)
@@ -1646,8 +1643,7 @@ namespace Dorvevik.Backend
 
             public static void UpdatePower(Model data)
             {
-                Guid guid = data.Udid;
-                Model realDevice = managedDeviceMap[guid];
+                Model realDevice = managedDeviceMap[data.Udid];
 
                 var io = GetSimpleIO(realDevice);
                 if (io.Key == null)
