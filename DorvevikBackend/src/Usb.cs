@@ -515,9 +515,9 @@ namespace Dorvevik.Backend
 
         private Thread deviceUpdateThread;
 
-        private void AddNewBridge(UsbDeviceTypes usb, Hid device, Guid hash)
+        private void AddNewBridge(UsbDeviceTypes usb, Hid device, Guid udid)
         {
-            deviceUpdateThread = new Thread(() => { BridgeManagerThread(usb, device, hash); })
+            deviceUpdateThread = new Thread(() => { BridgeManagerThread(usb, device, udid); })
             {
                 IsBackground = true,
             };
@@ -652,12 +652,12 @@ namespace Dorvevik.Backend
                         }catch{Console.WriteLine();}
                         if (Hid.Count > prevDevCount)
                         {
-                            for (var first = Hid.First; first != null; first = first.Next)
+                            for (var hid = Hid.First; hid != null; hid = hid.Next)
                             {
-                                Guid udid = RandomGuid.NewGuid(rootUdid, first.Path);
+                                Guid udid = RandomGuid.NewGuid(rootUdid, hid.Path);
                                 if (!currDevices.Contains(udid))
                                 {
-                                    AddNewBridge(type, first, udid);
+                                    AddNewBridge(type, hid, udid);
                                     currDevices.Add(udid);
                                 }
                             }
@@ -2519,12 +2519,12 @@ namespace Dorvevik.Backend
                 {
                     TempMap.SetDevice(deviceGuid, tempGuid);
                 }
-                double[] temps2 = new double[3];
-                string[] colors2 = new string[3];
+                double[] tempColorTemps = new double[3];
+                string[] tempColorRgbs = new string[3];
                 for (int i = 0; i < 3; i++)
                 {
-                    temps2[i] = BitConverter.ToInt16(tempraw[1].Data, i * 2) / 256.0;
-                    colors2[i] = FromRgb(tempraw[2].Data, i * 3);
+                    tempColorTemps[i] = BitConverter.ToInt16(tempraw[1].Data, i * 2) / 256.0;
+                    tempColorRgbs[i] = FromRgb(tempraw[2].Data, i * 3);
                 }
 
                 string[] cycles = new string[4];
@@ -2553,8 +2553,8 @@ namespace Dorvevik.Backend
                     {
                         { "Channel", channel },
                         { "DeviceType", (int)Node.DeviceType.Led },
-                        { "TempColor_Rgb", colors2 },
-                        { "TempColor_Temp", temps2 },
+                        { "TempColor_Rgb", tempColorRgbs },
+                        { "TempColor_Temp", tempColorTemps },
                         { "CycleStep", cycles },
                         { "PulseEnable", pulse },
                         { "Mode", mode },
