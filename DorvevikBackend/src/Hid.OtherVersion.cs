@@ -40,9 +40,9 @@ namespace Dorvevik.Backend
             }
         }
 
-        private Hid(IntPtr x)
+        private Hid(IntPtr handle)
         {
-            hid = x;
+            hid = handle;
 			packet_size = HidPinvoke.hid_size();
         }
 
