@@ -50,12 +50,12 @@ namespace Dorvevik.Backend
             /// <summary>
             /// A protocol command with no channel or register (both 0xff) and no payload.
             /// </summary>
-            public Command(CommandType addLength)
+            public Command(CommandType type)
             {
                 Channel = 0xff;
                 Register = 0xff;
                 Size = CommandSize.SmbCmdProto;
-                Type = addLength;
+                Type = type;
                 Data = null;
                 Length = 0;
             }
@@ -127,8 +127,8 @@ namespace Dorvevik.Backend
         /// </summary>
         private int GetWriteLength(Command cmd)
         {
-            int MostBitsAreWrite = (cmd.Type == CommandType.SmbWrite) ? 1 : 0;
-            int Zero = 0;
+            int isWrite = (cmd.Type == CommandType.SmbWrite) ? 1 : 0;
+            int extra = 0;
             int dataLength = cmd.Length;
 
             switch (cmd.Size)
@@ -137,19 +137,19 @@ namespace Dorvevik.Backend
                     return 2;
 
                 case CommandSize.SmbByte:
-                    return 2 + (MostBitsAreWrite & 1 + Zero);
+                    return 2 + (isWrite & 1 + extra);
 
                 case CommandSize.SmbCmdByte:
-                    return 3 + (MostBitsAreWrite & 1 + Zero);
+                    return 3 + (isWrite & 1 + extra);
 
                 case CommandSize.SmbCmdWord:
-                    return 3 + (MostBitsAreWrite & 2 + Zero);
+                    return 3 + (isWrite & 2 + extra);
 
                 case CommandSize.SmbCmdBlock:
-                    return 4 + (MostBitsAreWrite & dataLength + Zero);
+                    return 4 + (isWrite & dataLength + extra);
 
                 case CommandSize.SmbCmdProto:
-                    return 4 + Zero;
+                    return 4 + extra;
             }
 
             return 0;
@@ -161,8 +161,8 @@ namespace Dorvevik.Backend
         /// </summary>
         private int GetReadLength(Command cmd)
         {
-            int MostBitsAreRead = (cmd.Type == CommandType.SmbRead) ? 1 : 0;
-            int Zero = 0;
+            int isRead = (cmd.Type == CommandType.SmbRead) ? 1 : 0;
+            int extra = 0;
             int dataLength = cmd.Length;
 
             switch (cmd.Size)
@@ -172,16 +172,16 @@ namespace Dorvevik.Backend
 
                 case CommandSize.SmbByte:
                 case CommandSize.SmbCmdByte:
-                    return 2 + MostBitsAreRead * (1 + Zero);
+                    return 2 + isRead * (1 + extra);
 
                 case CommandSize.SmbCmdWord:
-                    return 2 + MostBitsAreRead * (2 + Zero);
+                    return 2 + isRead * (2 + extra);
 
                 case CommandSize.SmbCmdBlock:
-                    return 2 + MostBitsAreRead * (1 + dataLength + Zero);
+                    return 2 + isRead * (1 + dataLength + extra);
 
                 case CommandSize.SmbCmdProto:
-                    return 5 + Zero;
+                    return 5 + extra;
             }
 
             return 0;
@@ -222,10 +222,10 @@ namespace Dorvevik.Backend
 
         List<Return> ParsePacket(Command[] commands, byte expectedIndex, byte[] returnData)
         {
-            var ret = new List<Return>();
+            var result = new List<Return>();
 
             // Index 0
-            int cmd = 0;
+            int position = 0;
 
             // Index for real commands
             int cmdIdx = 0;
@@ -274,19 +274,19 @@ namespace Dorvevik.Backend
 
             // Each entry starts with a nonzero sequence byte; a zero byte, or reaching the end of
             // the buffer, ends parsing.
-            while ((cmd < returnData.Length) && (returnData[cmd++] != 0))
+            while ((position < returnData.Length) && (returnData[position++] != 0))
             {
                 if (cmdIdx == commands.Length)
                     return LogError(ErrorType.PacketTooLong);
 
-                var ret1 = new Return();
+                var parsedReturn = new Return();
 
-                byte cmdByte = returnData[cmd++];
+                byte cmdByte = returnData[position++];
                 // Bits 4 to 6 hold the status; any nonzero value fails the whole packet, so
                 // results already parsed are dropped.
-                ret1.Status = (cmdByte >> 4) & 0x7;
+                parsedReturn.Status = (cmdByte >> 4) & 0x7;
 
-                if (ret1.Status != 0)
+                if (parsedReturn.Status != 0)
                     return LogError(ErrorType.StatusError);
 
                 bool read = ((cmdByte & 0x01) == 0x01);
@@ -294,35 +294,35 @@ namespace Dorvevik.Backend
                 if (read)
                 {
                     if (commands[cmdIdx].Type != CommandType.SmbRead) return LogError(ErrorType.ReadWriteMismatch);
-                    if ((cmdByte & 0xe) != (int)commands[cmdIdx].Size) return LogError(ErrorType.DataSizeMismatch);
+                    if ((cmdByte & (int)CommandSize.SmbRegisters) != (int)commands[cmdIdx].Size) return LogError(ErrorType.DataSizeMismatch);
 
-                    switch ((CommandSize)(cmdByte & 0xe))
+                    switch ((CommandSize)(cmdByte & (int)CommandSize.SmbRegisters))
                     {
                         case CommandSize.SmbByte:
                         case CommandSize.SmbCmdByte:
-                            ret1.Data = new byte[1];
-                            ret1.Data[0] = returnData[cmd++];
+                            parsedReturn.Data = new byte[1];
+                            parsedReturn.Data[0] = returnData[position++];
                             break;
 
                         case CommandSize.SmbCmdWord:
                         case CommandSize.SmbCmdProto:
-                            ret1.Data = new byte[2];
-                            ret1.Data[0] = returnData[cmd++];
-                            ret1.Data[1] = returnData[cmd++];
+                            parsedReturn.Data = new byte[2];
+                            parsedReturn.Data[0] = returnData[position++];
+                            parsedReturn.Data[1] = returnData[position++];
                             break;
 
                         case CommandSize.SmbCmdBlock:
                             // Block lengths above 32 fail the whole packet.
-                            byte length = returnData[cmd++];
+                            byte length = returnData[position++];
 
                             // sanity check
                             if (length > 32)
                                 return LogError(ErrorType.DataSizeMismatch);
 
-                            ret1.Data = new byte[length];
-                            Buffer.BlockCopy(returnData, cmd, ret1.Data, 0, length);
+                            parsedReturn.Data = new byte[length];
+                            Buffer.BlockCopy(returnData, position, parsedReturn.Data, 0, length);
 
-                            cmd += length;
+                            position += length;
                             break;
                     }
                 }
@@ -331,14 +331,14 @@ namespace Dorvevik.Backend
                     if (commands[cmdIdx].Type == CommandType.SmbRead) return LogError(ErrorType.ReadWriteMismatch);
                     // Writes return no data; this fixed pair only fills Data so that it is never
                     // null.
-                    ret1.Data = new byte[2] { 0xac, 0xe1 };
+                    parsedReturn.Data = new byte[2] { 0xac, 0xe1 };
                 }
 
-                ret.Add(ret1);
+                result.Add(parsedReturn);
                 cmdIdx++;
             } // while
 
-            return ret;
+            return result;
         }
 
         /// <summary>
@@ -347,14 +347,14 @@ namespace Dorvevik.Backend
         /// </summary>
         byte MakePacket(byte[] packet, params Command[] commands)
         {
-            int packetIdx = 0;
-            int command = 0;
+            int position = 0;
+            int readLength = 0;
 
             byte packetIndex = (byte)index;
 
             if (NewProtocol)
             {
-                packetIdx = 1;
+                position = 1;
             }
 
             // Build the command queue
@@ -365,10 +365,10 @@ namespace Dorvevik.Backend
                 byte[] smbMsg = new byte[256];
                 int count = 0;
 
-                command += GetReadLength(cmd);
+                readLength += GetReadLength(cmd);
                 // Checks the running total of expected reply bytes against the buffer, so the
                 // reply for the whole batch must fit in one report.
-                if (command > packet.Length)
+                if (readLength > packet.Length)
                     throw new Exception("Read packet expected to be too long; truncated at command " + cmd.ToString());
 
                 smbMsg[count++] = (byte)(index++);
@@ -378,7 +378,7 @@ namespace Dorvevik.Backend
 
                 // Channel in the high nibble, size in bits 1 to 3, and bit 0 set for reads; a
                 // channel above 15 overflows into the next byte's bits and is cut off by the cast.
-                smbMsg[count++] = (byte)((cmd.Channel << 4) | ((int)cmd.Size) | ((int)cmd.Type == 0 ? 1 : 0));
+                smbMsg[count++] = (byte)((cmd.Channel << 4) | ((int)cmd.Size) | (cmd.Type == CommandType.SmbRead ? 1 : 0));
 
                 if (cmd.Size >= CommandSize.SmbCmdByte)
                     smbMsg[count++] = cmd.Register;
@@ -394,16 +394,16 @@ namespace Dorvevik.Backend
 
                 // Uses ">=", so the commands must leave at least one byte of the packet unused,
                 // presumably where the zero terminator goes.
-                if ((packetIdx + count) >= packet.Length)
+                if ((position + count) >= packet.Length)
                     throw new Exception("Write packet too long; truncated at command " + cmd.ToString());
 
-                Buffer.BlockCopy(smbMsg, 0, packet, packetIdx, count);
-                packetIdx += count;
+                Buffer.BlockCopy(smbMsg, 0, packet, position, count);
+                position += count;
             } // loop through commands
 
             // The length excludes the length byte itself.
             if (NewProtocol)
-                packet[0] = (byte)(packetIdx - 1);
+                packet[0] = (byte)(position - 1);
 
             return packetIndex;
         }
