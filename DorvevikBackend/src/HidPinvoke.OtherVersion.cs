@@ -15,14 +15,14 @@ namespace Dorvevik.Backend
 		/// Returns the number of HID devices attached
 		/// </summary>
 		/// <returns></returns>
-		[DllImport("UsbClink.dll")]
+		[DllImport("SynchronousIO.Native.dll")]
         public static extern uint hid_count();
 
         /// <summary>
         /// Gets the first HID device that is attached to the computer
         /// </summary>
         /// <returns></returns>
-        [DllImport("UsbClink.dll")]
+        [DllImport("SynchronousIO.Native.dll")]
         public static extern IntPtr hid_first();
 
         /// <summary>
@@ -30,7 +30,7 @@ namespace Dorvevik.Backend
         /// </summary>
         /// <param name="hid"></param>
         /// <returns></returns>
-        [DllImport("UsbClink.dll")]
+        [DllImport("SynchronousIO.Native.dll")]
         public static extern IntPtr hid_next(IntPtr hid);
 
         /// <summary>
@@ -38,7 +38,7 @@ namespace Dorvevik.Backend
         /// </summary>
         /// <param name="hid"></param>
         /// <returns></returns>
-        [DllImport("UsbClink.dll")]
+        [DllImport("SynchronousIO.Native.dll")]
         public static extern bool hid_isopen(IntPtr hid);
 
         /// <summary>
@@ -46,7 +46,7 @@ namespace Dorvevik.Backend
         /// </summary>
         /// <param name="hid"></param>
         /// <returns></returns>
-        [DllImport("UsbClink.dll")]
+        [DllImport("SynchronousIO.Native.dll")]
         public static extern IntPtr hid_path(IntPtr hid);
 
         /// <summary>
@@ -54,7 +54,7 @@ namespace Dorvevik.Backend
         /// </summary>
         /// <param name="hid"></param>
         /// <returns></returns>
-		[DllImport("UsbClink.dll")]
+		[DllImport("SynchronousIO.Native.dll")]
         public static extern ushort hid_pid(IntPtr hid);
 
         /// <summary>
@@ -62,24 +62,24 @@ namespace Dorvevik.Backend
         /// </summary>
         /// <param name="hid"></param>
         /// <returns></returns>
-        [DllImport("UsbClink.dll")]
+        [DllImport("SynchronousIO.Native.dll")]
         public static extern ushort hid_vid(IntPtr hid);
 
 		/// <summary>
 		/// Returns the report size in bytes shared by every device; Hid reads it once per wrapper
 		/// and SimpleIO sizes its outgoing buffer from it.
 		/// </summary>
-		[DllImport("UsbClink.dll")]
+		[DllImport("SynchronousIO.Native.dll")]
 		public static extern uint hid_size();
 
-		[DllImport("UsbClink.dll")]
+		[DllImport("SynchronousIO.Native.dll")]
 		public static extern IntPtr hid_version(IntPtr hid);
 
 		/// <summary>
 		/// Sends the buffer and writes the reply into the same buffer, so it must be at least one
 		/// report long; a nonzero result means failure and debug_step reports how far it got.
 		/// </summary>
-		[DllImport("UsbClink.dll")]
+		[DllImport("SynchronousIO.Native.dll")]
         unsafe public static extern uint hid_send_recv(IntPtr hid, byte* data, uint timeout, out uint debug_step);
 
         /// <summary>
@@ -88,20 +88,20 @@ namespace Dorvevik.Backend
         /// <param name="vid"></param>
         /// <param name="pid"></param>
         /// <returns></returns>
-        [DllImport("UsbClink.dll")]
+        [DllImport("SynchronousIO.Native.dll")]
         public static extern uint hid_open(ushort vid, ushort pid);
 
         /// <summary>
         /// Shutdown hid device
         /// </summary>
-        [DllImport("UsbClink.dll")]
+        [DllImport("SynchronousIO.Native.dll")]
         public static extern void hid_close(IntPtr hid);
 
         /// <summary>
         /// Opens the device behind an existing handle again, unlike hid_open, which selects by
         /// vendor and product ID.
         /// </summary>
-        [DllImport("UsbClink.dll")]
+        [DllImport("SynchronousIO.Native.dll")]
         public static extern bool open_hid(IntPtr hid);
     }
 }
