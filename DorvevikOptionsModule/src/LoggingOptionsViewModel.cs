@@ -253,28 +253,28 @@ namespace Dorvevik.OptionsModule
                     loggingTimer.Interval = 2000; // Default interval of 2 seconds
                 }
 
-                // modelDevList becomes the first header row (device names) and devList the second
-                // (model names). Both must gain the same number of comma-separated entries per
-                // item so that the two rows line up with the columns LogCSV writes.
-                List<string> modelDevList = new List<string>();
-                List<string> devList = new List<string>();
+                // deviceNames becomes the first header row and modelNames the second. Both must
+                // gain the same number of comma-separated entries per item so that the two rows
+                // line up with the columns LogCSV writes.
+                List<string> deviceNames = new List<string>();
+                List<string> modelNames = new List<string>();
 
                 // Add empty for the date and time
-                modelDevList.Add(string.Empty);
-                devList.Add("Date Time");
+                deviceNames.Add(string.Empty);
+                modelNames.Add("Date Time");
 
                 // Add device data
                 foreach (DeviceViewModel dev in CommonVM.SelectedDevices)
                 {
-                    modelDevList.Add(dev.Name);
+                    deviceNames.Add(dev.Name);
                     Model m = CommonVM.Manager.GetModel(dev.Parent);
                     if (m == null)
                     {
-                        devList.Add(string.Empty);
+                        modelNames.Add(string.Empty);
                     }
                     else
                     {
-                        devList.Add(m.Name);
+                        modelNames.Add(m.Name);
                     }
                 }
 
@@ -294,40 +294,40 @@ namespace Dorvevik.OptionsModule
                     {
                         case PowerType.Aux:
                             {
-                                modelDevList.Add("Main (V),Main (A)");
-                                devList.Add(modelName + "," + modelName);
+                                deviceNames.Add("Main (V),Main (A)");
+                                modelNames.Add(modelName + "," + modelName);
                             }
                             break;
                         case PowerType.Power:
-                            modelDevList.Add("Efficiency (%),Power In (W),Power Out (W)");
-                            devList.Add(modelName + "," + modelName + "," + modelName);
+                            deviceNames.Add("Efficiency (%),Power In (W),Power Out (W)");
+                            modelNames.Add(modelName + "," + modelName + "," + modelName);
                             break;
                         case PowerType.Main:
                             // This name test must match the one in LogCSV, or the headers and
                             // values would shift by a column.
                             if (!pdev.Name.Contains("PSU"))
                             {
-                                modelDevList.Add(pdev.Name + " (V)," + pdev.Name + " (A)");
-                                devList.Add(modelName + "," + modelName);
+                                deviceNames.Add(pdev.Name + " (V)," + pdev.Name + " (A)");
+                                modelNames.Add(modelName + "," + modelName);
 
                             }
                             else
                             {
-                                modelDevList.Add(pdev.Name);
-                                devList.Add(modelName);
+                                deviceNames.Add(pdev.Name);
+                                modelNames.Add(modelName);
                             }
                             break;
                         case PowerType.OCP:
-                            modelDevList.Add(pdev.Name + " (A)," + pdev.Name + " (OCP)");
-                            devList.Add(modelName + "," + modelName);
+                            deviceNames.Add(pdev.Name + " (A)," + pdev.Name + " (OCP)");
+                            modelNames.Add(modelName + "," + modelName);
                             break;
                     }
                 }
 
                 // A fan Fan1 of model M1 plus a Power item of model M2 give ",Fan1,Efficiency
                 // (%),Power In (W),Power Out (W)" and "Date Time,M1,M2,M2,M2".
-                string line = string.Join(",", modelDevList);
-                string modelLine = string.Join(",", devList);
+                string deviceLine = string.Join(",", deviceNames);
+                string modelLine = string.Join(",", modelNames);
 
 
                 // text stays empty, so the third append below adds only a line break.
@@ -350,7 +350,7 @@ namespace Dorvevik.OptionsModule
                 // Each start appends a new header block instead of overwriting, so one file can
                 // hold several sessions. Every row starts with a line break rather than ending
                 // with one.
-                System.IO.File.AppendAllText(CommonVM.FileName, "\r\n" + line);
+                System.IO.File.AppendAllText(CommonVM.FileName, "\r\n" + deviceLine);
                 System.IO.File.AppendAllText(CommonVM.FileName, "\r\n" + modelLine);                
                 System.IO.File.AppendAllText(CommonVM.FileName, "\r\n" + text);
 
