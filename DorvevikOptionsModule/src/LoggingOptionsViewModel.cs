@@ -355,9 +355,9 @@ namespace Dorvevik.OptionsModule
                 System.IO.File.AppendAllText(CommonVM.FileName, "\r\n" + text);
 
             }
-            catch (Exception e2)
+            catch (Exception ex)
             {
-                SharedUIMain.Logging(e2.ToString());
+                SharedUIMain.Logging(ex.ToString());
                 SelectionEnabled = true;
                 return;
             }
@@ -470,8 +470,7 @@ namespace Dorvevik.OptionsModule
             try
             {
                 // Rows are written in code page 1252.
-                Encoding e = Encoding.GetEncoding(1252);
-                System.IO.File.AppendAllText(CommonVM.FileName, logBuffer, e);
+                System.IO.File.AppendAllText(CommonVM.FileName, logBuffer, Encoding.GetEncoding(1252));
                 logBuffer = "";
             }
             catch
@@ -485,9 +484,9 @@ namespace Dorvevik.OptionsModule
         /// </summary>
         void LogHTML()
         {
-            xmlEncoder val = new xmlEncoder();
-            val.time = DateTime.Now;
-            val.values = new Dictionary<string, string>();
+            xmlEncoder readings = new xmlEncoder();
+            readings.time = DateTime.Now;
+            readings.values = new Dictionary<string, string>();
             foreach (DeviceViewModel dev in CommonVM.SelectedDevices)
             {
                 string value = string.Empty;
@@ -495,8 +494,7 @@ namespace Dorvevik.OptionsModule
                 {
                     case DeviceType.Fan:
                     case DeviceType.Pump:
-                        double val3 = ((RPMDeviceViewModel)dev).Value;
-                        value = val3.ToString("F0");
+                        value = ((RPMDeviceViewModel)dev).Value.ToString("F0");
                         break;
                     case DeviceType.Led:
                         value = ((LEDDeviceViewModel)dev).Value.ToString();
@@ -504,12 +502,11 @@ namespace Dorvevik.OptionsModule
                     case DeviceType.Percent:
                         break;
                     case DeviceType.Temp:
-                        double val2 = ((TempDeviceViewModel)dev).Value;
-                        value = val2.ToString("F1");
+                        value = ((TempDeviceViewModel)dev).Value.ToString("F1");
                         break;
                 }
                 // Indexer assignment, so a repeated name keeps the last value instead of throwing.
-                val.values[dev.Name] = value;
+                readings.values[dev.Name] = value;
             }
             foreach (PowerItemViewModel pdev in CommonVM.SelectedPowerDevices)
             {
@@ -549,13 +546,13 @@ namespace Dorvevik.OptionsModule
                             break;
                         }
                 }
-                val.values[pdev.Name] = value;
+                readings.values[pdev.Name] = value;
             }
 
             using (StreamWriter writer = new StreamWriter(CommonVM.FileName, true))
             {
-                XmlSerializer serializer = new XmlSerializer(val.GetType());
-                serializer.Serialize(writer, val);
+                XmlSerializer serializer = new XmlSerializer(readings.GetType());
+                serializer.Serialize(writer, readings);
             }
         }
 
@@ -598,7 +595,7 @@ namespace Dorvevik.OptionsModule
 
         #endregion Form functions
 
-        #region Timer event fronm interval timer
+        #region Timer event from interval timer
 
         /// <summary>
         /// The timer is stopped while a row is written and restarted afterwards unless logging was
@@ -625,6 +622,6 @@ namespace Dorvevik.OptionsModule
             }
         }
 
-        #endregion Timer event fronm interval timer
+        #endregion Timer event from interval timer
     }
 }
