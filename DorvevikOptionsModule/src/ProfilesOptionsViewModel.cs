@@ -32,7 +32,6 @@ namespace Dorvevik.OptionsModule
             // culture change reaches only a new instance. A key missing from the resource set
             // leaves its property null.
             System.Resources.ResourceManager appResMgr = new System.Resources.ResourceManager("Dorvevik.Resources.Option.Option", System.Reflection.Assembly.GetEntryAssembly());
-            System.Resources.ResourceManager resMgr = new System.Resources.ResourceManager("Dorvevik.Resources.Option.Option", System.Reflection.Assembly.GetEntryAssembly());
             System.Globalization.CultureInfo ci = SelectedCulture.ReadReg();
             strNew = appResMgr.GetString("strNew", ci);
             strResetDefault = appResMgr.GetString("strResetDefault", ci);
@@ -47,7 +46,7 @@ namespace Dorvevik.OptionsModule
             strProfileRemove = appResMgr.GetString("strProfileRemove", ci);
             strSureValidation = appResMgr.GetString("strSureValidation", ci);
             strCancel = appResMgr.GetString("strCancel", ci);
-            strOK = resMgr.GetString("strOK", ci);
+            strOK = appResMgr.GetString("strOK", ci);
         }
         #endregion
 
@@ -305,7 +304,7 @@ namespace Dorvevik.OptionsModule
             {
                 if (SelectedProfile == null)
                 {
-                    var dlgParametar = new DialogParameters()
+                    var dlgParameters = new DialogParameters()
                     {
                         Content = strProfileRemove,
                         Header = "Elmetec LINK",
@@ -313,11 +312,11 @@ namespace Dorvevik.OptionsModule
                         CancelButtonContent = strCancel,
                         OkButtonContent = strOK,
                     };
-                    RadWindow.Alert(dlgParametar);
+                    RadWindow.Alert(dlgParameters);
                 }
                 else
                 {
-                    var dlgParametar = new DialogParameters()
+                    var dlgParameters = new DialogParameters()
                     {
                         Content = strSureValidation,
                         Header = "Elmetec LINK",
@@ -336,7 +335,7 @@ namespace Dorvevik.OptionsModule
                             }
                         },
                     };
-                    RadWindow.Confirm(dlgParametar);
+                    RadWindow.Confirm(dlgParameters);
 
                 }
 
