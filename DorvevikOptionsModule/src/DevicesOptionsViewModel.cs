@@ -118,39 +118,39 @@ namespace Dorvevik.OptionsModule
         /// </summary>
         private bool CheckUpdates()
         {
-            string root_url = ROOT_WEB_ADDRESS + FW_METADATA_NAME;
+            string metadataUrl = ROOT_WEB_ADDRESS + FW_METADATA_NAME;
             XmlDocument xdoc = new XmlDocument();
             // With no resolver, DTDs and external entities referenced by the downloaded file are
             // not fetched.
             xdoc.XmlResolver = null;
-            XmlNode unode;
-            XmlNode vnode = null;
+            XmlNode firstNode;
+            XmlNode rootNode = null;
             XmlNodeList nodeList;
             string sModel;
             string sVersion;
             int iFWSize;
             try
             {
-                xdoc.Load(root_url);
+                xdoc.Load(metadataUrl);
 
                 if (xdoc.HasChildNodes)
                 {
                     // The first child can be the XML declaration, so in that case the root is its
                     // next sibling. If neither node is DeviceList, nothing is applied and true is
                     // still returned.
-                    unode = xdoc.FirstChild;
-                    if (unode.Name == "DeviceList")
+                    firstNode = xdoc.FirstChild;
+                    if (firstNode.Name == "DeviceList")
                     {
-                        vnode = unode;
+                        rootNode = firstNode;
                     }
                     else
                     {
-                        vnode = unode.NextSibling;
+                        rootNode = firstNode.NextSibling;
                     }
 
-                    if (vnode.Name == "DeviceList")
+                    if (rootNode.Name == "DeviceList")
                     {
-                        nodeList = vnode.ChildNodes;
+                        nodeList = rootNode.ChildNodes;
 
                         // Every child must carry Model, Version and Size attributes. A missing
                         // attribute, or a non-element child with no attributes, throws and ends
