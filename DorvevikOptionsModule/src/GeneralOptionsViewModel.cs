@@ -263,14 +263,14 @@ namespace Dorvevik.OptionsModule
         /// </summary>
         public void RestartService()
         {
-            Task taskB = new Task(() =>
+            Task restartTask = new Task(() =>
             {
                 HardwareMonitor.StopHWMonitorProcess();
                 System.Threading.Thread.Sleep(200);
                 HardwareMonitor.StartHWMonitorProcess();
                 System.Threading.Thread.Sleep(200);
             });
-            taskB.Start();
+            restartTask.Start();
             // This status is read without waiting for the task. The one-second timer refreshes it
             // afterwards.
             ServiceStatus = HardwareMonitor.GetHWMonitorProcessStatus("ElmetecLINK_HardwareMonitor");
