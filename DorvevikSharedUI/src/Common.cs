@@ -27,7 +27,7 @@ namespace Dorvevik.Shared.UI
         /// its temperature channels 0-3 that have shown a reading above 0.01.
         /// </summary>
         private static Dictionary<Guid, int> SeenAnyTempsOnAnyHub = new Dictionary<Guid, int>();        
-        private readonly string appVal = @"SOFTWARE\Elmetec\ElmetecLINK";
+        private readonly string appKeyPath = @"SOFTWARE\Elmetec\ElmetecLINK";
         /// <summary>
         /// Nodes and devices that arrive before their parent bridge or node is known wait here,
         /// keyed by their own Udid. They are replayed once the parent shows up.
@@ -67,22 +67,22 @@ namespace Dorvevik.Shared.UI
         /// </summary>
         private void CreateDeviceVM(Model dev, bool isInit = false)
         {
-            DeviceType rpmType = SharedUIMain.GetDeviceType(dev);
+            DeviceType devType = SharedUIMain.GetDeviceType(dev);
 
-            switch (rpmType)
+            switch (devType)
             {
                 case DeviceType.Fan:
                 case DeviceType.Pump:
-                    CreateRPMDeviceVM(dev, rpmType, isInit);
+                    CreateRPMDeviceVM(dev, devType, isInit);
                     break;
 
                 case DeviceType.T0_Fan:
                 case DeviceType.T0_Pump:
-                    CreateRPMDeviceVMCalvelin(dev, rpmType, isInit);
+                    CreateRPMDeviceVMCalvelin(dev, devType, isInit);
                     break;
 
                 case DeviceType.Power:
-                    CreateTempDeviceVM(dev, rpmType, isInit, TempDeviceType.GPUPowerNode);
+                    CreateTempDeviceVM(dev, devType, isInit, TempDeviceType.GPUPowerNode);
                     break;
 
                 case DeviceType.Temp:
@@ -102,7 +102,7 @@ namespace Dorvevik.Shared.UI
                             if (SeenAnyTempsOnAnyHub.ContainsKey(dev.Parent) &&
                                 ((SeenAnyTempsOnAnyHub[dev.Parent]) & (1 << channel)) > 0)
                             {
-                                CreateVoltageDeviceVM(dev, rpmType, isInit);
+                                CreateVoltageDeviceVM(dev, devType, isInit);
                             }
                         }
                         else
@@ -124,25 +124,25 @@ namespace Dorvevik.Shared.UI
                                 // existing voltage entry is not removed here.
                                 SeenAnyTempsOnAnyHub[dev.Parent] &= ~(1 << channel);
                             }
-                            CreateTempDeviceVM(dev, rpmType, isInit, TempDeviceType.Temperature);
+                            CreateTempDeviceVM(dev, devType, isInit, TempDeviceType.Temperature);
                         }
                     }
                     else if (GetSubType(dev) == SubDeviceType.Robbins)
                     {
-                        CreateTempDeviceVM(dev, rpmType, isInit, TempDeviceType.CurrentSense12V);
+                        CreateTempDeviceVM(dev, devType, isInit, TempDeviceType.CurrentSense12V);
                     }
                     else
                     {
-                        CreateTempDeviceVM(dev, rpmType, isInit, TempDeviceType.Temperature);
+                        CreateTempDeviceVM(dev, devType, isInit, TempDeviceType.Temperature);
                     }
                     break;
 
                 case DeviceType.Led:
                 case DeviceType.T0_Led:
-                    CreateLEDDeviceVM(dev, rpmType, isInit);
+                    CreateLEDDeviceVM(dev, devType, isInit);
                     break;
                 case DeviceType.PMBus:
-                    CreatePowerItemVM(dev, rpmType, isInit);
+                    CreatePowerItemVM(dev, devType, isInit);
                     break;
 
                 case DeviceType.Percent:
@@ -155,7 +155,7 @@ namespace Dorvevik.Shared.UI
                         Name = dev.Name,
                         Device = dev,
                         Parent = dev.Parent,
-                        Type = rpmType,
+                        Type = devType,
                         Value = (double)dev.Value,
                         Units = "%",
                     };
@@ -180,8 +180,8 @@ namespace Dorvevik.Shared.UI
         /// </summary>
         private void CreateGroupVM(Model dev)
         {
-            DeviceType engModeType = SharedUIMain.GetDeviceType(dev);
-            switch (engModeType)
+            DeviceType devType = SharedUIMain.GetDeviceType(dev);
+            switch (devType)
             {
                 case DeviceType.Power:
                 case DeviceType.Percent:
@@ -767,10 +767,10 @@ namespace Dorvevik.Shared.UI
             UpdatePowerItems(dev, powerVM);
             bool inserted = false;
 
-            int main = (int)powerVM.Device.Value;
+            int deviceValue = (int)powerVM.Device.Value;
             for (int i = 0; i < CommonVM.PowerList.Count; i++)
             {
-                if (main < (int)CommonVM.PowerList[i].Device.Value)
+                if (deviceValue < (int)CommonVM.PowerList[i].Device.Value)
                 {
                     CommonVM.PowerList.Insert(i, powerVM);
                     inserted = true;
@@ -824,10 +824,10 @@ namespace Dorvevik.Shared.UI
             }
             else
             {
-                Model parentDev2 = SharedUIMain.Inst.FindModel(dev.Parent);
+                Model parentDev = SharedUIMain.Inst.FindModel(dev.Parent);
                 // Aux entries are created for AX parents, or for devices whose name does not
                 // contain PERIPHERAL. Otherwise powerVM stays null and nothing is inserted.
-                if (parentDev2.Name.StartsWith("AX") == true ||
+                if (parentDev.Name.StartsWith("AX") == true ||
                     dev.Name.ToUpper().Contains("PERIPHERAL") == false)    // hack: integrated device is not listed - skipping those for now
                 {
                     powerVM = new AuxPowerViewModel(dev);
@@ -1254,20 +1254,20 @@ namespace Dorvevik.Shared.UI
         /// </summary>
         internal void AppStartup(bool? isStartup = null, bool? isStartMin = null)
         {
-            RegistryKey sk = rootKey.CreateSubKey(appVal);
+            RegistryKey appKey = rootKey.CreateSubKey(appKeyPath);
 
             if (isStartup == null && isStartMin == null)
             {
-                object objStartup = sk.GetValue("StartWithWindows", "True");
-                object objStartMin = sk.GetValue("ShowWindowOnStartup", "True");
+                object objStartup = appKey.GetValue("StartWithWindows", "True");
+                object objStartMin = appKey.GetValue("ShowWindowOnStartup", "True");
                 CommonVM.WindowsStartup = Convert.ToBoolean(objStartup);
                 // The stored flag means "show window", so StartMinimized is its inverse.
                 CommonVM.StartMinimized = !Convert.ToBoolean(objStartMin);
                 return;
             }
 
-            sk.SetValue("StartWithWindows", CommonVM.WindowsStartup.ToString());
-            sk.SetValue("ShowWindowOnStartup", (!CommonVM.StartMinimized).ToString());
+            appKey.SetValue("StartWithWindows", CommonVM.WindowsStartup.ToString());
+            appKey.SetValue("ShowWindowOnStartup", (!CommonVM.StartMinimized).ToString());
         }
 
         /// <summary>
@@ -1312,46 +1312,46 @@ namespace Dorvevik.Shared.UI
             }
             
             {
-                BridgeViewModel b = null;
+                BridgeViewModel bridgeVM = null;
 
                 switch (dev.Type)
                 {
                     case ModelType.Bridge:
-                        b = GetBridgeVM(dev.Udid);
+                        bridgeVM = GetBridgeVM(dev.Udid);
                         // A known bridge is not updated again. Only the first arrival creates its
                         // entry.
-                        if (b != null)
+                        if (bridgeVM != null)
                         {
                             break;
                         }
-                        b = new BridgeViewModel();
-                        b.Name = dev.Name;
-                        b.ID = dev.Udid;
-                        b.Parent = dev.Parent;
+                        bridgeVM = new BridgeViewModel();
+                        bridgeVM.Name = dev.Name;
+                        bridgeVM.ID = dev.Udid;
+                        bridgeVM.Parent = dev.Parent;
                         if (dev.Parameter != null)
                         {
                             if (dev.Parameter.ContainsKey("Version"))
                             {
-                                b.Version = (string)dev.Parameter["Version"];
+                                bridgeVM.Version = (string)dev.Parameter["Version"];
                             }
                         }
-                        b.Channel = "";
+                        bridgeVM.Channel = "";
 
-                        b.DeviceType = "Bridge";
+                        bridgeVM.DeviceType = "Bridge";
          
                         // Two bridges in a row have a blank placeholder put between them. A bridge
                         // whose last entry has become "Node" gets no placeholder.
                         if(CommonVM.BridgeList.Count > 0 && CommonVM.BridgeList[CommonVM.BridgeList.Count-1].DeviceType == "Bridge")
                         {
-                            BridgeViewModel bp = new BridgeViewModel();
-                            bp.DeviceType = "PlaceHolder";
-                            bp.Name = " ";
-                            bp.Version = "";
-                            bp.Channel = "";
-                            CommonVM.BridgeList.Add(bp);
+                            BridgeViewModel placeholder = new BridgeViewModel();
+                            placeholder.DeviceType = "PlaceHolder";
+                            placeholder.Name = " ";
+                            placeholder.Version = "";
+                            placeholder.Channel = "";
+                            CommonVM.BridgeList.Add(placeholder);
                         }
 
-                        CommonVM.BridgeList.Add(b);
+                        CommonVM.BridgeList.Add(bridgeVM);
 
                         {
                             // Replays nodes that arrived before this bridge. The recursion removes
@@ -1366,52 +1366,52 @@ namespace Dorvevik.Shared.UI
                         break;
                     case ModelType.Node:
                         {
-                            bool new_object = false;
+                            bool isNewNode = false;
 
-                            b = GetBridgeVM(dev.Parent);
+                            bridgeVM = GetBridgeVM(dev.Parent);
 
-                            if (b == null)
+                            if (bridgeVM == null)
                             {
                                 deferred_models[dev.Udid] = dev;
                                 break;
                             }
 
-                            NodeViewModel n = b.GetNodeVM(dev.Udid);
+                            NodeViewModel nodeVM = bridgeVM.GetNodeVM(dev.Udid);
 
-                            if (n == null)
+                            if (nodeVM == null)
                             {
-                                new_object = true;
+                                isNewNode = true;
 
-                                n = new NodeViewModel();
-                                n.Name = dev.Name;
-                                n.ID = dev.Udid;
-                                n.Parent = dev.Parent;
+                                nodeVM = new NodeViewModel();
+                                nodeVM.Name = dev.Name;
+                                nodeVM.ID = dev.Udid;
+                                nodeVM.Parent = dev.Parent;
                             }
 
                             if (dev.Parameter.ContainsKey("Info"))
                             {
-                                n.Information = Compression.Decompress((string)dev.Parameter["Info"]);
+                                nodeVM.Information = Compression.Decompress((string)dev.Parameter["Info"]);
                             }
                             // Channels are shown 1-based, and a negative value shows blank. For
                             // example, 0 is shown as "1".
-                            n.Channel = ((int)dev.Value >= 0) ? ((int)dev.Value + 1).ToString() : "";
+                            nodeVM.Channel = ((int)dev.Value >= 0) ? ((int)dev.Value + 1).ToString() : "";
 
                             // These flags only ever switch on. One PSU node or one "Airflow" node
                             // keeps the section visible.
                             CommonVM.ShowPower |= (dev.Parameter.ContainsKey("NodeID") && (TextObject)dev.Parameter["NodeID"] == TextObject.PowerSupplyUnit);
-                            CommonVM.ShowAFP   |= n.Name.Contains("Airflow");
+                            CommonVM.ShowAFP   |= nodeVM.Name.Contains("Airflow");
 
                             if (dev.Parameter != null)
                             {
                                 if (dev.Parameter.ContainsKey("Version"))
                                 {
-                                    n.Version = (string)dev.Parameter["Version"];
+                                    nodeVM.Version = (string)dev.Parameter["Version"];
                                 }
                             }
-                            b.DeviceType = "Node";
-                            if (new_object)
+                            bridgeVM.DeviceType = "Node";
+                            if (isNewNode)
                             {
-                                b.NodeList.Add(n);
+                                bridgeVM.NodeList.Add(nodeVM);
                             }
 
                             {
@@ -1429,11 +1429,11 @@ namespace Dorvevik.Shared.UI
                             Model node = SharedUIMain.Inst.FindModel(dev.Parent);
                             if (node != null)
                             {
-                                b = GetBridgeVM(node.Parent);
+                                bridgeVM = GetBridgeVM(node.Parent);
                             }
                             // A missing node or bridge entry defers the device until its node is
                             // handled.
-                            if (b == null || b.GetNodeVM(node.Udid) == null)
+                            if (bridgeVM == null || bridgeVM.GetNodeVM(node.Udid) == null)
                             {
                                 deferred_models[dev.Udid] = dev;
                                 break;
