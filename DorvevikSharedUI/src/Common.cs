@@ -950,9 +950,7 @@ namespace Dorvevik.Shared.UI
             {
                 // Groups are keyed by the ID of the device that heads them, not by the numeric
                 // group ID.
-                GroupsItemViewModel group = CommonVM.GroupsList.FirstOrDefault(g => g.TempDevice.ID == groupID);
-
-                return group;
+                return CommonVM.GroupsList.FirstOrDefault(g => g.TempDevice.ID == groupID);
             }
         }
 
@@ -960,18 +958,14 @@ namespace Dorvevik.Shared.UI
         {
             lock (commonLock)
             {
-                PowerItemViewModel powerVM = CommonVM.PowerList.FirstOrDefault(p => p.ID == devID);
-
-                return powerVM;
+                return CommonVM.PowerList.FirstOrDefault(p => p.ID == devID);
             }
         }
         public BridgeViewModel GetBridgeVM(Guid devID)
         {
             lock (commonLock)
             {
-                BridgeViewModel bridge = CommonVM.BridgeList.FirstOrDefault(b => b.ID == devID);
-
-                return bridge;
+                return CommonVM.BridgeList.FirstOrDefault(b => b.ID == devID);
             }
         }
 
@@ -990,7 +984,7 @@ namespace Dorvevik.Shared.UI
             {
                 return null;
             }
-            return devList.First() as Model;
+            return devList.First();
         }
 
         /// <summary>
@@ -1705,8 +1699,7 @@ namespace Dorvevik.Shared.UI
                         OcpPowerViewModel p = (OcpPowerViewModel)powerVM;
                         if (dev.Parameter.ContainsKey("Current"))
                         {
-                            double c = (double)dev.Parameter["Current"];
-                            p.Current = c;
+                            p.Current = (double)dev.Parameter["Current"];
                         }
                         // The current limit and OCP state are taken only from the first update
                         // that holds them. Later changes from the device do not overwrite user edits.
@@ -1733,9 +1726,7 @@ namespace Dorvevik.Shared.UI
             {
                 try
                 {
-                    Model dev = message.Data;
-
-                    UpdateUIValues(dev);
+                    UpdateUIValues(message.Data);
 
                 }
                 catch (Exception e)
