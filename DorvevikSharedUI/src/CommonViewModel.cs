@@ -643,45 +643,45 @@ namespace Dorvevik.Shared.UI
 
 			languageList = new ObservableCollection<LanguageViewModel>();
 
-			LanguageViewModel LanguageDropDown = new LanguageViewModel();
-			LanguageDropDown.Culture = "en-US";
-			LanguageDropDown.Name = "English(US)";
-			languageList.Add(LanguageDropDown);
+			LanguageViewModel language = new LanguageViewModel();
+			language.Culture = "en-US";
+			language.Name = "English(US)";
+			languageList.Add(language);
 
-			LanguageDropDown = new LanguageViewModel();
-			LanguageDropDown.Culture = "fr-FR";
-			LanguageDropDown.Name = "French(France)";
-			languageList.Add(LanguageDropDown);
+			language = new LanguageViewModel();
+			language.Culture = "fr-FR";
+			language.Name = "French(France)";
+			languageList.Add(language);
 
-			LanguageDropDown = new LanguageViewModel();
-			LanguageDropDown.Culture = "de-DE";
-			LanguageDropDown.Name = "German";
-			languageList.Add(LanguageDropDown);
+			language = new LanguageViewModel();
+			language.Culture = "de-DE";
+			language.Name = "German";
+			languageList.Add(language);
 
-			LanguageDropDown = new LanguageViewModel();
-			LanguageDropDown.Culture = "es-ES";
-			LanguageDropDown.Name = "Spanish";
-			languageList.Add(LanguageDropDown);
+			language = new LanguageViewModel();
+			language.Culture = "es-ES";
+			language.Name = "Spanish";
+			languageList.Add(language);
 
-			LanguageDropDown = new LanguageViewModel();
-			LanguageDropDown.Culture = "en-GB";
-			LanguageDropDown.Name = "English(UK)";
-			languageList.Add(LanguageDropDown);
+			language = new LanguageViewModel();
+			language.Culture = "en-GB";
+			language.Name = "English(UK)";
+			languageList.Add(language);
 
-			LanguageDropDown = new LanguageViewModel();
-			LanguageDropDown.Culture = "fr-CA";
-			LanguageDropDown.Name = "French(Canada)";
-			languageList.Add(LanguageDropDown);
+			language = new LanguageViewModel();
+			language.Culture = "fr-CA";
+			language.Name = "French(Canada)";
+			languageList.Add(language);
 
-			LanguageDropDown = new LanguageViewModel();
-			LanguageDropDown.Culture = "ja-JP";
-			LanguageDropDown.Name = "Japanese";
-			languageList.Add(LanguageDropDown);
+			language = new LanguageViewModel();
+			language.Culture = "ja-JP";
+			language.Name = "Japanese";
+			languageList.Add(language);
 
-			LanguageDropDown = new LanguageViewModel();
-			LanguageDropDown.Culture = "ru-RU";
-			LanguageDropDown.Name = "Russian";
-			languageList.Add(LanguageDropDown);
+			language = new LanguageViewModel();
+			language.Culture = "ru-RU";
+			language.Name = "Russian";
+			languageList.Add(language);
 
 			return languageList;
 		}
@@ -696,15 +696,14 @@ namespace Dorvevik.Shared.UI
 					// Convert.ToString returns an empty string for null. An empty prevLanguage
 					// therefore marks the first assignment, which only selects and never restarts.
 					string prevLanguage = Convert.ToString(currentLanguage);
-					var PrevLanguageCulture = (prevLanguage != "") ? currentLanguage.Culture : "";
+					var prevLanguageCulture = (prevLanguage != "") ? currentLanguage.Culture : "";
 					if (currentLanguage != null) {
 						currentLanguage.IsSelected = false;
 					}
 					currentLanguage = value;
 					if (currentLanguage != null) {
-						if (prevLanguage != "" && PrevLanguageCulture != currentLanguage.Culture) {
-							var res = SelectedCulture.WriteReg(new SelectedCulture { cul = currentLanguage.Culture });
-							if (res) {
+						if (prevLanguage != "" && prevLanguageCulture != currentLanguage.Culture) {
+							if (SelectedCulture.WriteReg(new SelectedCulture { cul = currentLanguage.Culture })) {
 								// SetValue with a bool stores it as the text "True", not as a
 								// number. Kill ends the process at once. Shutdown, the IsSelected
 								// update and the notification below are not reached, and unsaved
@@ -768,12 +767,12 @@ namespace Dorvevik.Shared.UI
                 // font 10, Small is 0.75 with font 9. Large starts selected. The names take the
                 // culture current at first access.
                 if (iconSizeList == null) {
-					ResourceManager LocRes2 = new ResourceManager("Dorvevik.Resources.Misc.Misc", Assembly.GetEntryAssembly());
+					ResourceManager miscRes = new ResourceManager("Dorvevik.Resources.Misc.Misc", Assembly.GetEntryAssembly());
 					var sCulture = SelectedCulture.ReadReg();
 					iconSizeList = new ObservableCollection<IconSizeViewModel>();
-					iconSizeList.Add(new IconSizeViewModel { Name = LocRes2.GetString("strLarge", sCulture), IsSelected = true, Value = 1.0, FontSize = 11 });
-					iconSizeList.Add(new IconSizeViewModel { Name = LocRes2.GetString("strMedium", sCulture), IsSelected = false, Value = 0.875 , FontSize = 10});
-					iconSizeList.Add(new IconSizeViewModel { Name = LocRes2.GetString("strSmall", sCulture), IsSelected = false, Value = 0.75, FontSize = 9 });
+					iconSizeList.Add(new IconSizeViewModel { Name = miscRes.GetString("strLarge", sCulture), IsSelected = true, Value = 1.0, FontSize = 11 });
+					iconSizeList.Add(new IconSizeViewModel { Name = miscRes.GetString("strMedium", sCulture), IsSelected = false, Value = 0.875 , FontSize = 10});
+					iconSizeList.Add(new IconSizeViewModel { Name = miscRes.GetString("strSmall", sCulture), IsSelected = false, Value = 0.75, FontSize = 9 });
                     CurrentIconSize = iconSizeList[0];
                 }
                 return iconSizeList;
@@ -931,8 +930,8 @@ namespace Dorvevik.Shared.UI
 				// The exact type comparison skips any subclass of RPMDeviceViewModel. A subclass
 				// gets no fix-up here.
 				if(dvm.GetType() == typeof(RPMDeviceViewModel)) {
-					RPMDeviceViewModel rpInfo = (RPMDeviceViewModel)dvm;
-					rpInfo.FixCustomCurveInformation();
+					RPMDeviceViewModel rpmVM = (RPMDeviceViewModel)dvm;
+					rpmVM.FixCustomCurveInformation();
 				}
 			}
 		}
@@ -947,43 +946,43 @@ namespace Dorvevik.Shared.UI
 		public CommonViewModel(List<Model> modList) {
 			deviceList = modList;
 
-			ResourceManager LocRes = new ResourceManager("Dorvevik.Resources.Misc.Misc", Assembly.GetEntryAssembly());
-			ResourceManager LocRes2 = new ResourceManager("Dorvevik.Resources.System.System", Assembly.GetEntryAssembly());
-			ResourceManager LocRes3 = new ResourceManager("Dorvevik.Resources.Option.Option", Assembly.GetEntryAssembly());
+			ResourceManager miscRes = new ResourceManager("Dorvevik.Resources.Misc.Misc", Assembly.GetEntryAssembly());
+			ResourceManager systemRes = new ResourceManager("Dorvevik.Resources.System.System", Assembly.GetEntryAssembly());
+			ResourceManager optionRes = new ResourceManager("Dorvevik.Resources.Option.Option", Assembly.GetEntryAssembly());
 			var sCulture = SelectedCulture.ReadReg();
 
-			strSystem = LocRes.GetString("strSystem", sCulture);
-			strGroups = LocRes.GetString("strGroups", sCulture);
-			strGraph = LocRes.GetString("strGraph", sCulture);
-			strPower = LocRes.GetString("strPower", sCulture);
-			strOptions = LocRes.GetString("strOptions", sCulture);
-			strGraphToolTip = LocRes.GetString("strGraphToolTip", sCulture);
-			strGroupsToolTip = LocRes.GetString("strGroupsToolTip", sCulture);
-			strConfiguration = LocRes.GetString("strConfiguration", sCulture);
-			strCPULoad = LocRes.GetString("strCPULoad", sCulture);
-			strAFPInfo = LocRes.GetString("strAFPInfo", sCulture);
-			strProfile = LocRes.GetString("strProfile", sCulture);
-			strSaveToolTip = LocRes.GetString("strSaveToolTip", sCulture);
-			strIconSize = LocRes.GetString("strIconSize", sCulture);
-			strChangeSystemImages = LocRes2.GetString("strChangeSystemImages", sCulture);
-			strChangeOrUplodSystemImage = LocRes2.GetString("strChangeOrUplodSystemImage", sCulture);
-			strOpenConfigurationPanel = LocRes2.GetString("strOpenConfigurationPanel", sCulture);
-			strDeviceModify = LocRes2.GetString("strDeviceModify", sCulture);
-			strSave = LocRes3.GetString("strSave", sCulture);
-			strCalEfficiency = LocRes2.GetString("strCalEfficiency", sCulture);
-			strEfficiency = LocRes2.GetString("strEfficiency", sCulture);
+			strSystem = miscRes.GetString("strSystem", sCulture);
+			strGroups = miscRes.GetString("strGroups", sCulture);
+			strGraph = miscRes.GetString("strGraph", sCulture);
+			strPower = miscRes.GetString("strPower", sCulture);
+			strOptions = miscRes.GetString("strOptions", sCulture);
+			strGraphToolTip = miscRes.GetString("strGraphToolTip", sCulture);
+			strGroupsToolTip = miscRes.GetString("strGroupsToolTip", sCulture);
+			strConfiguration = miscRes.GetString("strConfiguration", sCulture);
+			strCPULoad = miscRes.GetString("strCPULoad", sCulture);
+			strAFPInfo = miscRes.GetString("strAFPInfo", sCulture);
+			strProfile = miscRes.GetString("strProfile", sCulture);
+			strSaveToolTip = miscRes.GetString("strSaveToolTip", sCulture);
+			strIconSize = miscRes.GetString("strIconSize", sCulture);
+			strChangeSystemImages = systemRes.GetString("strChangeSystemImages", sCulture);
+			strChangeOrUplodSystemImage = systemRes.GetString("strChangeOrUplodSystemImage", sCulture);
+			strOpenConfigurationPanel = systemRes.GetString("strOpenConfigurationPanel", sCulture);
+			strDeviceModify = systemRes.GetString("strDeviceModify", sCulture);
+			strSave = optionRes.GetString("strSave", sCulture);
+			strCalEfficiency = systemRes.GetString("strCalEfficiency", sCulture);
+			strEfficiency = systemRes.GetString("strEfficiency", sCulture);
 			// strPowerP reads the "strPower" key from the System resources. strPower above reads
 			// the same key name from Misc, so the two captions may differ.
-			strPowerP = LocRes2.GetString("strPower", sCulture);
-			strPowerInMax = LocRes2.GetString("strPowerInMax", sCulture);
-			strPowerOutMax = LocRes2.GetString("strPowerOutMax", sCulture);
-			strResetMax = LocRes2.GetString("strResetMax", sCulture);
+			strPowerP = systemRes.GetString("strPower", sCulture);
+			strPowerInMax = systemRes.GetString("strPowerInMax", sCulture);
+			strPowerOutMax = systemRes.GetString("strPowerOutMax", sCulture);
+			strResetMax = systemRes.GetString("strResetMax", sCulture);
 			// The colon suffix is added in code, so a resource value X is shown as "X : ".
-			strPowerIn = LocRes2.GetString("strPowerIn", sCulture) + " : ";
-			strPowerOut = LocRes2.GetString("strPowerOut", sCulture) + " : ";
-			strEfficiencyTip = LocRes2.GetString("strEfficiency", sCulture) + " : ";
+			strPowerIn = systemRes.GetString("strPowerIn", sCulture) + " : ";
+			strPowerOut = systemRes.GetString("strPowerOut", sCulture) + " : ";
+			strEfficiencyTip = systemRes.GetString("strEfficiency", sCulture) + " : ";
 			// The suffix is a fixed English text and is not localized.
-			strOCP = LocRes2.GetString("strOCP", sCulture) + " OCP (Multi-Rail Mode)";
+			strOCP = systemRes.GetString("strOCP", sCulture) + " OCP (Multi-Rail Mode)";
 		}
 
         /// <summary>
@@ -991,39 +990,39 @@ namespace Dorvevik.Shared.UI
         /// null.
         /// </summary>
         public CommonViewModel() {
-			ResourceManager LocRes = new ResourceManager("Dorvevik.Resources.Misc.Misc", Assembly.GetEntryAssembly());
-            ResourceManager LocRes2 = new ResourceManager("Dorvevik.Resources.System.System", Assembly.GetEntryAssembly());
-            ResourceManager LocRes3 = new ResourceManager("Dorvevik.Resources.Option.Option", Assembly.GetEntryAssembly());
+			ResourceManager miscRes = new ResourceManager("Dorvevik.Resources.Misc.Misc", Assembly.GetEntryAssembly());
+            ResourceManager systemRes = new ResourceManager("Dorvevik.Resources.System.System", Assembly.GetEntryAssembly());
+            ResourceManager optionRes = new ResourceManager("Dorvevik.Resources.Option.Option", Assembly.GetEntryAssembly());
 			var sCulture = SelectedCulture.ReadReg();
 
-			strSystem = LocRes.GetString("strSystem", sCulture);
-            strGroups = LocRes.GetString("strGroups", sCulture);
-            strGraph = LocRes.GetString("strGraph", sCulture);
-            strPower = LocRes.GetString("strPower", sCulture);
-            strOptions = LocRes.GetString("strOptions", sCulture);
-            strGraphToolTip = LocRes.GetString("strGraphToolTip", sCulture);
-            strGroupsToolTip = LocRes.GetString("strGroupsToolTip", sCulture);
-            strConfiguration = LocRes.GetString("strConfiguration", sCulture);
-            strCPULoad = LocRes.GetString("strCPULoad", sCulture);
-            strAFPInfo = LocRes.GetString("strAFPInfo", sCulture);
-            strProfile = LocRes.GetString("strProfile", sCulture);
-            strSaveToolTip = LocRes.GetString("strSaveToolTip", sCulture);
-            strIconSize = LocRes.GetString("strIconSize", sCulture);
-            strChangeSystemImages = LocRes2.GetString("strChangeSystemImages", sCulture);
-            strChangeOrUplodSystemImage = LocRes2.GetString("strChangeOrUplodSystemImage", sCulture);
-            strOpenConfigurationPanel = LocRes2.GetString("strOpenConfigurationPanel", sCulture);
-            strDeviceModify = LocRes2.GetString("strDeviceModify", sCulture);
-            strSave = LocRes3.GetString("strSave", sCulture);
-            strCalEfficiency = LocRes2.GetString("strCalEfficiency", sCulture);
-            strEfficiency = LocRes2.GetString("strEfficiency", sCulture);
-            strPowerP = LocRes2.GetString("strPower", sCulture);
-            strPowerInMax = LocRes2.GetString("strPowerInMax", sCulture);
-            strPowerOutMax = LocRes2.GetString("strPowerOutMax", sCulture);
-            strResetMax = LocRes2.GetString("strResetMax", sCulture);
-            strPowerIn = LocRes2.GetString("strPowerIn", sCulture) + " : ";
-            strPowerOut = LocRes2.GetString("strPowerOut", sCulture) + " : ";
-            strEfficiencyTip = LocRes2.GetString("strEfficiency", sCulture) + " : ";
-            strOCP = LocRes2.GetString("strOCP", sCulture) + " OCP (Multi-Rail Mode)";
+			strSystem = miscRes.GetString("strSystem", sCulture);
+            strGroups = miscRes.GetString("strGroups", sCulture);
+            strGraph = miscRes.GetString("strGraph", sCulture);
+            strPower = miscRes.GetString("strPower", sCulture);
+            strOptions = miscRes.GetString("strOptions", sCulture);
+            strGraphToolTip = miscRes.GetString("strGraphToolTip", sCulture);
+            strGroupsToolTip = miscRes.GetString("strGroupsToolTip", sCulture);
+            strConfiguration = miscRes.GetString("strConfiguration", sCulture);
+            strCPULoad = miscRes.GetString("strCPULoad", sCulture);
+            strAFPInfo = miscRes.GetString("strAFPInfo", sCulture);
+            strProfile = miscRes.GetString("strProfile", sCulture);
+            strSaveToolTip = miscRes.GetString("strSaveToolTip", sCulture);
+            strIconSize = miscRes.GetString("strIconSize", sCulture);
+            strChangeSystemImages = systemRes.GetString("strChangeSystemImages", sCulture);
+            strChangeOrUplodSystemImage = systemRes.GetString("strChangeOrUplodSystemImage", sCulture);
+            strOpenConfigurationPanel = systemRes.GetString("strOpenConfigurationPanel", sCulture);
+            strDeviceModify = systemRes.GetString("strDeviceModify", sCulture);
+            strSave = optionRes.GetString("strSave", sCulture);
+            strCalEfficiency = systemRes.GetString("strCalEfficiency", sCulture);
+            strEfficiency = systemRes.GetString("strEfficiency", sCulture);
+            strPowerP = systemRes.GetString("strPower", sCulture);
+            strPowerInMax = systemRes.GetString("strPowerInMax", sCulture);
+            strPowerOutMax = systemRes.GetString("strPowerOutMax", sCulture);
+            strResetMax = systemRes.GetString("strResetMax", sCulture);
+            strPowerIn = systemRes.GetString("strPowerIn", sCulture) + " : ";
+            strPowerOut = systemRes.GetString("strPowerOut", sCulture) + " : ";
+            strEfficiencyTip = systemRes.GetString("strEfficiency", sCulture) + " : ";
+            strOCP = systemRes.GetString("strOCP", sCulture) + " OCP (Multi-Rail Mode)";
         }
         #endregion
     }
