@@ -269,7 +269,7 @@ namespace Dorvevik.Shared.UI
         {
             get
             {
-                return device as Model;
+                return device;
             }
             set
             {
@@ -283,7 +283,7 @@ namespace Dorvevik.Shared.UI
 
                 try
                 {
-                device = value as Model;
+                device = value;
                 // Parent is copied straight into the field, raising no change notification for
                 // Parent; a null value throws here.
                 parent = device.Parent;
@@ -647,16 +647,16 @@ namespace Dorvevik.Shared.UI
         /// Returns true when the stored parameter already equals the value and nothing was written;
         /// a key the model lacks is written. A missing device throws.
         /// </summary>
-        public bool SetValue(String paramterName, TextObject y)
+        public bool SetValue(String parameterName, TextObject value)
         {
-            bool y2 = object.Equals(Device.Parameter[paramterName], y);
-            if (!y2)
-                Device.Parameter[paramterName] = y;
-            return y2;
+            bool isSame = object.Equals(Device.Parameter[parameterName], value);
+            if (!isSame)
+                Device.Parameter[parameterName] = value;
+            return isSame;
         }
 
         /// <summary>
-        /// The open event can cause handlers to change Group; wrongInfo blocks ModifyGroup while
+        /// The open event can cause handlers to change Group; isOpeningConfig blocks ModifyGroup while
         /// that happens, and the saved group is put back afterwards.
         /// </summary>
         public void OpenConfig()
@@ -664,10 +664,10 @@ namespace Dorvevik.Shared.UI
             try
             {
                 GroupsItemViewModel oldGroup = Group;
-                wrongInfo = true;
+                isOpeningConfig = true;
                 SharedUIMain.EventAggr.Publish(new OpenConfigEvent() { IsOpen = true, DeviceID = ID });
                 Group = oldGroup;
-                wrongInfo = false;
+                isOpeningConfig = false;
                 BGColor = Colors.DeepSkyBlue;
                 CommonVM.Manager.ClearPreviousHighlight(this);
                 UpdateValues();
@@ -771,17 +771,17 @@ namespace Dorvevik.Shared.UI
                     GroupsItemViewModel group = CommonVM.Manager.GetGroup(ID);
                     if (group == null)
                     {
-                        foreach (GroupsItemViewModel group1 in CommonVM.GroupsList)
+                        foreach (GroupsItemViewModel groupItem in CommonVM.GroupsList)
                         {
-                            if (group1.ItemsList.Contains(this))
-                                group1.ItemsList.Remove(this);
+                            if (groupItem.ItemsList.Contains(this))
+                                groupItem.ItemsList.Remove(this);
                         }
                         return;
                     }
                     for (int i = group.ItemsList.Count - 1; i >= 0; i--)
                     {
-                        DeviceViewModel model = group.ItemsList[i];
-                        model.ModifyGroup(null);
+                        DeviceViewModel member = group.ItemsList[i];
+                        member.ModifyGroup(null);
                     }
                     CommonVM.GroupsList.Remove(group);
                 }
@@ -823,7 +823,7 @@ namespace Dorvevik.Shared.UI
         /// </summary>
         public void ModifyGroup(GroupsItemViewModel newGroup, bool isDragDrop = false)
         {
-            if (wrongInfo)
+            if (isOpeningConfig)
                 return;
             if (newGroup == Group)
                 return;
@@ -839,7 +839,7 @@ namespace Dorvevik.Shared.UI
         /// </summary>
         public void ModifyGroup()
         {
-            if (wrongInfo)
+            if (isOpeningConfig)
                 return;
             try
             {
@@ -950,13 +950,13 @@ namespace Dorvevik.Shared.UI
         private RelayCommand moveToGroupCommand;
         private NotifyViewModel notify;
         private ICollectionView filteredList;
-        private bool wrongInfo;
+        private bool isOpeningConfig;
 
         private InfoControlViewModel infoControl;
 
         #endregion // Data
 
-        #region String Value Propertyes
+        #region String Value Properties
         /// <summary>
         /// Reading this property overwrites the stored unit from the global setting. A value that
         /// was set only survives when neither setting is on.
