@@ -80,13 +80,13 @@ namespace Dorvevik.Shared.UI
         public void FireEvent(NotifyViewModel currentEvent, string sErrMsg)
         {
             //Don't run a notification on the same set of devices
-            NotifyViewModel currentEventListVal = null;
+            NotifyViewModel trackedEvent = null;
 
             if (currentEventList.ContainsKey(currentEvent.ID))
             {
-                currentEventListVal = currentEventList[currentEvent.ID];
+                trackedEvent = currentEventList[currentEvent.ID];
             }
-            if (currentEventListVal == null)
+            if (trackedEvent == null)
             {
                 // FailedState stays true until ClearEvent, so an event already marked failed is
                 // tracked again without repeating its e-mail, shutdown or program actions.
@@ -105,7 +105,7 @@ namespace Dorvevik.Shared.UI
                 {
                     currentEventList.Add(currentEvent.ID, currentEvent);
                 }
-                currentEventListVal = currentEvent;
+                trackedEvent = currentEvent;
 
                 //Mark as failed until cleared
                 currentEvent.FailedState = true;
@@ -113,7 +113,7 @@ namespace Dorvevik.Shared.UI
 
             // Lights and fans are shared by all events; the first event to ask owns the override
             // and later ones only mark themselves failed.
-            if (currentEvent.IsTriggerLEDs && (currentEventListVal == currentEvent))
+            if (currentEvent.IsTriggerLEDs && (trackedEvent == currentEvent))
             {
                 if (lastLEDEvent == null)
                 {
@@ -123,7 +123,7 @@ namespace Dorvevik.Shared.UI
                 currentEvent.FailedState = true;
             }
 
-            if (currentEvent.IsSetFans && (currentEventListVal == currentEvent))
+            if (currentEvent.IsSetFans && (trackedEvent == currentEvent))
             {
                 if (lastMaxFanEvent == null)
                 {
@@ -138,7 +138,7 @@ namespace Dorvevik.Shared.UI
         /// Returns true when any action ran or was attempted; for mail it is whatever SendEmail
         /// reports. The return value is not used by FireEvent.
         /// </summary>
-        private bool FailureHandler(NotifyViewModel currentEvent, string _sErrorString)
+        private bool FailureHandler(NotifyViewModel currentEvent, string sErrMsg)
         {
             string sDescription = "Description";
             // Throws if GetDeviceVM returns null for this ID, which would abort all actions below.
@@ -148,7 +148,7 @@ namespace Dorvevik.Shared.UI
             string sEmailBody = "";
             DateTime now = DateTime.Now;
 
-            bool DidFire = false;
+            bool didFire = false;
 
             #region Send Email
             // A null address skips mail entirely; an empty address is still passed on to
@@ -160,13 +160,13 @@ namespace Dorvevik.Shared.UI
                 {
                     sEmailAddr = currentEvent.EmailAddr;
                     sEmailSubj = sDescription + " - Notification failure notice";
-                    sEmailBody = "Time: " + now.ToShortTimeString().ToString() + "\n" +
-                        "Date: " + now.ToShortDateString().ToString() + "\n" +
+                    sEmailBody = "Time: " + now.ToShortTimeString() + "\n" +
+                        "Date: " + now.ToShortDateString() + "\n" +
                         "Test Item: " + sName + "\n" +
                         "System Description: " + sDescription + "\n" +
-                        "Description: " + _sErrorString;
+                        "Description: " + sErrMsg;
 
-                    DidFire = CommonVM.Manager.SendEmail(settings, sEmailAddr, sEmailSubj, sEmailBody);
+                    didFire = CommonVM.Manager.SendEmail(settings, sEmailAddr, sEmailSubj, sEmailBody);
                 }
             }
             #endregion Send Email
@@ -176,7 +176,7 @@ namespace Dorvevik.Shared.UI
             {
                 if (shutdownVM != null)
                 {
-                    DidFire = true; 
+                    didFire = true; 
                 }
                 // A new dialog is always created, even when a previous shutdown view model exists;
                 // the field only ever holds the latest one.
@@ -195,7 +195,7 @@ namespace Dorvevik.Shared.UI
                 // for the shutdown countdown to end or be cancelled.
                 shutdownDlg.ShowDialog();
 
-                DidFire = true;
+                didFire = true;
             }
             #endregion Shutdown
 
@@ -205,11 +205,11 @@ namespace Dorvevik.Shared.UI
                 // Launches the configured path with no arguments; a bad path throws out of
                 // FailureHandler and FireEvent before tracking is recorded.
                 System.Diagnostics.Process.Start(currentEvent.RunFilePath, "");
-                DidFire = true;
+                didFire = true;
             }
             #endregion Run Program
 
-            return DidFire;
+            return didFire;
         }
 
         #region Helpers
@@ -255,10 +255,10 @@ namespace Dorvevik.Shared.UI
                     // Assumes every device with DeviceType.Fan is an RPMDeviceViewModel; any other
                     // type throws InvalidCastException.
                     RPMDeviceViewModel fan = (RPMDeviceViewModel)dev;
-                    object[] tempobj = { Enum.GetValues(typeof(FanModeType)), dev.SubType };
+                    object[] convertValues = { Enum.GetValues(typeof(FanModeType)), dev.SubType };
                     // The converter narrows all fan modes to those supported by this device's
                     // SubType.
-                    FanModeType[] modes = (FanModeType[])(new FanModeConverter().Convert(tempobj, null, null, null) as FanModeType[]);
+                    FanModeType[] modes = new FanModeConverter().Convert(convertValues, null, null, null) as FanModeType[];
 
                     //Order in which we prefer to set
                     if (Array.Exists(modes, element => element == FanModeType.Maximum))
