@@ -45,16 +45,16 @@ namespace Dorvevik.Shared.UI
             var interfaces = o.GetType().GetInterfaces();
             foreach (Type iface in interfaces)
             {
-                var t_iface = iface.ToString();
+                var ifaceName = iface.ToString();
 
                 // The object needs a public Handle method taking exactly the first generic
                 // argument of each matching interface.
-                if (t_iface.Contains("IHandle"))
+                if (ifaceName.Contains("IHandle"))
                 {
-                    var genericArgs = iface.GetGenericArguments()[0];
+                    var messageType = iface.GetGenericArguments()[0];
 
-                    var constructed = typeof(Action<>).MakeGenericType(new Type[] { genericArgs });
-                    var method = o.GetType().GetMethod("Handle", new Type[] { genericArgs });
+                    var constructed = typeof(Action<>).MakeGenericType(new Type[] { messageType });
+                    var method = o.GetType().GetMethod("Handle", new Type[] { messageType });
                     var del = Delegate.CreateDelegate(constructed, o, method);
 
                     var typeClass = typeof(EventAggregator);
@@ -62,7 +62,7 @@ namespace Dorvevik.Shared.UI
                     // reflection-based subscription.
                     var typeMethod = typeClass.GetMethod("subscribe", BindingFlags.Instance | BindingFlags.NonPublic);
 
-                    var generic = typeMethod.MakeGenericMethod(new Type[] { genericArgs });
+                    var generic = typeMethod.MakeGenericMethod(new Type[] { messageType });
                     generic.Invoke(this, new object[] { del });
                 }
             }
@@ -126,17 +126,17 @@ namespace Dorvevik.Shared.UI
                     Action<object>[] broadcastListeners;
                     lock (listeners)
                         broadcastListeners = listeners.ToArray();
-                    Parallel.ForEach<Action<object>>(broadcastListeners, (_event) =>
+                    Parallel.ForEach<Action<object>>(broadcastListeners, (listener) =>
                     {
-                        if (_event != null)
+                        if (listener != null)
                         {
                             // Each parallel worker checks access on its own thread, so some
                             // handlers may run directly and others are queued; handler order is
                             // not fixed.
                             if(Application.Current.Dispatcher.CheckAccess())
-                            _event(message);
+                            listener(message);
                             else
-                            Application.Current.Dispatcher.BeginInvoke(_event, message);
+                            Application.Current.Dispatcher.BeginInvoke(listener, message);
                         }
                     });
                     // After a delivery, one parked message is replayed per loop pass.
