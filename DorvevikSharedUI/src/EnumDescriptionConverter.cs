@@ -49,9 +49,7 @@ namespace Dorvevik.Shared.UI
         object IValueConverter.Convert(object value, Type targetType, object parameter, CultureInfo culture)
         {
             // A null value yields an empty string. A non-enum value throws InvalidCastException.
-            Enum myEnum = (Enum)value;
-            string description = GetEnumDescription(myEnum);
-            return description;
+            return GetEnumDescription((Enum)value);
         }
 
         object IValueConverter.ConvertBack(object value, Type targetType, object parameter, CultureInfo culture)
