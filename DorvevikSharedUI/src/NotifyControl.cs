@@ -18,13 +18,13 @@ namespace Dorvevik.Shared.UI
         /// MaximumLimit, and unchecking a row disables its spinner without clearing the value.
         /// </summary>
         public static DependencyProperty MinLimitProperty = DependencyProperty.Register("MinimumLimit", typeof(double),
-                                                                typeof(NotifyControl), new PropertyMetadata((double)0.0));
+                                                                typeof(NotifyControl), new PropertyMetadata(0.0));
 
         public static DependencyProperty IsMaxProperty = DependencyProperty.Register("IsMaximum", typeof(bool),
                                                                 typeof(NotifyControl), new PropertyMetadata(false));
 
         public static DependencyProperty MaxLimitProperty = DependencyProperty.Register("MaximumLimit", typeof(double),
-                                                                typeof(NotifyControl), new PropertyMetadata((double)0.0));
+                                                                typeof(NotifyControl), new PropertyMetadata(0.0));
 
         public static DependencyProperty IsSendEmailProperty = DependencyProperty.Register("IsSendEmail", typeof(bool),
                                                                 typeof(NotifyControl), new PropertyMetadata(false));
@@ -44,7 +44,7 @@ namespace Dorvevik.Shared.UI
         /// negative. A value set from code skips that floor.
         /// </summary>
         public static DependencyProperty ShutdownDelayProperty = DependencyProperty.Register("ShutdownDelay", typeof(double),
-                                                                typeof(NotifyControl), new PropertyMetadata((double)0.0));
+                                                                typeof(NotifyControl), new PropertyMetadata(0.0));
 
         public static DependencyProperty IsRunFileProperty = DependencyProperty.Register("IsRunFile", typeof(bool),
                                                                 typeof(NotifyControl), new PropertyMetadata(false));

@@ -25,7 +25,7 @@ namespace Dorvevik.Shared.UI
 			{
 				lock (locker)
 				{
-					Key.SetValue(name, (object)value.ToString());
+					Key.SetValue(name, value.ToString());
 				}
 			}
 		}
@@ -39,12 +39,12 @@ namespace Dorvevik.Shared.UI
 				// registry.
 				if (Key.GetValue(name) == null)
 				{
-					Key.SetValue(name, (object)def);
+					Key.SetValue(name, def);
 				}
 				else
 				{
 					// Throws InvalidCastException if the stored value is not a string.
-					value = (string)Key.GetValue(name, (object)def);
+					value = (string)Key.GetValue(name, def);
 				}
 			}
 			return value;
