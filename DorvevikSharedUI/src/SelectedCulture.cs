@@ -10,13 +10,13 @@ namespace Dorvevik.Shared.UI
     public class SelectedCulture
     {
         public string cul;
-        public static bool WriteReg(SelectedCulture WriteObj)
+        public static bool WriteReg(SelectedCulture selected)
         {
             try
             {
                 // ReadReg reads this same HKCU\Culture key and its Name value.
                 RegistryKey regkey = Registry.CurrentUser.CreateSubKey("Culture");
-                regkey.SetValue("Name", WriteObj.cul);
+                regkey.SetValue("Name", selected.cul);
                 regkey.Close();
                 return true;
             }
@@ -30,16 +30,16 @@ namespace Dorvevik.Shared.UI
         public static CultureInfo ReadReg()
         {
             // Kept as the fallback when the value is missing or is not a valid culture name.
-            CultureInfo s = Thread.CurrentThread.CurrentCulture;
+            CultureInfo culture = Thread.CurrentThread.CurrentCulture;
             try
             {
-                s = new CultureInfo((string)Registry.GetValue("HKEY_CURRENT_USER\\Culture", "Name", null));
+                culture = new CultureInfo((string)Registry.GetValue("HKEY_CURRENT_USER\\Culture", "Name", null));
             }
             catch(Exception E)
             {
 
             }
-            return s;
+            return culture;
         }
     }
 }

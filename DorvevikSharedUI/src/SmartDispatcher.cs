@@ -8,7 +8,7 @@ namespace Dorvevik.Shared.UI
     {
         public static bool isExiting = false;
 
-        public static void BeginInvoke(Action a)
+        public static void BeginInvoke(Action action)
         {
             // Drops the action once isExiting is set or when no Application exists. On the UI
             // thread it runs synchronously, otherwise it is queued at Normal priority.
@@ -16,11 +16,11 @@ namespace Dorvevik.Shared.UI
             {
                 if (Application.Current.Dispatcher.CheckAccess())
                 {
-                    a();
+                    action();
                 }
                 else
                 {
-                    Application.Current.Dispatcher.BeginInvoke(DispatcherPriority.Normal, a);
+                    Application.Current.Dispatcher.BeginInvoke(DispatcherPriority.Normal, action);
                 }
             }
         }
