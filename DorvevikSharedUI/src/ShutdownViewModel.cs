@@ -119,12 +119,12 @@ namespace Dorvevik.Shared.UI
             BackgroundWorker worker = sender as BackgroundWorker;
             // Cancellation is checked only after each one-second sleep, so a cancel can take up to
             // a second to take effect.
-            while (i < (int)e.Argument)
+            while (i < duration)
             {
                 Thread.Sleep(1000);
                 i++;
                 // Progress is a percentage of elapsed seconds; with 5 seconds, each tick adds 20.
-                worker.ReportProgress((int)(((double)i / (double)duration) * 100));
+                worker.ReportProgress((int)(((double)i / duration) * 100));
                 if (worker.CancellationPending)
                 {
                     e.Result = false;
@@ -149,7 +149,7 @@ namespace Dorvevik.Shared.UI
 
         private void DelayWorker_ProgressChanged(object sender, ProgressChangedEventArgs e)
         {
-            Value = (double)e.ProgressPercentage;
+            Value = e.ProgressPercentage;
         }
 
     }
