@@ -78,11 +78,11 @@ namespace Dorvevik.Shared.UI
 				Thread.Sleep(500);
 				if ((DateTime.Now - MessageHandler.LastUpdated).TotalMilliseconds > 10000)
 				{
-					Process[] tmpProcessArray;
+					Process[] bootloaders;
 					while (true)
 					{
-						tmpProcessArray = Process.GetProcessesByName("ElmetecLINK_Bootloader");
-						if (tmpProcessArray == null || tmpProcessArray.Length == 0)
+						bootloaders = Process.GetProcessesByName("ElmetecLINK_Bootloader");
+						if (bootloaders == null || bootloaders.Length == 0)
 							break;
 						Thread.Sleep(1000);
 					}
@@ -171,19 +171,19 @@ namespace Dorvevik.Shared.UI
 			return (temp - 32) / 1.8;
 		}
 
-		void client_UpdateEvent(Model new_data)
+		void client_UpdateEvent(Model newData)
 		{
-			if (new_data == null) return;
+			if (newData == null) return;
 
-			var device = FindModel(new_data.Udid);
+			var device = FindModel(newData.Udid);
 			if (device == null)
 			{
-				ModelList.Add(new_data);
-				device = new_data;
+				ModelList.Add(newData);
+				device = newData;
 			}
 			else
 			{
-				device.Copy(new_data);
+				device.Copy(newData);
 			}
 			EventAggr.Publish(new UpdateDataUIEvent() { Data = device });
 		}

@@ -15,27 +15,27 @@ namespace Dorvevik
 
 		public static bool RunAs(string processName)
 		{
-			string dir = System.Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles) + @"\Corsair\ElmetecLINK2\" + processName;
-			if (!File.Exists(dir))
+			string exePath = System.Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles) + @"\Corsair\ElmetecLINK2\" + processName;
+			if (!File.Exists(exePath))
 			{
-				dir = AppDomain.CurrentDomain.BaseDirectory + processName;
+				exePath = AppDomain.CurrentDomain.BaseDirectory + processName;
 			}
 
-			if (!File.Exists(dir))
+			if (!File.Exists(exePath))
 			{
 				return false;
 			}
 
 			try
 			{
-				Process tempProcess = Process.Start(new ProcessStartInfo()
+				Process process = Process.Start(new ProcessStartInfo()
 				{
-					FileName = dir,
+					FileName = exePath,
 					WindowStyle = ProcessWindowStyle.Normal,
 					UseShellExecute = true,
 					Verb = Environment.OSVersion.Version.Major >= 6 ? "runas" : ""
 				});
-				tempProcess.WaitForExit();
+				process.WaitForExit();
 				return true;
 			}
 			catch (Exception)
@@ -47,10 +47,10 @@ namespace Dorvevik
 
 		private static Process GetHWMonitorProcess()
 		{
-			Process[] tmpProcessArray = Process.GetProcessesByName(@"ElmetecLINK_HardwareMonitor");
-			if (tmpProcessArray.Length > 0)
+			Process[] processes = Process.GetProcessesByName(@"ElmetecLINK_HardwareMonitor");
+			if (processes.Length > 0)
 			{
-				return tmpProcessArray[0];
+				return processes[0];
 			}
 
 			return null;
@@ -70,10 +70,10 @@ namespace Dorvevik
 
 		public static void StopHWMonitorProcess()
 		{
-			Process tmpProcess = GetHWMonitorProcess();
-			if (tmpProcess != null)
+			Process process = GetHWMonitorProcess();
+			if (process != null)
 			{
-				tmpProcess.Kill();
+				process.Kill();
 			}
 		}
 
