@@ -497,8 +497,8 @@ namespace Dorvevik.Shared.UI
                             int itemID = (item.Device == null) ? 0 : (int)item.Device.Value;
                             for (int idx = 0; idx < CommonVM.PowerDeviceList.Count; idx++)
                             {
-                                int PowerDeviceID = (CommonVM.PowerDeviceList[idx].Device == null) ? 0 : (int)CommonVM.PowerDeviceList[idx].Device.Value;
-                                if (itemID < PowerDeviceID)
+                                int powerDeviceID = (CommonVM.PowerDeviceList[idx].Device == null) ? 0 : (int)CommonVM.PowerDeviceList[idx].Device.Value;
+                                if (itemID < powerDeviceID)
                                 {
                                     CommonVM.PowerDeviceList.Insert(idx, item);
                                     inserted = true;

@@ -173,9 +173,9 @@ namespace Dorvevik.Shared.UI
         /// </summary>
         /// <typeparam name="T"></typeparam>
         /// <param name="target">Control to look for the part in</param>
-        /// <param name="templtePartName">The name of the control</param>
+        /// <param name="templatePartName">The name of the control</param>
         /// <returns>The child of type T with the speicifed name</returns>
-        public static T GetTemplateChild<T>(this Control target, string templtePartName) where T : FrameworkElement
+        public static T GetTemplateChild<T>(this Control target, string templatePartName) where T : FrameworkElement
         {
             if (target == null) throw new ArgumentNullException("target", "Cannot get the templated child of a null object");
 
@@ -186,7 +186,7 @@ namespace Dorvevik.Shared.UI
 
             // The template root is the first visual child, and FindName searches its namescope.
             FrameworkElement fwElementRoot = VisualTreeHelper.GetChild(target, 0) as FrameworkElement; //Get the template root
-            return fwElementRoot.FindName(templtePartName) as T; //Get the object with the given name as a '<T>'
+            return fwElementRoot.FindName(templatePartName) as T; //Get the object with the given name as a '<T>'
         }
     }
 }
