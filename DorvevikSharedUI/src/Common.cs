@@ -988,8 +988,8 @@ namespace Dorvevik.Shared.UI
         }
 
         /// <summary>
-        /// Requires a "Group" parameter. "NewCooling" counts only when "DeviceType" is 1. Any
-        /// unknown group gives None when "DeviceType" is 1 and Default otherwise.
+        /// Requires a "Group" parameter. "NewCooling" counts only when "DeviceType" is Pump. Any
+        /// unknown group gives None when "DeviceType" is Pump and Default otherwise.
         /// </summary>
         public SubDeviceType GetSubType(Model dev)
         {
@@ -1017,13 +1017,13 @@ namespace Dorvevik.Shared.UI
                 case "None":
                     return SubDeviceType.None;
                 case "NewCooling":
-                    if ((int)dev.Parameter["DeviceType"] == 1)
+                    if ((int)dev.Parameter["DeviceType"] == (int)DeviceType.Pump)
                     {
                         return SubDeviceType.NewCooling;
                     }
                     break;
                 default:
-                    if ((int)dev.Parameter["DeviceType"] == 1)
+                    if ((int)dev.Parameter["DeviceType"] == (int)DeviceType.Pump)
                     {
                         return SubDeviceType.None;
                     }
