@@ -289,9 +289,9 @@ namespace Dorvevik.Shared.UI
         {
             get
             {
-                rpmTypeasetek = (RPMDeviceTypeCalvelin)Type;
+                rpmTypeCalvelin = (RPMDeviceTypeCalvelin)Type;
 
-                if (rpmTypeasetek == RPMDeviceTypeCalvelin.Fan)
+                if (rpmTypeCalvelin == RPMDeviceTypeCalvelin.Fan)
                 {
                     strDeviceSpeed = strFanSpeed;
                     IsVisibleSpeed = Visibility.Hidden;
@@ -307,13 +307,13 @@ namespace Dorvevik.Shared.UI
                     OnPropertyChanged("IsVisibleSpeed");
                     OnPropertyChanged("IsPwmVisible");
                 }
-                return rpmTypeasetek;
+                return rpmTypeCalvelin;
             }
             set
             {
-                if (rpmTypeasetek != value)
+                if (rpmTypeCalvelin != value)
                 {
-                    rpmTypeasetek = value;
+                    rpmTypeCalvelin = value;
                     Type = (DeviceType)value;
                     OnPropertyChanged("RPMTypeCalvelin");
 
@@ -1156,7 +1156,7 @@ namespace Dorvevik.Shared.UI
         Guid controller;
         Model curve;
 
-        RPMDeviceTypeCalvelin rpmTypeasetek;
+        RPMDeviceTypeCalvelin rpmTypeCalvelin;
         string units;
 
         [DataMember]
@@ -1254,10 +1254,10 @@ namespace Dorvevik.Shared.UI
                     Device.Parameter["MaxRpm"] = (int)MaxRPM;
 
                 if (Device.Parameter.ContainsKey("TargetPwm"))
-                    Device.Parameter["TargetPwm"] = (double)TargetPwm;
+                    Device.Parameter["TargetPwm"] = TargetPwm;
 
                 if (Device.Parameter.ContainsKey("TargetRpm"))
-                    Device.Parameter["TargetRpm"] = (double)TargetRpm;
+                    Device.Parameter["TargetRpm"] = TargetRpm;
 
                 if (Device.Parameter.ContainsKey("RPMType"))
                 {
@@ -1274,7 +1274,7 @@ namespace Dorvevik.Shared.UI
                     Device.Parameter["Controller"] = Controller;
 
                     // "TargetRpm" is also added here when the device did not have it yet.
-                    Device.Parameter["TargetRpm"] = (double)TargetRpm;
+                    Device.Parameter["TargetRpm"] = TargetRpm;
                     Device.Parameter["CurveRpm"] = new double[] { CustomRPM1, CustomRPM2, CustomRPM3, CustomRPM4, CustomRPM5 };
                     // These temperatures are read through the getters, in the display unit, so they
                     // are converted back to Celsius as the TempSP values are.
@@ -1287,24 +1287,24 @@ namespace Dorvevik.Shared.UI
                     Device.Parameter.ContainsKey("TempSP3") || Device.Parameter.ContainsKey("TempSP4") ||
                     Device.Parameter.ContainsKey("TempSP5") || Device.Parameter.ContainsKey("TempSP6"))
                 {
-                    Device.Parameter["TempSP1"] = (double)CustomTemp1;
-                    Device.Parameter["TempSP2"] = (double)CustomTemp2;
-                    Device.Parameter["TempSP3"] = (double)CustomTemp3;
-                    Device.Parameter["TempSP4"] = (double)CustomTemp4;
-                    Device.Parameter["TempSP5"] = (double)CustomTemp5;
-                    Device.Parameter["TempSP6"] = (double)CustomTemp6;
+                    Device.Parameter["TempSP1"] = CustomTemp1;
+                    Device.Parameter["TempSP2"] = CustomTemp2;
+                    Device.Parameter["TempSP3"] = CustomTemp3;
+                    Device.Parameter["TempSP4"] = CustomTemp4;
+                    Device.Parameter["TempSP5"] = CustomTemp5;
+                    Device.Parameter["TempSP6"] = CustomTemp6;
 
                     // The getters return Fahrenheit when that unit is shown, so the values are
                     // converted back and the device always gets Celsius. For example, 95 °F is
                     // sent as 35.
                     if (CommonVM != null && CommonVM.ShowTempFahrenheit)
                     {
-                        Device.Parameter["TempSP1"] = (double)SharedUIMain.TempFtoC(CustomTemp1);
-                        Device.Parameter["TempSP2"] = (double)SharedUIMain.TempFtoC(CustomTemp2);
-                        Device.Parameter["TempSP3"] = (double)SharedUIMain.TempFtoC(CustomTemp3);
-                        Device.Parameter["TempSP4"] = (double)SharedUIMain.TempFtoC(CustomTemp4);
-                        Device.Parameter["TempSP5"] = (double)SharedUIMain.TempFtoC(CustomTemp5);
-                        Device.Parameter["TempSP6"] = (double)SharedUIMain.TempFtoC(CustomTemp6);
+                        Device.Parameter["TempSP1"] = SharedUIMain.TempFtoC(CustomTemp1);
+                        Device.Parameter["TempSP2"] = SharedUIMain.TempFtoC(CustomTemp2);
+                        Device.Parameter["TempSP3"] = SharedUIMain.TempFtoC(CustomTemp3);
+                        Device.Parameter["TempSP4"] = SharedUIMain.TempFtoC(CustomTemp4);
+                        Device.Parameter["TempSP5"] = SharedUIMain.TempFtoC(CustomTemp5);
+                        Device.Parameter["TempSP6"] = SharedUIMain.TempFtoC(CustomTemp6);
                     }
                 }
 
@@ -1314,12 +1314,12 @@ namespace Dorvevik.Shared.UI
                     Device.Parameter.ContainsKey("SpeedSP3") || Device.Parameter.ContainsKey("SpeedSP4") ||
                     Device.Parameter.ContainsKey("SpeedSP5") || Device.Parameter.ContainsKey("SpeedSP6"))
                 {
-                    Device.Parameter["SpeedSP1"] = (double)CustomRPM1;
-                    Device.Parameter["SpeedSP2"] = (double)CustomRPM2;
-                    Device.Parameter["SpeedSP3"] = (double)CustomRPM3;
-                    Device.Parameter["SpeedSP4"] = (double)CustomRPM4;
-                    Device.Parameter["SpeedSP5"] = (double)CustomRPM5;
-                    Device.Parameter["SpeedSP6"] = (double)CustomRPM6;
+                    Device.Parameter["SpeedSP1"] = CustomRPM1;
+                    Device.Parameter["SpeedSP2"] = CustomRPM2;
+                    Device.Parameter["SpeedSP3"] = CustomRPM3;
+                    Device.Parameter["SpeedSP4"] = CustomRPM4;
+                    Device.Parameter["SpeedSP5"] = CustomRPM5;
+                    Device.Parameter["SpeedSP6"] = CustomRPM6;
                 }
 
                 if (Device.Parameter.ContainsKey("isPWMFanControl"))
