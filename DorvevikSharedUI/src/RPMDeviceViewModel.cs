@@ -105,25 +105,25 @@ namespace Dorvevik.Shared.UI
       get { return maxRPM; }
       set
       {
-        double dValue;
+        double newMax;
         if (RPMType == RPMDeviceType.Pump)
         {
           // For pumps the range is centred on the divided maximum. With a raw 6000 and divider
           // Two: max = 3005, min = 2905.
-          dValue = value / (int)RPMDivider + 5;
+          newMax = value / (int)RPMDivider + 5;
           minRPM = value / (int)RPMDivider - 95;
         }
         else
-          dValue  = value;
+          newMax  = value;
 
         // The clamp to 4500 applies after division, so for pumps the clamp is on the divided
         // value.
-        if (dValue > 4500)
-          dValue = 4500;
+        if (newMax > 4500)
+          newMax = 4500;
 
-        if (maxRPM != dValue)
+        if (maxRPM != newMax)
         {
-          maxRPM = dValue;
+          maxRPM = newMax;
           OnPropertyChanged("MaxRPM");
           if (InfoControl != null)
           {
@@ -724,21 +724,21 @@ namespace Dorvevik.Shared.UI
     {
       if (Init == false && Device != null)
       {
-        bool updateModel = true;
+        bool unchanged = true;
         Init = true;
         // Waits for the device lock, so the writes do not race with its holder.
         System.Threading.Monitor.Enter(devLock);
 
-        updateModel &= SetValue("Mode", (int)Mode);
-        updateModel &= SetValue("Controller", controller);
-        updateModel &= SetValue("TargetPwm", (double)targetPwm);
-        updateModel &= SetValue("TargetRpm", (double)targetRpm);
-        updateModel &= SetValue("CurveRpm", customRPM);
-        updateModel &= SetValue("CurveTemp", customTemp);
+        unchanged &= SetValue("Mode", (int)Mode);
+        unchanged &= SetValue("Controller", controller);
+        unchanged &= SetValue("TargetPwm", targetPwm);
+        unchanged &= SetValue("TargetRpm", targetRpm);
+        unchanged &= SetValue("CurveRpm", customRPM);
+        unchanged &= SetValue("CurveTemp", customTemp);
 
         // A published UpdateDataBEEvent is raised when any SetValue returns false. Because of &=,
         // every SetValue still runs.
-        if (updateModel == false)
+        if (unchanged == false)
           SharedUIMain.EventAggr.Publish(new UpdateDataBEEvent { Data = device });
 
         Init = false;
