@@ -486,7 +486,7 @@ namespace Dorvevik.Shared.UI
         {
             if (!Init && Device != null)
             {
-                bool status = true;
+                bool unchanged = true;
 
                 Init = true;
 
@@ -496,28 +496,28 @@ namespace Dorvevik.Shared.UI
                 // In Cycling mode the device mode number is taken from the cycling type, not from
                 // the mode.
                 if (Mode == LedModeType.Cycling)
-                    status &= SetValue("Mode", (int)Cycling);
+                    unchanged &= SetValue("Mode", (int)Cycling);
                 else
-                    status &= SetValue("Mode", (int)Mode);
+                    unchanged &= SetValue("Mode", (int)Mode);
 
-                status &= SetValue("CycleStep", new string[] { Color0.ToString(), Color1.ToString(), Color2.ToString(), Color3.ToString() });
-                status &= SetValue("PulseEnable", PulseOn);
-                status &= SetValue("Controller", Controller);
+                unchanged &= SetValue("CycleStep", new string[] { Color0.ToString(), Color1.ToString(), Color2.ToString(), Color3.ToString() });
+                unchanged &= SetValue("PulseEnable", PulseOn);
+                unchanged &= SetValue("Controller", Controller);
 
-                status &= SetValue("CycleStep", new string[] { Color0.ToString(), Color1.ToString(), Color2.ToString(), Color3.ToString() });
-                status &= SetValue("TempColor_Rgb", new string[] { ColdColor.ToString(), WarmColor.ToString(), HotColor.ToString() });
+                unchanged &= SetValue("CycleStep", new string[] { Color0.ToString(), Color1.ToString(), Color2.ToString(), Color3.ToString() });
+                unchanged &= SetValue("TempColor_Rgb", new string[] { ColdColor.ToString(), WarmColor.ToString(), HotColor.ToString() });
                 // The getters return the shown unit, so this array is in Celsius only when Celsius
                 // is shown.
-                status &= SetValue("TempColor_Temp", new double[] { ColdTemp, WarmTemp, HotTemp });
+                unchanged &= SetValue("TempColor_Temp", new double[] { ColdTemp, WarmTemp, HotTemp });
 
 
                 // When Fahrenheit is shown, or CommonVM is null and the getters read as Fahrenheit,
                 // the thresholds are written again in Celsius, replacing the values above.
                 if (CommonVM == null || !CommonVM.ShowTempCelsius)
-                    status &= SetValue("TempColor_Temp", new double[] { SharedUIMain.TempFtoC(ColdTemp), SharedUIMain.TempFtoC(WarmTemp), SharedUIMain.TempFtoC(HotTemp) });
+                    unchanged &= SetValue("TempColor_Temp", new double[] { SharedUIMain.TempFtoC(ColdTemp), SharedUIMain.TempFtoC(WarmTemp), SharedUIMain.TempFtoC(HotTemp) });
 
                 // The update event is published only when at least one SetValue reported false.
-                if (status == false)
+                if (unchanged == false)
                     SharedUIMain.EventAggr.Publish(new UpdateDataBEEvent() { Data = Device });
 
                 Init = false;
