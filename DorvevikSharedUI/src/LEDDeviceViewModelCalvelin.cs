@@ -657,7 +657,7 @@ namespace Dorvevik.Shared.UI
                 // Waits for the device lock, so the snapshot and the writes run under it.
                 System.Threading.Monitor.Enter(devLock);
                 // Snapshot of the device taken before the writes, used for the comparison below.
-                Model d = new Model(Device);
+                Model snapshot = new Model(Device);
                 Device.Parameter["Mode"] = (int)Mode;
                 Device.Parameter["CycleStep"] = new string[] { Color0.ToString(), Color1.ToString(), Color2.ToString(), Color3.ToString() };
                 Device.Parameter["PulseEnable"] = PulseOn;
@@ -678,24 +678,24 @@ namespace Dorvevik.Shared.UI
                 Device.Parameter["highB"] = (int)Color1.B;
                 // The alarm threshold is written in the shown unit first, then overwritten below
                 // in Celsius when Fahrenheit is shown.
-                Device.Parameter["highTemp"] = (double)HighTemp;
+                Device.Parameter["highTemp"] = HighTemp;
                 if (CommonVM != null && !CommonVM.ShowTempCelsius)
-                    Device.Parameter["highTemp"] = (double)SharedUIMain.TempFtoC(HighTemp);
+                    Device.Parameter["highTemp"] = SharedUIMain.TempFtoC(HighTemp);
 
-                Device.Parameter["fadeThrobInt"] = (int)FadeThrobInt;
+                Device.Parameter["fadeThrobInt"] = FadeThrobInt;
 
-                Device.Parameter["throbSeq"] = (int)ThrobSeq;
+                Device.Parameter["throbSeq"] = ThrobSeq;
 
-                Device.Parameter["isLightEnable"] = (bool)LightEnable;
-                Device.Parameter["isFadeEnable"] = (bool)FadeEnable;
+                Device.Parameter["isLightEnable"] = LightEnable;
+                Device.Parameter["isFadeEnable"] = FadeEnable;
 
 
-                Device.Parameter["isThrobEnable"] = (bool)ThrobEnable;
+                Device.Parameter["isThrobEnable"] = ThrobEnable;
 
-                Device.Parameter["isHighTempEnable"] = (bool)HighTempEnable;
+                Device.Parameter["isHighTempEnable"] = HighTempEnable;
 
                 // Compares the two models by their values, so only a real change is published.
-                if (d != Device)
+                if (snapshot != Device)
                 {
                     SharedUIMain.EventAggr.Publish(new UpdateDataBEEvent { Data = Device });
                 }
