@@ -262,11 +262,11 @@ namespace Dorvevik.Shared.UI
             if ((TempType == TempDeviceType.Temperature) ||
                  ((TempType == TempDeviceType.CurrentSense12V) && (SubType == SubDeviceType.Robbins)))
             {
-                // A step smaller than 1 moves only d*|d|; for example, a step of 0.5 moves 0.25.
+                // A step smaller than 1 moves only delta*|delta|; for example, a step of 0.5 moves 0.25.
                 // This damps jitter while larger steps pass through in full.
-                double d = val - value;
-                if (Math.Abs(d) < 1) value += (d * Math.Abs(d));
-                else value += d;
+                double delta = val - value;
+                if (Math.Abs(delta) < 1) value += (delta * Math.Abs(delta));
+                else value += delta;
 
                 // A reading of zero or below is treated as a sensor fault.
                 if (value > 0)
@@ -310,14 +310,14 @@ namespace Dorvevik.Shared.UI
                         filterSum += filterValues[i];
                     
                     // This is the mean of all eight slots.
-                    filterSum /= (double)filterValues.Length;
+                    filterSum /= filterValues.Length;
                 }
 
                 if (TempType == TempDeviceType.GPUPowerNode)
                 {
                     // For example, an average of 1.276 V gives 12*(0.604/0.0604) = 120 W. The
                     // result is clamped to the range 0 to 150 W.
-                    double pwmWatts = (double)(12 * (filterSum - 0.672) / 0.0604);
+                    double pwmWatts = 12 * (filterSum - 0.672) / 0.0604;
                     pwmWatts = Math.Max(pwmWatts, 0);
                     newValue = pwmWatts;
                     if (newValue > 150)
@@ -399,7 +399,7 @@ namespace Dorvevik.Shared.UI
                 if (Device != null)
                 {
                     Init = true;
-                    Model DeviceTemp = new Model(Device);
+                    Model snapshot = new Model(Device);
                     // The code waits up to 500 ms for the shared lock and goes on even if it is
                     // not acquired. The lock is released only if it was taken.
                     bool lockTaken = Monitor.TryEnter(DeviceViewModel.devLock, 500);
@@ -417,7 +417,7 @@ namespace Dorvevik.Shared.UI
 
                     // The snapshot is compared with Device, and an update event is published only
                     // if they differ.
-                    if (DeviceTemp != Device)
+                    if (snapshot != Device)
                         SharedUIMain.EventAggr.Publish(new UpdateDataBEEvent { Data = Device});
                     Init = false;
                     if (lockTaken)
