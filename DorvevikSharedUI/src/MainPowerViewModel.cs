@@ -75,10 +75,10 @@ namespace Dorvevik.Shared.UI
 			{
 				CommonVM.ShowOCP = Visibility.Hidden;
 				CommonVM.ShowMultirail = Visibility.Collapsed;
-				var plist = CommonVM.PowerDeviceList.ToList();
-				var mp_dev_parent_list = CommonVM.AllDeviceList.Where(p => p.SubType == SubDeviceType.PSU).ToList();
-				plist.AddRange(mp_dev_parent_list);
-				foreach (var p in plist)
+				var powerDevices = CommonVM.PowerDeviceList.ToList();
+				var psuDevices = CommonVM.AllDeviceList.Where(p => p.SubType == SubDeviceType.PSU).ToList();
+				powerDevices.AddRange(psuDevices);
+				foreach (var p in powerDevices)
 				{
 					p.DeleteDevice();
 				}
@@ -146,9 +146,9 @@ namespace Dorvevik.Shared.UI
 		{
 			if (device != null)
 			{
-				bool handled = (device.Parameter[parameter] != value);
+				bool changed = (device.Parameter[parameter] != value);
 				device.Parameter[parameter] = value;
-				return handled;
+				return changed;
 			}
 			return false;
 		}
@@ -272,9 +272,9 @@ namespace Dorvevik.Shared.UI
         {
 			// These are the defaults when no name is found; an unknown non-empty name gives 1000
 			// with steps of 125.
-			int PowerMax = 1200;
-			int StepValue = 200;
-			string str = "";
+			int powerMax = 1200;
+			int stepValue = 200;
+			string psuName = "";
 			var dev = this.Device;
 			if (dev == null)
 				return;
@@ -282,30 +282,30 @@ namespace Dorvevik.Shared.UI
 			// The name comes from the device itself, or failing that from the parent device whose
 			// Udid matches.
 			if (dev.Parameter.ContainsKey("PsuName"))
-				str = (string)dev.Parameter["PsuName"];
+				psuName = (string)dev.Parameter["PsuName"];
 			else
 			{
 				var parentDevice = CommonVM.deviceList.FirstOrDefault(p => p.Udid == dev.Parent);
 				if (parentDevice != null)
-					str = parentDevice.Name;
+					psuName = parentDevice.Name;
 			}
 
-			if (str != "")
+			if (psuName != "")
 			{
-				if (str.ToUpper().StartsWith("AX1200"))
+				if (psuName.ToUpper().StartsWith("AX1200"))
 				{
-					PowerMax = 1200;
-					StepValue = 200;
+					powerMax = 1200;
+					stepValue = 200;
 				}
-				else if (str.ToUpper().StartsWith("AX1500"))
+				else if (psuName.ToUpper().StartsWith("AX1500"))
 				{
-					PowerMax = 1500;
-					StepValue = 250;
+					powerMax = 1500;
+					stepValue = 250;
 				}
 				else
 				{
-					PowerMax = 1000;
-					StepValue = 125;
+					powerMax = 1000;
+					stepValue = 125;
 				}
 			}
 
@@ -321,15 +321,15 @@ namespace Dorvevik.Shared.UI
 			// New charts replace the old ones on every call, and each one starts its own timer.
 			PowerChart = new ChartViewModel(this, PowerChartType.Power)
             {
-                DataMaxValue = PowerMax,
-                DataStepValue = StepValue,               
+                DataMaxValue = powerMax,
+                DataStepValue = stepValue,               
             };
 			PowerChart.StartTimer();
 
 			PowerOutChart = new ChartViewModel(this, PowerChartType.PowerOut)
 			{
-				DataMaxValue = PowerMax,
-				DataStepValue = StepValue,
+				DataMaxValue = powerMax,
+				DataStepValue = stepValue,
 			};
 			PowerOutChart.StartTimer();
 		}
