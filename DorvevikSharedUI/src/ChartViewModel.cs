@@ -163,7 +163,7 @@ namespace Dorvevik.Shared.UI
         lastDate = lastDate.AddMilliseconds(1000);
         info.Add(CreateBusinessObject());
       }
-      Data = info; ;
+      Data = info;
     }
 
     protected virtual void OnTimer(object sender, EventArgs e)
@@ -218,20 +218,20 @@ namespace Dorvevik.Shared.UI
           case DeviceType.T0_Pump:
           case DeviceType.T0_Fan:
             // Direct casts throw if the device type and the view-model class do not match.
-            RPMDeviceViewModelCalvelin viewmodelasetek = (RPMDeviceViewModelCalvelin)Device;
-            info.OriginalValue = viewmodelasetek.Value;
+            RPMDeviceViewModelCalvelin calvelinViewModel = (RPMDeviceViewModelCalvelin)Device;
+            info.OriginalValue = calvelinViewModel.Value;
             break;
 
           case DeviceType.Fan:
           case DeviceType.Pump:
-            RPMDeviceViewModel viewmodel = (RPMDeviceViewModel)Device;
-            info.OriginalValue = viewmodel.Value;
+            RPMDeviceViewModel rpmViewModel = (RPMDeviceViewModel)Device;
+            info.OriginalValue = rpmViewModel.Value;
             break;
 
           case DeviceType.Temp:
           case DeviceType.Power:
-            TempDeviceViewModel viewmodelTemp = (TempDeviceViewModel)Device;
-            info.OriginalValue = viewmodelTemp.Value;
+            TempDeviceViewModel tempViewModel = (TempDeviceViewModel)Device;
+            info.OriginalValue = tempViewModel.Value;
             break;
         }
       }
