@@ -48,9 +48,9 @@ namespace Dorvevik.Shared.UI
 
 		public BridgeNodeViewModel()
 		{
-			ResourceManager tmpResourceManager = new ResourceManager("Dorvevik.Resources.Option.Option", Assembly.GetEntryAssembly());
-			CultureInfo tmpCul = SelectedCulture.ReadReg();
-			strDeviceInformation = tmpResourceManager.GetString("strDeviceInformation", tmpCul);
+			ResourceManager resources = new ResourceManager("Dorvevik.Resources.Option.Option", Assembly.GetEntryAssembly());
+			CultureInfo culture = SelectedCulture.ReadReg();
+			strDeviceInformation = resources.GetString("strDeviceInformation", culture);
 		}
 
 		public string Name
@@ -175,48 +175,48 @@ namespace Dorvevik.Shared.UI
 				webRequest.Timeout = 3000;
 				webRequest.GetResponse().Close();
 
-				SaveFileDialog sfd = new SaveFileDialog();
-				sfd.FileName = file;
-				sfd.InitialDirectory = System.Environment.GetFolderPath(Environment.SpecialFolder.Personal);
-				sfd.DefaultExt = ".s19";
-				sfd.Filter = "S19 files (.s19)|*.s19";
+				SaveFileDialog saveDialog = new SaveFileDialog();
+				saveDialog.FileName = file;
+				saveDialog.InitialDirectory = System.Environment.GetFolderPath(Environment.SpecialFolder.Personal);
+				saveDialog.DefaultExt = ".s19";
+				saveDialog.Filter = "S19 files (.s19)|*.s19";
 
-				if (sfd.ShowDialog().Value == true)
+				if (saveDialog.ShowDialog().Value == true)
 				{
-					using (WebClient fClient = new WebClient())
+					using (WebClient webClient = new WebClient())
 					{
-						fClient.DownloadFileCompleted += new System.ComponentModel.AsyncCompletedEventHandler(fClient_DownloadDataCompleted);
-						fClient.DownloadFileAsync(new Uri(ROOT_WEB_ADDRESS + file), sfd.FileName);
+						webClient.DownloadFileCompleted += new System.ComponentModel.AsyncCompletedEventHandler(WebClient_DownloadFileCompleted);
+						webClient.DownloadFileAsync(new Uri(ROOT_WEB_ADDRESS + file), saveDialog.FileName);
 					}
 				}
 			}
 			catch (Exception e)
 			{
-				DialogParameters uDialogParam = new DialogParameters();
-				uDialogParam.Content = "Download Failed!";
-				uDialogParam.Header = "Elmetec LINK";
-				RadWindow.Alert(uDialogParam);
+				DialogParameters dialogParameters = new DialogParameters();
+				dialogParameters.Content = "Download Failed!";
+				dialogParameters.Header = "Elmetec LINK";
+				RadWindow.Alert(dialogParameters);
 				SharedUIMain.Logging(@"Firmware Update: " + e.Message);
 			}
 		}
 
-		private void fClient_DownloadDataCompleted(object sender, System.ComponentModel.AsyncCompletedEventArgs e)
+		private void WebClient_DownloadFileCompleted(object sender, System.ComponentModel.AsyncCompletedEventArgs e)
 		{
 			try
 			{
 				if (e.Error == null)
 				{
-					DialogParameters uDialogParam = new DialogParameters();
-					uDialogParam.Content = "Download Completed!";
-					uDialogParam.Header = "Elmetec LINK";
-					RadWindow.Alert(uDialogParam);
+					DialogParameters dialogParameters = new DialogParameters();
+					dialogParameters.Content = "Download Completed!";
+					dialogParameters.Header = "Elmetec LINK";
+					RadWindow.Alert(dialogParameters);
 				}
 				else
 				{
-					DialogParameters uDialogParam = new DialogParameters();
-					uDialogParam.Content = "Download Failed!";
-					uDialogParam.Header = "Elmetec LINK";
-					RadWindow.Alert(uDialogParam);
+					DialogParameters dialogParameters = new DialogParameters();
+					dialogParameters.Content = "Download Failed!";
+					dialogParameters.Header = "Elmetec LINK";
+					RadWindow.Alert(dialogParameters);
 				}
 			}
 			catch (Exception ex)
