@@ -65,8 +65,8 @@ namespace Dorvevik.Shared.UI
         /// </summary>
         private static void OnColorPropertyChanged(DependencyObject source, DependencyPropertyChangedEventArgs e)
         {
-            ColorSliderControl cntrl = (ColorSliderControl)source;
-            cntrl.CoerceValue(ColorSliderControl.SliderValueProperty);
+            ColorSliderControl control = (ColorSliderControl)source;
+            control.CoerceValue(ColorSliderControl.SliderValueProperty);
         }
 
         /// <summary>
@@ -75,14 +75,14 @@ namespace Dorvevik.Shared.UI
         /// </summary>
         private static void OnFinalPropertyChanged(DependencyObject source, DependencyPropertyChangedEventArgs e)
         {
-            ColorSliderControl cntrl = (ColorSliderControl)source;
-            Color col = (Color)e.NewValue;
-            if (cntrl.RedValue != col.R)
-                cntrl.RedValue = col.R;
-            if (cntrl.GreenValue != col.G)
-                cntrl.GreenValue = col.G;
-            if (cntrl.BlueValue != col.B)
-                cntrl.BlueValue = col.B;
+            ColorSliderControl control = (ColorSliderControl)source;
+            Color color = (Color)e.NewValue;
+            if (control.RedValue != color.R)
+                control.RedValue = color.R;
+            if (control.GreenValue != color.G)
+                control.GreenValue = color.G;
+            if (control.BlueValue != color.B)
+                control.BlueValue = color.B;
         }
 
         /// <summary>
@@ -91,16 +91,16 @@ namespace Dorvevik.Shared.UI
         /// </summary>
         private static object OnCoerceSliderChanged(DependencyObject d, object baseValue)
         {
-            ColorSliderControl vm = (ColorSliderControl)d;
+            ColorSliderControl control = (ColorSliderControl)d;
 
-            Color c = vm.SliderValue;
-            c.R = vm.RedValue;
-            c.G = vm.GreenValue;
-            c.B = vm.BlueValue;
+            Color color = control.SliderValue;
+            color.R = control.RedValue;
+            color.G = control.GreenValue;
+            color.B = control.BlueValue;
             // Setting FinalValue here calls OnFinalPropertyChanged, which writes channels that
             // already match, so nothing more is changed.
-            vm.FinalValue = c;
-            return c;
+            control.FinalValue = color;
+            return color;
         }
 
 
