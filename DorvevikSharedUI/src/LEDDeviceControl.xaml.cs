@@ -17,12 +17,12 @@ namespace Dorvevik.Shared.UI
         /// <summary>
         /// Width and height default to 0, so the LED has no size until both are set.
         /// </summary>
-        public static DependencyProperty DeviceWidthProperty = DependencyProperty.Register("DeviceWidth", typeof(double), typeof(LEDDeviceControl), new PropertyMetadata((double)0.0));
-        public static DependencyProperty DeviceHeightProperty = DependencyProperty.Register("DeviceHeight", typeof(double), typeof(LEDDeviceControl), new PropertyMetadata((double)0.0));
+        public static DependencyProperty DeviceWidthProperty = DependencyProperty.Register("DeviceWidth", typeof(double), typeof(LEDDeviceControl), new PropertyMetadata(0.0));
+        public static DependencyProperty DeviceHeightProperty = DependencyProperty.Register("DeviceHeight", typeof(double), typeof(LEDDeviceControl), new PropertyMetadata(0.0));
         /// <summary>
         /// Default 1.0 means fully opaque; WPF opacity runs from 0 to 1.
         /// </summary>
-        public static DependencyProperty DeviceOpacityProperty = DependencyProperty.Register("DeviceOpacity", typeof(double), typeof(LEDDeviceControl), new PropertyMetadata((double)1.0));
+        public static DependencyProperty DeviceOpacityProperty = DependencyProperty.Register("DeviceOpacity", typeof(double), typeof(LEDDeviceControl), new PropertyMetadata(1.0));
         /// <summary>
         /// Visible by default; Collapsed frees the layout space, Hidden keeps it.
         /// </summary>
@@ -115,8 +115,8 @@ namespace Dorvevik.Shared.UI
         private void ClickOpen(object sender, RoutedEventArgs e) {
             // DataContext must be a DeviceViewModel: any other type makes the cast throw, and a
             // null DataContext fails on the next call.
-            DeviceViewModel dvm = (DeviceViewModel)this.DataContext;
-            dvm.CreateFilteredList();
+            DeviceViewModel deviceVM = (DeviceViewModel)this.DataContext;
+            deviceVM.CreateFilteredList();
         }
     }
 }

@@ -134,8 +134,8 @@ namespace Dorvevik.Shared.UI
         {
             // DataContext must be a DeviceViewModel. Any other type throws InvalidCastException
             // here, and a null DataContext throws NullReferenceException on the next line.
-            DeviceViewModel DeviceVM = (DeviceViewModel)this.DataContext;
-            DeviceVM.CreateFilteredList();
+            DeviceViewModel deviceVM = (DeviceViewModel)this.DataContext;
+            deviceVM.CreateFilteredList();
         }
     }
 }
