@@ -109,9 +109,9 @@ namespace Dorvevik.Shared.UI
 				var dev = Device;
 				// Only keys the device already has are written; no new parameters are added.
 				if (dev.Parameter.ContainsKey("CurrentLimit"))
-					dev.Parameter["CurrentLimit"] = (TextObject)CurrentLimit;
+					dev.Parameter["CurrentLimit"] = CurrentLimit;
 				if (dev.Parameter.ContainsKey("OCPEnabled"))
-					dev.Parameter["OCPEnabled"] = (TextObject)IsOCP;
+					dev.Parameter["OCPEnabled"] = IsOCP;
 				SharedUIMain.EventAggr.Publish(new UpdateDataBEEvent() { Data = dev });
 				Init = false;
             }
