@@ -20,7 +20,7 @@ namespace Dorvevik.Shared.UI
         /// </summary>
         public LEDConfigControlCalvelin(DeviceViewModel DeviceVM)
         {
-			//Added to set text strings to UI
+			//The text strings of the UI
 			var rm = new ResourceManager("Dorvevik.Resources.System.System", Assembly.GetEntryAssembly());
 			var ci = SelectedCulture.ReadReg();
 
@@ -65,7 +65,7 @@ namespace Dorvevik.Shared.UI
 			DeviceVM.strRGBLEDSetup = rm.GetString("strRGBLEDSetup", ci);
 			DeviceVM.strShowHiddenGroups = rm.GetString("strShowHiddenGroups", ci);
 			DeviceVM.strHideGroup = rm.GetString("strHideGroup", ci);
-			//end --Added to set text strings to UI
+			//end of the text strings of the UI
 
 			this.DataContext = DeviceVM;
             // CreateFilteredList runs after InitializeComponent, once the bound elements exist.

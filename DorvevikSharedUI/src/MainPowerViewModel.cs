@@ -98,7 +98,7 @@ namespace Dorvevik.Shared.UI
 			this.PowerOut = (double)dev.Parameter["PowerOut"];
 			this.Efficiency = (double)dev.Parameter["Efficiency"];
 
-			//-- Added to set strings for "UI"
+			//-- The strings of the UI
 			var rm = new ResourceManager("Dorvevik.Resources.System.System", Assembly.GetEntryAssembly());
 			var ci = SelectedCulture.ReadReg();
 
@@ -112,7 +112,7 @@ namespace Dorvevik.Shared.UI
 			strPowerOut = rm.GetString("strPowerOut", ci) + " : ";
 			strEfficiencyTip = rm.GetString("strEfficiency", ci) + " : ";
 			strOCP = rm.GetString("strOCP", ci) + " : ";
-			//-- end Added to set strings for "UI"
+			//-- end of the strings of the UI
 		}
 		public string strCalEfficiency { get; set; }
 		public string strEfficiency { get; set; }

@@ -22,7 +22,7 @@ namespace Dorvevik.Shared.UI
         public OcpPowerViewModel(Model dev)
             : base(dev, PowerType.OCP)
         {
-			//Added to set strings for "UI" title
+			//The title string of the UI
 			var rm = new System.Resources.ResourceManager("Dorvevik.Resources.System.System", System.Reflection.Assembly.GetEntryAssembly());
 			var ci = SelectedCulture.ReadReg();
 
