@@ -176,9 +176,9 @@ namespace Dorvevik.GraphModule
         {
             ChartList = new ObservableCollection<GraphItemViewModel>();
             ChartDeviceList = new ObservableCollection<DeviceViewModel>();
-            foreach (var p in CommonVM.GraphingDevices)
+            foreach (var device in CommonVM.GraphingDevices)
             {
-                UpdateChartUI(p.ID, p);
+                UpdateChartUI(device.ID, device);
             }
         }
 
