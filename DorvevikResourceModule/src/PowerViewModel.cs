@@ -133,7 +133,7 @@ namespace Dorvevik.ResourceModule
 
         /// <summary>
         /// Returns 1 to 3 from the number ending the device name. It returns 0 when the item is not
-        /// an OCPEnable entry with a device, or when the name does not end in a number. For
+        /// a PowerType.OCP entry with a device, or when the name does not end in a number. For
         /// example, a name ending in 4 gives 1 + 4 % 3 = 2, while one ending in -1 gives 0 and so
         /// appears in no panel.
         /// </summary>
