@@ -283,8 +283,8 @@ namespace Dorvevik.Backend
 
 				if(sensor_map.ContainsKey(sensor))
 				{
-					Model sensorParent = sensor_map[sensor];
-					if (sensorParent != null && sensorParent.Type == ModelType.Attached)
+					Model device = sensor_map[sensor];
+					if (device != null && device.Type == ModelType.Attached)
 					{
 						switch (sensor.SensorType)
 						{
@@ -294,25 +294,25 @@ namespace Dorvevik.Backend
 								}
 							case SensorType.Temperature:
 								{
-									TempMap.Update(sensorParent, sensor.Value ?? 0);	
+									TempMap.Update(device, sensor.Value ?? 0);	
 									break;
 								}
 							case SensorType.Fan:
 								{
 									// Control only runs when the rpm reading changes. An unchanged
 									// reading adjusts nothing and leaves UpToDate untouched.
-									if (sensorParent.Value != (double)(sensor.Value ?? 0))
+									if (device.Value != (double)(sensor.Value ?? 0))
 									{
-										sensorParent.Value = (double)(sensor.Value ?? 0);
+										device.Value = (double)(sensor.Value ?? 0);
 
 										// With no sensor maximum, the current reading stands in as
 										// MaxRpm.
-										sensorParent.Parameter["MaxRpm"] = sensor.Max.HasValue ? (double)sensor.Max.Value : (double)sensorParent.Value;
-										sensorParent.Parameter["Detected"] = sensorParent.Value != 0d;
+										device.Parameter["MaxRpm"] = sensor.Max.HasValue ? (double)sensor.Max.Value : (double)device.Value;
+										device.Parameter["Detected"] = device.Value != 0d;
 
-										UpdateFanControl(sensorParent);
+										UpdateFanControl(device);
 
-										sensorParent.UpToDate = false;
+										device.UpToDate = false;
 									}
 								}
 								break;
@@ -409,11 +409,11 @@ namespace Dorvevik.Backend
 
 				if(device.Parameter["CpuTempMode"] == (TextObject)"Average")
 				{
-					double cpu_temp = 0;
+					double temp_sum = 0;
 					double readings = 0;
 					foreach(var ct in cpu_temps)
 					{
-						cpu_temp += ct.Value.Value ?? 0;
+						temp_sum += ct.Value.Value ?? 0;
 						// Null readings are left out of the average. 50, null and 60 give 110 / 2
 						// = 55. If every reading is null, Value keeps its previous number and only
 						// Error changes.
@@ -422,7 +422,7 @@ namespace Dorvevik.Backend
 
 					if(readings > 0)
 					{
-						device.Value = (cpu_temp / readings);
+						device.Value = (temp_sum / readings);
 						device.Error = ErrorCode.None;
 					}
 					else
