@@ -302,10 +302,10 @@ namespace Dorvevik.Backend {
 
 			var parsed_name = "";
 			var hw_ident = hw_device.Identifier.ToString();
-			var nameParts = hw_ident.Split('/');
+			var ident_parts = hw_ident.Split('/');
 			// The identifier is assumed to look like "/kind/...". Element [1] is the hardware
 			// kind, so an identifier without a '/' throws here.
-			switch (nameParts[1]) {
+			switch (ident_parts[1]) {
 				case "atigpu": {
 					parsed_name = parent_name.Replace("AMD", "");
 					parsed_name = parsed_name.Replace("HD ", "HD\u00A0");
@@ -369,7 +369,7 @@ namespace Dorvevik.Backend {
 					break;
 				}
 				default: {
-					parsed_name = nameParts[1].ToUpper();
+					parsed_name = ident_parts[1].ToUpper();
 					break;
 				}
 			}
@@ -387,8 +387,8 @@ namespace Dorvevik.Backend {
 						// Intel CPUs keep only the package temperature and AMD CPUs only the cores
 						// temperature, giving one CPU thermal reading each.
 						if (
-							(nameParts[1] == "intelcpu" && !sensor.Name.Contains("CPU Package"))
-							|| (nameParts[1] == "amdcpu" && !sensor.Name.Contains("CPU Cores"))
+							(ident_parts[1] == "intelcpu" && !sensor.Name.Contains("CPU Package"))
+							|| (ident_parts[1] == "amdcpu" && !sensor.Name.Contains("CPU Cores"))
 						) {
 							continue;
 						}
@@ -739,22 +739,22 @@ namespace Dorvevik.Backend {
 
 			var udid = device.Udid.ToString();
 			// The tag uses only the last 5 characters of the id.
-			var pretty = "{ID-" + udid.Substring(udid.Length - 5) + "} " + device.Name + ", ";
+			var line_prefix = "{ID-" + udid.Substring(udid.Length - 5) + "} " + device.Name + ", ";
 			if(device.Type == ModelType.Sensor) {
 				if (!device.Parameter.ContainsKey("DeviceType")) {
 					return;
 				}
 
 				if((int)device.Parameter["DeviceType"] == (int)DeviceType.ThermalSensor) {
-					ConsoleTrace.TraceInformation(pretty + ((double)device.Value).ToString("#0.0") + "°C");
+					ConsoleTrace.TraceInformation(line_prefix + ((double)device.Value).ToString("#0.0") + "°C");
 					return;
 				}
 				if ((int)device.Parameter["DeviceType"] == (int)DeviceType.FanControl) {
-					ConsoleTrace.TraceInformation(pretty + ((double)device.Value).ToString("#0") + " rpm");
+					ConsoleTrace.TraceInformation(line_prefix + ((double)device.Value).ToString("#0") + " rpm");
 					return;
 				}
 			} else {
-				ConsoleTrace.TraceInformation(pretty + " Updated");
+				ConsoleTrace.TraceInformation(line_prefix + " Updated");
 			}
 		}
 
