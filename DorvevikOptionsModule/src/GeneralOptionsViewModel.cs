@@ -355,14 +355,14 @@ namespace Dorvevik.OptionsModule
         {
             // Only file names are compared, case-insensitively, so "C:\x\Dark.XAML" matches
             // "..\Skins\dark.xaml". If nothing matches, SkinsPath is left unchanged.
-            var newPath = Path.GetFileName(message.Path).ToLowerInvariant();
-            string refreshPath;
-            foreach (var s in SkinsPathList)
+            var newFileName = Path.GetFileName(message.Path).ToLowerInvariant();
+            string skinFileName;
+            foreach (var skin in SkinsPathList)
             {
-                refreshPath = Path.GetFileName(s.Path).ToLowerInvariant();
-                if (refreshPath == newPath)
+                skinFileName = Path.GetFileName(skin.Path).ToLowerInvariant();
+                if (skinFileName == newFileName)
                 {
-                    SkinsPath = s;
+                    SkinsPath = skin;
                     // SkinsPath does not raise change notification by itself, so it is raised here
                     // by hand.
                     OnPropertyChanged("SkinsPath");
