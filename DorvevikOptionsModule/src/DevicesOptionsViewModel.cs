@@ -295,24 +295,24 @@ namespace Dorvevik.OptionsModule
         {
             NodeType dType = GetDeviceTypeByModel(name);
 
-            string sFilename = "";
+            string filePrefix = "";
             switch (dType)
             {
                 case NodeType.StingRay:
-                    sFilename = "ElmetecLinkUSBFW";
+                    filePrefix = "ElmetecLinkUSBFW";
                     break;
                 case NodeType.Manta:
-                    sFilename = "ElmetecLinkLightingFW";
+                    filePrefix = "ElmetecLinkLightingFW";
                     break;
                 case NodeType.Conga:
-                    sFilename = "ElmetecLinkCoolingFW";
+                    filePrefix = "ElmetecLinkCoolingFW";
                     break;
                 case NodeType.Hydro:
-                    sFilename = "ElmetecLinkHydroFW";
+                    filePrefix = "ElmetecLinkHydroFW";
                     break;
             }
 
-            return sFilename + "_" + ver + ".s19";
+            return filePrefix + "_" + ver + ".s19";
         }
         #endregion Methods
     }
