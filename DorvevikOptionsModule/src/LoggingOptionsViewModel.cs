@@ -332,10 +332,10 @@ namespace Dorvevik.OptionsModule
 
                 // text stays empty, so the third append below adds only a line break.
                 string text = string.Empty;
-                // Check if the file name doesn't have an extenstion
+                // Check if the file name doesn't have an extension
                 if (Path.GetExtension(CommonVM.FileName) == string.Empty)
                 {
-                    // Add an extenstion, if none given
+                    // Add an extension, if none given
                     CommonVM.FileName = CommonVM.FileName + ".csv";
                 }
 
