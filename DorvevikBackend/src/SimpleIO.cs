@@ -175,18 +175,18 @@ namespace Dorvevik.Backend
          */
         private int GetReadLength(Command cmd)
         {
-            int offset = (cmd.Type == CommandType.SmbRead ? 1 : 0);
+            int isRead = (cmd.Type == CommandType.SmbRead ? 1 : 0);
             int read_extra = 0;
             int block_length = cmd.Length;
 
             // Index and status, then a read's data (a block's with its length byte): every byte,
-            // word or block write counts 2, since offset is 0. Protocol commands count 5, and an
+            // word or block write counts 2, since isRead is 0. Protocol commands count 5, and an
             // unknown size counts 0.
             if (cmd.Size == CommandSize.SmbQuick) return 3;
-            if (cmd.Size == CommandSize.SmbByte) return 2 + offset * (1 + read_extra);
-            if (cmd.Size == CommandSize.SmbCmdByte) return 2 + offset * (1 + read_extra);
-            if (cmd.Size == CommandSize.SmbCmdWord) return 2 + offset * (2 + read_extra);
-            if (cmd.Size == CommandSize.SmbCmdBlock) return 2 + offset * (1 + block_length + read_extra);
+            if (cmd.Size == CommandSize.SmbByte) return 2 + isRead * (1 + read_extra);
+            if (cmd.Size == CommandSize.SmbCmdByte) return 2 + isRead * (1 + read_extra);
+            if (cmd.Size == CommandSize.SmbCmdWord) return 2 + isRead * (2 + read_extra);
+            if (cmd.Size == CommandSize.SmbCmdBlock) return 2 + isRead * (1 + block_length + read_extra);
             if (cmd.Size == CommandSize.SmbCmdProto) return 5 + read_extra;
             return 0;
         }
@@ -330,7 +330,7 @@ namespace Dorvevik.Backend
         // Converts a list of commands into a working packet of read / write bytes for transmission
         private byte MakePacket(byte[] packet, params Command[] commands)
         {
-            int packetPosition = 0;
+            int readLength = 0;
             int position = 0;
             // This is the first command's index, which byte 0 of the response must match.
             byte index = (byte)this.index;
@@ -342,46 +342,46 @@ namespace Dorvevik.Backend
             for (int i = 0; i < commands.Length; i++)
             {
                 Command command = commands[i];
-                byte[] temp = new byte[256];
-                int tempPosition = 0;
+                byte[] commandBytes = new byte[256];
+                int commandLength = 0;
                 // Sums the expected response sizes and compares them with the outgoing packet
                 // length, since the response has the same size.
-                packetPosition += GetReadLength(command);
+                readLength += GetReadLength(command);
 
                 // Exception: expected response overruns packet length
-                if (packetPosition > packet.Length)
+                if (readLength > packet.Length)
                     throw new Exception("Read packet expected to be too long; truncated at command " + command.ToString());
 
                 // Command index, wrapping from 254 back to 20
-                temp[tempPosition++] = (byte)(this.index);
+                commandBytes[commandLength++] = (byte)(this.index);
                 // The index advances before the size check below, so a command that throws still
                 // uses up an index.
                 if (this.index < 254) this.index++;
                 else this.index = 20;
 
                 // For example, a SmbCmdWord read on channel 2 gives (2 << 4) | 0x8 | 1 = 0x29.
-                temp[tempPosition++] = (byte)((command.Channel << 4) | (int)command.Size | (command.Type == CommandType.SmbRead ? 1 : 0));
+                commandBytes[commandLength++] = (byte)((command.Channel << 4) | (int)command.Size | (command.Type == CommandType.SmbRead ? 1 : 0));
                 // SmbQuick and SmbByte carry no register byte.
                 if (command.Size >= CommandSize.SmbCmdByte)
-                    temp[tempPosition++] = command.Register;
+                    commandBytes[commandLength++] = command.Register;
 
                 // Also sent for block reads, taken from blockLength.
                 if (command.Size == CommandSize.SmbCmdBlock)
-                    temp[tempPosition++] = (byte)command.Length;
+                    commandBytes[commandLength++] = (byte)command.Length;
 
                 // Append the write data, then add the command to the packet.
                 if (command.Type == CommandType.SmbWrite)
                 {
-                    Buffer.BlockCopy(command.Data, 0, temp, tempPosition, command.Length);
-                    tempPosition += command.Length;
+                    Buffer.BlockCopy(command.Data, 0, commandBytes, commandLength, command.Length);
+                    commandLength += command.Length;
                 }
                 // Using >= keeps at least the last byte of the zero-filled packet unused, so a
                 // 64-byte report holds at most 63 bytes of commands.
-                if ((position + tempPosition) >= packet.Length)
+                if ((position + commandLength) >= packet.Length)
                     throw new Exception("Write packet too long; truncated at command " + command.ToString());
 
-                Buffer.BlockCopy(temp, 0, packet, position, tempPosition);
-                position += tempPosition;
+                Buffer.BlockCopy(commandBytes, 0, packet, position, commandLength);
+                position += commandLength;
             }
             // In the new protocol the first byte holds the length of the rest of the packet
             if (NewProtocol) packet[0] = (byte)(position - 1);
