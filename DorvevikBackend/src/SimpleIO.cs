@@ -208,8 +208,8 @@ namespace Dorvevik.Backend
             // The response has as many bytes as the request, ReportLength, so any ReportLength
             // other than 0x40 makes every packet fail as NullData.
             var result = new List<Return>();
-            int i = 0;
-            int c = 0;
+            int position = 0;
+            int commandIndex = 0;
 
             // Counted before any check, so rejected packets also count toward the window.
             packetCount++;
@@ -259,10 +259,10 @@ namespace Dorvevik.Backend
             if (expectedIndex != returnData[0]) return LogError(ErrorType.MismatchedIndex);
 
             // A non-zero byte precedes each command's result; a zero byte ends the packet
-            while (i < returnData.Length && returnData[i++] != 0)
+            while (position < returnData.Length && returnData[position++] != 0)
             {
                 // More results than commands sent
-                if (c == commands.Length) return LogError(ErrorType.PacketTooLong);
+                if (commandIndex == commands.Length) return LogError(ErrorType.PacketTooLong);
 
                 // Next byte in packet, returned
                 Return parsedReturn = new Return();
@@ -270,7 +270,7 @@ namespace Dorvevik.Backend
                 // Each result is a non-zero index byte (consumed by the loop condition), then this
                 // status byte, then any read data. Only the first index is compared with
                 // expectedIndex.
-                int status = returnData[i++];
+                int status = returnData[position++];
                 // Bits 4–6 hold the status, bit 0 the read flag and bits 1–3 the size, mirroring
                 // the request header.
                 parsedReturn.Status = (status >> 4) & 7;
@@ -279,8 +279,8 @@ namespace Dorvevik.Backend
 
                 if ((status & 1) == 1)
                 {
-                    if (commands[c].Type != CommandType.SmbRead) return LogError(ErrorType.ReadWriteMismatch);
-                    if ((status & (int)CommandSize.SmbRegisters) != (int)commands[c].Size) return LogError(ErrorType.DataSizeMismatch);
+                    if (commands[commandIndex].Type != CommandType.SmbRead) return LogError(ErrorType.ReadWriteMismatch);
+                    if ((status & (int)CommandSize.SmbRegisters) != (int)commands[commandIndex].Size) return LogError(ErrorType.DataSizeMismatch);
 
                     // SmbQuick and SmbRegisters have no case, so their reads keep Data null and
                     // consume no bytes.
@@ -289,21 +289,21 @@ namespace Dorvevik.Backend
                         case (CommandSize.SmbByte):
                         case (CommandSize.SmbCmdByte):
                             parsedReturn.Data = new byte[1];
-                            parsedReturn.Data[0] = returnData[i++];
+                            parsedReturn.Data[0] = returnData[position++];
                             break;
                         case (CommandSize.SmbCmdWord):
                         case (CommandSize.SmbCmdProto):
                             parsedReturn.Data = new byte[2];
-                            parsedReturn.Data[0] = returnData[i++];
-                            parsedReturn.Data[1] = returnData[i++];
+                            parsedReturn.Data[0] = returnData[position++];
+                            parsedReturn.Data[1] = returnData[position++];
                             break;
                         case (CommandSize.SmbCmdBlock):
-                            byte length = returnData[i++];
+                            byte length = returnData[position++];
                             // A length over 32 fails the whole packet.
                             if (length > 0x20) return LogError(ErrorType.DataSizeMismatch);
                             parsedReturn.Data = new byte[length];
-                            Buffer.BlockCopy(returnData, i, parsedReturn.Data, 0, length);
-                            i += length;
+                            Buffer.BlockCopy(returnData, position, parsedReturn.Data, 0, length);
+                            position += length;
                             break;
                     }
                 }
@@ -311,7 +311,7 @@ namespace Dorvevik.Backend
                 // Write commands return a fixed acknowledge pattern
                 else
                 {
-                    if (commands[c].Type == CommandType.SmbRead)  return LogError(ErrorType.ReadWriteMismatch);
+                    if (commands[commandIndex].Type == CommandType.SmbRead)  return LogError(ErrorType.ReadWriteMismatch);
                     // A write consumes no response bytes. These two bytes are filled in here
                     // rather than read.
                     parsedReturn.Data = new byte[2];
@@ -322,7 +322,7 @@ namespace Dorvevik.Backend
                 // Appends a Return object to the return list
                 result.Add(parsedReturn);
                 // Increments command counter by 1
-                c++;
+                commandIndex++;
             } 
             return result;
         }
