@@ -103,17 +103,17 @@ namespace Dorvevik.Backend
             int retryCount = 8; // Retry reading management data multiple times in case the SMBus channels are enumerated too slowly.
             byte[] write = new byte[device.ReportLength];
 
-            int wi = 0;
+            int position = 0;
             if (device.NewProtocol)
             {
                 // this AxLog_Seek ( read seek 0 ) command is required to activate the new protocol.
-                write[wi++] = 0x18;
+                write[position++] = 0x18;
             }
 
             for (int i = 0; i < 12; ++i)
             {
-                write[wi++] = (byte)(0x01 + i);
-                write[wi++] = (byte)( (i << 4) | 0xF);
+                write[position++] = (byte)(0x01 + i);
+                write[position++] = (byte)( (i << 4) | 0xF);
             }
             while (0 < retryCount)
             {
@@ -561,21 +561,21 @@ namespace Dorvevik.Backend
                         return "";
                     string data;
 
-                    string V = ((double)device.Parameter["Voltage"]).ToString("#0.0");
-                    string C = ((double)device.Parameter["Current"]).ToString("#0.0");
+                    string voltage = ((double)device.Parameter["Voltage"]).ToString("#0.0");
+                    string current = ((double)device.Parameter["Current"]).ToString("#0.0");
 
-                    data = stringified + V + "V, " + C + "A";
+                    data = stringified + voltage + "V, " + current + "A";
 
                     if (device.Parameter.ContainsKey("Efficiency"))
                     {
-                        string E = ((double)device.Parameter["Efficiency"]).ToString("#0.0");
-                        data = data + ", " + E + "% efficiency";
+                        string efficiency = ((double)device.Parameter["Efficiency"]).ToString("#0.0");
+                        data = data + ", " + efficiency + "% efficiency";
                     }
 
                     if (device.Parameter.ContainsKey("CurrentLimit"))
                     {
-                        string CL = ((double)device.Parameter["CurrentLimit"]).ToString("#0.0");
-                        data = data + ", " + CL + " A(max)";
+                        string currentLimit = ((double)device.Parameter["CurrentLimit"]).ToString("#0.0");
+                        data = data + ", " + currentLimit + " A(max)";
                     }
 
                     return data;
@@ -1513,7 +1513,7 @@ namespace Dorvevik.Backend
                 {
                     // subpage numbering skips a bit
                     int index = (int)psu_device.Value;
-                    double V, I, W;
+                    double voltage, current, power;
 
                     List<SimpleIO.Return> rt = null;
                     if (Monitor.TryEnter(io.Key))
@@ -1533,22 +1533,22 @@ namespace Dorvevik.Backend
                     {
                         if (!psu_device.Parameter.ContainsKey("Voltage"))
                         {
-                            V = I = W = 0.0;
+                            voltage = current = power = 0.0;
 
-                            psu_device.Parameter["Voltage"] = V;
-                            psu_device.Parameter["Current"] = I;
-                            psu_device.Parameter["Power"] = W;
+                            psu_device.Parameter["Voltage"] = voltage;
+                            psu_device.Parameter["Current"] = current;
+                            psu_device.Parameter["Power"] = power;
                         }
                     }
                     else
                     {
-                        V = ((rt[0].Data == null) ? 0.0 : Linear.ToFloat(rt[0].Data, 0));
-                        I = ((rt[1].Data == null) ? 0.0 : Linear.ToFloat(rt[1].Data, 0));
-                        W = ((rt[2].Data == null) ? 0.0 : Linear.ToFloat(rt[2].Data, 0));
+                        voltage = ((rt[0].Data == null) ? 0.0 : Linear.ToFloat(rt[0].Data, 0));
+                        current = ((rt[1].Data == null) ? 0.0 : Linear.ToFloat(rt[1].Data, 0));
+                        power = ((rt[2].Data == null) ? 0.0 : Linear.ToFloat(rt[2].Data, 0));
 
-                        psu_device.Parameter["Voltage"] = V;
-                        psu_device.Parameter["Current"] = I;
-                        psu_device.Parameter["Power"] = W;
+                        psu_device.Parameter["Voltage"] = voltage;
+                        psu_device.Parameter["Current"] = current;
+                        psu_device.Parameter["Power"] = power;
                     }
                 }
             }
@@ -1558,8 +1558,8 @@ namespace Dorvevik.Backend
                 if (0 == update_mains_counter)
                 {
                     int index = (int)device.Value;
-                    double V, I, W, L;
-                    bool O;
+                    double voltage, current, power, currentLimit;
+                    bool ocpEnabled;
 
                     List<SimpleIO.Return> rt = null;
                     if (Monitor.TryEnter(io.Key))
@@ -1579,43 +1579,43 @@ namespace Dorvevik.Backend
                     {
                         if (!device.Parameter.ContainsKey("Voltage"))
                         {
-                            V = I = W = L = 0.0; O = false;
+                            voltage = current = power = currentLimit = 0.0; ocpEnabled = false;
 
-                            device.Parameter["Voltage"] = V;
-                            device.Parameter["Current"] = I;
-                            device.Parameter["Power"] = W;
-                            device.Parameter["CurrentLimit"] = L;
-                            device.Parameter["OCPEnabled"] = O;
+                            device.Parameter["Voltage"] = voltage;
+                            device.Parameter["Current"] = current;
+                            device.Parameter["Power"] = power;
+                            device.Parameter["CurrentLimit"] = currentLimit;
+                            device.Parameter["OCPEnabled"] = ocpEnabled;
                         }
                     }
                     else
                     {
-                        V = twelveVdc;
-                        I = ((rt[0].Data == null) ? 0.0 : Linear.ToFloat(rt[0].Data, 0));
-                        W = ((rt[1].Data == null) ? 0.0 : Linear.ToFloat(rt[1].Data, 0));
+                        voltage = twelveVdc;
+                        current = ((rt[0].Data == null) ? 0.0 : Linear.ToFloat(rt[0].Data, 0));
+                        power = ((rt[1].Data == null) ? 0.0 : Linear.ToFloat(rt[1].Data, 0));
 
                         if (rt[2].Data == null || (rt[2].Data[0] == 0xFF && rt[2].Data[1] == 0xFF))
                         {
                             if (!device.Parameter.ContainsKey("OCPEnabled"))
                             {
-                                L = 40.0; O = false;
+                                currentLimit = 40.0; ocpEnabled = false;
 
-                                device.Parameter["CurrentLimit"] = L;
-                                device.Parameter["OCPEnabled"] = O;
+                                device.Parameter["CurrentLimit"] = currentLimit;
+                                device.Parameter["OCPEnabled"] = ocpEnabled;
                             }
                         }
                         else
                         {
-                            L = Linear.ToFloat(rt[2].Data, 0);
-                            O = ((L < 40) ? true : false);
+                            currentLimit = Linear.ToFloat(rt[2].Data, 0);
+                            ocpEnabled = ((currentLimit < 40) ? true : false);
 
-                            device.Parameter["CurrentLimit"] = L;
-                            device.Parameter["OCPEnabled"] = O;
+                            device.Parameter["CurrentLimit"] = currentLimit;
+                            device.Parameter["OCPEnabled"] = ocpEnabled;
                         }
 
-                        device.Parameter["Voltage"] = V;
-                        device.Parameter["Current"] = I;
-                        device.Parameter["Power"] = W;
+                        device.Parameter["Voltage"] = voltage;
+                        device.Parameter["Current"] = current;
+                        device.Parameter["Power"] = power;
                     }
                 }
             }
