@@ -1013,16 +1013,16 @@ namespace Dorvevik.Backend
                     SimpleIO.Command? modeCmd = null;
                     if (mode || pulse)
                     {
-                        byte param;
+                        byte modeByte;
                         int speed = (int)realDevice.Parameter["CycleSpeed"] & 0x07;
                         if (realDevice.Parameter["Mode"] == 0 && realDevice.Parameter["PulseEnable"] == true)
                         {
-                            param = (byte)(0x40 | speed);
+                            modeByte = (byte)(0x40 | speed);
                             cycles[1] = "#000000";
                         }
                         else
-                            param = (byte)(((int)realDevice.Parameter["Mode"] << 6) | speed);
-                        modeCmd = new SimpleIO.Command(io.Value, 0x10 + addrInc, param);
+                            modeByte = (byte)(((int)realDevice.Parameter["Mode"] << 6) | speed);
+                        modeCmd = new SimpleIO.Command(io.Value, 0x10 + addrInc, modeByte);
                         cmds.Add((SimpleIO.Command)modeCmd);
                     }
 
@@ -1200,21 +1200,21 @@ namespace Dorvevik.Backend
             {
                 int attempts = 3;
                 int value = 0;
-                int type = 0;
+                int size = 0;
                 SimpleIO.Command wr;
                 SimpleIO.Command rd;
 
                 if (data.Length == 1)
                 {
                     value = data[0];
-                    type = 1;
+                    size = 1;
                     wr = new SimpleIO.Command(io.Value, register, (byte)value);
                     rd = new SimpleIO.Command(io.Value, SimpleIO.CommandSize.SmbCmdByte, register);
                 }
                 else if (data.Length == 2)
                 {
                     value = BitConverter.ToInt16(data, 0);
-                    type = 2;
+                    size = 2;
                     wr = new SimpleIO.Command(io.Value, register, (short)value);
                     rd = new SimpleIO.Command(io.Value, SimpleIO.CommandSize.SmbCmdWord, register);
                 }
@@ -1250,9 +1250,9 @@ namespace Dorvevik.Backend
                         }
                     }
 
-                    if (rt != null && (rt.Count == 1) && (rt[0].Data != null) && (rt[0].Data.Length == type) &&
-                        ((type != 1) || (rt[0].Data[0] == value)) &&
-                        ((type != 2) || (BitConverter.ToInt16(rt[0].Data, 0) == value)))
+                    if (rt != null && (rt.Count == 1) && (rt[0].Data != null) && (rt[0].Data.Length == size) &&
+                        ((size != 1) || (rt[0].Data[0] == value)) &&
+                        ((size != 2) || (BitConverter.ToInt16(rt[0].Data, 0) == value)))
                         break;
 
                     Thread.Sleep(100);
@@ -3302,36 +3302,36 @@ namespace Dorvevik.Backend
                     rpmDevice.Parameter["PinMode"] = (((mode & 1) == 1) ? "4-Pin" : "3-Pin");
 
 
-                    FanMode fm;
+                    FanMode fanMode;
                     switch (mode & 0x0e)
                     {
                         case 0x4:
                         case 0x5:
-                            fm = FanMode.Rpm;
+                            fanMode = FanMode.Rpm;
                             break;
                         case 0x8:
                         case 0x9:
-                            fm = FanMode.Quiet;
+                            fanMode = FanMode.Quiet;
                             break;
                         case 0x0a:
                         case 0x0b:
-                            fm = FanMode.Balanced;
+                            fanMode = FanMode.Balanced;
                             break;
                         case 0x0c:
                         case 0x0d:
-                            fm = FanMode.Performance;
+                            fanMode = FanMode.Performance;
                             break;
                         case 0x0e:
                         case 0x0f:
-                            fm = FanMode.Custom;
+                            fanMode = FanMode.Custom;
                             break;
                         case 0x2:
                         case 0x3:
                         default:
                             if (target == 0xff)
-                                fm = FanMode.Maximum;
+                                fanMode = FanMode.Maximum;
                             else
-                                fm = FanMode.Pwm;
+                                fanMode = FanMode.Pwm;
                             break;
                     }
 
@@ -3339,7 +3339,7 @@ namespace Dorvevik.Backend
                     double[] curveRpm = new double[5];
                     if (raw[0].Data.Length == 24)
                     {
-                        if (fm == FanMode.Rpm)
+                        if (fanMode == FanMode.Rpm)
                         {
                             rpmDevice.Parameter["TargetRpm"] = (uint)BitConverter.ToUInt16(raw[0].Data, 2);
                         }
@@ -3372,7 +3372,7 @@ namespace Dorvevik.Backend
 
                     if (isPump)
                     {
-                        fm = FanMode.Maximum;
+                        fanMode = FanMode.Maximum;
                         rpmDevice.Name = prefix + "Pump";
                         rpmDevice.Parameter["DeviceType"] = (int)Node.DeviceType.Pump;
                         rpmDevice.Parameter["TargetPwm"] = 255;
@@ -3387,7 +3387,7 @@ namespace Dorvevik.Backend
 
                     }
 
-                    rpmDevice.Parameter["Mode"] = (int)fm;
+                    rpmDevice.Parameter["Mode"] = (int)fanMode;
 
                     rpmDevice.Udid = RandomGuid.NewGuid(node.Udid, rpmDevice.Name);
 
@@ -3400,7 +3400,7 @@ namespace Dorvevik.Backend
                         rpmDevice.Parameter["Controller"] = uuid;
                         TempMap.SetDevice(rpmDevice.Udid, uuid);
                     }
-                    else if (fm == FanMode.Custom || fm == FanMode.Performance || fm == FanMode.Quiet || fm == FanMode.Balanced)
+                    else if (fanMode == FanMode.Custom || fanMode == FanMode.Performance || fanMode == FanMode.Quiet || fanMode == FanMode.Balanced)
                     {
                         if (controlChannel > 3)
                             controlChannel = 0;
