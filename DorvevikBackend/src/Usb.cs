@@ -1297,7 +1297,7 @@ namespace Dorvevik.Backend
 
             private static Model new_pmbusfan_device(Model node)
             {
-                Model realDevice = new Model
+                return new Model
                 {
                     Name = node.Name + " Fan",
                     Error = ErrorCode.Success,
@@ -1313,8 +1313,6 @@ namespace Dorvevik.Backend
                         { "Group", "PSU" }
                     }
                 };
-
-                return realDevice;
             }
 
             public static void UpdateFan(Model data)
@@ -1622,7 +1620,7 @@ namespace Dorvevik.Backend
 
             private static Model new_power_device(Model node, int Channel, string originalName, string name)
             {
-                Model realDevice = new Model
+                return new Model
                 {
                     Name = name,
                     Error = ErrorCode.Success,
@@ -1637,8 +1635,6 @@ namespace Dorvevik.Backend
                         { "Group", "PSU" }
                     }
                 };
-
-                return realDevice;
             }
 
             public static void UpdatePower(Model data)
@@ -1901,8 +1897,7 @@ namespace Dorvevik.Backend
                         target = 0xff;
 
                     byte pwm = (byte)(target);
-                    FanMode value = (FanMode)(int)dev.Parameter["Mode"];
-                    switch (value)
+                    switch ((FanMode)(int)dev.Parameter["Mode"])
                     {
 
                         case FanMode.Maximum:
