@@ -70,18 +70,17 @@ namespace Dorvevik.Shared.UI
             }
             set
             {
-                double val = value;
                 if (SubType != SubDeviceType.PSU && SubType != SubDeviceType.Robbins)
                 {
-                    if (val > 0)
+                    if (value > 0)
                         ClearError(ErrorSource.Device);
                     else
                         SetError(ErrorSource.Device);
                 }
 
-                if (this.value != val)
+                if (this.value != value)
                 {
-                    this.value = val;
+                    this.value = value;
                     OnPropertyChanged("Value");
                 }
             }
@@ -127,14 +126,14 @@ namespace Dorvevik.Shared.UI
             }
             set
             {
-                double val = value;
+                double newMax = value;
 
-                if (val > 4500)
-                    val = 4500;
+                if (newMax > 4500)
+                    newMax = 4500;
 
-                if (maxRPM != val)
+                if (maxRPM != newMax)
                 {
-                    maxRPM = val;
+                    maxRPM = newMax;
                     OnPropertyChanged("MaxRPM");
                     if (InfoControl != null)
                     {
@@ -216,13 +215,13 @@ namespace Dorvevik.Shared.UI
         {
             get
             {
-                return modepump;
+                return modePump;
             }
             set
             {
-                if (modepump != value)
+                if (modePump != value)
                 {
-                    modepump = value;
+                    modePump = value;
                     UpdateValues();
                     OnPropertyChanged("ModePump");
                 }
@@ -244,7 +243,7 @@ namespace Dorvevik.Shared.UI
             }
         }
         /// <summary>
-        /// Guid.Empty is ignored so that a cleared selection never unassigns the controller.
+        /// Guid.Empty clears the controller when the device leaves its group.
         /// </summary>
         [DataMember]
         public Guid Controller
@@ -976,107 +975,107 @@ namespace Dorvevik.Shared.UI
 
             var tempCurve = CustomCurve;
 
-            double[] tRPM = new double[6];
-            double[] tTemp = new double[6];
+            double[] rpmValues = new double[6];
+            double[] tempValues = new double[6];
 
             switch (Mode)
             {
                 case FanModeTypeCalvelin.Quiet:
-                    tRPM[0] = 25 * MaxRPM * 0.01;
-                    tRPM[1] = 25 * MaxRPM * 0.01;
-                    tRPM[2] = 30 * MaxRPM * 0.01;
-                    tRPM[3] = 40 * MaxRPM * 0.01;
-                    tRPM[4] = 50 * MaxRPM * 0.01;
-                    tRPM[5] = 60 * MaxRPM * 0.01;
+                    rpmValues[0] = 25 * MaxRPM * 0.01;
+                    rpmValues[1] = 25 * MaxRPM * 0.01;
+                    rpmValues[2] = 30 * MaxRPM * 0.01;
+                    rpmValues[3] = 40 * MaxRPM * 0.01;
+                    rpmValues[4] = 50 * MaxRPM * 0.01;
+                    rpmValues[5] = 60 * MaxRPM * 0.01;
 
-                    tTemp[0] = 20;
-                    tTemp[1] = 25;
-                    tTemp[2] = 29;
-                    tTemp[3] = 33;
-                    tTemp[4] = 37;
-                    tTemp[5] = 40;
+                    tempValues[0] = 20;
+                    tempValues[1] = 25;
+                    tempValues[2] = 29;
+                    tempValues[3] = 33;
+                    tempValues[4] = 37;
+                    tempValues[5] = 40;
 
                     // The preset temperatures are in Celsius, so they are converted when the
                     // display shows Fahrenheit. Custom temperatures are already in the display
                     // unit.
                     if (CommonVM != null && CommonVM.ShowTempFahrenheit)
                     {
-                        tTemp[0] = SharedUIMain.TempCtoF(tTemp[0]);
-                        tTemp[1] = SharedUIMain.TempCtoF(tTemp[1]);
-                        tTemp[2] = SharedUIMain.TempCtoF(tTemp[2]);
-                        tTemp[3] = SharedUIMain.TempCtoF(tTemp[3]);
-                        tTemp[4] = SharedUIMain.TempCtoF(tTemp[4]);
-                        tTemp[5] = SharedUIMain.TempCtoF(tTemp[5]);
+                        tempValues[0] = SharedUIMain.TempCtoF(tempValues[0]);
+                        tempValues[1] = SharedUIMain.TempCtoF(tempValues[1]);
+                        tempValues[2] = SharedUIMain.TempCtoF(tempValues[2]);
+                        tempValues[3] = SharedUIMain.TempCtoF(tempValues[3]);
+                        tempValues[4] = SharedUIMain.TempCtoF(tempValues[4]);
+                        tempValues[5] = SharedUIMain.TempCtoF(tempValues[5]);
                     }
                     break;
 
                 case FanModeTypeCalvelin.Balanced:
-                    tRPM[0] = 30 * MaxRPM * 0.01;
-                    tRPM[1] = 40 * MaxRPM * 0.01;
-                    tRPM[2] = 50 * MaxRPM * 0.01;
-                    tRPM[3] = 60 * MaxRPM * 0.01;
-                    tRPM[4] = 70 * MaxRPM * 0.01;
-                    tRPM[5] = 80 * MaxRPM * 0.01;
+                    rpmValues[0] = 30 * MaxRPM * 0.01;
+                    rpmValues[1] = 40 * MaxRPM * 0.01;
+                    rpmValues[2] = 50 * MaxRPM * 0.01;
+                    rpmValues[3] = 60 * MaxRPM * 0.01;
+                    rpmValues[4] = 70 * MaxRPM * 0.01;
+                    rpmValues[5] = 80 * MaxRPM * 0.01;
 
-                    tTemp[0] = 20;
-                    tTemp[1] = 25;
-                    tTemp[2] = 29;
-                    tTemp[3] = 33;
-                    tTemp[4] = 37;
-                    tTemp[5] = 40;
+                    tempValues[0] = 20;
+                    tempValues[1] = 25;
+                    tempValues[2] = 29;
+                    tempValues[3] = 33;
+                    tempValues[4] = 37;
+                    tempValues[5] = 40;
 
                     if (CommonVM != null && CommonVM.ShowTempFahrenheit)
                     {
-                        tTemp[0] = SharedUIMain.TempCtoF(tTemp[0]);
-                        tTemp[1] = SharedUIMain.TempCtoF(tTemp[1]);
-                        tTemp[2] = SharedUIMain.TempCtoF(tTemp[2]);
-                        tTemp[3] = SharedUIMain.TempCtoF(tTemp[3]);
-                        tTemp[4] = SharedUIMain.TempCtoF(tTemp[4]);
-                        tTemp[5] = SharedUIMain.TempCtoF(tTemp[5]);
+                        tempValues[0] = SharedUIMain.TempCtoF(tempValues[0]);
+                        tempValues[1] = SharedUIMain.TempCtoF(tempValues[1]);
+                        tempValues[2] = SharedUIMain.TempCtoF(tempValues[2]);
+                        tempValues[3] = SharedUIMain.TempCtoF(tempValues[3]);
+                        tempValues[4] = SharedUIMain.TempCtoF(tempValues[4]);
+                        tempValues[5] = SharedUIMain.TempCtoF(tempValues[5]);
                     }
                     break;
 
                 case FanModeTypeCalvelin.Performance:
-                    tRPM[0] = 40 * MaxRPM * 0.01;
-                    tRPM[1] = 50 * MaxRPM * 0.01;
-                    tRPM[2] = 60 * MaxRPM * 0.01;
-                    tRPM[3] = 70 * MaxRPM * 0.01;
-                    tRPM[4] = 80 * MaxRPM * 0.01;
-                    tRPM[5] = 100 * MaxRPM * 0.01;
+                    rpmValues[0] = 40 * MaxRPM * 0.01;
+                    rpmValues[1] = 50 * MaxRPM * 0.01;
+                    rpmValues[2] = 60 * MaxRPM * 0.01;
+                    rpmValues[3] = 70 * MaxRPM * 0.01;
+                    rpmValues[4] = 80 * MaxRPM * 0.01;
+                    rpmValues[5] = 100 * MaxRPM * 0.01;
 
-                    tTemp[0] = 20;
-                    tTemp[1] = 25;
-                    tTemp[2] = 29;
-                    tTemp[3] = 33;
-                    tTemp[4] = 37;
-                    tTemp[5] = 40;
+                    tempValues[0] = 20;
+                    tempValues[1] = 25;
+                    tempValues[2] = 29;
+                    tempValues[3] = 33;
+                    tempValues[4] = 37;
+                    tempValues[5] = 40;
 
                     if (CommonVM != null && CommonVM.ShowTempFahrenheit)
                     {
-                        tTemp[0] = SharedUIMain.TempCtoF(tTemp[0]);
-                        tTemp[1] = SharedUIMain.TempCtoF(tTemp[1]);
-                        tTemp[2] = SharedUIMain.TempCtoF(tTemp[2]);
-                        tTemp[3] = SharedUIMain.TempCtoF(tTemp[3]);
-                        tTemp[4] = SharedUIMain.TempCtoF(tTemp[4]);
-                        tTemp[5] = SharedUIMain.TempCtoF(tTemp[5]);
+                        tempValues[0] = SharedUIMain.TempCtoF(tempValues[0]);
+                        tempValues[1] = SharedUIMain.TempCtoF(tempValues[1]);
+                        tempValues[2] = SharedUIMain.TempCtoF(tempValues[2]);
+                        tempValues[3] = SharedUIMain.TempCtoF(tempValues[3]);
+                        tempValues[4] = SharedUIMain.TempCtoF(tempValues[4]);
+                        tempValues[5] = SharedUIMain.TempCtoF(tempValues[5]);
                     }
                     break;
                 case FanModeTypeCalvelin.Custom:
 
-                    tRPM[0] = CustomRPM1 * MaxRPM * 0.01;
-                    tRPM[1] = CustomRPM2 * MaxRPM * 0.01;
-                    tRPM[2] = CustomRPM3 * MaxRPM * 0.01;
-                    tRPM[3] = CustomRPM4 * MaxRPM * 0.01;
-                    tRPM[4] = CustomRPM5 * MaxRPM * 0.01;
-                    tRPM[5] = CustomRPM6 * MaxRPM * 0.01;
+                    rpmValues[0] = CustomRPM1 * MaxRPM * 0.01;
+                    rpmValues[1] = CustomRPM2 * MaxRPM * 0.01;
+                    rpmValues[2] = CustomRPM3 * MaxRPM * 0.01;
+                    rpmValues[3] = CustomRPM4 * MaxRPM * 0.01;
+                    rpmValues[4] = CustomRPM5 * MaxRPM * 0.01;
+                    rpmValues[5] = CustomRPM6 * MaxRPM * 0.01;
 
 
-                    tTemp[0] = CustomTemp1;
-                    tTemp[1] = CustomTemp2;
-                    tTemp[2] = CustomTemp3;
-                    tTemp[3] = CustomTemp4;
-                    tTemp[4] = CustomTemp5;
-                    tTemp[5] = CustomTemp6;
+                    tempValues[0] = CustomTemp1;
+                    tempValues[1] = CustomTemp2;
+                    tempValues[2] = CustomTemp3;
+                    tempValues[3] = CustomTemp4;
+                    tempValues[4] = CustomTemp5;
+                    tempValues[5] = CustomTemp6;
 
                     break;
             }
@@ -1089,44 +1088,44 @@ namespace Dorvevik.Shared.UI
             // assumes at least eight items are present.
             if (tempCurve.Count <= 0)
             {
-                tempCurve.Add(new CurveData(tRPM[0], 0));
-                tempCurve.Add(new CurveData(tRPM[0], tTemp[0]));
-                tempCurve.Add(new CurveData(tRPM[1], tTemp[1]));
-                tempCurve.Add(new CurveData(tRPM[2], tTemp[2]));
-                tempCurve.Add(new CurveData(tRPM[3], tTemp[3]));
-                tempCurve.Add(new CurveData(tRPM[4], tTemp[4]));
-                tempCurve.Add(new CurveData(tRPM[5], tTemp[5]));
+                tempCurve.Add(new CurveData(rpmValues[0], 0));
+                tempCurve.Add(new CurveData(rpmValues[0], tempValues[0]));
+                tempCurve.Add(new CurveData(rpmValues[1], tempValues[1]));
+                tempCurve.Add(new CurveData(rpmValues[2], tempValues[2]));
+                tempCurve.Add(new CurveData(rpmValues[3], tempValues[3]));
+                tempCurve.Add(new CurveData(rpmValues[4], tempValues[4]));
+                tempCurve.Add(new CurveData(rpmValues[5], tempValues[5]));
 
                 if (CommonVM != null)
                 {
                     if (CommonVM.ShowTempFahrenheit)
-                        tempCurve.Add(new CurveData(tRPM[5], SharedUIMain.TempCtoF(90)));
+                        tempCurve.Add(new CurveData(rpmValues[5], SharedUIMain.TempCtoF(90)));
                     else
-                        tempCurve.Add(new CurveData(tRPM[5], 90));
+                        tempCurve.Add(new CurveData(rpmValues[5], 90));
                 }
                 else
-                    tempCurve.Add(new CurveData(tRPM[5], 90));
+                    tempCurve.Add(new CurveData(rpmValues[5], 90));
             }
             else
             {
 
-                tempCurve[0].RPMValue = tRPM[0];
-                tempCurve[1].RPMValue = tRPM[0];
-                tempCurve[2].RPMValue = tRPM[1];
-                tempCurve[3].RPMValue = tRPM[2];
-                tempCurve[4].RPMValue = tRPM[3];
-                tempCurve[5].RPMValue = tRPM[4];
-                tempCurve[6].RPMValue = tRPM[5];
-                tempCurve[7].RPMValue = tRPM[5];
+                tempCurve[0].RPMValue = rpmValues[0];
+                tempCurve[1].RPMValue = rpmValues[0];
+                tempCurve[2].RPMValue = rpmValues[1];
+                tempCurve[3].RPMValue = rpmValues[2];
+                tempCurve[4].RPMValue = rpmValues[3];
+                tempCurve[5].RPMValue = rpmValues[4];
+                tempCurve[6].RPMValue = rpmValues[5];
+                tempCurve[7].RPMValue = rpmValues[5];
 
 
                 tempCurve[0].TempValue = 0;
-                tempCurve[1].TempValue = tTemp[0];
-                tempCurve[2].TempValue = tTemp[1];
-                tempCurve[3].TempValue = tTemp[2];
-                tempCurve[4].TempValue = tTemp[3];
-                tempCurve[5].TempValue = tTemp[4];
-                tempCurve[6].TempValue = tTemp[5];
+                tempCurve[1].TempValue = tempValues[0];
+                tempCurve[2].TempValue = tempValues[1];
+                tempCurve[3].TempValue = tempValues[2];
+                tempCurve[4].TempValue = tempValues[3];
+                tempCurve[5].TempValue = tempValues[4];
+                tempCurve[6].TempValue = tempValues[5];
                 // Point 7 is set to 90 and then replaced by the Fahrenheit value when needed, so
                 // it always ends in the display unit.
                 tempCurve[7].TempValue = 90;
@@ -1151,7 +1150,7 @@ namespace Dorvevik.Shared.UI
 
         
         FanModeTypeCalvelin mode;
-        PumpModeType modepump;
+        PumpModeType modePump;
         bool modeExpanded;
         Guid controller;
         Model curve;
@@ -1228,7 +1227,7 @@ namespace Dorvevik.Shared.UI
 
                 // The snapshot is taken before any parameter is written, so the comparison at the
                 // end tells whether this call changed anything.
-                Model oldValue = new Model(Device);
+                Model snapshot = new Model(Device);
 
                 if (LongName == "ChillControl VI Fan" || LongName == "ChillControl VI Pump" ||
                     LongName == "Calvelin VI USB Device Fan T0_Fan" || LongName == "Calvelin VI USB Device Fan T0_Pump" || 
@@ -1331,7 +1330,7 @@ namespace Dorvevik.Shared.UI
 
                 // The device is published only when the write changed it. Calls that change
                 // nothing raise no backend event.
-                if ((oldValue != Device))
+                if ((snapshot != Device))
                 SharedUIMain.EventAggr.Publish(new UpdateDataBEEvent() { Data = Device });
 
 
