@@ -21,11 +21,11 @@ namespace Dorvevik.Shared.UI
     public class MainPowerViewModel : PowerItemViewModel
     {
 		private double power;
-		private double max_power;
+		private double maxPower;
 		private double powerOut;
-		private double max_powerOut;
+		private double maxPowerOut;
 		private double efficiency;
-		private double max_efficiency;
+		private double maxEfficiency;
 
 		private RelayCommand resetMax;
 		public RelayCommand ResetMax
@@ -48,9 +48,9 @@ namespace Dorvevik.Shared.UI
 		/// </summary>
 		private void ResetMaxCommand()
 		{
-			max_power = power;
-			max_powerOut = powerOut;
-			max_efficiency = efficiency;
+			maxPower = power;
+			maxPowerOut = powerOut;
+			maxEfficiency = efficiency;
 			
 			OnPropertyChanged("MaxPower");
 			OnPropertyChanged("MaxPowerOut");
@@ -129,9 +129,9 @@ namespace Dorvevik.Shared.UI
 		/// <summary>
 		/// Peaks are formatted with one decimal place; efficiency text below uses two.
 		/// </summary>
-		public string MaxPower { get { return max_power.ToString("F1"); } }
-		public string MaxPowerOut { get { return max_powerOut.ToString("F1"); } }
-		public string MaxEfficiency { get { return max_efficiency.ToString("F1"); } }
+		public string MaxPower { get { return maxPower.ToString("F1"); } }
+		public string MaxPowerOut { get { return maxPowerOut.ToString("F1"); } }
+		public string MaxEfficiency { get { return maxEfficiency.ToString("F1"); } }
 
 		public string TextPower { get { return String.Format("{0:F1}", power); } }
 		public string TextPowerOut { get { return String.Format("{0:F1}", powerOut); } }
@@ -163,9 +163,9 @@ namespace Dorvevik.Shared.UI
             {
 				// The peak is updated before the equality check, so a repeated value can still
 				// raise the peak if it was reset lower.
-				if (max_power < value)
+				if (maxPower < value)
 				{
-					max_power = value;
+					maxPower = value;
 					OnPropertyChanged("MaxPower");
 				}
 
@@ -187,9 +187,9 @@ namespace Dorvevik.Shared.UI
 			}
 			set
 			{
-				if (max_powerOut < value)
+				if (maxPowerOut < value)
 				{
-					max_powerOut = value;
+					maxPowerOut = value;
 					OnPropertyChanged("MaxPowerOut");
 				}
 
@@ -210,9 +210,9 @@ namespace Dorvevik.Shared.UI
 			}
 			set
 			{
-				if (max_efficiency < value)
+				if (maxEfficiency < value)
 				{
-					max_efficiency = value;
+					maxEfficiency = value;
 					OnPropertyChanged("MaxEfficiency");
 				}
 
