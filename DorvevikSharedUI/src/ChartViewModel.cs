@@ -76,7 +76,7 @@ namespace Dorvevik.Shared.UI
     static int[] dataMaxValue = new int[3];
     static int[] dataMinValue = new int[3];
     static int absoluteMax = 0;
-    static int running_max = 0;
+    static int runningMax = 0;
 
     public int DataMinValue
     {
@@ -193,13 +193,12 @@ namespace Dorvevik.Shared.UI
       }
       if (DataStepValue > 0)
       {
-        double steps = DataStepValue;
         // currMax is rounded up to a multiple of the step, then capped at absoluteMax. Step 100,
         // max 234.5 gives 300.
-        int absmax = Math.Min(absoluteMax, DataStepValue * (int)Math.Ceiling(currMax / steps));
-        if (absmax > running_max)
-          running_max = absmax; //Chart Max will never reduce once set
-        DataMaxValue = running_max; // Chart's Y-Axis Max value gets updated only if Y-Axis Step is greater than 0
+        int axisMax = Math.Min(absoluteMax, DataStepValue * (int)Math.Ceiling(currMax / DataStepValue));
+        if (axisMax > runningMax)
+          runningMax = axisMax; //Chart Max will never reduce once set
+        DataMaxValue = runningMax; // Chart's Y-Axis Max value gets updated only if Y-Axis Step is greater than 0
       }
     }
 
