@@ -47,7 +47,7 @@ namespace Dorvevik.Shared.UI
         typeof(ChartControl), new PropertyMetadata(100.0, null));
 
         public static DependencyProperty DeviceMinValueProperty = DependencyProperty.Register("DeviceMinValue", typeof(double),
-        typeof(ChartControl), new PropertyMetadata(00.0, null));
+        typeof(ChartControl), new PropertyMetadata(0.0, null));
 
         /// <summary>
         /// The cast selects the callback overload, so the default is the type's own value, a zero
