@@ -19,9 +19,9 @@ namespace Dorvevik.Shared.UI
 		public NoConfigControl() {
             InitializeComponent();
 
-            DeviceViewModel DeviceVM = new DeviceViewModel();
+            DeviceViewModel deviceVM = new DeviceViewModel();
 
-            this.DataContext = DeviceVM;
+            this.DataContext = deviceVM;
 
             ResourceManager rm = new ResourceManager("Dorvevik.Resources.System.System", Assembly.GetEntryAssembly());
             CultureInfo culture = SelectedCulture.ReadReg();
