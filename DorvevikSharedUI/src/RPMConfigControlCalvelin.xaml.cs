@@ -12,8 +12,8 @@ namespace Dorvevik.Shared.UI {
 	/// </summary>
 	public partial class RPMConfigControlCalvelin : System.Windows.Controls.UserControl {
 		/// <summary>
-		/// Builds the fan and pump speed panel for this device family. It is the only panel shown
-		/// that hands itself back to the view model.
+		/// Builds the fan and pump speed panel for this device family. Like RPMConfigControl, it
+		/// hands itself back to the view model.
 		/// </summary>
 		public RPMConfigControlCalvelin(DeviceViewModel DeviceVM) {
 			ResourceManager rm = new ResourceManager("Dorvevik.Resources.System.System", Assembly.GetEntryAssembly());

@@ -16,7 +16,7 @@ namespace Dorvevik.Shared.UI
 
         /// <summary>
         /// Writing the timer also sets the shared static FinalTime, so the last device written
-        /// wins. Only the Statistics key hint is sent to the device.
+        /// wins. UpdateValues does not use the Statistics key it is given; it writes all settings.
         /// </summary>
         [DataMember]
         public int TimerValue
@@ -652,8 +652,8 @@ namespace Dorvevik.Shared.UI
 
                 OnPropertyChanged("CustomTemp5");
 
-                // This sends the device only the CurveTemp key hint, whereas the earlier points
-                // refresh all parameters.
+                // UpdateValues does not use the CurveTemp key it is given; like the earlier points,
+                // this writes all settings.
                 UpdateValues("CurveTemp");
                 if (value > CustomTemp6)
                     CustomTemp6 = value;
