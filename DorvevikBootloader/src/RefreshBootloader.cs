@@ -74,15 +74,15 @@ namespace Dorvevik.Bootloader
     /// unchanged. For "load", a "Bad data" reply gets the same packet sent once more, and a "Ready"
     /// reply starts the file transfer.
     /// </summary>
-    internal string sendCommand(string s, string fileName = "")
+    internal string sendCommand(string command, string fileName = "")
     {
-      string ret_msg = s;
+      string ret_msg = command;
       HidDeviceData data;
       byte[] com_packet;
 
-      var is_load = s.StartsWith("load");
+      var is_load = command.StartsWith("load");
       // -------------- Send command -------------------
-      com_packet = do_cmd_packet(s);
+      com_packet = do_cmd_packet(command);
       if (com_packet != null)
       {
         // -------------- Read response -------------------
@@ -137,19 +137,19 @@ namespace Dorvevik.Bootloader
     /// text bytes fit, so a zero always follows the text. For example, "upload" becomes 8 bytes at
     /// positions 2 to 9.
     /// </summary>
-    public byte[] do_cmd_packet(String s)
+    public byte[] do_cmd_packet(String text)
     {
       byte[] packet;
 
-      s += "\r\n";
-      if (s.Length < 62)
+      text += "\r\n";
+      if (text.Length < 62)
       {
         packet = new byte[65];
-        byte[] arr = Encoding.ASCII.GetBytes(s);
+        byte[] textBytes = Encoding.ASCII.GetBytes(text);
 
         packet[0] = 0x00;
         packet[1] = 0x00;
-        Buffer.BlockCopy(arr, 0, packet, 2, arr.Length);
+        Buffer.BlockCopy(textBytes, 0, packet, 2, textBytes.Length);
         return packet;
       }
       return null;
