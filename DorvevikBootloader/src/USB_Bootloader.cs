@@ -37,7 +37,7 @@ namespace Dorvevik.Bootloader
             bool isWritten = true;
             byte[] reply;
             byte length = 24;
-            byte lenOffset = 5;
+            byte dataOffset = 5;
 
             for (int addr = Utils.StartAddress; addr < Utils.EndAddress; )
             {
@@ -71,7 +71,7 @@ namespace Dorvevik.Bootloader
 					{
 						// The reply echoes the written bytes starting at offset 5; any mismatch
 						// marks the whole page as failed.
-						isWritten &= (Bin[addr + s + i] == reply[lenOffset + i]);
+						isWritten &= (Bin[addr + s + i] == reply[dataOffset + i]);
 					}
 
                     if (!isWritten) 
@@ -104,7 +104,7 @@ namespace Dorvevik.Bootloader
 
                     for (int i = 0; reply != null && i < 8; i++)
                     {
-                        isWritten &= (Bin[addr + 512 - 8 + i] == reply[lenOffset + i]);
+                        isWritten &= (Bin[addr + 512 - 8 + i] == reply[dataOffset + i]);
                     }
                 }
 
