@@ -630,7 +630,7 @@ namespace Dorvevik.Bootloader
 
     private void StatusEventHandler(object sender, Utils.StatusEventArgs e)
     {
-      UpdateStatus(e.status.ToString());
+      UpdateStatus(e.status);
     }
 
     /// <summary>
