@@ -1,5 +1,5 @@
 // Plain stand-in for the HidLibrary package (USB HID access), written from the boot loader's calls only
-// (002 SimpleIO.cs and RefreshBootloader.cs). It opens no USB device: HidDevices lists the stand-in devices of
+// (DorvevikBootloader/src/SimpleIO.cs and RefreshBootloader.cs). It opens no USB device: HidDevices lists the stand-in devices of
 // StandInDevices.cs, and every output report is answered at once by the device it was written to.
 using System;
 using System.Collections.Generic;
