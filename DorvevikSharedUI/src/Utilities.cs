@@ -36,11 +36,11 @@ namespace Dorvevik.Shared.UI
             if (values[1].GetType() != typeof(SubDeviceType))
                 throw new InvalidCastException("Unable to cast the second element in 'values' to type SubDeviceType. Was given " + values[1].GetType().ToString());
 
-            PumpModeType[] pm = (PumpModeType[])values[0];
-            SubDeviceType dt = (SubDeviceType)values[1];
+            PumpModeType[] pumpModes = (PumpModeType[])values[0];
+            SubDeviceType type = (SubDeviceType)values[1];
 
             // Every device type gets the list as given.
-            return pm;
+            return pumpModes;
         }
 
         public object[] ConvertBack(object value, Type[] targetTypes, object parameter, System.Globalization.CultureInfo culture)
@@ -63,19 +63,19 @@ namespace Dorvevik.Shared.UI
             if (values[1].GetType() != typeof(SubDeviceType))
                 throw new InvalidCastException("Unable to cast the second element in 'values' to type SubDeviceType. Was given " + values[1].GetType().ToString());
 
-            FanModeTypeCalvelin[] fm = (FanModeTypeCalvelin[])values[0];
-            SubDeviceType dt = (SubDeviceType)values[1];
+            FanModeTypeCalvelin[] fanModes = (FanModeTypeCalvelin[])values[0];
+            SubDeviceType type = (SubDeviceType)values[1];
 
             // PSU always gets Default and FixedPWM, whatever list comes in.
-            if (dt == SubDeviceType.PSU)
+            if (type == SubDeviceType.PSU)
                 return new FanModeTypeCalvelin[] { FanModeTypeCalvelin.Default, FanModeTypeCalvelin.FixedPWM };
-            else if (dt == SubDeviceType.NewCooling)
+            else if (type == SubDeviceType.NewCooling)
                 return new FanModeTypeCalvelin[] { FanModeTypeCalvelin.Default, FanModeTypeCalvelin.Performance };
-            else if (dt == SubDeviceType.Old)
-                return fm.Where(val => val != FanModeTypeCalvelin.Default).ToArray();
+            else if (type == SubDeviceType.Old)
+                return fanModes.Where(val => val != FanModeTypeCalvelin.Default).ToArray();
 
             // Any other device type gets the incoming list unchanged.
-            return fm;
+            return fanModes;
         }
 
         public object[] ConvertBack(object value, Type[] targetTypes, object parameter, System.Globalization.CultureInfo culture)
@@ -152,18 +152,18 @@ namespace Dorvevik.Shared.UI
             while (target != null)
             {
                 //get the parent of the target element
-                DependencyObject p = VisualTreeHelper.GetParent(target);
+                DependencyObject parent = VisualTreeHelper.GetParent(target);
 
                 //test if the parent is of the correct type
-                T t = p as T;
+                T match = parent as T;
                 // Returns the nearest matching ancestor and never target itself.
-                if (t != null)
-                    return t;
-                else if (p == null)
+                if (match != null)
+                    return match;
+                else if (parent == null)
                     return null;
 
                 //if not, continue up the tree to find the parent.
-                target = p as FrameworkElement;
+                target = parent as FrameworkElement;
             }
             return null;
         }
