@@ -1520,9 +1520,9 @@ namespace Dorvevik.Shared.UI
                 offset += bytesRead;
                 if (byteArray.Length < offset)
                 {
-                    byte[] bufferRef = new byte[offset];
-                    System.Buffer.BlockCopy(byteArray, 0, bufferRef, 0, byteArray.Length);
-                    byteArray = bufferRef;
+                    byte[] enlarged = new byte[offset];
+                    System.Buffer.BlockCopy(byteArray, 0, enlarged, 0, byteArray.Length);
+                    byteArray = enlarged;
                 }
                 System.Buffer.BlockCopy(buffer, 0, byteArray, lastBytes, bytesRead);
                 lastBytes = lastBytes + bytesRead;
@@ -1566,18 +1566,18 @@ namespace Dorvevik.Shared.UI
             }
             if (devVM.GetType() == typeof(TempDeviceViewModel))
             {
-                double v = (double)dev.Value;
+                double reading = (double)dev.Value;
                 // Incoming temperatures are in °C and are converted only for display in °F.
                 if (CommonVM.ShowTempFahrenheit == true && ((TempDeviceViewModel)devVM).Units == "°F")
                 {
-                    v = SharedUIMain.TempCtoF(v);
+                    reading = SharedUIMain.TempCtoF(reading);
                 }
                 // Hub voltage channels are scaled by 100, as CreateVoltageDeviceVM does.
                 else if (GetSubType(dev) == SubDeviceType.Hub && (int)dev.Parameter["Channel"] >= 4)
                 {
-                    v = 100 * v;
+                    reading = 100 * reading;
                 }
-                ((TempDeviceViewModel)devVM).Value = v;
+                ((TempDeviceViewModel)devVM).Value = reading;
                 return;
             }
             if (devVM.GetType() == typeof(LEDDeviceViewModel))
@@ -1664,52 +1664,52 @@ namespace Dorvevik.Shared.UI
                 case PowerType.Main:
                 case PowerType.Aux:
                     {
-                        AuxPowerViewModel p = (AuxPowerViewModel)powerVM;
-                        double v = 0;
+                        AuxPowerViewModel auxVM = (AuxPowerViewModel)powerVM;
+                        double voltage = 0;
                         if (dev.Parameter.ContainsKey("Voltage"))
                         {
-                            v = (double)dev.Parameter["Voltage"];
+                            voltage = (double)dev.Parameter["Voltage"];
                         }
-                        p.Voltage = v;
+                        auxVM.Voltage = voltage;
                         if (dev.Parameter.ContainsKey("Current") == true)
                         {
-                            p.Current = (double)dev.Parameter["Current"];
+                            auxVM.Current = (double)dev.Parameter["Current"];
                         }
                     }
                     break;
                 case PowerType.Power:
                     {
-                        MainPowerViewModel p = (MainPowerViewModel)powerVM;
+                        MainPowerViewModel mainVM = (MainPowerViewModel)powerVM;
                         if (dev.Parameter.ContainsKey("PowerIn"))
                         {
-                            p.Power = (double)dev.Parameter["PowerIn"];
+                            mainVM.Power = (double)dev.Parameter["PowerIn"];
                         }
                         if (dev.Parameter.ContainsKey("PowerOut"))
                         {
-                            p.PowerOut = (double)dev.Parameter["PowerOut"];
+                            mainVM.PowerOut = (double)dev.Parameter["PowerOut"];
                         }
                         if (dev.Parameter.ContainsKey("Efficiency"))
                         {
-                            p.Efficiency = (double)dev.Parameter["Efficiency"];
+                            mainVM.Efficiency = (double)dev.Parameter["Efficiency"];
                         }
                     }
                     break;
                 case PowerType.OCP:
                     {
-                        OcpPowerViewModel p = (OcpPowerViewModel)powerVM;
+                        OcpPowerViewModel ocpVM = (OcpPowerViewModel)powerVM;
                         if (dev.Parameter.ContainsKey("Current"))
                         {
-                            p.Current = (double)dev.Parameter["Current"];
+                            ocpVM.Current = (double)dev.Parameter["Current"];
                         }
                         // The current limit and OCP state are taken only from the first update
                         // that holds them. Later changes from the device do not overwrite user edits.
-                        if (p.IsNew == true && dev.Parameter.ContainsKey("CurrentLimit"))
+                        if (ocpVM.IsNew == true && dev.Parameter.ContainsKey("CurrentLimit"))
                         {
-                            p.IsNew = false;
-                            p.CurrentLimit = (double)dev.Parameter["CurrentLimit"];
+                            ocpVM.IsNew = false;
+                            ocpVM.CurrentLimit = (double)dev.Parameter["CurrentLimit"];
                             if (dev.Parameter.ContainsKey("OCPEnabled"))
                             {
-                                p.IsOCP = (bool)dev.Parameter["OCPEnabled"];
+                                ocpVM.IsOCP = (bool)dev.Parameter["OCPEnabled"];
                             }
                         }
                     }
