@@ -625,9 +625,9 @@ namespace Dorvevik.Shared.UI
 			// different culture here leads to the restart path in CurrentLanguage.
 			set {
 				languageList = value;
-				foreach (var ls in languageList) {
-					if (ls.IsSelected) {
-						CurrentLanguage = ls;
+				foreach (var language in languageList) {
+					if (language.IsSelected) {
+						CurrentLanguage = language;
 					}
 				}
 				OnPropertyChanged("LanguageList");
@@ -781,9 +781,9 @@ namespace Dorvevik.Shared.UI
                 iconSizeList = value;
                 // As with languages, the last entry marked selected becomes current. With none
                 // selected, the current size is left unchanged.
-                foreach (var i in iconSizeList) {
-                    if (i.IsSelected) {
-                        CurrentIconSize = i;
+                foreach (var iconSize in iconSizeList) {
+                    if (iconSize.IsSelected) {
+                        CurrentIconSize = iconSize;
                     }
                 }
                 OnPropertyChanged("IconSizeList");
