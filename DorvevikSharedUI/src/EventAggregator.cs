@@ -17,11 +17,11 @@ namespace Dorvevik.Shared.UI
     {
         private readonly ConcurrentDictionary<Type, List<Action<object>>> _listeners = new ConcurrentDictionary<Type, List<Action<object>>>();
 
-        private Action<object> convert<T>(Action<T> myActionT)
+        private Action<object> convert<T>(Action<T> action)
         {
-            if (myActionT == null)
+            if (action == null)
                 return null;
-            else return new Action<object>((o) => myActionT((T)o));
+            else return new Action<object>((o) => action((T)o));
         }
 
         private void subscribe<T>(Action<T> eventAction)
