@@ -81,16 +81,16 @@ namespace Dorvevik
 		{
 			if (GetHWMonitorProcessStatus(@"ElmetecLINK_HardwareMonitor") == "Running") return;
 
-			using (TaskService ts = new TaskService())
+			using (TaskService taskService = new TaskService())
 			{
-				Task t = ts.FindTask(@"Start ElmetecLINK Hardware Monitor", true);
-				if (t != null)
+				Task task = taskService.FindTask(@"Start ElmetecLINK Hardware Monitor", true);
+				if (task != null)
 				{
 					// Gives up after 20 tries (5 s): the task may fail to start, or end before its state is read.
 					int tries = 0;
-					while (t.State != TaskState.Running && tries++ < 20)
+					while (task.State != TaskState.Running && tries++ < 20)
 					{
-						t.Run();
+						task.Run();
 						Thread.Sleep(250);
 					}
 				}
