@@ -13,8 +13,8 @@ namespace Dorvevik.Shared.UI
 		public static void Set(string name, object value)
 		{
 			// A null value throws here; non-string values are stored as their ToString text.
-			Type t = value.GetType();
-			if (t == typeof(string))
+			Type type = value.GetType();
+			if (type == typeof(string))
 			{
 				lock (locker)
 				{
